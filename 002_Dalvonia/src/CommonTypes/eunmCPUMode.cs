@@ -1,0 +1,10 @@
+namespace Dalvonia.CommonTypes
+{
+    using System.Runtime.CompilerServices;
+
+    public enum eunmCPUMode
+    {
+        SmartMode,
+        TurboMode
+    }
+}

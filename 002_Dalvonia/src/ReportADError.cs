@@ -1,0 +1,94 @@
+using System;
+using System.Xml;
+using LanreNor;
+using System.Text;
+using System.Security;
+
+namespace Dalvonia
+{
+    public class ReportADError : OnlineHandlerBase
+    {
+        public string Message { get; set; }
+
+        public string sGetUserInfoXMLPath { get; set; }
+
+
+        public override event OnlineHandlerActionProgress OnlineHandlerActionProgressEvent;
+        public override event OnlineHandlerActionComplete OnlineHandlerActionCompleteEvent;
+        public override event OnlineHandlerError OnlineHandlerErrorEvent;
+
+
+        #region abstract function implementation
+
+        public override void vSendOnlineHandlerRequest(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
+        {
+            this.oDalvoniaManager.MetaFunctionCompleteEvent += this.oDalvoniaManager_MetaFunctionCompleteEvent;
+            this.oDalvoniaManager.ErrorOccurred += this.oDalvoniaManager_ErrorOccurred;
+            this.oDalvoniaManager.vPrepareActions(new XmlDocument[] {
+                this.xDocCreateSettingsXMLforOMCall(null, false, false),
+                this.xDocCreateListActiveAccountUsersActionXML(oMachineInfo)
+            }, true);
+        }
+
+        private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
+        {
+            CommonTypes.CoreStaticMembers.ologger.LogToFile("Error sending ReportADError request: " + errorCode + " " + errorMessage);
+            OnlineHandlerErrorEvent(errorCode, errorMessage);
+            this.oDalvoniaManager.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
+            this.oDalvoniaManager.ErrorOccurred -= new SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
+        }
+
+        void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
+        {
+            OnlineHandlerActionCompleteEvent(sMetaActionResult);
+            this.oDalvoniaManager.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
+            this.oDalvoniaManager.ErrorOccurred -= new SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
+        }
+
+        public override bool bComparePolicy(XmlNode xNodeData)
+        {
+            throw new NotSupportedException();
+        }
+
+        #endregion abstract function implementation
+
+        #region private methods
+
+        private XmlDocument xDocCreateListActiveAccountUsersActionXML(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
+        {
+            XmlDocument xDocActionXml = null;
+            try
+            {
+                if (string.IsNullOrEmpty(Message))
+                {
+                    Message = "AD Monitor Service failed to query Active Directory users. Please login to the machine where the service is installed and verify your AD credentials";
+                }
+                xDocActionXml = this.xmlDocBuildActionHeader("MetaFunction", 1, "");
+                XmlElement xElementActionNode = (XmlElement)xDocActionXml.SelectSingleNode("OnlineApi/Action");
+                XmlElement xElementClientXml = xDocActionXml.CreateElement("ClientXml");
+                StringBuilder sRootInnerXml = new StringBuilder();
+                Settings thisSettings = Settings.GetInstance();
+                sRootInnerXml.Append("<Root><Settings>");
+                sRootInnerXml.Append("<Action>InsertDeploymentError</Action>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
+                sRootInnerXml.Append("<ErrorCode><![CDATA[" + 8 + "]]></ErrorCode>");
+                sRootInnerXml.Append("<ErrorMessage><![CDATA[" + Message + "]]></ErrorMessage>");
+                sRootInnerXml.Append("</Settings></Root>");
+                xElementClientXml.InnerXml = sRootInnerXml.ToString();
+                xElementActionNode.AppendChild(xElementClientXml);
+            }
+            catch (Exception e)
+            {
+                CommonTypes.CoreStaticMembers.ologger.LogToFile("InsertDeploymentError --- sCreateGetUserInfoActionXML Exception ::: " + e.Message, GenieLog.LogActionStatus.log_DANGER, GenieLog.LogActionType.ACT_MACHINE_ADD);
+            }
+
+            return xDocActionXml;
+        }
+
+        #endregion private methods
+
+
+    }
+}

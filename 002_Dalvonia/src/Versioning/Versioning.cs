@@ -1,0 +1,13 @@
+namespace Dalvonia.Versioning
+{
+    public enum IntervalDescription
+    {
+        Hours = 0,
+        Minutes = 1,
+    }
+    public struct BackupInterval
+    {
+        public int nInterval;
+        public IntervalDescription enumIntervalDesc;
+    }
+}
