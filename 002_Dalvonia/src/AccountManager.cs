@@ -473,7 +473,7 @@ namespace Dalvonia
                 string _machineInfo = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(this._settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, out _machineInfo);
+                    Settings.LoadSecureFile(this._settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, ref _machineInfo);
                 }
                 if (string.IsNullOrEmpty(_machineInfo))
                 {
@@ -487,7 +487,7 @@ namespace Dalvonia
                 string _machineInfo = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(this._settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, out _machineInfo);
+                    Settings.LoadSecureFile(this._settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref _machineInfo);
                 }
                 if (string.IsNullOrEmpty(_machineInfo))
                 {

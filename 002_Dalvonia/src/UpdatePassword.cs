@@ -99,7 +99,7 @@ namespace Dalvonia
             string sKey = string.Empty;
             try
             {
-                Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "dppk.enc"), Settings.GetInstance()._DK, out sKey);
+                Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "dppk.enc"), Settings.GetInstance()._DK, ref sKey);
             }
             catch (Exception ex)
             {

@@ -9,7 +9,7 @@ using ZetaLongPaths.Native;
 using System.Text.RegularExpressions;
 using LanreNor;
 using Dalvonia.InvisibleConfig;
-using Dalvonia.Core.OCR.Languages;
+using static Dalvonia.Core.OCR.Languages;
 
 namespace Dalvonia
 {

@@ -27,7 +27,8 @@ namespace Dalvonia
             Home = 0,
             Business = 1,
             MSP = 2,
-            Reseller = 3
+            Reseller = 3,
+            BlackPearl = 4
         }
 
         public enum SubFreq

@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using Xceed.Zip;
 using System.Xml;
-using Logmanager;
 using ZetaLongPaths;
 
 namespace Dalvonia

@@ -10,12 +10,10 @@ using System.Configuration;
 using System.Security;
 using System.Reflection;
 
-using OnlineBackup.SharedLib;
 
 using System.Xml;
 
 using System.Security.Cryptography.X509Certificates;
-using ConfigurationReading;
 using ZetaLongPaths;
 using System.Linq.Expressions;
 

@@ -1,11 +1,7 @@
 using System;
 using System.Xml;
 using System.Linq;
-using Dalvonia.Common;
-using Dalvonia.SharedLib;
 using System.IO.Compression;
-using Dalvonia.LogManager.V2;
-using Xceed.Zip.ReadOnly;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 

@@ -1,8 +1,5 @@
-using Dalvonia.Configurator;
 using System.IO;
 using System;
-using Dalvonia.CESCore;
-using LogManager;
 using Xceed.Zip;
 using ZetaLongPaths;
 using System.Text;
@@ -18,13 +15,6 @@ namespace Dalvonia
     {
         #region Members
 
-        public enum ActivationState
-        {
-            Invalid = -1,
-            NotActivated,
-            Activated,
-            FullyActivated
-        };
 
         #endregion
 
@@ -80,7 +70,7 @@ namespace Dalvonia
                         string xmlstring = string.Empty;
                         lock (_cesSettingsLock)
                         {
-                            LoadSecureFile(_DalvoniaPaths.CESConfigPath, _MK, out xmlstring);
+                            LoadSecureFile(_DalvoniaPaths.CESConfigPath, _MK, ref xmlstring);
                         }
                         if (string.IsNullOrEmpty(xmlstring))
                         {
@@ -299,7 +289,7 @@ namespace Dalvonia
                     string xmlstring = string.Empty;
                     lock (_machineInfoLock)
                     {
-                        LoadSecureFile(_DalvoniaPaths.MachineInfoPath, _MK, out xmlstring);
+                        LoadSecureFile(_DalvoniaPaths.MachineInfoPath, _MK, ref xmlstring);
                     }
                     if (string.IsNullOrEmpty(xmlstring))
                     {
@@ -314,7 +304,7 @@ namespace Dalvonia
                     string xmlstring = string.Empty;
                     lock (_machineInfoLock)
                     {
-                        LoadSecureFile(this._DalvoniaPaths.TempCredentialsPath, _MK, out xmlstring);
+                        LoadSecureFile(this._DalvoniaPaths.TempCredentialsPath, _MK, ref xmlstring);
                     }
                     if (string.IsNullOrEmpty(xmlstring))
                     {
@@ -353,7 +343,7 @@ namespace Dalvonia
                         {
                             lock (_machineInfoLock)
                             {
-                                LoadSecureFile(_DalvoniaPaths.MachineInfoPath, _MK, out xmlstring);
+                                LoadSecureFile(_DalvoniaPaths.MachineInfoPath, _MK, ref xmlstring);
                             }
                             if (string.IsNullOrEmpty(xmlstring))
                             {
@@ -371,7 +361,7 @@ namespace Dalvonia
                             {
                                 lock (_machineInfoLock)
                                 {
-                                    LoadSecureFile(_DalvoniaPaths.TempCredentialsPath, _MK, out xmlstring);
+                                    LoadSecureFile(_DalvoniaPaths.TempCredentialsPath, _MK, ref xmlstring);
                                 }
                                 if (string.IsNullOrEmpty(xmlstring))
                                 {
@@ -408,7 +398,7 @@ namespace Dalvonia
                             string xmlstring = string.Empty;
                             lock (_machineInfoLock)
                             {
-                                LoadSecureFile(_DalvoniaPaths.TempCredentialsPath, _MK, out xmlstring);
+                                LoadSecureFile(_DalvoniaPaths.TempCredentialsPath, _MK, ref xmlstring);
                             }
                             if (string.IsNullOrEmpty(xmlstring))
                             {
@@ -798,7 +788,7 @@ namespace Dalvonia
 
             string userStr = string.Empty;
 
-            if (LoadSecureFile(serverConfigPath, _SK, out userStr))
+            if (LoadSecureFile(serverConfigPath, _SK, ref userStr))
             {
 
                 if (string.IsNullOrEmpty(userStr))
@@ -855,7 +845,7 @@ namespace Dalvonia
 
             string userStr = string.Empty;
 
-            if (LoadSecureFile(serverConfigPath, _SK, out userStr))
+            if (LoadSecureFile(serverConfigPath, _SK, ref userStr))
             {
 
                 if (string.IsNullOrEmpty(userStr))

@@ -12,8 +12,6 @@ using System.Management;
 using ZetaLongPaths;
 
 using LanreNor;
-using DataController.Common;
-using LanreNor.OCR;
 using LanreNor.Logger;
 
 namespace Dalvonia

@@ -8,6 +8,7 @@ namespace Dalvonia.Core.OCR
             /// "Unknown"
             /// </summary>
             Unknown,
+            None = Unknown,
             /// <summary>
             /// Arabic
             /// </summary>
