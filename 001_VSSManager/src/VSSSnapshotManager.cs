@@ -4,10 +4,8 @@ using System.Threading;
 using System.Globalization;
 using System.Timers;
 using System.Runtime.InteropServices;
-using Alphaleonis;
-using Alphaleonis.Win32;
 using Alphaleonis.Win32.Vss;
-using JalteTra;
+using GenieLog;
 using Dalvonia;
 using System.IO;
 using System.IO.Compression;
@@ -558,7 +556,7 @@ namespace VSSManager
                                 continue;   
                             }
 
-                            sNewRoot = sOldRoot.Replace(sOldRoot, snapshotProperties.SnapshotDeviceObject + "\\");
+                            sNewRoot = sOldRoot.Replace(sOldRoot, snapshotProperties.SnapshotDeviceObject + Path.DirectorySeparatorChar);
                             sVolumePath = sFileName.Replace(sOldRoot, sNewRoot);
 
                             WriteLog("Original Path: " + sFileName);

@@ -10,9 +10,7 @@ using Dalvonia;
 using Dalvonia.OnlineHandler;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Dalvonia.Misc;
 using LanreNor;
-using Dalvonia.Licensing;
 
 namespace Dalvonia
 {
@@ -33,6 +31,7 @@ namespace Dalvonia
             EnableThrottling = 0x200,
             HasS3GlacierVault = 0x400,
             IsPolarSiteAccount = 0x800,
+            Dalvonia_ULIMITED_USERS = 0x1000,
         }
         #endregion
 

@@ -200,7 +200,7 @@ namespace Dalvonia
 
 
                         // get public folder paths for music, pictures, and videos
-                        string sPubicPath = XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonMusic);
+                        string sPubicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonMusic);
                         try
                         {
                             if (ZlpIOHelper.DirectoryExists(sPubicPath))
@@ -211,7 +211,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogException("Invalid public music path: " + sPubicPath, exObj);
                         }
 
-                        sPubicPath = XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonPictures);
+                        sPubicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonPictures);
                         try
                         {
                             if (ZlpIOHelper.DirectoryExists(sPubicPath))
@@ -222,7 +222,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + sPubicPath, exObj);
                         }
 
-                        sPubicPath = XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonVideos);
+                        sPubicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder((int)Environment.SpecialFolder.CommonVideos);
                         try
                         {
                             if (ZlpIOHelper.DirectoryExists(sPubicPath))

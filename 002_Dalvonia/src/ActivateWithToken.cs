@@ -172,7 +172,7 @@ namespace Dalvonia
 
                     //Get Public Folders
                     string publicPath;
-                    publicPath = XmlProfileDataSource.GetAllUsersFolder((int)DalvoniaCSIDL.CSIDL_COMMON_MUSIC);
+                    publicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_MUSIC);
                     try
                     {
                         if (ZlpIOHelper.DirectoryExists(publicPath))
@@ -183,7 +183,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public music path: " + publicPath, e);
                     }
 
-                    publicPath = XmlProfileDataSource.GetAllUsersFolder((int)DalvoniaCSIDL.CSIDL_COMMON_PICTURES);
+                    publicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_PICTURES);
                     try
                     {
                         if (ZlpIOHelper.DirectoryExists(publicPath))
@@ -194,7 +194,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + publicPath, e);
                     }
 
-                    publicPath = XmlProfileDataSource.GetAllUsersFolder((int)DalvoniaCSIDL.CSIDL_COMMON_VIDEO);
+                    publicPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_VIDEO);
                     try
                     {
                         if (ZlpIOHelper.DirectoryExists(publicPath))

@@ -7,24 +7,22 @@ using System.IO;
 using Dalvonia.CommonTypes;
 using GenieLog;
 
-using Settings;
+using static Dalvonia.Settings;
 
-using Watcher;
 using ZetaLongPaths;
 
-using OnlineSettings;
+using static Dalvonia.OnlineSettings;
 using LanreNor;
 using System.Threading;
 using System.Globalization;
 using System.Security.Cryptography;
-using DalvoniaLogManager;
 
 namespace Dalvonia
 {
     public class ActivationManager
     {
         #region Internal members
-        private Settings.Settings _settingsObj = Settings.Settings.GetInstance();
+        private Settings _settingsObj = Settings.GetInstance();
 
         private OnlineHandlerBase ActivationgObj;
         private ActivateWithToken ActTok;
@@ -999,7 +997,7 @@ namespace Dalvonia
 
                                 try
                                 {
-                                    Settings.Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "dpk.enc"), Settings.Settings.GetInstance()._DK, ref key);
+                                    Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "dpk.enc"), Settings.GetInstance()._DK, ref key);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1689,14 +1687,14 @@ namespace Dalvonia
                     else
                     {
                         CoreStaticMembers.ologger.LogToFile("Entering machine lock");
-                        lock (Settings.Settings._machineInfoLock)
+                        lock (Settings._machineInfoLock)
                         {
                             CoreStaticMembers.ologger.LogToFile("User Has NO Policy from server", LogActionStatus.Info, LogActionType.Info6);
                             XmlDocument Machine = new XmlDocument();
                             string data = string.Empty;
 
                             CoreStaticMembers.ologger.LogToFile("Loading temp credential files", LogActionStatus.Info, LogActionType.Info6);
-                            Settings.Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref data);
+                            Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref data);
                             if (string.IsNullOrEmpty(data))
                             {
                                 throw new Exception("Failed to load temp credential file");
@@ -1706,7 +1704,7 @@ namespace Dalvonia
                             Machine.SelectSingleNode("MachineInfo/IsHasPolicy").InnerText = "0";
 
                             CoreStaticMembers.ologger.LogToFile("Saving temp credential files", LogActionStatus.Info, LogActionType.Info6);
-                            Settings.Settings.SaveSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, Machine.InnerXml);
+                            Settings.SaveSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, Machine.InnerXml);
                         }
 
                         CoreStaticMembers.ologger.LogToFile("Writing Dummy Policy files", LogActionStatus.Info, LogActionType.Info6);
@@ -1738,7 +1736,7 @@ namespace Dalvonia
                         {
                             try
                             {
-                                bool bForceSearchOnly = _settingsObj._OnlineSettings.IsFreeAccount || (Settings.Settings.GetInstance()._brandingVars.IsBranded && _settingsObj._OnlineSettings.TotalSpaceAccount == 0);
+                                bool bForceSearchOnly = _settingsObj._OnlineSettings.IsFreeAccount || (Settings.GetInstance()._brandingVars.IsBranded && _settingsObj._OnlineSettings.TotalSpaceAccount == 0);
 
                                 XmlDocument policyDocument = new XmlDocument();
                                 policyDocument.Load(sPolicyFile);
@@ -1797,7 +1795,7 @@ namespace Dalvonia
 
         public void ApplyPolicyScheduledTasks(XmlDocument NewPolicyXML)
         {
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             XmlDocument OldPolicyXML = new XmlDocument();
             OldPolicyXML.Load(settings._DalvoniaPaths.PolicyXMLPath);
 
@@ -1920,7 +1918,7 @@ namespace Dalvonia
             {
                 return;
             }
-            Settings.Settings.GetInstance();
+            Settings.GetInstance();
             String appName = "Dalvonia2";
             try
             {

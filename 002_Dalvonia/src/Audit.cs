@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using LanreNor;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia
 {
@@ -15,6 +16,10 @@ namespace Dalvonia
         public override event OnlineHandlerBase.OnlineHandlerActionComplete OnlineHandlerActionCompleteEvent;
 
         public override event OnlineHandlerBase.OnlineHandlerError OnlineHandlerErrorEvent;
+
+        public event SharedEvents.ActionCompeleteDelegate ActionCompelete;
+
+        public event SharedEvents.ActionErrorDelegate ActionError;
 
         #endregion Events -----------------------------------------------------
 
@@ -57,7 +62,8 @@ namespace Dalvonia
 
         void oDalvoniaManager_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            OnlineHandlerErrorEvent(errorCode, errorMessage);
+            OnlineHandlerErrorEvent?.Invoke(errorCode, errorMessage);
+            ActionError?.Invoke(errorCode, null);
         }
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -73,11 +79,13 @@ namespace Dalvonia
                     returnedErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(errorCodeNode.InnerText);
                     if (returnedErrorCode != DalvoniaErrorCodes.None)
                     {
-                        OnlineHandlerErrorEvent(returnedErrorCode, "");
+                        OnlineHandlerErrorEvent?.Invoke(returnedErrorCode, "");
+                        ActionError?.Invoke(returnedErrorCode, null);
                         return;
                     }
                 }
-                OnlineHandlerActionCompleteEvent(sMetaActionResult);
+                OnlineHandlerActionCompleteEvent?.Invoke(sMetaActionResult);
+                ActionCompelete?.Invoke(returnedErrorCode, null);
             }
             catch (Exception)
             {

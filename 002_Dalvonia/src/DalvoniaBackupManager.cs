@@ -9,7 +9,8 @@ using Dalvonia.Scheduler;
 using System.Threading;
 using System.Windows.Forms;
 using Dalvonia.OnlineHandler;
-using Dalvonia.SQLBackupManager.SharedClass;
+using static Dalvonia.SQLBackupManager.SharedClass;
+using static LanreNor.SharedEvents;
 using System.Diagnostics;
 
 
@@ -754,7 +755,7 @@ namespace Dalvonia
                     case DaysOfWeek.enumDaysOfTheWeek.Thursday:
                         IsTodayOneOfTheSelectedDays = (TimeNow.DayOfWeek == DayOfWeek.Thursday);
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.EveryDay:
+                    case DaysOfWeek.enumDaysOfTheWeek.AllDays:
                         IsTodayOneOfTheSelectedDays = true;
                         break;
                     default:

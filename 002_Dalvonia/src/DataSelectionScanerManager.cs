@@ -235,7 +235,7 @@ namespace Dalvonia
             othread9.Start(param);
         } // End Start() //
 
-        public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null, DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.None)
+        public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null, DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.Data_None)
         {
             _counter++;
             Dictionary<string, object> param = new Dictionary<string, object>();
@@ -1156,7 +1156,7 @@ namespace Dalvonia
                             item.UpdateMask(s_Mask, s_isRegEx);
                         if (!String.IsNullOrEmpty(s_maskType))
                         {
-                            item.maskType = s_maskType == "0" ? Scanner.MaskType.ExtIncluded : Scanner.MaskType.ExtExcluded;
+                            item.maskType = s_maskType == "0" ? Scanner.MaskType.MaskInclude : Scanner.MaskType.MaskExclude;
                         }
                         if (!String.IsNullOrEmpty(s_Size))
                         {

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using LanreNor;
 using Dalvonia.Versioning;
-using DalvoniaSettingHandler;
 using System.Xml;
-using DalvoniaExceptionMgr;
 using Dalvonia.CommonTypes;
-using Dalvonia.CommonTypes.OS;
 using ZetaLongPaths;
 
 namespace Dalvonia

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Text;
 using LanreNor;
 using ZetaLongPaths;
-using Settings;
 
 namespace Dalvonia
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using LanreNor;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia
 {

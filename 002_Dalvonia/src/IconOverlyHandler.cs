@@ -3,6 +3,7 @@ using Dalvonia.CommonTypes;
 using IconOverlayComm;
 using ZetaLongPaths;
 using System;
+using LanreNor;
 namespace Dalvonia
 {
 	public class IconOverlyHandler

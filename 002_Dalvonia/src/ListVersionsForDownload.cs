@@ -12,7 +12,6 @@ using LanreNor;
 using Dalvonia.BackupManager;
 using System.Threading;
 using Dalvonia.RestoreManager;
-using Dalvonia.cloud;
 
 namespace Dalvonia
 {
@@ -89,7 +88,7 @@ namespace Dalvonia
 
         private bool _isFolder = false;
 
-        MachineInfo.FlagsNumbers _sourceMachineFlags = MachineInfo.FlagsNumbers.None;
+        MachineInfo.FlagsNumbers _sourceMachineFlags = 0;
 
         #region Methods
 
@@ -651,11 +650,11 @@ namespace Dalvonia
                                         else
                                         {
                                             _RestoreWorker.AddOrUpdateItemInRestoreList(ID, fInfo, true);
-                                            if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != RestoreWorkers.ErrorCodes.NONE)
+                                            if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != 0)
                                             {
                                                 AddToAbortList(idInSQL);                                                
                                             }
-                                            else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != RestoreWorkers.ErrorCodes.NONE)
+                                            else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != 0)
                                             {
                                                 AddToAbortList(idInSQL);
                                             }
@@ -672,11 +671,11 @@ namespace Dalvonia
                                         else
                                         {
                                             _RestoreWorker.AddOrUpdateItemInRestoreList(ID_, fInfo, true);
-                                            if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != RestoreWorkers.ErrorCodes.NONE)
+                                            if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != 0)
                                             {
                                                 AddToAbortList(idInSQL);
                                             }
-                                            else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != RestoreWorkers.ErrorCodes.NONE)
+                                            else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != 0)
                                             {
                                                 AddToAbortList(idInSQL);
                                             }
@@ -715,11 +714,11 @@ namespace Dalvonia
 
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(ID, fInfo, true);
 
-                                if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != RestoreWorkers.ErrorCodes.NONE)
+                                if (_RestoreWorker.VerifyFileDownload(ref fInfo, false) != 0)
                                 {
                                     AddToAbortList(idInSQL);
                                 }
-                                else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != RestoreWorkers.ErrorCodes.NONE)
+                                else if (_RestoreWorker.VerifyHybridLocation(ref fInfo) != 0)
                                 {
                                     AddToAbortList(idInSQL);
                                 }

@@ -7,16 +7,15 @@ using System.Xml;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Management;
-using Dalvonia.Scanner;
+using static Dalvonia.Scanner;
 using System.Diagnostics;
 using System.Threading;
 using LanreNor;
 using GenieLog;
 using DalvoniaWatcher.GSFilters;
 using System.Runtime.InteropServices;
-using Dalvonia.Scheduler.WindowsTaskScheduler;
+using static Dalvonia.Scheduler.WindowsTaskScheduler;
 using System.Text;
-using DalvoniaVersioningManager;
 using Dalvonia.Core.OCR;
 using ZetaLongPaths;
 using ZetaLongPaths.Native;
@@ -2900,7 +2899,7 @@ namespace Dalvonia
             return paths;
         }
 
-        public bool ApplyDataonPolicy(Dictionary<string, int> checkBoxes, List<string> FilesFoldersList, bool bIsFreeAccount = false, List<DalvoniaDataManager.ColdStorageDataObject>FilesFoldersListColdStorage = null, DalvoniaDataManager.DalvoniaData ColdStorageSSTypes = DalvoniaDataManager.DalvoniaData.NONE, List<OCRObjects> ocrItems = null)
+        public bool ApplyDataonPolicy(Dictionary<string, int> checkBoxes, List<string> FilesFoldersList, bool bIsFreeAccount = false, List<DalvoniaDataManager.ColdStorageDataObject>FilesFoldersListColdStorage = null, DalvoniaDataManager.DalvoniaData ColdStorageSSTypes = DalvoniaDataManager.DalvoniaData.Data_None, List<OCRObjects> ocrItems = null)
         {
             bool bColdStorage = false;
             if (_settingsObj._brandingVars.IsBranded)

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanreNor;
-using DalvoniaSettingHandler;
 using System.Xml;
-using DalvoniaExceptionMgr;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Dalvonia.CommonTypes.OS;
 using ZetaLongPaths;
 
 namespace Dalvonia

@@ -3,7 +3,6 @@ using System.Text;
 using System.Xml;
 
 using OnlineManager.CommonTypes;
-using LogManager;
 using LanreNor;
 using Dalvonia.CommonTypes;
 

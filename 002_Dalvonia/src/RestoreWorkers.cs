@@ -10,9 +10,6 @@ using System.Threading;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-using OnlineManager;
-using LogManager;
-using ProcessStatInfoCollector;
 using System.Xml;
 using Databases;
 using Dalvonia.BackupManager;
@@ -21,10 +18,6 @@ using Dalvonia.SQLBackupManager;
 using Dalvonia.RestoreManager;
 using LanreNor;
 using GenieLog;
-using Dalvonia.XDELTACompressionManager;
-using Dalvonia.GenerixManager;
-using ProcessStatInfoCollector.WMIClasses;
-using Dalvonia.EncryptionManager;
 
 namespace Dalvonia
 {
@@ -124,16 +117,17 @@ namespace Dalvonia
 
         public enum DownloadVerificationError
         {
-            Success = 0,
-            AccessDenied = 1,
+            Success = 0, NoError = Success, Ok = Success,
+            AccessDenied = 1, InvalidPath = AccessDenied,
             ItemCorrupted = 2,
-            NoNeedToDownload = 3
+            NoNeedToDownload = 3, AlreadyValid = NoNeedToDownload, FileExistsAndChanged = NoNeedToDownload, FileIsNewer = NoNeedToDownload, HashExists = NoNeedToDownload,
+            NotEnoughSpace = 4
         }
 
         public enum DateRangeOptions
         {
-            BackupDate,
-            ModificationDate
+            BackupDate, BackUpDate = BackupDate, LastBackupDate = BackupDate,
+            ModificationDate, eModificationDate = ModificationDate, LastModificationDate = ModificationDate
         }
 
         public struct CopyItem

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Text;
 using System.Data;
 using OnlineManager.CommonTypes;
-using LogManager;
 using ZetaLongPaths;
 using LanreNor;
 using System.Security.Cryptography;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.Win32;
-using Dalvonia.Restore;
 using System.IO;
 using ZetaLongPaths;
 using Dalvonia.CommonTypes;
@@ -192,6 +191,8 @@ namespace Dalvonia
         private bool IsValidPath(string path)
         {
             if (SharedWin32.PathIsUNC(path)) 
+                return true;
+            if (Path.DirectorySeparatorChar == '/' && Path.IsPathRooted(path))
                 return true;
             Regex driveCheck = new Regex(@"^[a-zA-Z]:\\$");
             if (String.IsNullOrWhiteSpace(path) || path.Length < 3)
@@ -432,6 +433,8 @@ namespace Dalvonia
                     }
                 }
             } while (idx == 0);
+            if (Path.DirectorySeparatorChar == '/')
+                return Path.DirectorySeparatorChar + strRet;
             string strDestination = string.Empty;
             if (idx == -1 && strRet.Length > 3)
             {
@@ -635,7 +638,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogToFile("Invalid path specified for file" + item.FilePath, GenieLog.LogActionStatus.SAS_FAILIURE, GenieLog.LogActionType.SAT_RESTORE);
                             return false;
                         }
-                        else if (idx == 1)
+                        else if (idx == 1 && Path.DirectorySeparatorChar != '/')
                         {
                             strDestination = strDestination.Insert(idx, ":");
                             CoreStaticMembers.ologger.LogToFile("Destination before machine matching: " + strDestination);
@@ -649,7 +652,7 @@ namespace Dalvonia
                         {
                             if (!strDestination.StartsWith(@"\\"))
                             {
-                                strDestination = strDestination.Insert(0, @"\\");
+                                strDestination = strDestination.Insert(0, Path.DirectorySeparatorChar == '/' ? "/" : @"\\");
                             }
                             strDestination = rxInvalidChars.Replace(strDestination, "_", strDestination.Length, 2);
                             item.RestoreLocation = strDestination;

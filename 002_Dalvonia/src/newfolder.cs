@@ -3,12 +3,8 @@ using System.Xml;
 using System.Text; 
 using LanreNor; 
 using ZetaLongPaths; 
-using DalvoniaTaskTask;
-using Settings;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using Microsoft.Win32.TaskScheduler;
-using Dalvonia.Tasks;
 using Xceed.Zip;
 
 

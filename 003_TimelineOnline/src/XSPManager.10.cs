@@ -1,4 +1,4 @@
-using JalteTra;
+using GenieLog;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -16,30 +16,13 @@ using System.Net;
 using System.Net.Security;
 using System.Text;
 using System.Threading;
-using GenieEncryption;
-using GenieFile;
 using GenieLog;
-using GenieManagement;
-using GenieSocket;
-using GenieXml;
 using Ionic.Zlib;
 using OnlineHandlerBase;
-using OnlineServicesCommon;
-using Sk.Ionic;
-using SKCompressionManager;
-using SKSharedLib.COMPRESSION;
-using SKSharedLib.COMPRESSION.COM;
-using SKSharedLib.COMPRESSION.COMBinary;
-using SKSharedLib.COMPRESSION.COMXMLZip;
-using SKSharedLib.COMPRESSION.COMZip;
-using SKSharedLib.COMPRESSION.COMZipEnc;
-using SKSharedLib.COMPRESSION.COMZipXMLw7;
 using Timeline;
-using Timeline.Database;
 using Timeline.Online.Classes;
 using ZetaLongPaths;
 using LanreNor;
-using Dalvonia.ClientCrypto;
 
 namespace Timeline.Online
 {

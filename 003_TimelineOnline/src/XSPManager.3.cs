@@ -2,18 +2,14 @@ using System;
 using System.Linq;
 using System.IO;
 using OnlineHandlerBase;
-using LogManager;
 using System.Xml;
 using System.Xml.Serialization;
 using LanreNor;
 using System.Runtime.InteropServices.ComTypes;
-using SharedFilesLib;
 using Timeline.Online.Classes;
-using FileSystemApis;
 using System.Security.Cryptography;
 using ZetaLongPaths;
 using System.Security.Principal;
-using CommonFunctions;
 
 
 
@@ -24,8 +20,8 @@ namespace Timeline.Online
     {
         void UploadCompressdOntheFlyChunkes(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, GSFile gsFile, int tries, string sMachineID, string sUserID)
         {
-            _logger.LogToFile("     XspManager UploadCompressdOntheFlyChunkes ... FileName : " + gsFile.sBackupFileSource, JalteTra.LogActionStatus.DEBUG, JalteTra.LogActionType.ACTION);
-            _logger.LogToFile("     XspManager UploadCompressdOntheFlyChunkes URI: " + serverName, JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.ACTION);
+            _logger.LogToFile("     XspManager UploadCompressdOntheFlyChunkes ... FileName : " + gsFile.sBackupFileSource, GenieLog.LogActionStatus.DEBUG, GenieLog.LogActionType.ACTION);
+            _logger.LogToFile("     XspManager UploadCompressdOntheFlyChunkes URI: " + serverName, GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.ACTION);
 
             gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
             
@@ -431,7 +427,7 @@ namespace Timeline.Online
             {
                 case DalvoniaErrorCodes.Success:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks .... Success", JalteTra.LogActionStatus.SUCCESS, JalteTra.LogActionType.ACTION);
+                        _logger.LogToFile("     XspManager UploadChunks .... Success", GenieLog.LogActionStatus.SUCCESS, GenieLog.LogActionType.ACTION);
                         if (bisLastChunck)
                         {
                             //check and remove completed file from DB | File might be failed uploading before only becasue sleep mode took place
@@ -456,128 +452,128 @@ namespace Timeline.Online
                     }
                 case DalvoniaErrorCodes.xspIOException:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.xspIOException);
                         return false;
                     }
                 case DalvoniaErrorCodes.AuthenticationError:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.AuthenticationError, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.InvalidPassword:
                     {
-                        _logger.LogToFile("     XspManager ploadChunks InvalidPassword (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager ploadChunks InvalidPassword (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.InvalidPassword, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.AccessDenied:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
                         return false;
                     }
                 case DalvoniaErrorCodes.InternalException:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.InternalException, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.MachineSuspended:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.MachineSuspended, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.AccountSuspended:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.AccountSuspended, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.UserSuspended:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.UserSuspended, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.AccountExpired:
                     {
-                        _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.AccountExpired, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.MachineQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.MachineQuotaExceeded, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.MachineQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.MachineColdQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks MachineColdQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks MachineColdQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.MachineColdQuotaExceeded, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.MachineColdQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.BlockedIpAddress:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks BlockedIpAddress (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks BlockedIpAddress (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.BlockedIpAddress, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.MachineNotFound:
                 case DalvoniaErrorCodes.MachineDeleted:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.MachineDeleted, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.UserDeleted:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UserDeleted (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UserDeleted (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.UserDeleted, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.UserUnconfirmed:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UnconfirmedUser (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UnconfirmedUser (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(DalvoniaErrorCodes.UserUnconfirmed, sErrorMsg);
                         return false;
                     }
                 case DalvoniaErrorCodes.UserQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(oDalvoniaErrorCode, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.UserColdQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UserColdQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UserColdQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(oDalvoniaErrorCode, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserColdQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.AccountQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(oDalvoniaErrorCode, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.AccountQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.AccountColdQuotaExceeded:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks AccountColdQuotaExceeded (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks AccountColdQuotaExceeded (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(oDalvoniaErrorCode, sErrorMsg);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.AccountColdQuotaExceeded);
                         return false;
                     }
                 case DalvoniaErrorCodes.DedupExist:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         UploadCompleteInner(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
                         OntheflyZipStream.vDeleteStateFilesOnComplete(gsFile.fileSource);
                         return false;
@@ -585,12 +581,12 @@ namespace Timeline.Online
                 case DalvoniaErrorCodes.FileAborted:
                     {
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
-                        _logger.LogToFile("     XspManager UploadChunks FileAborted ... ", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks FileAborted ... ", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         return false;
                     }
                 case DalvoniaErrorCodes.UploadIDNotExists:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
                         return false;
                     }
@@ -601,12 +597,12 @@ namespace Timeline.Online
                     }
                 case DalvoniaErrorCodes.FilePaused:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks FilePaused ... ", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks FilePaused ... ", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         return false;
                     }
                 default:
                     {
-                        _logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.RESPONSE);
+                        _logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.RESPONSE);
                         ErrorOccurredInner(oDalvoniaErrorCode, sErrorMsg);
                         return false;
                     }
@@ -618,6 +614,14 @@ namespace Timeline.Online
         {
             _abortSignal = false;
             SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, 0, sMachineID, sUserID, false);
+        }
+
+        // Uploads one file in chunks of chunkSize (compressed on the fly when its flags say so);
+        // the result comes back through UploadCompleteInner or ErrorOccurredInner.
+        public void UploadFile(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, GSFile gsFile, string sMachineID, string sUserID)
+        {
+            _abortSignal = false;
+            SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID, false);
         }
 
         

@@ -16,6 +16,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using ZetaLongPaths;
+using OnlineHandlerBase;
 
 namespace Timeline.Online
 {

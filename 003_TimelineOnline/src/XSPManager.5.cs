@@ -62,7 +62,7 @@ namespace Timeline.Online
                             request.Accept = "*/*";
                             request.Timeout = GetRequestTimeout();
                             request.Headers.Add("userName", userName);
-                            request.Headers.Add("passWord", OnlineHandlerBase.XspHandler.SH1(userName, password, timeStamp, false));
+                            request.Headers.Add("passWord", SH1(userName, password, timeStamp, false));
                             
                             bool tempIsDoployment = (userName.CompareTo(password) == 0);
                             request.Headers.Add("IsDeploy", (Dalvonia.Settings.GetInstance().IsDeployment() == true || (tempIsDoployment == true && Dalvonia.Settings.GetInstance()._OnlineSettings.IsADFSAccount == true)) ? "True" : "False");

@@ -8,9 +8,9 @@ using Microsoft.Win32;
 using Dalvonia;
 using System.Data.SQLite;
 using System.Xml;
-using Dalvonia.DB.SQLite;
+using OnlineHandlerBase;
 using ZetaLongPaths;
-using JalteTra;
+using GenieLog;
 
 namespace Timeline.Online
 {
@@ -180,7 +180,7 @@ namespace Timeline.Online
                                 sTimeDifference = mWebHeaderCollection["TimeDifference"].ToString();
                             if (mWebHeaderCollection["MachineStatus"] != null)
                             {
-                                Timeline.Online.OnlineHandlerBase.MachineStatusInfo xStatusInfo = default(Timeline.Online.OnlineHandlerBase.MachineStatusInfo);
+                                OnlineHandlerBase.MachineStatusInfo xStatusInfo = default(OnlineHandlerBase.MachineStatusInfo);
                                 MachineStatusInfoInner(xStatusInfo);
                             }
                             switch ((LanreNor.DalvoniaErrorCodes)Convert.ToInt32(sErrorCode))
@@ -480,7 +480,7 @@ namespace Timeline.Online
                                 {
                                     if (mWebHeaderCollection["MachineStatus"] != null)
                                     {
-                                        Timeline.Online.OnlineHandlerBase.MachineStatusInfo xStatusInfo = default(Timeline.Online.OnlineHandlerBase.MachineStatusInfo);
+                                        OnlineHandlerBase.MachineStatusInfo xStatusInfo = default(OnlineHandlerBase.MachineStatusInfo);
                                         MachineStatusInfoInner(xStatusInfo);
                                     }
                                     _logger.LogToFile("     XspManager Delete ErrorCode: " + sErrorCode, LogActionStatus.Trace, LogActionType.Debug);

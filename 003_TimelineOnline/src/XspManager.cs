@@ -4,14 +4,14 @@ using System.IO;
 using System.Net;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
-using JalteTra;
+using GenieLog;
 using Timeline.Online.Classes;
 using Xceed.Zip.Licensing;
 using Xceed.Zip.Lite;
 using ZetaLongPaths;
 using Dalvonia;
 using Dalvonia.InvisibleConfig;
-using Dalvonia.Timeline.SQLiteHelper;
+using OnlineHandlerBase;
 using LanreNor;
 
 namespace Timeline.Online
@@ -506,7 +506,7 @@ namespace Timeline.Online
                                     SwitchEndPoint = true;
                                 }
                             }
-                            _logger.LogToFile("     XspManager UploadChunks WebException: " + e.Message, LogActionStatus.LogActionStatus_InProgress, JalteTra.LogActionType.LogActionType_ErrorCode);
+                            _logger.LogToFile("     XspManager UploadChunks WebException: " + e.Message, LogActionStatus.LogActionStatus_InProgress, GenieLog.LogActionType.LogActionType_ErrorCode);
                             if (tries <= _maxNumberToTry)
                             {
                                 _logger.LogException("     XspManager UploadChunks WebException 1 Number of Tries: " + tries.ToString(), e);

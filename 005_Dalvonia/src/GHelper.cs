@@ -10,7 +10,6 @@ using System.Drawing;
 using System.Globalization;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using PathUtiL;
 
 using ZetaLongPaths;
 
@@ -390,7 +389,7 @@ namespace Dalvonia
         {
             if (sCaption == null) //...no given caption fetch from xml cfg file
                 sCaption =
-                    Settings.GetInstance().GetValue("AppConfig:DataProductName", Settings.SettingsType.NETWORK_VARS);
+                    (string)Settings.GetInstance().GetValue("AppConfig:DataProductName", Settings.SettingsType.FeaturesSetting);
 
             return global::GMessageBox.MsgBox.Show(sText, sCaption, buttonType, Icon, defBut);
         }

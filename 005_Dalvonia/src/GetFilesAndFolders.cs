@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
-using Dalvonia.CommonTypes.MachineInfo;
-using QuavaNix.BrowserManage;
+using static Dalvonia.CommonTypes.MachineInfo;
+using static QuavaNix.BrowserManage;
 
 namespace Dalvonia
 {

@@ -14,11 +14,8 @@ using System.Windows.Forms;
 using System.IO;
 using System.Globalization;
 using GenieLog;
-using GenieLRemoteBrowser;
 using System.Threading;
 using System.IO.Compression;
-using DalvoniaDownloader;
-using ListViewLib;
 using Dalvonia.CommonTypes;
 
 namespace Dalvonia
@@ -153,7 +150,7 @@ namespace Dalvonia
                 // and the application and return without calling FinalizeRestore.
                 if (ContinueOldCSRestore && _Populate.IsFailIntegrity()) 
                 {
-                    if (Environment.UserInteractive || Settings.GetInstance().IsSystemBackup())
+                    if (QuavaNix.QuavaNixMain.IsInteractive() || Settings.GetInstance().IsSystemBackup())
                     {
                         _restoreWorker.ClearWorker();   // clears the worker before clearing its associated data on disk
                         ClearCSData();
@@ -391,7 +388,7 @@ namespace Dalvonia
 
                 if (ContinueOldCSRestore && _Populate.IsFailIntegrity())
                 {
-                    if (Environment.UserInteractive || Settings.GetInstance().IsSystemBackup())
+                    if (QuavaNix.QuavaNixMain.IsInteractive() || Settings.GetInstance().IsSystemBackup())
                     {
                         _restoreWorker.ClearWorker();   // clears the worker before clearing its associated data on disk
                         ClearCSData();

@@ -7,15 +7,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Dalvonia;
 using Dalvonia.CommonTypes;
-using Dalvonia.DevNetGlobalCache;
-using DalvoniaStart;
-using DalvoniaOnlineHandler;
-using QuavaNix.UI;
 using LanreNor;
-using DalvoniaWindowsHandler;
-using Settings;
-using DataBaseTools;
-using G.Win;
 using ZetaLongPaths;
 using GMessageBox;
 using System.Linq;
@@ -120,7 +112,7 @@ namespace Dalvonia
                 progInfo.ProgressSizeBytes = transferredSize;
                 progInfo.TotalFileSizeBytes = totalSize;
 
-                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { progInfo });
+                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { progInfo } });
             }
         }
 
@@ -199,7 +191,7 @@ namespace Dalvonia
                 progInfo.bComplete = true;
                 progInfo.bSuccess = bSuccess;
 
-                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { progInfo });
+                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { progInfo } });
             }
             _restoreFinishEvent.Signal();
             CoreStaticMembers.ologger.LogToFile("Restore finished for file: " + (delItem != null ? delItem.BlockSourceItem.RestoreLocation : string.Empty) + " Remaining files count: " + _restoreFinishEvent.GetRemainCount());
@@ -412,7 +404,7 @@ namespace Dalvonia
                 progInfo.bComplete = true;
                 progInfo.bSuccess = bSuccess;
 
-                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { progInfo });
+                Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { progInfo } });
             }
             if (isFileRestoreFinished && _restoreWorker.IsFilesRestore)
             {
@@ -453,7 +445,7 @@ namespace Dalvonia
                             progInfo.DownloadSpeed = (ulong)uploadedBuffer;
                             progInfo.Count = fileCount;
 
-                            BeginInvoke(new ComputeProgressDelegate(ComputeProgress), new object[] { progInfo });
+                            BeginInvoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { progInfo } });
                         }
                     }
                 }
@@ -603,7 +595,7 @@ namespace Dalvonia
                             progInfo.ProgressSizeBytes = tmp_sizefornow;
                             progInfo.TotalFileSizeBytes = tmp_sizefornow;
 
-                            Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { progInfo });
+                            Invoke(new ComputeProgressDelegate(ComputeProgress), new object[] { new object[] { progInfo } });
 
                         }
                         else

@@ -392,7 +392,7 @@ namespace Dalvonia
             panelFinishProgBar.Left = panalFinishProgBarContainer.Left;
 
             btnShowLog.Text = GHelper.GetResourceString("VIEW_LOG");
-            btnFinish.Image = GHelper.GetResourceImage("IMG_DONE", this);
+            btnFinish.Image = (Image)GHelper.GetResourceImage("IMG_DONE", this);
             btnFinish.Text = GHelper.GetResourceString("DONE");
             RestoreTip.SetToolTip(btnFinish, GHelper.GetResourceString("DONE"));
 
@@ -437,11 +437,11 @@ namespace Dalvonia
 
             lblRestoreProgress.Text = "0%";
 
-            btnAbortRestore.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+            btnAbortRestore.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
             btnAbortRestore.Text = GHelper.GetResourceString("LBL_ABORT");
             RestoreTip.SetToolTip(btnAbortRestore, GHelper.GetResourceString("LBL_ABORT"));
 
-            ImgRunningLoader.Image = GHelper.GetResourceImage("DASH_LOADER_WHITE", this);
+            ImgRunningLoader.Image = (Image)GHelper.GetResourceImage("DASH_LOADER_WHITE", this);
             ImgRunningLoader.SizeMode = PictureBoxSizeMode.Zoom;
 
             LoadProgressColors();

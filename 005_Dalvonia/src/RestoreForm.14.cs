@@ -22,7 +22,7 @@ using Dalvonia.CommonTypes;
 using QuavaNix;
 using Dalvonia.SQLBackupManager;
 using Dalvonia.HybridBackup;
-using RestoreWorkers;
+using static Dalvonia.RestoreWorkers;
 using Dalvonia.Forms;
 using Dalvonia.Theme;
 
@@ -453,7 +453,7 @@ namespace Dalvonia
             // The abort warning is shown only when a user is present, this is not a system backup,
             // the restore is neither done nor aborting, and the close does not come from shutdown
             // or an exit call. Answering No cancels the close.
-            if (!Settings.GetInstance().IsSystemBackup() && !IsRestoreDone() && e.CloseReason != CloseReason.WindowsShutDown && e.CloseReason != CloseReason.ApplicationExitCall && !IsAbort() && Environment.UserInteractive &&
+            if (!Settings.GetInstance().IsSystemBackup() && !IsRestoreDone() && e.CloseReason != CloseReason.WindowsShutDown && e.CloseReason != CloseReason.ApplicationExitCall && !IsAbort() && QuavaNixMain.IsInteractive() &&
                 DialogResult.No == GHelper.GMessageBox(GHelper.GetResourceString("RESTORE_ABORT_WARNING"), GHelper.GetResourceString("APP_TITLE"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1))
             {
                 e.Cancel = true;

@@ -24,6 +24,7 @@ namespace Dalvonia
 		private class CacheItems
 		{
 			public ArrayList files = null;
+			public string FolderPath;
 		}
 
 		private void ThreadGetFiles(string PathtoBrowse, bool bForceRefresh, bool bIsColdStorage)
@@ -44,12 +45,12 @@ namespace Dalvonia
 					}
 					else
 					{
-						browserManager.GetFilesToView(_UserInfo, PathtoBrowse, bIsColdStorage, _CurrentMachine.isMobile(), _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios);
+						browserManager.GetFilesToView(_UserInfo, PathtoBrowse, bIsColdStorage, _CurrentMachine.isMobile(), _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone);
 					}
 				}
 				catch (System.Exception)
 				{
-					browserManager.GetFilesToView(_UserInfo, PathtoBrowse, bIsColdStorage, _CurrentMachine.isMobile(), _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios);
+					browserManager.GetFilesToView(_UserInfo, PathtoBrowse, bIsColdStorage, _CurrentMachine.isMobile(), _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone);
 				}
 			}
 			catch
@@ -174,7 +175,7 @@ namespace Dalvonia
 
 					if (_folder.ModificationDate > DateTime.MinValue)
 					{
-						int ClockType = Convert.ToInt32(Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.AppSettings));
+						int ClockType = Convert.ToInt32(Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.FeaturesSetting));
 						int sHour = Convert.ToInt32(_folder.ModificationDate.ToString("%H").Trim());
 
 						string sAMPM = GHelper.GetResourceString("AM", true);
@@ -289,7 +290,7 @@ namespace Dalvonia
 				{
 					_ListItem.Text = GHelper.GetResourceString("COLD_STORAGE", true);
 				}
-				else if (_CurrentMachine.isMobile()||(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios))
+				else if (_CurrentMachine.isMobile()||(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone))
 				{
 					if (_folder.Name.CompareTo("1") == 0)
 					{
@@ -299,19 +300,19 @@ namespace Dalvonia
 					{
 						_ListItem.Text = GHelper.GetResourceString("IDS_EXTERNAL_STORAGE", true);
 					}
-					else if (MobilePathPatterns.DocumentsFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
+					else if (MobilePathPatterns.DocumentsFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
 					{
 						_ListItem.Text = GHelper.GetResourceString("DOCUMENTS", true);
 					}
-					else if (MobilePathPatterns.MusicFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
+					else if (MobilePathPatterns.MusicFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
 					{
 						_ListItem.Text = GHelper.GetResourceString("MUSIC", true);
 					}
-					else if (MobilePathPatterns.PhotosFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
+					else if (MobilePathPatterns.PhotosFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
 					{
 						_ListItem.Text = GHelper.GetResourceString("PHOTOS", true);
 					}
-					else if (MobilePathPatterns.VideosFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
+					else if (MobilePathPatterns.VideosFolder.IsMatch(_CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone ? _folder.FilePath.Remove(0, _folder.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1) : _folder.FilePath))
 					{
 						_ListItem.Text = GHelper.GetResourceString("VIDEOS", true);
 					}
@@ -363,22 +364,22 @@ namespace Dalvonia
 					// desktop
 					return 2;
 				}
-				if (file.IsDocuments || (MobilePathPatterns.DocumentsFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.DocumentsFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios))
+				if (file.IsDocuments || (MobilePathPatterns.DocumentsFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.DocumentsFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone))
 				{
 					// documents
 					return 3;
 				}
-				if (file.IsPhotos || (MobilePathPatterns.PhotosFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.PhotosFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios))
+				if (file.IsPhotos || (MobilePathPatterns.PhotosFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.PhotosFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone))
 				{
 					// photos
 					return 4;
 				}
-				if (file.IsVideos || (MobilePathPatterns.VideosFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.VideosFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios))
+				if (file.IsVideos || (MobilePathPatterns.VideosFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.VideosFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone))
 				{
 					// videos
 					return 5;
 				}
-				if (file.IsMusic || (MobilePathPatterns.MusicFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.MusicFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.Ios))
+				if (file.IsMusic || (MobilePathPatterns.MusicFolder.IsMatch(file.FilePath) && _CurrentMachine.isMobile()) || (MobilePathPatterns.MusicFolder.IsMatch(file.FilePath.Remove(0, file.FilePath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) + 1)) && _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone))
 				{
 					// music
 					return 6;
@@ -487,7 +488,7 @@ namespace Dalvonia
 							if (!hand) this.Cursor = System.Windows.Forms.Cursors.Default;
 							if (item.IsFolder)
 							{
-								Font font = GHelper.GetFont();
+								string font = GHelper.GetFont();
 								Font myFont = item.Font;
 								if (myFont.Underline)
 								{
@@ -501,7 +502,7 @@ namespace Dalvonia
 							{
 								hand = true;
 								this.Cursor = System.Windows.Forms.Cursors.Hand;
-								Font font = GHelper.GetFont();
+								string font = GHelper.GetFont();
 								Font myFont = item.Font;
 								if (!myFont.Underline)
 								{
@@ -518,7 +519,7 @@ namespace Dalvonia
 								{
 									hand = true;
 									this.Cursor = System.Windows.Forms.Cursors.Hand;
-									Font font = GHelper.GetFont();
+									string font = GHelper.GetFont();
 									Font myFont = item.SubItems[3].Font;
 									if (!myFont.Underline)
 									{
@@ -533,7 +534,7 @@ namespace Dalvonia
 						if (!hand) this.Cursor = System.Windows.Forms.Cursors.Default;
 						if (item.IsFolder)
 						{
-							Font font = GHelper.GetFont();
+							string font = GHelper.GetFont();
 							Font myFont = item.Font;
 							if (myFont.Underline)
 							{
@@ -544,7 +545,7 @@ namespace Dalvonia
 						{
 							if (!_CurrentMachine.IsMac())
 							{
-								Font font = GHelper.GetFont();
+								string font = GHelper.GetFont();
 								Font myFont = item.SubItems[3].Font;
 								if (myFont.Underline)
 								{

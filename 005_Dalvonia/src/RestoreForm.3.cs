@@ -15,29 +15,17 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Dalvonia.CommonTypes;
-using Dalvonia.Core.Restore;
 using Dalvonia.Theme;
-using Dalvonia.Plugins.BasicGUI.Components;
-using Dalvonia.MsgBox;
-using Dalvonia.Automation;
-using Dalvonia.HelpManager;
-using Dalvonia.Communication.Service;
 using System.Diagnostics;
-using Dalvonia.ErrorReporter;
 using QuavaNix;
 using DalvoniaListViewLib;
 
 namespace Dalvonia
 {
     using System.Timers;
-    using GetFilesAndFolders;
-    using Restore.BrowserManage;
-    using Restore.DataStructures;
-    using Dalvonia.Communication;
+    using static Dalvonia.GetFilesAndFolders;
     using Dalvonia.Core;
     using Dalvonia.Forms;
-    using ControlPanelLib;
-    using Properties;
     public partial class RestoreForm : System.Windows.Forms.Form
     {
         public event RestoreCompletedDelegate RestoreCompletedEvent;
@@ -189,7 +177,7 @@ namespace Dalvonia
                 _CurrentMachine.MachineStatus == MachineInfo.MachineStatus.Unchecked || 
                 (_CurrentMachine.MachineFlags & MachineInfo.MachineFlag.IS_NETWORK_SHARE) == MachineInfo.MachineFlag.IS_NETWORK_SHARE ||
                 _CurrentMachine.isMobile() ||
-                _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IOS)
+                _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone)
             {
                 this.rbRestoreOriginal.Enabled = false;
                 // Selecting the alternate button keeps a disabled option from being left as the
@@ -317,7 +305,7 @@ namespace Dalvonia
                         {
                             toPrint = GHelper.GetResourceString("COLD_STORAGE");
                         }
-                        else if (_CurrentMachine.isMobile() || _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IOS)
+                        else if (_CurrentMachine.isMobile() || _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.IPhone)
                         {
                             if (toPrint.CompareTo("1") == 0)
                             {
@@ -428,7 +416,7 @@ namespace Dalvonia
               this.WindowState = FormWindowState.Normal;              
               this.BringToFront();
               this.Focus();
-              RestoreForm.SetForegroundWindow(this.Handle);
+              GMessageBox.Win32.SetForegroundWindow(this.Handle);
             }
         }
 

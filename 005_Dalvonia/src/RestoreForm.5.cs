@@ -12,24 +12,17 @@ using DalvoniaListViewLib;
 
 using ZetaLongPaths;
 
-using Dalvonia.RestoreManager.Client;
-using Dalvonia.RestoreManager.MobilePathPatterns;
+using static Dalvonia.RestoreManager.MobilePathPatterns;
 
-using DalvoniaModules.Glacier.GLacierEntries;
 
-using DalvoniaModules.Dalvonia2.ZWebService_Online;
 
-using DalvoniaModules.SQL.SQLBackupEntries;
-using DalvoniaModules.SQL.SQLModule;
 
 using LanreNor;
 
 using Dalvonia.CommonTypes;
-using Dalvonia.StateManager;
 
-using Dalvonia.GetFilesAndFolders;
+using static Dalvonia.GetFilesAndFolders;
 
-using Dalvonia.DalvoniaWebServices;
 
 namespace Dalvonia
 {
@@ -69,7 +62,7 @@ namespace Dalvonia
                             if (!(new VerifyRestoreRequirements()).IsLocationAccessible(_restoreWorker.Options.sAlternativeLocation, true))
                             {
                                 CoreStaticMembers.ologger.LogToFile("Failed to access restore destination");
-                                if (!Dalvonia.StateManager.Settings.GetInstance().IsSystemBackup())
+                                if (!Settings.GetInstance().IsSystemBackup())
                                 {
                                     bIsAlternatLocationAccessible = false;
                                     r = GHelper.GMessageBox(string.Format("{0}: \"{1}\"", GHelper.GetResourceString("RESTORE_CANT_ACCESS_DIRECTORY", true), _restoreWorker.Options.sAlternativeLocation), GHelper.GetResourceString("APP_TITLE", true), MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
@@ -152,7 +145,7 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogToFile("No or invalid previous CS job found... doing normal initialization");
                 // If this is a system backup, exit
-                if (Dalvonia.StateManager.Settings.GetInstance().IsSystemBackup() && !IsRemoteRestoreInit)
+                if (Settings.GetInstance().IsSystemBackup() && !IsRemoteRestoreInit)
                 {
                     Close();
                     return;
@@ -181,7 +174,7 @@ namespace Dalvonia
                     RestoreTip.SetToolTip(btnAuthBack, GHelper.GetResourceString("BTN_BACK", true)); ;
                     btnAuthBack.Tag = 0;
 
-                    if (Dalvonia.StateManager.Settings.GetInstance()._OnlineSettings.IsDBBackupEnabled())
+                    if (Settings.GetInstance()._OnlineSettings.IsDBBackupEnabled())
                     {
                         pnlRestoreType.Visible = true; panelBrowse.Visible = false;
                         GotoPage(Pages.PageResType);
@@ -219,7 +212,7 @@ namespace Dalvonia
         }
         private void LoadCoupledExtesnions()
         {
-            List<string> coupledExtList = new List<string>(((string)_settingsObj.GetValue("Restore:CoupledExtensions", Settings.SettingsType.onlineuser)).TrimEnd(new char[] { ';', ' ' }).TrimStart(new char[] { }).Split(';'));
+            List<string> coupledExtList = new List<string>(((string)_settingsObj.GetValue("Restore:CoupledExtensions", Settings.SettingsType.FeaturesSetting)).TrimEnd(new char[] { ';', ' ' }).TrimStart(new char[] { }).Split(';'));
             foreach (string coupledExt in coupledExtList)
             {
                 List<string> cpldExt = new List<string>(coupledExt.TrimEnd(new char[] { '|', ' ' }).TrimStart(new char[] { }).Split('|'));

@@ -20,16 +20,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.CSDB;
-using Dalvonia.CSDB.Types;
-using Dalvonia.Log.Object;
-using ClientCommunicator;
-using ExtendedWebBrowser;
-using GHelper = Dalvonia.CommonTypes.GeneralHelper;
-using GetFilesAndFolders;
-using ListViewLib;
-using Settings;
-using SharedLib;
+using static Dalvonia.GetFilesAndFolders;
 using Transitions;
 using Dalvonia.InvisibleConfig;
 using ZetaLongPaths;
@@ -52,7 +43,7 @@ namespace Dalvonia
          {
             // For system backups the mapped drives are reloaded before any path from the job is
             // checked against the local disks.
-            if (Settings.Settings.GetInstance().IsSystemBackup())
+            if (Settings.GetInstance().IsSystemBackup())
             {
                InvisibleMappedDrives.GetInstance().ReloadMappedDrives(true);
             }
@@ -74,7 +65,7 @@ namespace Dalvonia
             XmlDocument xdDoc = new XmlDocument();
             // XmlDocument.Load throws when the job file is missing or is not well-formed XML; the
             // outer catch turns that into a false return.
-            xdDoc.Load(Settings.Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath);
+            xdDoc.Load(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath);
 
             #region Parent Path
             RestoreOptions theRestoreOptions = new RestoreOptions();
@@ -105,7 +96,7 @@ namespace Dalvonia
             // Outside Intelli mode a single job-wide GUID is mandatory and applies to every item;
             // in Intelli mode this stays empty and each item must carry its own MachineGUID
             // attribute.
-            if (!Settings.Settings.GetInstance().IsIntelli())
+            if (!Settings.GetInstance().IsIntelli())
             {
                var guidNode = xdDoc.SelectSingleNode("RemoteRestore/GUID");  
                if (guidNode == null || string.IsNullOrEmpty(guidNode.InnerText))
@@ -115,7 +106,7 @@ namespace Dalvonia
             }
 
             string sourceMachineGuid = string.Empty, token = string.Empty;
-            if (Settings.Settings.GetInstance().IsSystemBackup())
+            if (Settings.GetInstance().IsSystemBackup())
             {
                var guidNode = xdDoc.SelectSingleNode("RemoteRestore/SOURCE_GUID");
                if(guidNode != null)
@@ -151,7 +142,7 @@ namespace Dalvonia
                }
             }
 
-            if (!Settings.Settings.GetInstance().IsIntelli())
+            if (!Settings.GetInstance().IsIntelli())
             {
                // Only outside Intelli mode do the job's flags replace the flags loaded from disk;
                // this value later becomes _UserInfo.MachineFlags.
@@ -202,7 +193,7 @@ namespace Dalvonia
                   // In Intelli mode Version, MachineGUID and MachineFlags are all required on
                   // every item, and these per-item values override the job-wide GUID and flags.
                   // Outside Intelli mode only an optional Version attribute is read.
-                  if (Settings.Settings.GetInstance().IsIntelli())
+                  if (Settings.GetInstance().IsIntelli())
                   {
                      version = Convert.ToInt32(itemNode.Attributes.GetNamedItem("Version").Value);
                      machineGuid = itemNode.Attributes.GetNamedItem("MachineGUID").Value;
@@ -418,7 +409,7 @@ namespace Dalvonia
 
             // The machine path map, which records where the source machine's Desktop, Documents
             // and other known folders were, is read only outside Intelli mode.
-            if (!Settings.Settings.GetInstance().IsIntelli())
+            if (!Settings.GetInstance().IsIntelli())
             {
                //replace path map tags..
                try
@@ -575,8 +566,8 @@ namespace Dalvonia
                      // The key used to decrypt PW is read from rpk.enc in the application's base
                      // directory through LoadSecureFile with _RK. Any failure, or an empty result,
                      // is rethrown as a plain exception and ends the job.
-                     Settings.Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "rpk.enc"),
-                        Settings.Settings.GetInstance()._RK, ref sRPK);
+                     Settings.LoadSecureFile(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "rpk.enc"),
+                        Settings.GetInstance()._RK, ref sRPK);
                   }
                   catch (Exception exx)
                   {
@@ -643,7 +634,7 @@ namespace Dalvonia
 
             // This runs after the job file is fully read and uses the local machine's GUID, even
             // when the items come from other machines.
-            Settings.Settings.CreateNewInstance().LoadOnlineSettings(theMachineInfo.AccountEmail,
+            Settings.CreateNewInstance().LoadOnlineSettings(theMachineInfo.AccountEmail,
                theMachineInfo.AccountPassWord, theMachineInfo.MachineGUID, "", "", "", "");
 
 
@@ -695,7 +686,7 @@ namespace Dalvonia
             // In Intelli mode the local machine's GUID is sent; otherwise it is the job-wide GUID
             // from the file. For example, a non-Intelli job with GUID "X" sets _UserInfo.GUID to
             // "X" whatever the local GUID is.
-            _UserInfo.GUID = (Settings.Settings.GetInstance().IsIntelli()) ? theMachineInfo.MachineGUID : guid;
+            _UserInfo.GUID = (Settings.GetInstance().IsIntelli()) ? theMachineInfo.MachineGUID : guid;
             _UserInfo.IsEncrypted = _restoreWorker.IsCustomEncrypted;
             _UserInfo.MachineFlags = theMachineInfo.Flags;
             // The password is passed only when custom encryption was detected; otherwise it is
@@ -706,7 +697,7 @@ namespace Dalvonia
             GotoPage(Pages.PageProgress);
 
             bool bVersionRestore = false;
-            if (!Settings.Settings.GetInstance().IsIntelli())
+            if (!Settings.GetInstance().IsIntelli())
             {
                try
                {

@@ -9,19 +9,6 @@
  * breadcrumb bar while the mouse rests on its arrows, and a mouse-down on the main panel starts a
  * window drag whose end is checked in ResizeEnd.
  */
-using ClientCommunicator;
-using Core;
-using Core.Restore;
-using DevNetGlobalCache;
-using DiskUsage;
-using LicenseManager;
-using LogManager;
-using Settings;
-using Settings.Connection_Files;
-using SharedLib.Connectivity;
-using SharedLib.File_Info;
-using SharedLib.ICSharpCode.SharpZipLib.Zip;
-using SharedLib.SSL;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -30,7 +17,6 @@ using System.Linq;
 using System.Management;
 using System.Resources;
 using System.Security.Cryptography;
-using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
 using System.Web;
@@ -39,15 +25,8 @@ using System.Windows.Forms.VisualStyles;
 using ZetaLongPaths;
 using Dalvonia;
 using Dalvonia.CommonTypes;
-using Dalvonia.CommonTypes.Classes.FileSystem;
 using QuavaNix;
-using QuavaNix.Classes;
-using Dalvonia.Sync;
-using DalvoniaActivityMonitor;
-using DalvoniaDiskUsageSpecification;
 using QuavaNix;
-using QuavaNix.Classes_Library;
-using DalvoniaSettingsSpecification;
 
 namespace Dalvonia
 {
@@ -175,7 +154,7 @@ namespace Dalvonia
                         panelAuth.Visible = true;
                         panelBrowse.Visible = false;
                         pnlRestoreType.Visible = false;
-                        btnAuthBack.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+                        btnAuthBack.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
                         btnAuthBack.Text = GHelper.GetResourceString("ID_LATER");
                         RestoreTip.SetToolTip(btnAuthBack, GHelper.GetResourceString("ID_LATER"));
                         btnAuthBack.Tag = 1;
@@ -196,7 +175,7 @@ namespace Dalvonia
 
                         this.panelAuth.Visible = false;
 
-                        btnAuthBack.Image = GHelper.GetResourceImage("IMG_BACK", this);
+                        btnAuthBack.Image = (Image)GHelper.GetResourceImage("IMG_BACK", this);
                         btnAuthBack.Text = GHelper.GetResourceString("BTN_BACK");
                         RestoreTip.SetToolTip(btnAuthBack, GHelper.GetResourceString("BTN_BACK"));
                         btnAuthBack.Tag = 0;
@@ -638,14 +617,14 @@ namespace Dalvonia
 
             if (this.MachinesCBox.Items.Count > 0)
             {
-                this.btnAuthBack.Image = GHelper.GetResourceImage("IMG_BACK", this);
+                this.btnAuthBack.Image = (Image)GHelper.GetResourceImage("IMG_BACK", this);
                 this.btnAuthBack.Text = GHelper.GetResourceString("BTN_BACK");
                 RestoreTip.SetToolTip(this.btnAuthBack, GHelper.GetResourceString("BTN_BACK"));
                 this.btnAuthBack.Tag = 0;
             }
             else
             {
-                this.btnAuthBack.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+                this.btnAuthBack.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
                 this.btnAuthBack.Text = GHelper.GetResourceString("ID_LATER");
                 RestoreTip.SetToolTip(this.btnAuthBack, GHelper.GetResourceString("ID_LATER"));
                 this.btnAuthBack.Tag = 1;
@@ -825,7 +804,7 @@ namespace Dalvonia
                     nFirstY = Location.Y;
                     nFirstMouseY = Control.MousePosition.Y;
                 }
-                ReleaseCapture(((Control)sender).Handle);
+                ((Control)sender).Capture = false;
                 DragMe();
             }
         }

@@ -9,25 +9,13 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using DalvoniaCommunicator.DataObjects.Pairing;
-using DalvoniaCommunicator.RestoreCommunicator;
 using DalvoniaListViewLib;
-using DalvoniaLocalVendorAdv;
 using GenieLog;
-using Dalvonia.ClientCommunicator.CommunicatorDataObjects;
-using Dalvonia.ClientCommunicator.DataObjects;
-using Dalvonia.CommonNetwork;
 using Dalvonia.CommonTypes;
-using Dalvonia.DownloadCache;
 using Dalvonia.HybridBackup;
-using Dalvonia.Models;
-using Dalvonia.NetworkCommunicatorProxy;
-using Dalvonia.StreamLibDll;
 using Dalvonia.Theme;
 using LanreNor;
 using ZetaLongPaths;
-using QuavaNix.DownloadCacheDataBase;
-using ExceptionReporting;
 namespace Dalvonia
 {
     public partial class RestoreForm : System.Windows.Forms.Form
@@ -171,7 +159,6 @@ namespace Dalvonia
 
         
         private delegate void ShowOriginalDestinationRootErrorDelegate(string RootDrive);
-        ShowOriginalDestinationRootErrorDelegate _delRootError = null;
         private void ShowOriginalDestinationRootError(string RootDrive)
         {
             if (this.InvokeRequired)
@@ -461,7 +448,6 @@ namespace Dalvonia
             return currentPath;
         }
 
-        object next_click_lock=new object();
 
         void btnRestoreOptionsNext_Click(object sender, EventArgs e)
         {
@@ -612,7 +598,7 @@ namespace Dalvonia
                 ro.sRestoreHybrid = ckbResOptHybrid.Checked;
 
                 ro.IsMobile = _CurrentMachine.isMobile();
-                ro.IsGCloud = _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.MST_GCLOUD_BACKUP;
+                ro.IsGCloud = _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.GCloud;
 
                 if (!ZlpIOHelper.DirectoryExists(ro.sDownloadCacheFolder))
                 {
@@ -649,7 +635,7 @@ namespace Dalvonia
 
                 _restoreWorker.bRestoreDeletedFiles = (ckbShowDeleted.CheckState == CheckState.Checked ? true : false);
                 _restoreWorker.IsMobile = _CurrentMachine.isMobile();
-                _restoreWorker.IsGCloud = _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.MST_GCLOUD_BACKUP;
+                _restoreWorker.IsGCloud = _CurrentMachine.MachineSubType == MachineInfo.MachineSubType.GCloud;
 
                 if (!_ThisForm.IsAnyItemCheckedInView() && !IsVersionRestore)
                 {

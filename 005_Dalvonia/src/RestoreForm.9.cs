@@ -180,7 +180,7 @@ namespace Dalvonia
 		{
 			CoreStaticMembers.ologger.LogToFile("Verifying files download requirements");
 			Dictionary<ulong, RestoreWorkers.NonRestorableItems> dictionary = new Dictionary<ulong, RestoreWorkers.NonRestorableItems>();
-			ulong[] restoreListKeys = this._restoreWorker.GetRestoreListKeys();
+			ulong[] restoreListKeys = this._restoreWorker.GetRestoreListKeys().ToArray();
 			for (int i = 0; i < restoreListKeys.Length; i++)
 			{
 				ulong num = restoreListKeys[i];
@@ -468,7 +468,7 @@ namespace Dalvonia
 				{
 					progressInfo
 				};
-				base.Invoke(new RestoreForm.ComputeProgressDelegate(this.ComputeProgress), args);
+				base.Invoke(new RestoreForm.ComputeProgressDelegate(this.ComputeProgress), new object[] { args });
 				if (this._restoreWorker.bIsColdStorageRestore)
 				{
 					if (this._restoreFinishEvent.GetRemainCount() != 0L)

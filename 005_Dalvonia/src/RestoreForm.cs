@@ -11,29 +11,16 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
 using GenieLog;
 using Newtonsoft.Json;
-using Stub_OnlineClient;
-using Stub_OnlineClient.Classes;
-using Stub_OnlineClient.Classes.Backup;
-using Stub_OnlineClient.Classes.SpecialDevices;
 using Transitions;
-using Dalvonia.CenterNotification;
-using Dalvonia.ClientCommunicator;
-using Dalvonia.Control;
-using Dalvonia.CSharedLib;
-using Dalvonia.DevNetGlobalCache;
 using Dalvonia.Forms;
-using Dalvonia.GBox;
-using Dalvonia.LogManager;
-using QuavaNix.SQLBrowserManager;
+using static QuavaNix.SQLBrowserManager;
 using Dalvonia.Theme;
 using QuavaNix;
-using Dalvonia.ZetaLongPaths;
 
 namespace Dalvonia
 {
@@ -215,7 +202,7 @@ namespace Dalvonia
         private Button btnRestoreOptionsNext;
         /// <summary>
         /// Method_KeyDown switches on this value. Enter triggers sign-in only while it equals
-        /// Pages.Authentication, so it must change in step with the panel on screen.
+        /// Pages.PageAuth, so it must change in step with the panel on screen.
         /// </summary>
         private RestoreForm.Pages _CurrentPage;
         private bool bIsRemoteRestore;
@@ -607,7 +594,7 @@ namespace Dalvonia
             // all keys; for example, Enter on the browse page has no effect here.
             switch (_CurrentPage)
             {
-                case Pages.Authentication:
+                case Pages.PageAuth:
                     // Keys.Return and Keys.Enter are the same value, so either name matches the
                     // main Enter key. Any other key on the sign-in page is ignored.
                     if (e.KeyCode == Keys.Return)

@@ -10,11 +10,9 @@ using ZetaLongPaths;
 using Dalvonia.Forms;
 using System.Threading;
 using System.Net.NetworkInformation;
-using Core;
-using LogManager;
 using QuavaNix;
 using LanreNor;
-using QuavaNix.BrowserManage;
+using static QuavaNix.BrowserManage;
 using Dalvonia.Forms.SocialLogin;
 using Newtonsoft.Json.Linq;
 using Xceed.Zip;
@@ -149,7 +147,7 @@ namespace Dalvonia
                 btnLogin.Cursor = Cursors.Default;
 
                 ImgSignInLoaderRestore.BackColor = this.ImgSignInLoaderRestore.BackColor = ThemeLoader.GetColor(ColorIds.BTN_GET_NOW_RED_STATIC);
-                btnAuthBack.Image = GHelper.GetResourceImage("IMG_BACK_DISABLED", this);
+                btnAuthBack.Image = (Image)GHelper.GetResourceImage("IMG_BACK_DISABLED", this);
 
                 AuthIdle = false;
             }
@@ -182,7 +180,7 @@ namespace Dalvonia
                 btnLogin.BackColor = ThemeLoader.GetColor(ColorIds.BTN_LOGIN_BK);
                 btnLogin.Cursor = Cursors.Hand;
 
-                btnAuthBack.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+                btnAuthBack.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
                 AuthIdle = true;
             }
             catch (Exception ex)
@@ -251,7 +249,7 @@ namespace Dalvonia
             RestoreTip.SetToolTip(btnAuthBack, GHelper.GetResourceString("BTN_BACK"));
 
             btnAuthBack.Tag = 0;
-            btnAuthBack.Image = GHelper.GetResourceImage("IMG_BACK", this);
+            btnAuthBack.Image = (Image)GHelper.GetResourceImage("IMG_BACK", this);
             btnAuthBack.Text = GHelper.GetResourceString("BTN_BACK");
 
 
@@ -259,9 +257,9 @@ namespace Dalvonia
             btnGoogleSignin.Text = "  " + GHelper.GetResourceString("IDS_GPLUS");
 
             lblSocialMediaRestore.Text = GHelper.GetResourceString("IDS_SIGNIN_SOCIAL_INFO");
-            btnFacebook.Image = GHelper.GetResourceImage("FB", this);
-            btnGoogleSignin.Image = GHelper.GetResourceImage("GPLUS", this);
-            ImgSignInLoaderRestore.Image = GHelper.GetResourceImage("SIGNIN_MINI_LOADER", this);
+            btnFacebook.Image = (Image)GHelper.GetResourceImage("FB", this);
+            btnGoogleSignin.Image = (Image)GHelper.GetResourceImage("GPLUS", this);
+            ImgSignInLoaderRestore.Image = (Image)GHelper.GetResourceImage("SIGNIN_MINI_LOADER", this);
 
             if (Settings.GetInstance().AllowSocialLogin())
             {
@@ -307,10 +305,10 @@ namespace Dalvonia
 
             lblRestoreTitleBrowse.Text = GHelper.GetResourceString("RESTORE_TITLE");
             lblComputerName.Text = GHelper.GetResourceString("LBL_COMPUTER_NAME") + ":";
-            btnRefresh.BackgroundImage = GHelper.GetResourceImage("BTN_REFRESH", this);
+            btnRefresh.BackgroundImage = (Image)GHelper.GetResourceImage("BTN_REFRESH", this);
             lblNoItems.Text = GHelper.GetResourceString("ERR_NO_ITEMS_IN_VIEW");
             lblNoItems.Visible = false;
-            ImgLoader.Image = GHelper.GetResourceImage("RESTORE_LOADER", this);
+            ImgLoader.Image = (Image)GHelper.GetResourceImage("RESTORE_LOADER", this);
 
             lnkSelectAll.Text = GHelper.GetResourceString("SELECT_ALL");
             lnkClearAll.Text = GHelper.GetResourceString("CLEAR_ALL");
@@ -322,7 +320,7 @@ namespace Dalvonia
             myListView1.StateImageList = imageList;
 
 
-            btnRestoreViewNext.Image = GHelper.GetResourceImage("IMG_NEXT", this);
+            btnRestoreViewNext.Image = (Image)GHelper.GetResourceImage("IMG_NEXT", this);
             btnRestoreViewNext.Text = GHelper.GetResourceString("BTN_NEXT");
 
             RestoreTip.SetToolTip(btnRestoreViewNext, GHelper.GetResourceString("BTN_NEXT"));
@@ -330,29 +328,29 @@ namespace Dalvonia
 
             if (Settings.GetInstance()._OnlineSettings.IsDBBackupEnabled())
             {
-                btnBrowserClose.Image = GHelper.GetResourceImage("IMG_BACK", this);
+                btnBrowserClose.Image = (Image)GHelper.GetResourceImage("IMG_BACK", this);
                 btnBrowserClose.Text = GHelper.GetResourceString("BTN_BACK");
                 RestoreTip.SetToolTip(btnBrowserClose, GHelper.GetResourceString("BTN_BACK"));
             }
             else
             {
-                btnBrowserClose.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+                btnBrowserClose.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
                 btnBrowserClose.Text = GHelper.GetResourceString("ID_LATER");
                 RestoreTip.SetToolTip(btnBrowserClose, GHelper.GetResourceString("ID_LATER"));
             }
 
             #region "ListView"
 
-            Image _Folder = GHelper.GetResourceImage("FOLDER_ICON", this);
-            Image _uFile = GHelper.GetResourceImage("FILE_ICON", this);
+            Image _Folder = (Image)GHelper.GetResourceImage("FOLDER_ICON", this);
+            Image _uFile = (Image)GHelper.GetResourceImage("FILE_ICON", this);
 
-            Image _desktop = GHelper.GetResourceImage("DESKTOP_ICO_LIST", this);
-            Image _documents = GHelper.GetResourceImage("DOCS_ICO_LIST", this);
-            Image _pictures = GHelper.GetResourceImage("PIC_ICO_LIST", this);
-            Image _video = GHelper.GetResourceImage("VID_ICO_LIST", this);
-            Image _music = GHelper.GetResourceImage("MUSIC_ICO_LIST", this);
-            Image _network = GHelper.GetResourceImage("NET_ICO_LIST", this);
-            Image _coldStorage = GHelper.GetResourceImage("COLDSTORAGE_ICO_LIST", this);
+            Image _desktop = (Image)GHelper.GetResourceImage("DESKTOP_ICO_LIST", this);
+            Image _documents = (Image)GHelper.GetResourceImage("DOCS_ICO_LIST", this);
+            Image _pictures = (Image)GHelper.GetResourceImage("PIC_ICO_LIST", this);
+            Image _video = (Image)GHelper.GetResourceImage("VID_ICO_LIST", this);
+            Image _music = (Image)GHelper.GetResourceImage("MUSIC_ICO_LIST", this);
+            Image _network = (Image)GHelper.GetResourceImage("NET_ICO_LIST", this);
+            Image _coldStorage = (Image)GHelper.GetResourceImage("COLDSTORAGE_ICO_LIST", this);
 
             ImageList SmallImageList = new ImageList();
 
@@ -410,9 +408,9 @@ namespace Dalvonia
             ckbShowDeleted.Text = GHelper.GetResourceString("IDS_SHOW_DELETED_RESTORE");
             #endregion
 
-            imgLeftCrumb.Image = GHelper.GetResourceImage("rLeft", this);
+            imgLeftCrumb.Image = (Image)GHelper.GetResourceImage("rLeft", this);
             imgLeftCrumb.SizeMode = PictureBoxSizeMode.Zoom;
-            ImgRightBar.Image = GHelper.GetResourceImage("rRight", this);
+            ImgRightBar.Image = (Image)GHelper.GetResourceImage("rRight", this);
             ImgRightBar.SizeMode = PictureBoxSizeMode.Zoom;
 
 
@@ -586,7 +584,7 @@ namespace Dalvonia
 
 
             makeNavButtons();
-            if (_CurrentPage == Pages.PageBrowse)
+            if (_CurrentPage == Pages.PageAuth)
             {
                 if (LanreNor.MSSQLVerifier.IsMSSQLInstalled())
                 {
@@ -624,7 +622,7 @@ namespace Dalvonia
             psaram[1] = sPath;
             psaram[2] = bIsColdStorage;
             UpdateFilesListDel EndInvoke = new UpdateFilesListDel(ListFilesInView);
-            BeginInvoke(EndInvoke, psaram);
+            BeginInvoke(EndInvoke, new object[] { psaram });
         }
 
         private void UpdateMachines(List<MachineItem> Machines, PlanInfo PlanInfo)
@@ -646,7 +644,7 @@ namespace Dalvonia
                 }
 
 
-                btnAuthBack.Image = GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
+                btnAuthBack.Image = (Image)GHelper.GetResourceImage("CANCEL_UI_BUTTON", this);
                 btnAuthBack.Text = GHelper.GetResourceString("ID_LATER");
 
                 RestoreTip.SetToolTip(btnAuthBack, GHelper.GetResourceString("ID_LATER"));

@@ -1,4 +1,4 @@
-using GetFilesAndFolders;
+using static Dalvonia.GetFilesAndFolders;
 using GMessageBox;
 using System;
 using System.Collections.Generic;
@@ -14,14 +14,10 @@ using LanreNor;
 using ZetaLongPaths;
 
 using Dalvonia;
-using Dalvonia.Common.Logs;
-using Dalvonia.Common.Exceptions;
 
 using Dalvonia.CommonTypes;
-using ClientCommunicator.CloudCommunicator;
 
 using Dalvonia.Forms.SQLRunNow;
-using Databases;
 
 using QuavaNix;
 using Dalvonia.Theme;
@@ -703,7 +699,7 @@ namespace Dalvonia
                 pi.TotalFileSizeBytes = FileSize;
 
                 ComputeProgressDelegate cpd = new ComputeProgressDelegate(ComputeProgress);
-                this.Invoke(cpd, new object[] { pi });
+                this.Invoke(cpd, new object[] { new object[] { pi } });
             }
         }
 

@@ -633,6 +633,33 @@ namespace Dalvonia {
             Data_Books = 0x800,
             Data_FilesFolders = 0x1000,
             Data_OCR = 0x2000,
+            // The names the engine's data selection scanner and policy use for the same categories;
+            // ColdStorage marks the files and folders chosen for cold storage.
+            None = Data_None,
+            NONE = Data_None,
+            Desktop = Data_Desktop,
+            DESKTOP = Data_Desktop,
+            Documents = Data_Documents,
+            DOCUMENTS = Data_Documents,
+            Email = Data_Email,
+            MAIL = Data_Email,
+            Pictures = Data_Photos,
+            PHOTOS = Data_Photos,
+            Videos = Data_Videos,
+            Music = Data_Music,
+            MUSIC = Data_Music,
+            Office = Data_Office,
+            OFFICE = Data_Office,
+            Bookmarks = Data_Bookmarks,
+            BOOKMARKS = Data_Bookmarks,
+            FinancialAndTax = Data_Financial,
+            FINANCIAL = Data_Financial,
+            iPhone = Data_iPhone,
+            Misc = Data_Misc,
+            MISCELLANEOUS = Data_Misc,
+            Books = Data_Books,
+            BOOKS = Data_Books,
+            ColdStorage = Data_FilesFolders,
         }
 
         public class ZDataObj {
@@ -654,7 +681,7 @@ namespace Dalvonia {
                 public bool IsLibrary;
                 public string LibraryID;
 
-                public enum PathType { TypeFile, TypeFolder };
+                public enum PathType { TypeFile, TypeFolder, File = TypeFile, Folder = TypeFolder, FOLDER = TypeFolder };
 
                 public ZPath() {
                     stPath = string.Empty;
@@ -670,7 +697,7 @@ namespace Dalvonia {
                 public string stMask;
                 public MaskType type;
 
-                public enum MaskType { MaskInclude, MaskExclude };
+                public enum MaskType { MaskInclude, MaskExclude, INCLUDE = MaskInclude, ExtIncluded = MaskInclude };
 
                 public ZMask() {
                     stMask = string.Empty;

@@ -19,7 +19,8 @@ namespace Dalvonia
             IsInvited = (1 << 7), //has been invited, has own plan
             HasClaimedBonus = (1 << 8), //got his 10GB on invite
             IsADFSAccount = (1 << 9), //user logged in via ADFS service
-            DisableClientStorageAlert = (1 << 10)
+            DisableClientStorageAlert = (1 << 10),
+            NONE = 0
         }
 
         public enum PlanType
@@ -28,7 +29,8 @@ namespace Dalvonia
             Business = 1,
             MSP = 2,
             Reseller = 3,
-            BlackPearl = 4
+            BlackPearl = 4,
+            ARCHIVE_LITE = 5
         }
 
         public enum SubFreq

@@ -740,11 +740,11 @@ namespace Dalvonia
                     catch
                     {
                         if (_OnlineSettings.TotalSpaceAccount > 0 && _OnlineSettings.TotalColdStorageAccount != 0)
-                            _Configurations.StorageType = int.Parse(StorageType.InstantAndColdStorage.ToString());
+                            _Configurations.StorageType = (int)StorageType.InstantAndColdStorage;
                         else if (_OnlineSettings.TotalSpaceAccount > 0 && _OnlineSettings.TotalColdStorageAccount == 0)
-                            _Configurations.StorageType = int.Parse(StorageType.InstantStorage.ToString());
+                            _Configurations.StorageType = (int)StorageType.InstantStorage;
                         else if (_OnlineSettings.TotalSpaceAccount <= 0 && _OnlineSettings.TotalColdStorageAccount != 0)
-                            _Configurations.StorageType = int.Parse(StorageType.ColdStorage.ToString());
+                            _Configurations.StorageType = (int)StorageType.ColdStorage;
                     }
                     #endregion
 

@@ -670,6 +670,11 @@ namespace Dalvonia
         /// <param name="Key">key for looking for value in dictionary</param>
         /// <param name="settingType">enum indication the setting type</param>
         /// <returns>the stored value, an empty string if the key is missing, or null for other setting types</returns>
+        public object GetValue(string Key)
+        {
+            return GetValue(Key, SettingsType.FeaturesSetting);
+        }
+
         public object GetValue(string Key, SettingsType settingType)
         {
             switch (settingType)

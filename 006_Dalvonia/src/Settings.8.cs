@@ -313,7 +313,25 @@ namespace Dalvonia
             /// <summary>
             /// FeaturesSetting:AppConfig. False
             /// </summary>
-            ConfigSettings = 3
+            ConfigSettings = 3,
+            FLAGS_USER_VARS = OnlineSetup,
+            FLAGS_APP_CONFIG = FeaturesSetting,
+            IniFile = FeaturesSetting,
+            Configurations = FeaturesSetting,
+            OnlyRead = FeaturesSetting,
+            MACHINE = FeaturesSetting,
+            STRING = OnlineSetup,
+            User = FeaturesSetting,
+            AppSettings = FeaturesSetting
+        }
+
+        /// <summary>
+        /// Names of the user values (OnlineSetup).
+        /// </summary>
+        public static class SettingsKeys
+        {
+            public const string Email = "Email";
+            public const string Password = "Password";
         }
 
         /// <summary>
@@ -346,7 +364,15 @@ namespace Dalvonia
             StateError = 4,
             PendingDataSelectionEx = 5,
             PendingSettingsEx = 6,
-            PendingMigration = 7
+            PendingMigration = 7,
+            AS_FULLY_ACTIVATED = FullyActivated,
+            AS_WAITING_DATA_SELECTION = PendingDataSelection,
+            AS_WAITING_SETTINGS_SELECTION = PendingSettings,
+            AS_WAITING_ACTIVATION = NotActivated,
+            AS_WAITING_INSTALLATION = 8,
+            AS_WAITING_SIGNUP = 9,
+            Suspended = 10,
+            Locked = 11
         }
 
         /// <summary>

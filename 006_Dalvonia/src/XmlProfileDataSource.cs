@@ -126,12 +126,12 @@ namespace Dalvonia
 		{
 			string sSearchString = string.Empty;
             if (bUsePluginName)
-                sSearchString = "/smartdata/data[@pluginname='";
+                sSearchString = "/smartdata/data[@pluginname=";
             else
-                sSearchString = "/smartdata/data[@name='";
+                sSearchString = "/smartdata/data[@name=";
 
 			sSearchString += Settings.XPathLiteral(sProfileUniqueName);
-			sSearchString += "']";
+			sSearchString += "]";
 
 			try
 			{
@@ -148,7 +148,7 @@ namespace Dalvonia
 				DalvoniaDataManager dataManager = new DalvoniaDataManager();
 
 				List<DalvoniaDataManager.ZDataObj> dataObjs = dataManager.GetDataObject((DalvoniaDataManager.DalvoniaData)Enum.Parse(typeof(DalvoniaDataManager.DalvoniaData),
-					sProfileUniqueName), null);
+					"Data_" + sProfileUniqueName), null);
 
 				foreach(DalvoniaDataManager.ZDataObj dataObj in dataObjs)
 				{

@@ -80,6 +80,13 @@ namespace ZetaLongPaths
             return ZlpIOHelper.GetFiles(_path, searchPattern);
         }
 
+        public ZlpFileInfo[] GetFiles(string searchPattern, SearchOption searchOption)
+        {
+            if (searchOption == SearchOption.TopDirectoryOnly)
+                return GetFiles(searchPattern);
+            return GetFiles(searchPattern).Concat(GetDirectories().SelectMany(d => d.GetFiles(searchPattern, searchOption))).ToArray();
+        }
+
         public ZlpDirectoryInfo[] GetDirectories()
         {
             return ZlpIOHelper.GetDirectories(_path, "*");

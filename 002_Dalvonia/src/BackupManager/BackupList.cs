@@ -9,7 +9,6 @@ using ZetaLongPaths;
 using LanreNor;
 
 using GenieLog;
-using DalvoniaCore;
 using System.Configuration;
 using System.IO;
 

@@ -18,15 +18,7 @@ using System.Management;
 
 using ZetaLongPaths;
 using LanreNor;
-using LogManager;
-using Settings;
 
-using ONLINE;
-using WatcherManager;
-using Dalvonia.Mime;
-using Utilities.CrossPlatformTools;
-using Windows;
-using Dalvonia.GeneralDebugController;
 using Dalvonia.CommonTypes;
 
 using Xceed.Zip.ReaderWriter;
@@ -34,8 +26,6 @@ using Xceed.FileSystem;
 
 using VSSManager;
 
-using Dalvonia.AutoUpdater;
-using Dalvonia.FsHelpers;
 using Dalvonia.HybridBackup;
 using LanreNor;
 namespace Dalvonia.BackupManager
@@ -243,7 +233,7 @@ namespace Dalvonia.BackupManager
                             _VSSManager = VSSSnapshotManager.GetInstance();
                             _VSSManager.SetLog(CoreStaticMembers.ologger);
                         }
-                        _VSSManager.GetVssVolumePath(source, ref VSSSource);
+                        _VSSManager.GetVssVolumePath(source, out VSSSource);
                     }
 
                     if (string.IsNullOrEmpty(VSSSource))

@@ -7,25 +7,14 @@ using System.Security.Permissions;
 using System.Threading;
 using System.Timers;
 
-using LogManager;
 using ZetaLongPaths;
-using OnlineManager;
-using OnlineManager.OnlineEntries;
-using SharedLib;
 
-using BackupLib;
-using Settings;
 
-using WatcherLib;
-using Dalvonia.EssentialLib;
 using Dalvonia.HybridBackup;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using System.Windows.Forms;
 using Dalvonia.OnlineHandler;
-using Dalvonia.OfflineHandler;
-using Dalvonia.HybridBackup.Retention;
-using Security;
 using System.Linq;
 
 #endregion
@@ -90,7 +79,7 @@ namespace Dalvonia.BackupManager
             {
                 #region Check Purge Timings And Interval
                 CoreStaticMembers.ologger.LogToFile("Starting Purge Check (--Enter--)");
-                Settings.Settings _oset = Settings.Settings.GetInstance();
+                Settings _oset = Settings.GetInstance();
 
 
                 _oset.LoadHybridConfig();
@@ -102,7 +91,7 @@ namespace Dalvonia.BackupManager
                     int _purgeDelay = 0;
                     try
                     {
-                        _purgeDelay = Convert.ToInt32(_oset.GetValue("Hybrid:MinimumHoursBetweenPurges", Settings.Settings.SettingsType.Configurations));
+                        _purgeDelay = Convert.ToInt32(_oset.GetValue("Hybrid:MinimumHoursBetweenPurges", Settings.SettingsType.Configurations));
                     }
                     catch (Exception e)
                     {
@@ -214,7 +203,7 @@ namespace Dalvonia.BackupManager
                     {
                         desiredBackupsize = (ulong)_oset._Configurations.HybridSizeinGB * 1073741824UL;
                     }
-                    string minPurgeSize = (string)_oset.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.Settings.SettingsType.Configurations);
+                    string minPurgeSize = (string)_oset.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Configurations);
                     ulong minPurgeSizeUlong = 0;
                     if (!String.IsNullOrEmpty(minPurgeSize))
                     {
@@ -365,7 +354,7 @@ namespace Dalvonia.BackupManager
             string HPath = filePath.Replace(":", "");
             HPath = HPath.Replace(@"\\", @"\");
             HPath = HPath.TrimStart('\\');
-            string destDir = ZlpPathHelper.Combine(Settings.Settings.GetInstance()._Configurations.HybridBackupFolder, HPath);
+            string destDir = ZlpPathHelper.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, HPath);
 
             if ((Flags & 64UL) == 64UL &&
                                 (Flags & 1024UL) != 1024UL)

@@ -1,7 +1,5 @@
 namespace Dalvonia.BackupManager
 {
-    using SharpCrypto;
-    using Store.DuplicacyClasses;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

@@ -10,19 +10,14 @@ using System.Security.Cryptography;
 using ZetaLongPaths;
 using LanreNor;
 using System.Diagnostics;
-using Microsoft.Win32.TaskScheduler;
 using WINEXCEPTION = LanreNor.DalvoniaErrorCodes;
 using System.Threading;
 using System.Xml.Serialization;
 using Dalvonia.CommonTypes;
 using Xceed.Compression;
 using Xceed.Archive;
-using Dalvonia.CommonTypes.UTILITIES.OnlineHandler;
-using DalvoniaFolderIconOverlayComm;
-using LanreNor.Plugins;
 using GenieLog;
 using static Dalvonia.CommonTypes.CoreStaticMembers;
-using static Dalvonia.BackupManager.PropagatedDeleteHandler;
 
 namespace Dalvonia.BackupManager
 {

@@ -11,25 +11,16 @@ using System;
 using System.Threading;
 using GenieLog;
 using LanreNor;
-using Dalvonia.ComSvc;
 using Dalvonia.CommonTypes;
-using Dalvonia.Hasher;
-using Internal = Dalvonia.CommonTypes.Internal;
-using SData = Dalvonia.Data.Containers;
 using VSSManager;
 using System.Security.Cryptography;
 using Xceed.Zip;
 using Dalvonia.DeltaManagers;
-using Dalvonia.DeltaManagers.Chunker;
 using Dalvonia.BackupManager;
-using Dalvonia.RestoreTypes;
-using Dalvonia.Licensing;
-using Dalvonia.ZipManager;
-using SharedLib;
 
 namespace Dalvonia.BackupManager
 {
-    class BackupManager
+    partial class BackupManager
     {
         private UpdateBackupDate oUpdateBackupDate;
         /// <summary>

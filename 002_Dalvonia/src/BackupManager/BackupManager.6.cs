@@ -1,24 +1,18 @@
 using System;
 using System.Threading;
-using Microsoft.Win32.TaskScheduler;
 using System.Security.Principal;
 using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 
 using Dalvonia.Scheduler;
-using Dalvonia.Scheduler.Enums;
 using Dalvonia.DeltaManagers;
 using Dalvonia.ThumbnailsManager;
-using Dalvonia.DiskIceExtension;
-using Dalvonia.FilesystemEnum;
-using Dalvonia.EventArgs;
-using Dalvonia.Delegates;
 using Dalvonia.CommonTypes;
 using Dalvonia.xDeltaManager;
 
 using LanreNor;
-using LanreNor.DataSelectionScaner;
+using static LanreNor.DataSelectionScaner;
 
 using GenieLog;
 
@@ -337,7 +331,7 @@ namespace Dalvonia.BackupManager
                                             {
                                                 if (_VSSManager != null)
                                                 {
-                                                    _VSSManager.GetVssVolumePath(zlpFSI.FullName, ref filePath);
+                                                    _VSSManager.GetVssVolumePath(zlpFSI.FullName, out filePath);
                                                 }
                                             }
                                         }
@@ -415,7 +409,7 @@ namespace Dalvonia.BackupManager
                                                          true);
                                                     var sDeltaOPFilePath = string.Empty;
                                                     RSyncManager.ErrorCodes errCode = _rsManager.DoRsync(zlpFSI.FullName, out sDeltaOPFilePath, filePath);
-                                                    if (errCode != RSyncManager.ErrorCodes.ErrSuccess
+                                                    if (errCode != RSyncManager.ErrorCodes.Success
                                                         || string.IsNullOrEmpty(sDeltaOPFilePath)
                                                         || !ZlpIOHelper.FileExists(sDeltaOPFilePath))
                                                     {
@@ -737,7 +731,7 @@ namespace Dalvonia.BackupManager
                                                         true);
                                                     var sDeltaOPFilePath = string.Empty;
                                                     RSyncManager.ErrorCodes errCode = _rsManager.DoRsync(zlpFSI.FullName, out sDeltaOPFilePath, null);
-                                                    if (errCode != RSyncManager.ErrorCodes.ErrSuccess
+                                                    if (errCode != RSyncManager.ErrorCodes.Success
                                                         || string.IsNullOrEmpty(sDeltaOPFilePath)
                                                         || !ZlpIOHelper.FileExists(sDeltaOPFilePath))
                                                     {

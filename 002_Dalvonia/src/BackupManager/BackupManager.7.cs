@@ -6,12 +6,8 @@ using System.Security;
 using System.Threading;
 using System.Xml;
 using GenieLog;
-using OnlineHandler;
-using OnlineHandler.Types;
-using VersioningHandler;
 using ZetaLongPaths;
 using Dalvonia.CommonTypes;
-using Dalvonia.SchedulerTypes;
 using LanreNor;
 
 namespace Dalvonia.BackupManager

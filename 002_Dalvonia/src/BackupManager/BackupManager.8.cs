@@ -1,21 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Dalvonia.CommonTypes;
-using Dalvonia.CommonTypes.IPCTypes;
 using LanreNor;
-using Dalvonia.UploadManager;
 using Dalvonia.Versioning;
-using Settings;
-using LogManager;
 using System.IO;
 using System.Threading;
-using DalvoniaCommunicator;
-using FileFlags;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using IconOverlayComm;
 using ZetaLongPaths;
-using WApi.Interface;
 using System.Linq;
 namespace Dalvonia.BackupManager
 {
@@ -93,7 +85,7 @@ namespace Dalvonia.BackupManager
 
                         bShouldStartOMFornewfolder = false;
 
-                        onewfolderOnlineHandler = new Dalvonia.UploadManager.newfolder();
+                        onewfolderOnlineHandler = new Dalvonia.newfolder();
                         onewfolderOnlineHandler.OnlineHandlerActionCompleteEvent += new OnlineHandlerBase.OnlineHandlerActionComplete(onewfolderOnlineHandler_OnlineHandlerActionComplete);
                         onewfolderOnlineHandler.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(onewfolderOnlineHandler_OnlineHandlerError);
                         onewfolderOnlineHandler.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(oUploadOnlineHandler_OnlineHandlerActionProgress);
@@ -303,7 +295,7 @@ namespace Dalvonia.BackupManager
 
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
-                        CESFile onlineFile = CoreStaticMembers.oCSHandler.oGetOnlineInfoForCSEFile(sFileName);
+                        CSEFile onlineFile = CoreStaticMembers.oCSHandler.oGetOnlineInfoForCSEFile(sFileName);
 
                         if (onlineFile != null)
                         {

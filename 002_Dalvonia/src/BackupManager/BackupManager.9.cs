@@ -1,4 +1,5 @@
 using System;
+using GenieLog;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -7,51 +8,34 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Collections.Concurrent;
-using Settings;
 using LanreNor;
-using ManagedWifi;
 using System.Collections.Generic;
 using System.Text;
-using Dalvonia.EncryptionManager;
 using VSSManager;
 using ZetaLongPaths;
-using DalvoniaHashingLib;
 using System.Net.NetworkInformation;
 using Dalvonia.WifiManager;
-using DalvoniaSyncManager;
-using DalvoniaVersionLib;
-using OnlineManager;
 using Dalvonia.HybridBackup;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Drawing;
-using Watcher;
-using EXIFextractor;
 using Dalvonia.xDeltaManager;
 using Dalvonia.DeltaManagers;
 using Dalvonia.CommonTypes;
-using DalvoniaSyncManager;
-using DalvoniaDBManager.SqliteDatabase;
 using System.Timers;
 using System.Xml;
 using System.Collections.Concurrent;
-using Settings;
 using LanreNor;
-using ManagedWifi;
 using System.Collections.Generic;
 using System.Text;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using Xceed.Compression;
-using DalvoniaCompressionLib;
 using VSSManager;
 using ZetaLongPaths;
 using System.Xml.Serialization;
-using LogManager;
-using SharedLib;
-using Microsoft.Win32.TaskScheduler;
 using System;
 using System.IO;
 using System.Linq;
@@ -63,13 +47,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Timers;
 using System.Xml;
-using Settings;
-using DalvoniaCompressionLib;
-using DalvoniaDBManager.SqliteDatabase;
 using LanreNor;
-using DalvoniaSyncManager;
-using DalvoniaVersionLib;
-using OnlineManager;
 using System.Net.NetworkInformation;
 
 namespace Dalvonia.BackupManager
@@ -84,7 +62,7 @@ namespace Dalvonia.BackupManager
             {
                 CoreStaticMembers.ologger.LogToFile("Begin Hybrid Re-Index");
                 InitializeHybridFiltersManager();
-                var hybridLimit = Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize ? (ulong)Settings.Settings.GetInstance()._Configurations.HybridSizeinGB * 1073741824 : 0;
+                var hybridLimit = Settings.GetInstance()._Configurations.LimitHybridBackupSize ? (ulong)Settings.GetInstance()._Configurations.HybridSizeinGB * 1073741824 : 0;
                 CoreStaticMembers.ologger.LogToFile("Starting Cross-referencing backed up files with hybrid repo");
                 Stop(true, false);
                 ReindexProgress(0, 0, 0, 0, false);
@@ -104,10 +82,10 @@ namespace Dalvonia.BackupManager
                         var path = file.Value.m_sItemFullPath;
                         var flags = (file.Value).m_flags;
                         var isBlock = false;
-                        if ((flags & (ulong)FileFlags.Flags.Delta) == (ulong)FileFlags.Flags.Delta)
+                        if ((flags & (ulong)FileFlags.FlagsNumbers.RSyncDelta) == (ulong)FileFlags.FlagsNumbers.RSyncDelta)
                         {
                             // we know it is a Block-level file
-                            flags = flags | (ulong)FileFlags.Flags.BlockLevel;
+                            flags = flags | (ulong)FileFlags.FlagsNumbers.BlockLevel;
                             isBlock = true;
                         }
                         var hybridPath = GetHybridPath(path, flags);
@@ -198,7 +176,7 @@ namespace Dalvonia.BackupManager
                             break;
                         }
 
-                        if (Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize)
+                        if (Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                         {
                             var newCalcSize = currentSize + (ulong)f.m_llSize;
                             if (newCalcSize >= hybridLimit)
@@ -214,10 +192,10 @@ namespace Dalvonia.BackupManager
 
                         var flags = (f).m_flags;
                         var isBlock = false;
-                        if ((flags & (ulong)FileFlags.Flags.Delta) == (ulong)FileFlags.Flags.Delta)
+                        if ((flags & (ulong)FileFlags.FlagsNumbers.RSyncDelta) == (ulong)FileFlags.FlagsNumbers.RSyncDelta)
                         {
                             // we know it is a Block-level file
-                            flags = flags | (ulong)FileFlags.Flags.BlockLevel;
+                            flags = flags | (ulong)FileFlags.FlagsNumbers.BlockLevel;
                             isBlock = true;
                         }
                         var uploadInfo = new LanreNor.UploadedFileInfo()
@@ -250,7 +228,7 @@ namespace Dalvonia.BackupManager
                         if (shouldBackupUp)
                         {
                             var path = ApplyHybridBackup(uploadInfo, f.m_sItemFullPath, false, isBlock, false, supportingFilePath);
-                            if (!string.IsNullOrEmpty(path) && ZlpIOHelper.FileExists(path) && Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize)
+                            if (!string.IsNullOrEmpty(path) && ZlpIOHelper.FileExists(path) && Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                             {
                                 ZlpFileInfo fi = new ZlpFileInfo(path);
                                 currentSize += (ulong)fi.Length;
@@ -289,7 +267,7 @@ namespace Dalvonia.BackupManager
         /// <param name="fullName">The full path of the file.</param>
         public string ApplyHybridBackup(LanreNor.UploadedFileInfo info, string fullName, bool isCached, bool isCopyBLBase = false, bool purgeWhenNecessary = true, string BLCacheFileLocation = "")
         {
-            Settings.Settings oSettings = Settings.Settings.GetInstance();
+            Settings oSettings = Settings.GetInstance();
             string path = "";
             if (oSettings._Configurations.EnbaleHybridBackup)
             {
@@ -351,11 +329,11 @@ namespace Dalvonia.BackupManager
                                     {
                                         if (alreadyExists || AllowFileHybridBackup(fileSize, purgeWhenNecessary))
                                         {
-                                            var compressed = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.Flags.SmartCompressed);
-                                            var encrypted = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.Flags.Encrypted);
-                                            var isDelta = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.Flags.Delta);
-                                            var isBlock = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.Flags.BlockLevel);
-                                            var isDeltaInProgress = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.Flags.DeltaInProgress);
+                                            var compressed = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.Compressed);
+                                            var encrypted = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.Encrypted);
+                                            var isDelta = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.RSyncDelta);
+                                            var isBlock = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.BlockLevel);
+                                            var isDeltaInProgress = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.DeltaInProgress);
                                             CoreStaticMembers.ologger.LogToFile("\nHybrid File Info");
                                             CoreStaticMembers.ologger.LogToFile("######################################");
                                             CoreStaticMembers.ologger.LogToFile("Source: " + path2);
@@ -370,7 +348,7 @@ namespace Dalvonia.BackupManager
                                             string password = "";
                                             if (encrypted)
                                             {
-                                                password = Settings.Settings.GetInstance()._OnlineSettings.EncryptionPassword;
+                                                password = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
                                             }
 
                                             string sourceFile = path2;
@@ -736,7 +714,7 @@ namespace Dalvonia.BackupManager
                         if (oSkippedItemsObject.Item != null && oSkippedItemsObject.Item.fsiFile != null)
                         {
                             // we should not backup skipped files currently under manual watch, instead when they are ready, they will be added to the backup
-                            if (oSkippedItemsObject.Item.fsiFile != null && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(oSkippedItemsObject.Item.fsiFile))
+                            if (oSkippedItemsObject.Item.fsiFile != null && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(oSkippedItemsObject.Item.fsiFile as ZlpFileInfo))
                             {
                                 CoreStaticMembers.ologger.LogToFile(string.Format("File: {0} is under manual watch and is not ready for backup.. skip adding to backup list", oSkippedItemsObject.Item.fsiFile.FullName));
                                 continue;

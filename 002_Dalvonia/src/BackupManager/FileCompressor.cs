@@ -2298,7 +2298,7 @@ namespace Dalvonia.BackupManager
                             //adding the pages count to the gs-xml for pp tp display
 
                             XmlElement childOCRPagesCount = doc.CreateElement("OCRPageCount");
-                            childOCRPagesCount.InnerText = LanreNor.OCR.PageCounter.GetInstance().GetPageCount(fsiSourceFile.FullName).ToString();
+                            childOCRPagesCount.InnerText = LanreNor.PageCounter.GetInstance().GetPageCount(fsiSourceFile.FullName).ToString();
                             gsElement.AppendChild(childOCRPagesCount);
 
                         }

@@ -46,7 +46,11 @@ namespace Dalvonia.BackupManager
             FHDTranscoding = 2147483648,
             PermanentDeleted = 4294967296,
             VirusRenameFile = 8589934592,
-            XCeedCompressed = 17179869184
+            XCeedCompressed = 17179869184,
+            RestoreSkipNonRanged = 34359738368,
+            RestoreSkipRanged = 68719476736,
+            // A block-level delta still being made; no producer sets it yet.
+            DeltaInProgress = 137438953472
         }
 
         private ulong flags;

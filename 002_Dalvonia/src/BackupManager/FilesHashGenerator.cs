@@ -11,7 +11,6 @@ using GenieLog;
 using DalvoniaManager;
 using LanreNor;
 using Dalvonia.DataXMlHandler;
-using LanreNor.OCR;
 using Dalvonia.CommonTypes;
 
 namespace Dalvonia.BackupManager

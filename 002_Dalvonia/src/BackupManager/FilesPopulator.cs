@@ -9,7 +9,6 @@ using GenieLog;
 using ZetaLongPaths;
 using System.Globalization;
 using Dalvonia.CommonTypes;
-using Dalvonia.Shared;
 using LanreNor;
 
 namespace Dalvonia.BackupManager

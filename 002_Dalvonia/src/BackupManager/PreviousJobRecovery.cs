@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ZetaLongPaths;
-using Dalvonia.Shared;
 using Dalvonia.CommonTypes;
 using LanreNor;
 

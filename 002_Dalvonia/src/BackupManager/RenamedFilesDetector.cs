@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using ZetaLongPaths;
-using Dalvonia.Shared;
 using Dalvonia.CommonTypes;
 using Dalvonia.Versioning;
+using GenieLog;
 
 namespace Dalvonia.BackupManager
 {

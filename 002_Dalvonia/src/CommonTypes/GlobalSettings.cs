@@ -211,7 +211,7 @@ namespace Dalvonia.CommonTypes
         {
             try
             {
-                Dalvonia.CommonTypes.Settings oClientSettings = Dalvonia.CommonTypes.Settings.GetInstance();
+                Dalvonia.Settings oClientSettings = Dalvonia.Settings.GetInstance();
 
                 sTempFolderPath = oClientSettings._DalvoniaPaths.OnlineTempPath;
                 sOnlinePurgeFolderPath = oClientSettings._DalvoniaPaths.OnlinePurgeTemp;

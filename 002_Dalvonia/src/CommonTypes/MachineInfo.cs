@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
-using Settings;
-using SQL;
 using ZetaLongPaths;
-using DalvoniaCommonHelpers;
 
 namespace Dalvonia.CommonTypes
 {
@@ -13,7 +10,7 @@ namespace Dalvonia.CommonTypes
         #region local Members
         string sMachineInfoDiskFileName;
 
-        Settings.Settings oSettings;
+        Settings oSettings;
         bool bVaultMovedToGlaicer;//set it from Settings method to make sure that we use memberVariable from here.
         #endregion
 
@@ -55,7 +52,7 @@ namespace Dalvonia.CommonTypes
             set
             {
 
-                if (Settings.Settings.GetInstance().IsIntelli())
+                if (Settings.GetInstance().IsIntelli())
                 {
                     bVaultMovedToGlaicer = false;
                     return;
@@ -69,14 +66,14 @@ namespace Dalvonia.CommonTypes
         #region Constructors and initial members
         public MachineInfo()
         {
-            oSettings = Settings.Settings.GetInstance();
+            oSettings = Settings.GetInstance();
             sMachineInfoDiskFileName = oSettings._DalvoniaPaths.MachineInfoPath;
             if (ZlpIOHelper.FileExists(oSettings._DalvoniaPaths.RootDirectory + Path.DirectorySeparatorChar + "onlinesetup.xml"))
             {
                 if (oSettings.LoadOnlineSetupXML())
                 {
-                    sAccountEmail = oSettings.GetValue(Settings.Settings.SettingsKeys.Email, Settings.Settings.SettingsType.STRING).ToString();
-                    sAccountPassWord = oSettings.GetValue(Settings.Settings.SettingsKeys.Password, Settings.Settings.SettingsType.STRING).ToString();
+                    sAccountEmail = oSettings.GetValue(Settings.SettingsKeys.Email, Settings.SettingsType.STRING).ToString();
+                    sAccountPassWord = oSettings.GetValue(Settings.SettingsKeys.Password, Settings.SettingsType.STRING).ToString();
                     bIsOnlineSetupLoaded = true;
                 }
                 else
@@ -321,16 +318,16 @@ namespace Dalvonia.CommonTypes
         public void vSaveEncryptionPassword(string password)
         {
 
-            lock (Settings.Settings._machineInfoLock)
+            lock (Settings._machineInfoLock)
             {
                 try
                 {
                     XmlDocument oXmlDoc = new XmlDocument();
                     string sData = string.Empty;
                     string oCredentials = (ZlpIOHelper.FileExists(oSettings._DalvoniaPaths.MachineInfoPath) ? oSettings._DalvoniaPaths.MachineInfoPath : oSettings._DalvoniaPaths.TempCredentialsPath);
-                    lock (Settings.Settings._machineInfoLock)
+                    lock (Settings._machineInfoLock)
                     {
-                        Settings.Settings.LoadSecureFile(oCredentials, oSettings._MK, ref sData);
+                        Settings.LoadSecureFile(oCredentials, oSettings._MK, ref sData);
                     }
                     if (String.IsNullOrEmpty(sData))
                     {
@@ -338,7 +335,7 @@ namespace Dalvonia.CommonTypes
                     }
                     oXmlDoc.LoadXml(sData);
                     oXmlDoc.SelectSingleNode("MachineInfo/EncryptionPassWord").InnerText = password;
-                    Settings.Settings.SaveSecureFile(oCredentials, oSettings._MK, oXmlDoc.InnerXml);
+                    Settings.SaveSecureFile(oCredentials, oSettings._MK, oXmlDoc.InnerXml);
                 }
                 catch (Exception)
                 {
@@ -349,7 +346,7 @@ namespace Dalvonia.CommonTypes
 
         public void vSaveMachineInfo()
         {
-            lock (Settings.Settings._machineInfoLock)
+            lock (Settings._machineInfoLock)
             {
                 try
                 {
@@ -369,7 +366,7 @@ namespace Dalvonia.CommonTypes
                     oMachineInfo.AppendChild(oEIsHasPolicy);
 
                     XmlElement oEState = oXmlDoc.CreateElement("State");
-                    oEState.InnerText = Convert.ToInt32(ActivationState.MachineActivationWaiting).ToString();
+                    oEState.InnerText = Convert.ToInt32(Settings.ActivationState.AS_WAITING_ACTIVATION).ToString();
                     oMachineInfo.AppendChild(oEState);
 
                     XmlElement oEMachineGUID = oXmlDoc.CreateElement("MachineGUID");
@@ -427,7 +424,7 @@ namespace Dalvonia.CommonTypes
 
                     }
 
-                    Settings.Settings.SaveSecureFile(this.sMachineInfoDiskFileName, oSettings._MK, oXmlDoc.InnerXml);
+                    Settings.SaveSecureFile(this.sMachineInfoDiskFileName, oSettings._MK, oXmlDoc.InnerXml);
                 }
                 catch (Exception)
                 { }
@@ -446,9 +443,9 @@ namespace Dalvonia.CommonTypes
                 if (ZlpIOHelper.FileExists(sMachineInfoDiskFileName))
                 {
                     string sData = string.Empty;
-                    lock (Settings.Settings._machineInfoLock)
+                    lock (Settings._machineInfoLock)
                     {
-                        Settings.Settings.LoadSecureFile(sMachineInfoDiskFileName, oSettings._MK, ref sData);
+                        Settings.LoadSecureFile(sMachineInfoDiskFileName, oSettings._MK, ref sData);
                     }
                     if (String.IsNullOrEmpty(sData))
                     {
@@ -459,9 +456,9 @@ namespace Dalvonia.CommonTypes
                 else
                 {
                     string sData = string.Empty;
-                    lock (Settings.Settings._machineInfoLock)
+                    lock (Settings._machineInfoLock)
                     {
-                        Settings.Settings.LoadSecureFile(oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, ref sData);
+                        Settings.LoadSecureFile(oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, ref sData);
                     }
                     if (String.IsNullOrEmpty(sData))
                     {
@@ -472,7 +469,7 @@ namespace Dalvonia.CommonTypes
 
                 try
                 {
-                    this.ActState = (ActivationState)Convert.ToInt32(oxDocMachineInfo.SelectSingleNode("MachineInfo/State").InnerText);
+                    this.ActState = (Settings.ActivationState)Convert.ToInt32(oxDocMachineInfo.SelectSingleNode("MachineInfo/State").InnerText);
                 }
                 catch (Exception)
                 {

@@ -6,9 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
-using RestoreWorkers;
-using SharedLib;
-using Watcher;
 using Xceed.Compression;
 using Xceed.FileSystem;
 using Xceed.Zip;
@@ -215,8 +212,8 @@ namespace Dalvonia.ContinueBackupManager
             _downloadHandler.eventDownloadComplete += OnDownloadComplete;
             _downloadHandler.eventDownloadProgress += OnProgressEvent;
             _downloadHandler.eventDownloadError += OnErrorEvent;
-            List<DownloadFileInfo> fileList = new List<DownloadFileInfo>();
-            DownloadFileInfo downloadFile = new DownloadFileInfo
+            List<RestoreWorkers.DownloadFileInfo> fileList = new List<RestoreWorkers.DownloadFileInfo>();
+            RestoreWorkers.DownloadFileInfo downloadFile = new RestoreWorkers.DownloadFileInfo
             {
                 fileID = Platform.ComputeHash(sourceURL),
                 sDownloadDestination = destination,

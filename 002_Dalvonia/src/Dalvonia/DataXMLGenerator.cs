@@ -6,7 +6,7 @@ namespace Dalvonia
 {
     // Turns the folder names that data selections hold (FOLDERID_* and LIBRARYID_* aliases,
     // environment variables, plain paths) into the paths of this machine.
-    public static class DataXMLGenerator
+    public partial class DataXMLGenerator
     {
         private static readonly Dictionary<string, Environment.SpecialFolder[]> libraries = new Dictionary<string, Environment.SpecialFolder[]>
         {

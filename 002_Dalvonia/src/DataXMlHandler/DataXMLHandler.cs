@@ -5,15 +5,13 @@ using System.Collections.Generic;
 using System.Text;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using Scanner;
+using static Dalvonia.Scanner;
 using System.Management;
-using DalvoniaDataManager;
 using System.Linq;
 using ZetaLongPaths;
 using Dalvonia.BackupManager;
 using Dalvonia;
 using Dalvonia.Versioning;
-using Dalvonia.Profiles;
 
 namespace Dalvonia.DataXMlHandler
 {
@@ -554,7 +552,7 @@ namespace Dalvonia.DataXMlHandler
         #region Parsing DataXML
         public void ReparseDataXML()
         {
-            if (Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 1))//windows7
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && (Environment.OSVersion.Version.Major < 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 1)))//windows7
             {
                 return;
             }
@@ -838,7 +836,7 @@ namespace Dalvonia.DataXMlHandler
 
                         if (!string.IsNullOrEmpty(maskType))
                         {
-                            glRuleObj.maskType = maskType == "0" ? MaskType.WhiteList : MaskType.BlackList;
+                            glRuleObj.maskType = maskType == "0" ? MaskType.MaskInclude : MaskType.MaskExclude;
                         }
                         if (!string.IsNullOrEmpty(Size))
                         {

@@ -13,6 +13,14 @@ namespace Dalvonia.DataXMlHandler
         GenerateThumbs = 9,
         NotSet = 10,
     }
+
+    // The kind of a Data.xml item, as its "type" attribute writes it (0 file, 1 folder).
+    public enum ITEM_TYPE : ushort
+    {
+        FILE = 0,
+        DIR = 1,
+        NOT_EXISTS = 2,
+    }
 }
 
 namespace Dalvonia.HybridBackup

@@ -4,7 +4,6 @@ using ZetaLongPaths;
 using ZetaLongPaths.Native;
 using System.Text;
 using GenieLog;
-using DalvoniaDataManager;
 
 
 namespace Dalvonia.DataXMlHandler

@@ -204,7 +204,7 @@ namespace Dalvonia.DataXMlHandler
         {
             bool bExcluded = false;
 
-            bExcluded = oScanOption.IsPathExcluded(sFullItemPath, bFolder ? Scanner.ExcludeRule.FramworkExclude: Scanner.ExcludeRule.BackupExclude, true);
+            bExcluded = oScanOption.IsPathExcluded(sFullItemPath, bFolder ? Scanner.ExcludeRule.Folder: Scanner.ExcludeRule.File, true);
 
             try
             {

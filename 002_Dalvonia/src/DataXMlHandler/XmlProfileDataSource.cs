@@ -6,7 +6,6 @@ using System.Xml;
 using GenieLog;
 using ZetaLongPaths;
 using ZetaLongPaths.Native;
-using DalvoniaDataManager;
 using LanreNor;
 using Dalvonia.CommonTypes;
 
@@ -160,7 +159,7 @@ namespace Dalvonia.DataXMlHandler
 
                 Profile p = new Profile(profileId, sProfileUniqueName, "", sGUIName, "", pluginName);
 
-                DalvoniaDataManager.DalvoniaDataManager zdm = new DalvoniaDataManager.DalvoniaDataManager();
+                DalvoniaDataManager zdm = new DalvoniaDataManager();
                 DalvoniaDataManager.DalvoniaData zd = (DalvoniaDataManager.DalvoniaData)Enum.Parse(typeof(DalvoniaDataManager.DalvoniaData), sProfileUniqueName);
 
                 var zdmResult = zdm.GetDataObject(zd, null);

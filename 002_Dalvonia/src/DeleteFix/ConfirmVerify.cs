@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.SQLiteDatabase;
 using LanreNor;
 
 namespace Dalvonia.DeleteFix

@@ -6,7 +6,6 @@ using System.Threading;
 using GenieLog;
 using Xceed.Zip;
 using Dalvonia.CommonTypes;
-using Dalvonia.SQLiteDatabase;
 using ZetaLongPaths;
 
 namespace Dalvonia.DeltaManagers

@@ -38,7 +38,7 @@ namespace GenieLog
     {
         private static readonly object fileLock = new object();
         private readonly string _name;
-        private readonly LogSettings _settings;
+        public readonly LogSettings _settings;
 
         public Logger(string name, LogSettings settings)
         {

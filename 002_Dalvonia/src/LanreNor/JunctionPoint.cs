@@ -32,6 +32,20 @@ namespace LanreNor
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path.TrimEnd('/', '\\')), target));
         }
 
+        // The target of a junction; with bNormalize it is given as a full path with no trailing
+        // separator, otherwise as the link holds it.
+        public static string GetTarget(string path, bool bNormalize)
+        {
+            if (bNormalize)
+            {
+                string target = GetTarget(path);
+                return target == null ? null : target.TrimEnd('/', '\\');
+            }
+            byte[] buffer = new byte[4096];
+            int length = readlink(path.TrimEnd('/', '\\'), buffer, buffer.Length);
+            return length < 0 ? null : Encoding.UTF8.GetString(buffer, 0, length);
+        }
+
         [DllImport("libc", SetLastError = true)]
         private static extern int readlink(string path, byte[] buffer, int size);
     }

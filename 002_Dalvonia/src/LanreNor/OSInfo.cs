@@ -9,5 +9,16 @@ namespace LanreNor
         {
             get { return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 10; }
         }
+
+        // The operating system's name and version, as the activation requests report it.
+        public static string Name
+        {
+            get { return Environment.OSVersion.VersionString; }
+        }
+
+        public static int Bits
+        {
+            get { return Environment.Is64BitOperatingSystem ? 64 : 32; }
+        }
     }
 }

@@ -6,7 +6,6 @@
  */
 using System;
 using ZetaLongPaths;
-using Dalvonia.IconOverlay.CommonTypes;
 using Dalvonia.CommonTypes;
 
 namespace LanreNor

@@ -20,6 +20,29 @@ namespace LanreNor
             volumes = LocalDrivesDetection.GetVolumes();
         }
 
+        // True for a path given by volume device id (\\?\Volume{...}\...).
+        public bool IsVolumePath(string path)
+        {
+            return !string.IsNullOrEmpty(path) && path.StartsWith(@"\\?\volume{", StringComparison.OrdinalIgnoreCase);
+        }
+
+        // The path with its volume device id replaced by the volume's drive letter; unchanged when
+        // the volume is not mounted here.
+        public string GetPath(string path)
+        {
+            if (volumes == null)
+                LoadVolumes();
+            foreach (KeyValuePair<string, string> volume in volumes)
+            {
+                string id = volume.Key.EndsWith("\\") ? volume.Key : volume.Key + "\\";
+                if (path.StartsWith(id, StringComparison.OrdinalIgnoreCase))
+                    return LanreNor.PathHelper.AddBS(volume.Value) + path.Substring(id.Length);
+                if (string.Equals(path, volume.Key.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                    return LanreNor.PathHelper.AddBS(volume.Value);
+            }
+            return path;
+        }
+
         // Drive letter ("e:") to volume device id.
         public Dictionary<string, string> GetVolumesLetterKey()
         {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.MetaDataHandler;
 using GenieLog;
 using System.Xml.XPath;
 using LanreNor;

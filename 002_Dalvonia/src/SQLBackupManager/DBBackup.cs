@@ -5,11 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using ZetaLongPaths;
 using Dalvonia.CommonTypes;
-using Dalvonia.ConfigLib;
-using Dalvonia.ContainerManager;
-using Dalvonia.LogLib;
 using LanreNor;
-using static Dalvonia.ConfigLib.ConfigSettings;
 using System.Windows.Forms;
 
 namespace Dalvonia.SQLBackupManager

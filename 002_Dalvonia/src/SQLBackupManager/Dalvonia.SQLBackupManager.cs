@@ -20,15 +20,13 @@ using Dalvonia.BackupManager;
 
 using GenieLog;
 
-using SharedClass;
-using OHandler;
+using static Dalvonia.SQLBackupManager.SharedClass;
 
-using Dalvonia.OnlineManager;
 using System.Linq.Expressions;
 using LanreNor;
 using ZetaLongPaths;
 using System.Timers;
-using Platform = Dalvonia.CommonTypes.Platform;
+using Platform = Dalvonia.Platform;
 
 namespace Dalvonia.SQLBackupManager
 {
@@ -1311,7 +1309,7 @@ namespace Dalvonia.SQLBackupManager
                     ServerName = serverName,
                     DBName = displayPath.Replace('|', '/').Replace('\\', '/'),
                     Type = BkpSchdObj.BkpType,
-                    ActionType = AuditActionTypes.ActionType.BackupStart
+                    ActionType = AuditActionTypes.ActionType.StartSQLBackup
                 });
                 //ADD BKP AUDIT -- END
 
@@ -1339,7 +1337,7 @@ namespace Dalvonia.SQLBackupManager
                 {
                     DBName = displayPath.Replace('|', '/').Replace('\\', '/'),
                     Type = BkpSchdObj.BkpType,
-                    ActionType = AuditActionTypes.ActionType.BackupEnd
+                    ActionType = AuditActionTypes.ActionType.EndSQLBackup
                 });
                 //ADD BKP AUDIT -- END
             }
@@ -1595,7 +1593,7 @@ namespace Dalvonia.SQLBackupManager
                 {
                     try
                     {
-                        int flags = filesName[iLoop].nFileFlags;
+                        int flags = (int)filesName[iLoop].nFileFlags;
 
                         #region Add DB to SQLDB Repo
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Dalvonia.BackupManager;
 using LanreNor;
 using System.Windows.Forms;
-using Dalvonia.IconOverlayHandler;
 using Dalvonia.DataXMlHandler;
 using System.Timers;
 using System.Xml;
@@ -18,7 +17,8 @@ using System.IO;
 using System.Collections;
 using System.Linq.Expressions;
 using Dalvonia.OnlineHandler;
-using WindowsTaskScheduler;
+using static Dalvonia.Scheduler.WindowsTaskScheduler;
+using static LanreNor.SharedEvents;
 using System.Reflection.Emit;
 using System.Threading.Tasks;
 
@@ -525,7 +525,7 @@ namespace Dalvonia.Scheduler
                 List<string> onlineDeletionList = new List<string>();
                 foreach (string item in Items.Keys)
                 {
-                    if (Items[item] == ItemType.File)
+                    if (Items[item] == ItemType.TypeFile)
                     {
                         folderContentsToAutoExclude.Add(item);
                         onlineDeletionList.Add(item);

@@ -10,7 +10,6 @@ using GenieLog;
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using Settings;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
 using ZetaLongPaths;
@@ -52,7 +51,7 @@ namespace Dalvonia.ThumbnailsManager
                 
                 CoreStaticMembers.ologger.LogToFile("vGetRWAThumbnailAsJPG ... BEGIN Use DCRAW");
                 
-                var objSetttings = Settings.Settings.GetInstance();
+                var objSetttings = Settings.GetInstance();
 
 
                 Process myProcess = null;

@@ -14,8 +14,6 @@ using System.Xml;
 using System.Security.Cryptography;
 using Dalvonia.CommonTypes;
 using System.Drawing;
-using EnumsNS;
-using DalvoniaFilesHelperLib;
 using LanreNor;
 using ZetaLongPaths;
 using System.Linq;
@@ -77,7 +75,7 @@ namespace Dalvonia.ThumbnailsManager
             // The extension is lowercased before it is compared with the configured RAW list, so
             // a.ABC is tested as .abc. Any extension not in the list takes the ordinary bitmap
             // route.
-            if (!Settings.Settings.GetInstance().lstRWAImagesExtensions.Contains(ZlpPathHelper.GetExtension(_sOriginalImagePath).ToLower()) )
+            if (!Settings.GetInstance().lstRWAImagesExtensions.Contains(ZlpPathHelper.GetExtension(_sOriginalImagePath).ToLower()) )
             // if the file is not one of the RAW images generate thumbnails directly
             {
                 vGenerateBitMapThumb(_sOriginalImagePath);
@@ -86,7 +84,7 @@ namespace Dalvonia.ThumbnailsManager
             {
                 // With RAW processing disabled nothing is generated, so both hash fields stay
                 // null.
-                if (Settings.Settings.GetInstance()._Configurations.EnableRAWProcessing)
+                if (Settings.GetInstance()._Configurations.EnableRAWProcessing)
                 {
                     vGenerateRAWThmb();
                 }
@@ -102,7 +100,7 @@ namespace Dalvonia.ThumbnailsManager
         {
             /// call the dcraw library and get the thumbnail of the image in a jpg format
 
-            var targetPath = Settings.Settings.GetInstance()._DalvoniaPaths.RAWImagesCach + ZlpPathHelper.GetFileNameWithoutExtension(_sOriginalImagePath);
+            var targetPath = Settings.GetInstance()._DalvoniaPaths.RAWImagesCach + ZlpPathHelper.GetFileNameWithoutExtension(_sOriginalImagePath);
 
             // The cache folder and the base name are joined by plain concatenation, so
             // RAWImagesCach must end with a path separator. For example, a folder D\ and an
@@ -395,7 +393,7 @@ namespace Dalvonia.ThumbnailsManager
                         // Metadata is read from the original image, or for RAW files from the
                         // extracted preview. This needs sRAWThumbPath to still exist, which holds
                         // because vGenerateRAWThmb deletes the preview only after this step.
-                        if (!Settings.Settings.GetInstance().lstRWAImagesExtensions.Contains(ZlpPathHelper.GetExtension(_sOriginalImagePath).ToLower()))
+                        if (!Settings.GetInstance().lstRWAImagesExtensions.Contains(ZlpPathHelper.GetExtension(_sOriginalImagePath).ToLower()))
                         {
                             oBitMap = new System.Drawing.Bitmap(_sOriginalImagePath);
                         }
@@ -515,7 +513,7 @@ namespace Dalvonia.ThumbnailsManager
                 
 
                 // Saved beside the thumbnail, for example as <hash>.ABC.Sgsthumb.gsxml.
-                Settings.Settings.SaveXml(oXmlDocGS, sSource + ".gsxml");
+                Settings.SaveXml(oXmlDocGS, sSource + ".gsxml");
                 
                 CoreStaticMembers.ologger.LogToFile(
                                "END oGenerateThumbnailGSXML FUNCITON", GenieLog.LogActionStatus.Failure

@@ -8,7 +8,6 @@ using System.IO;
 using System.Threading;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using Dalvonia.IconOverlayComm;
 using GenieLog;
 using System.Data;
 using System.Globalization;
@@ -334,7 +333,7 @@ namespace Dalvonia.Versioning
             ZlpFileInfo fi = new ZlpFileInfo(sFullItemPath);
             ulong hash = Platform.ComputeHashEx(sFullItemPath);
             
-            bool forced = Settings.Settings.GetInstance().GetForcedBlockLevelExts().Contains(fi.Extension);
+            bool forced = Settings.GetInstance().GetForcedBlockLevelExts().Contains(fi.Extension);
             if (DicSpecialRulesExetinsions.ContainsKey(fi.Extension) | forced)
             {
                 CoreStaticMembers.ologger.LogToFile("Extension is delayed: " + fi.Extension);
@@ -370,7 +369,7 @@ namespace Dalvonia.Versioning
                 }
                 else
                 {
-                    if (!Dalvonia.Settings.Settings.GetInstance().IsIntelli() && CoreStaticMembers.oIconOverlayhandler != null)
+                    if (!Dalvonia.Settings.GetInstance().IsIntelli() && CoreStaticMembers.oIconOverlayhandler != null)
                     {
                         try
                         {
@@ -394,7 +393,7 @@ namespace Dalvonia.Versioning
                 }
             }
             nCreatedFilesCount++;
-            if (!Dalvonia.Settings.Settings.GetInstance().IsIntelli() && CoreStaticMembers.oIconOverlayhandler != null 
+            if (!Dalvonia.Settings.GetInstance().IsIntelli() && CoreStaticMembers.oIconOverlayhandler != null 
                 && CoreStaticMembers.oShellNotifyHandler != null)
             {
                 CoreStaticMembers.oIconOverlayhandler.bSetIconStatus(fi.FullName, IconOverLyStatus.OLS_NOTBACKEDUP);
@@ -557,7 +556,7 @@ namespace Dalvonia.Versioning
             m_evtProcessingCompleted.Set();
         }
 
-        public int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfoEx> result)
+        public override int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfoEx> result)
         {
             result = new Dictionary<ulong, VersioningInfoEx>();
 
@@ -1329,10 +1328,10 @@ namespace Dalvonia.Versioning
                 BackupInterval interval;
                 if (!DicSpecialRulesExetinsions.TryGetValue(oFileInfo.Extension, out interval))
                 {
-                    if (Settings.Settings.GetInstance().GetForcedBlockLevelExts().Contains(oFileInfo.Extension))
+                    if (Settings.GetInstance().GetForcedBlockLevelExts().Contains(oFileInfo.Extension))
                     {
                         interval.enumIntervalDesc = IntervalDescription.Minutes;
-                        interval.nInterval = Settings.Settings.GetInstance()._Configurations.BlockLevelInterval; 
+                        interval.nInterval = Settings.GetInstance()._Configurations.BlockLevelInterval; 
                     }
                     else
                     {
@@ -1421,7 +1420,7 @@ namespace Dalvonia.Versioning
         {
             try
             {
-                int iOnlineProductCode = Convert.ToInt32(Settings.Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.MACHINE));
+                int iOnlineProductCode = Convert.ToInt32(Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.MACHINE));
                 if (iOnlineProductCode == 1)
                 {
                     // we do not need to clean up if the product is ONLINE

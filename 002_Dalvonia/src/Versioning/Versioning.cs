@@ -4,6 +4,7 @@ namespace Dalvonia.Versioning
     {
         Hours = 0,
         Minutes = 1,
+        Nextworkcopy = 2,
     }
     public struct BackupInterval
     {

@@ -402,7 +402,7 @@ namespace Dalvonia.Forms
         {
             // Calls Win32.SetForegroundWindow with this window's handle, then puts the caret in
             // the first box.
-            Win32.SetForegroundWindow(this.Handle);
+            GMessageBox.Win32.SetForegroundWindow(this.Handle);
             digit1.Focus();
         }
 

@@ -547,7 +547,7 @@ namespace Dalvonia.Forms
 		}
 		private void SimpleErrorMessage_Shown(object sender, EventArgs e)
 		{
-			Win32.SetForegroundWindow(this.Handle);
+			GMessageBox.Win32.SetForegroundWindow(this.Handle);
 			UpdateData();
 
 			Settings sets = Settings.GetInstance();

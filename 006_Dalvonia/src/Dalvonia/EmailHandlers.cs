@@ -16,7 +16,7 @@ namespace Dalvonia
                 if (!Directory.Exists(folder))
                     continue;
                 EmailPathInfo rule = new EmailPathInfo();
-                rule.FullPath = EmailPathInfo.AddBS(folder);
+                rule.FullPath = LanreNor.PathHelper.AddBS(folder);
                 rule.pathType = EmailPathInfo.PathType.TypeFolder;
                 rule.Mask = mask;
                 rules.Add(rule);

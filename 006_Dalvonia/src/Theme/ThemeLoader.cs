@@ -54,14 +54,16 @@ namespace Dalvonia.Theme
             foreach (ColorIds id in Enum.GetValues(typeof(ColorIds)))
             {
                 string name = id.ToString();
-                // Each ColorIds name must contain an underscore. Without one, IndexOf returns -1,
-                // Substring throws and the whole load fails.
+                // A name with no underscore before a letter (FooterFontColor, f47_188_255_0) is one
+                // node right under /colors.
                 int underscorePos = name.IndexOf('_');
+                if (underscorePos < 0 || !char.IsLetter(name, underscorePos + 1))
+                    underscorePos = name.Length;
                 string group = name.Substring(0,underscorePos);
-                string color = name.Substring(underscorePos + 1);
+                string color = name.Substring(Math.Min(underscorePos + 1, name.Length));
                 // Only the first underscore splits the name. For example, Header_Background maps
                 // to /colors/header/background, and Main_Text_Dark maps to /colors/main/text_dark.
-                string xPath = string.Format("/colors/{0}/{1}", group.ToLower(), color.ToLower());
+                string xPath = string.Format("/colors/{0}/{1}", group.ToLower(), color.ToLower()).TrimEnd('/');
                 _colors.Add(id, buildColor(doc.SelectSingleNode(xPath)));
             }
 

@@ -1630,7 +1630,7 @@ namespace Dalvonia
             private string AppendBS(String stPath)
             {
                 if (String.IsNullOrEmpty(stPath)) return stPath;
-                if (!stPath.EndsWith("\\")) stPath += "\\";
+                if (!stPath.EndsWith(Path.DirectorySeparatorChar.ToString())) stPath += Path.DirectorySeparatorChar;
                 return stPath;
             }
             public static List<string> GenerateExtensionsList(String stPattern)

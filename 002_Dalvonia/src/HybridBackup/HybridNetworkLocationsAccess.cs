@@ -1,0 +1,41 @@
+using System.IO;
+using Dalvonia.CommonTypes;
+using LanreNor;
+
+namespace Dalvonia.HybridBackup
+{
+    // Access to a hybrid folder on a password-protected network share. Shares are mounted by the
+    // system here, so connecting checks that the hybrid folder can be reached.
+    public class HybridNetworkLocationsAccess
+    {
+        public static readonly HybridNetworkLocationsAccess INSTANCE = new HybridNetworkLocationsAccess();
+
+        private bool _bConnected;
+
+        private HybridNetworkLocationsAccess()
+        {
+        }
+
+        public NetworkLocationsAccessErrorCodes ConnectToRemoteNetworkLocation()
+        {
+            string folder = Settings.GetInstance()._Configurations.HybridBackupFolder;
+            if (string.IsNullOrEmpty(folder))
+                return NetworkLocationsAccessErrorCodes.NotValidPath;
+            if (!Directory.Exists(folder))
+            {
+                CoreStaticMembers.ologger.LogError("Hybrid network location is not reachable: " + folder);
+                return SharedWin32.PathIsUNC(folder) ? NetworkLocationsAccessErrorCodes.AccessDenied : NetworkLocationsAccessErrorCodes.NotValidPath;
+            }
+            if (_bConnected)
+                return NetworkLocationsAccessErrorCodes.ConnectionAlreadyExist;
+            _bConnected = true;
+            return NetworkLocationsAccessErrorCodes.Success;
+        }
+
+        public NetworkLocationsAccessErrorCodes DisconnectFromRemoteNetworkLocation()
+        {
+            _bConnected = false;
+            return NetworkLocationsAccessErrorCodes.Success;
+        }
+    }
+}
