@@ -316,6 +316,7 @@ namespace Dalvonia
                         if (changed && !String.IsNullOrEmpty(tempDestination))
                         {
                             item.RestoreLocation = tempDestination;
+                            copyDestination = tempDestination;
                             fileID = Platform.ComputeHash(item.FilePath);
                             _restoreWorker.AddOrUpdateItemInRestoreList(fileID, item, true);
                         }
@@ -639,6 +640,7 @@ namespace Dalvonia
                         if (changed && !String.IsNullOrEmpty(tempDestination))
                         {
                             item.RestoreLocation = tempDestination;
+                            OriginalDestination = tempDestination;
                             UInt64 fileID = Platform.ComputeHash(item.FilePath);
                             _restoreWorker.AddOrUpdateItemInRestoreList(fileID, item, true);
                         }

@@ -2089,7 +2089,7 @@ namespace Dalvonia
                     // the destination of the block file, we need to force the source file use the blocks file's destination
                     if (!string.IsNullOrEmpty(d.BLockItem.FilePath))
                     {
-                        if (!string.IsNullOrEmpty(d.BLockItem.RestoreLocation))
+                        if (!string.IsNullOrEmpty(d.BLockItem.RestoreLocation) || VerifyRestoreRequirements.BuildRestoreDestiantion(ref d.BLockItem, Options))
                             d.BlockSourceItem.RestoreLocation = d.BLockItem.RestoreLocation;
                     }
                 }

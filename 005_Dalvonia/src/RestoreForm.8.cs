@@ -592,7 +592,7 @@ namespace Dalvonia
                 if (ckbResOptHybrid.Checked)
                 {
                     ro.sHybridLocation = UpdateHybridLocation(txtResOptHybridPath.Text);
-                    ro.sHybridLocation = ro.sHybridLocation.Replace('/', '\\');
+                    ro.sHybridLocation = ro.sHybridLocation.Replace('/', Path.DirectorySeparatorChar);
                 }
 
                 ro.sRestoreHybrid = ckbResOptHybrid.Checked;

@@ -264,8 +264,6 @@ namespace Dalvonia
             // 
             this.CheckStates.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("CheckStates.ImageStream")));
             this.CheckStates.TransparentColor = System.Drawing.Color.Transparent;
-            this.CheckStates.Images.SetKeyName(0, "Unchecked2.png");
-            this.CheckStates.Images.SetKeyName(1, "Checked2.png");
             // 
             // MachinesCBox
             // 

@@ -95,7 +95,7 @@ namespace Dalvonia
                 }
 
                 _DalvoniaPaths.DataFolderPath = _DalvoniaPaths.JobFolder + OSSepChar + "Data" + OSSepChar;
-                _DalvoniaPaths.RootDirectory = appPath;
+                _DalvoniaPaths.RootDirectory = PathHelper.AddBS(appPath);
 
                 _DalvoniaPaths.DataXMLPath = _DalvoniaPaths.JobFolder + "Data.xml";
                 _DalvoniaPaths.InvisibleClientDataSelectionPath = _DalvoniaPaths.JobFolder + "iDSPol.xml";

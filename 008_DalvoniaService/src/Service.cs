@@ -1,5 +1,6 @@
 using System.ServiceProcess;
 using Dalvonia;
+using Dalvonia.CommonTypes;
 
 namespace DalvoniaService
 {
@@ -21,6 +22,14 @@ namespace DalvoniaService
         protected override void OnStart(string[] args)
         {
             DalvoniaBackupManager.InitLogAndSettings("ServiceLog.txt", true);
+            // The account and machine the engine backs up for, from the activation's machine info, as
+            // ActivationManager.GetActivationState loads them for an activated machine.
+            Settings settings = Settings.GetInstance();
+            settings.LoadState();
+            MachineInfo machineInfo = new MachineInfo();
+            if (machineInfo.bloadMachineInfoFromDisk())
+                settings.LoadOnlineSettings(machineInfo.AccountEmail, machineInfo.AccountPassWord, machineInfo.MachineGUID,
+                    machineInfo.MachineName, machineInfo.SystemAccount, machineInfo.EncryptionPassWord, "");
             backupManager = new DalvoniaBackupManager();
             backupManager.vStartBackup();
         }

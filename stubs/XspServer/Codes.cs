@@ -85,10 +85,10 @@ namespace XspServer
     static class PathKey
     {
         // The server's form of a client path: separators '/', no ':' (C:\Data\a.txt -> C/Data/a.txt),
-        // the form ListFilesForView and ListFilesForDownload send.
+        // no leading '/' (/home/a.txt -> home/a.txt), the form ListFilesForView and ListFilesForDownload send.
         public static string Norm(string path)
         {
-            return (path ?? "").Replace('\\', '/').Replace(":", "");
+            return (path ?? "").Replace('\\', '/').Replace(":", "").TrimStart('/');
         }
 
         // The restore lists name paths by the client's hash of Norm(path): 64-bit MurmurHash
@@ -96,7 +96,8 @@ namespace XspServer
         // (007 HashGenerator / ManagedCPPDLL.MurWrapper).
         public static bool Matches(string normPath, ulong hash)
         {
-            return Murmur(normPath) == hash || Murmur(normPath.ToLowerInvariant()) == hash;
+            // The engine names a deleted file by the hash of its full path (/home/a.txt on Linux).
+            return Murmur(normPath) == hash || Murmur(normPath.ToLowerInvariant()) == hash || Murmur("/" + normPath) == hash;
         }
 
         public static ulong Murmur(string s)

@@ -34,6 +34,8 @@ namespace XspServer
                 return nodes.Count > 0 ? nodes[0].InnerText.Trim() : null;
             };
 
+            if (field("AccountToken") != null)
+                return new Reply(Codes.AccessDenied, "Account and deployment tokens are not accepted");
             switch (r.Action)
             {
                 case "SignupAndActivateByToken":
@@ -80,6 +82,7 @@ namespace XspServer
                         sql.SetAttribute("ParentGUID", machine.GetAttribute("GUID"));
                         sql.SetAttribute("WinVersion", field("WinVersion") ?? "");
                         sql.SetAttribute("BuildNumber", field("BuildNumber") ?? "");
+                        sql.SetAttribute("MachineType", "5");   // MachineInfo.MachineType.SQL
                         return new Reply(Codes.Success).With("MachineGUID", sql.GetAttribute("GUID"));
                     }
                 case "ArchiveMachine":
@@ -107,6 +110,8 @@ namespace XspServer
                 case "ResetHashDeletedFlag":
                     return SetFlags(machine, 0, 128);           // MachineInfo.FlagsNumbers.IsHasDeleted
                 case "SetMachineEncryption":
+                    // The key's hash (Settings.GetSHA) is what the restore window checks a typed key against.
+                    machine.SetAttribute("EncPass", Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(field("EncryptionPassword") ?? ""))));
                     return SetFlags(machine, 2, 0);             // MachineInfo.FlagsNumbers.IsCustomEncryption
                 case "RegisterStorageDevice":
                     AddDevices(account, machine, doc);
@@ -195,6 +200,15 @@ namespace XspServer
                     }
                 case "ListCompletedCold":
                     return ListCompletedCold(account, machine, field);
+                case "ListFileVersions":
+                    {
+                        string path = PathKey.Norm(field("Path"));
+                        bool cold = string.Equals(field("IsForColdStorage"), "True", StringComparison.OrdinalIgnoreCase);
+                        return new Reply(Codes.Success).Text("<Versions>" + string.Concat(Files.All(machine).Where(f => f.GetAttribute("Path") == path && f.GetAttribute("Thumb") == "" && ((Files.Flags(f) & Files.ColdStorage) != 0) == cold)
+                            .Select(f => "<Version V=\"" + f.GetAttribute("V") + "\" Size=\"" + f.GetAttribute("O_Size") + "\" M_Date=\"" + f.GetAttribute("M_Date") + "\" B_Date=\"" + f.GetAttribute("B_Date") + "\" />")) + "</Versions>");
+                    }
+                case "ReportJobStatus":
+                    return Record(account, machine, "JobStatus", "ReportType", field("ReportType"), "ReportDate", field("ReportDate"), "JobRunCount", field("JobRunCount"), "JobRunSize", field("JobRunSize"));
                 case "AbortJob":
                     {
                         XmlElement job = Job(machine, field("JobID"));
@@ -258,6 +272,9 @@ namespace XspServer
             {
                 xml.Append("<Machine GUID=\"" + Escape(m.GetAttribute("GUID")) + "\" Status=\"" + m.GetAttribute("Status") + "\" ComputerName=\"" + Escape(m.GetAttribute("ComputerName"))
                     + "\" UsedSpace=\"" + account.UsedSpace(m, false) + "\" ColdUsedSpace=\"" + account.UsedSpace(m, true) + "\" LastActivityDate=\"" + m.GetAttribute("LastActivityDate") + "\"");
+                foreach (string name in new[] { "Flags", "MachineType", "EncPass" })
+                    if (m.HasAttribute(name))
+                        xml.Append(" " + name + "=\"" + Escape(m.GetAttribute(name)) + "\"");
                 if (m.GetAttribute("DataBlob").Length > 0)
                     xml.Append(" DataURL=\"" + Escape(Program.Prefix + "blob/" + Path.GetFileName(account.Folder) + "/" + m.GetAttribute("DataBlob")) + "\" MachineKey=\"" + Escape(m.GetAttribute("MachineKey")) + "\"");
                 xml.Append(" />");
@@ -349,8 +366,16 @@ namespace XspServer
         {
             string folder = PathKey.Norm(field("Path")).TrimEnd('/');
             bool cold = string.Equals(field("IsForColdStorage"), "True", StringComparison.OrdinalIgnoreCase);
+            // The cold files are listed under the root folder "Cold Storage" (or "Storage") that the hot root shows.
+            if (cold)
+                folder = System.Text.RegularExpressions.Regex.Replace(folder, "^(Cold Storage|Storage)(/|$)", "");
             var entries = new SortedDictionary<string, XmlElement>(StringComparer.Ordinal);
             var folders = new Dictionary<string, ulong>();
+            if (!cold && folder.Length == 0 && Visible(machine, true).Any())
+            {
+                entries["Cold Storage"] = null;
+                folders["Cold Storage"] = Files.Folder | Files.ColdStorage;
+            }
             IEnumerable<XmlElement> records = Visible(machine, cold).Concat(machine.SelectNodes("Folder").Cast<XmlElement>());
             foreach (XmlElement f in records)
             {
@@ -402,6 +427,9 @@ namespace XspServer
             if (r.Action.EndsWith("Range"))
                 versions = versions.Where(f => (from == 0 || Files.Long(f, dateField) >= from) && (to == 0 || Files.Long(f, dateField) <= to)).ToList();
             List<XmlElement> newest = versions.GroupBy(f => f.GetAttribute("Path")).Select(g => g.OrderBy(f => Files.Long(f, "V")).Last()).ToList();
+            // A block-level delta (flag 64 without 1024) comes with the newest block source of its path, the base it patches.
+            newest.AddRange(newest.Where(f => (Files.Flags(f) & 1088) == 64).Select(f => versions.Where(v => v.GetAttribute("Path") == f.GetAttribute("Path") && (Files.Flags(v) & 1024) != 0)
+                .OrderBy(v => Files.Long(v, "V")).LastOrDefault()).Where(v => v != null).ToList());
             List<string> folderPaths = newest.SelectMany(f => Parents(f.GetAttribute("Path"))).Distinct().ToList();
 
             var direct = new List<XmlElement>();
@@ -420,7 +448,7 @@ namespace XspServer
                 if (path != null)
                 {
                     XmlElement pick = version > 0 ? versions.FirstOrDefault(f => f.GetAttribute("Path") == path && Files.Long(f, "V") == version) : null;
-                    direct.Add(pick ?? newest.First(f => f.GetAttribute("Path") == path));
+                    direct.AddRange(pick != null ? new List<XmlElement> { pick } : newest.Where(f => f.GetAttribute("Path") == path).ToList());
                     continue;
                 }
                 string dir = folder ? folderPaths.FirstOrDefault(p => PathKey.Matches(p, hash)) : null;

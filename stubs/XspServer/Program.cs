@@ -4,7 +4,7 @@
 // the errorCode/errorMessage headers plus an XML or binary body. The files' download URLs are plain GETs
 // of blob/<account>/<blob>.
 //
-//   mono XspServer.exe [prefix] [data folder]      (defaults: http://127.0.0.1:8085/  ./XspData)
+//   mono XspServer.exe [prefix] [data folder]      (defaults: https://127.0.0.1:8085/  ./XspData)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -78,7 +78,7 @@ namespace XspServer
 
         static int Main(string[] args)
         {
-            Prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8085/";
+            Prefix = args.Length > 0 ? args[0] : "https://127.0.0.1:8085/";
             if (!Prefix.EndsWith("/"))
                 Prefix += "/";
             Store = new Store(args.Length > 1 ? args[1] : "XspData");
@@ -142,7 +142,9 @@ namespace XspServer
                 response.Headers.Add(header.Key, header.Value);
             response.ContentType = "text/xml; charset=utf-8";
             response.ContentLength64 = reply.Body.Length;
-            response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            // In pieces: Mono's HttpListener stalls on one large write over TLS.
+            for (int sent = 0; sent < reply.Body.Length; sent += 65536)
+                response.OutputStream.Write(reply.Body, sent, Math.Min(65536, reply.Body.Length - sent));
             response.Close();
         }
 

@@ -300,8 +300,12 @@ namespace XspServer
             foreach (XmlElement request in doc.GetElementsByTagName("File"))
             {
                 string path = PathKey.Norm(r.Action == "Rename" ? request.GetAttribute("Path") : request.InnerText);
+                // The purge names a file by the client's hash of its path (Delete.cs: DeletedFile.sPathHash; a rooted
+                // Linux path is hashed with its leading '/').
+                ulong hash = 0;
+                bool byHash = r.Action == "Delete" && ulong.TryParse(request.InnerText, out hash);
                 List<XmlElement> hit = machine.SelectNodes("File|Folder").Cast<XmlElement>()
-                    .Where(f => f.GetAttribute("Path") == path || Files.Under(f.GetAttribute("Path"), path)).ToList();
+                    .Where(f => f.GetAttribute("Path") == path || Files.Under(f.GetAttribute("Path"), path) || byHash && (PathKey.Matches(f.GetAttribute("Path"), hash) || PathKey.Matches("/" + f.GetAttribute("Path"), hash))).ToList();
                 if (r.Action == "Delete")
                 {
                     foreach (XmlElement f in hit)
@@ -384,7 +388,9 @@ namespace XspServer
             long length = Math.Max(0, end - start + 1);
             response.ContentType = "application/octet-stream";
             response.ContentLength64 = length;
-            response.OutputStream.Write(body, (int)start, (int)length);
+            // In pieces: Mono's HttpListener stalls on one large write over TLS.
+            for (long sent = 0; sent < length; sent += 65536)
+                response.OutputStream.Write(body, (int)(start + sent), (int)Math.Min(65536, length - sent));
             response.Close();
         }
     }

@@ -490,7 +490,8 @@ namespace Dalvonia.BackupManager
 
                     bool bAborted;
                     string sFileIDFromServer = (sArrFilesIDzFromServer != null && i < sArrFilesIDzFromServer.Length) ? sArrFilesIDzFromServer[i] : null;
-                    _ICompressorBackupPlugin.vProcessFile(new ZlpFileInfo(sFilePath), Platform.ComputeHashEx(sFilePath).ToString(), true, out bAborted, _ColdStorageVal, _ocrValidator, false, sFileIDFromServer);
+                    CompressorFileInfo oFileInfo = new CompressorFileInfo() { SourceFileInfo = new ZlpFileInfo(sFilePath), sOriginalFilePath = sFilePath };
+                    _ICompressorBackupPlugin.vProcessFile(oFileInfo, Platform.ComputeHashEx(sFilePath).ToString(), true, out bAborted, _ColdStorageVal, _ocrValidator, false, sFileIDFromServer);
                     if (!bAborted)
                         Interlocked.Increment(ref nBackupCacheFilesCount);
                 }

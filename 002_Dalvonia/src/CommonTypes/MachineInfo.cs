@@ -203,7 +203,23 @@ namespace Dalvonia.CommonTypes
             DropBox = 8,
             Box = 9,
             Facebook = 10,
-            GCloud = 11
+            GCloud = 11,
+            Unchecked = 12,
+            ColdStorageOnly = ColdVault,
+            Retired = Archive
+        }
+
+        // The cold-storage job states that make up a cold vault's status (ColdVault = Failed | Paused | Resumed).
+        public enum CSMachineStates
+        {
+            Failed = 1,
+            Paused = 2,
+            Resumed = 4
+        }
+
+        public static class MachineFlag
+        {
+            public const FlagsNumbers IS_NETWORK_SHARE = (FlagsNumbers)262144;
         }
         public enum ComputerType
         {

@@ -23,6 +23,11 @@ namespace DalvoniaWatcher
         private readonly HashSet<string> _knownDrives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private DataXmlSelection _selection;
         private readonly object _lock = new object();
+        // Mono's FileSystemWatcher reports a rename as the new name created and the old one deleted: the
+        // size and time of each watched file are kept, so that a file created with those of a known file
+        // that is gone is raised as that file renamed, and the old name's deletion is then left out.
+        private readonly Dictionary<string, KeyValuePair<long, DateTime>> _files = new Dictionary<string, KeyValuePair<long, DateTime>>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _renamedFrom = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public void vStartWatcher(string sDataXmlPath, string sAutoExcludeXmlPath, bool bForceAddDrives)
         {
@@ -45,13 +50,15 @@ namespace DalvoniaWatcher
                 {
                     try
                     {
+                        foreach (string file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                            Remember(file);
                         FileSystemWatcher watcher = new FileSystemWatcher(root);
                         watcher.IncludeSubdirectories = true;
                         watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size;
                         watcher.Created += OnCreated;
                         watcher.Changed += OnChanged;
                         watcher.Deleted += OnDeleted;
-                        watcher.Renamed += OnRenamed;
+                        watcher.Renamed += (o, e) => OnRenamed(o, e.OldFullPath, e.FullPath);
                         watcher.EnableRaisingEvents = true;
                         _watchers.Add(watcher);
                     }
@@ -74,6 +81,7 @@ namespace DalvoniaWatcher
                 }
                 _watchers.Clear();
                 _roots.Clear();
+                _files.Clear();
             }
         }
 
@@ -181,6 +189,13 @@ namespace DalvoniaWatcher
                 }
                 else if (IsSelected(e.FullPath, false))
                 {
+                    string sOldPath = RenamedFrom(e.FullPath);
+                    if (sOldPath != null)
+                    {
+                        OnRenamed(sender, sOldPath, e.FullPath);
+                        return;
+                    }
+                    Remember(e.FullPath);
                     RaiseFileChanged(new FileChangeEvent(new ZlpFileInfo(e.FullPath), EventChangeType.ChangeNewfile));
                 }
             }
@@ -194,7 +209,10 @@ namespace DalvoniaWatcher
             try
             {
                 if (File.Exists(e.FullPath) && IsSelected(e.FullPath, false))
+                {
+                    Remember(e.FullPath);
                     RaiseFileChanged(new FileChangeEvent(new ZlpFileInfo(e.FullPath), EventChangeType.ChangeModifed));
+                }
             }
             catch (Exception)
             {
@@ -205,6 +223,16 @@ namespace DalvoniaWatcher
         {
             try
             {
+                // Mono raises the two events of a rename on two threads: a known file's deletion waits a
+                // moment for the creation that makes it a rename.
+                for (int i = 0; i < 10 && _files.ContainsKey(e.FullPath) && !_renamedFrom.Contains(e.FullPath); i++)
+                    System.Threading.Thread.Sleep(100);
+                lock (_lock)
+                {
+                    _files.Remove(e.FullPath);
+                    if (_renamedFrom.Remove(e.FullPath))
+                        return;
+                }
                 if (IsSelected(e.FullPath, true))
                     RaiseFileDeleted(new DeleteChangeEvent(new ZlpDirectoryInfo(e.FullPath), new ZlpDirectoryInfo(((FileSystemWatcher)sender).Path)));
             }
@@ -213,36 +241,63 @@ namespace DalvoniaWatcher
             }
         }
 
-        private void OnRenamed(object sender, RenamedEventArgs e)
+        private void Remember(string sPath)
+        {
+            FileInfo file = new FileInfo(sPath);
+            lock (_lock)
+                _files[sPath] = new KeyValuePair<long, DateTime>(file.Length, file.LastWriteTimeUtc);
+        }
+
+        // The known file, now gone, that has the size and time of a file just created; null when none.
+        private string RenamedFrom(string sPath)
+        {
+            FileInfo file = new FileInfo(sPath);
+            lock (_lock)
+            {
+                foreach (KeyValuePair<string, KeyValuePair<long, DateTime>> known in _files)
+                {
+                    if (known.Value.Key == file.Length && known.Value.Value == file.LastWriteTimeUtc && !File.Exists(known.Key))
+                    {
+                        _files.Remove(known.Key);
+                        _files[sPath] = known.Value;
+                        _renamedFrom.Add(known.Key);
+                        return known.Key;
+                    }
+                }
+            }
+            return null;
+        }
+
+        private void OnRenamed(object sender, string sOldPath, string sNewPath)
         {
             try
             {
-                bool bFolder = Directory.Exists(e.FullPath);
-                bool bOldSelected = IsSelected(e.OldFullPath, bFolder);
-                bool bNewSelected = IsSelected(e.FullPath, bFolder);
+                bool bFolder = Directory.Exists(sNewPath);
+                bool bOldSelected = IsSelected(sOldPath, bFolder);
+                bool bNewSelected = IsSelected(sNewPath, bFolder);
                 if (!bOldSelected && !bNewSelected)
                     return;
                 if (!bNewSelected)
                 {
                     // renamed out of the selection: gone from the backup's point of view
-                    RaiseFileDeleted(new DeleteChangeEvent(new ZlpDirectoryInfo(e.OldFullPath), new ZlpDirectoryInfo(((FileSystemWatcher)sender).Path)));
+                    RaiseFileDeleted(new DeleteChangeEvent(new ZlpDirectoryInfo(sOldPath), new ZlpDirectoryInfo(((FileSystemWatcher)sender).Path)));
                     return;
                 }
                 if (bFolder)
                 {
-                    FolderChangeEvent folderEvent = new FolderChangeEvent(new ZlpDirectoryInfo(e.OldFullPath), new ZlpDirectoryInfo(e.FullPath));
-                    folderEvent.SelectionRootChanged = IsSelectionRoot(e.OldFullPath);
+                    FolderChangeEvent folderEvent = new FolderChangeEvent(new ZlpDirectoryInfo(sOldPath), new ZlpDirectoryInfo(sNewPath));
+                    folderEvent.SelectionRootChanged = IsSelectionRoot(sOldPath);
                     RaiseFolderChanged(folderEvent);
                 }
                 else if (!bOldSelected)
                 {
                     // renamed into the selection: a new file for the backup
-                    RaiseFileChanged(new FileChangeEvent(new ZlpFileInfo(e.FullPath), EventChangeType.ChangeNewfile));
+                    RaiseFileChanged(new FileChangeEvent(new ZlpFileInfo(sNewPath), EventChangeType.ChangeNewfile));
                 }
                 else
                 {
-                    FileChangeEvent fileEvent = new FileChangeEvent(new ZlpFileInfo(e.OldFullPath), new ZlpFileInfo(e.FullPath));
-                    fileEvent.SelectionRootChanged = IsSelectionRoot(e.OldFullPath);
+                    FileChangeEvent fileEvent = new FileChangeEvent(new ZlpFileInfo(sOldPath), new ZlpFileInfo(sNewPath));
+                    fileEvent.SelectionRootChanged = IsSelectionRoot(sOldPath);
                     RaiseFileChanged(fileEvent);
                 }
             }

@@ -28,6 +28,7 @@ namespace Dalvonia.HybridBackup
     public enum NetworkLocationsAccessErrorCodes
     {
         Success = 0,
+        NOERROR = Success,
         NotValidPath = 1,
         ConnectionAlreadyExist = 2,
         NotValidUsernameOrPassword = 3,

@@ -16,9 +16,15 @@ namespace Dalvonia.HybridBackup
         {
         }
 
+        // The hybrid folder of the settings, with its password-protection credentials.
         public NetworkLocationsAccessErrorCodes ConnectToRemoteNetworkLocation()
         {
-            string folder = Settings.GetInstance()._Configurations.HybridBackupFolder;
+            Configurations config = Settings.GetInstance()._Configurations;
+            return ConnectToRemoteNetworkLocation(config.HybridBackupFolder, config.HybridPasswordProtectionPassword, config.HybridPasswordProtectionUserName, true);
+        }
+
+        public NetworkLocationsAccessErrorCodes ConnectToRemoteNetworkLocation(string folder, string password, string user, bool persistent)
+        {
             if (string.IsNullOrEmpty(folder))
                 return NetworkLocationsAccessErrorCodes.NotValidPath;
             if (!Directory.Exists(folder))
@@ -33,6 +39,11 @@ namespace Dalvonia.HybridBackup
         }
 
         public NetworkLocationsAccessErrorCodes DisconnectFromRemoteNetworkLocation()
+        {
+            return DisconnectFromRemoteNetworkLocation(Settings.GetInstance()._Configurations.HybridBackupFolder);
+        }
+
+        public NetworkLocationsAccessErrorCodes DisconnectFromRemoteNetworkLocation(string folder)
         {
             _bConnected = false;
             return NetworkLocationsAccessErrorCodes.Success;

@@ -47,7 +47,7 @@ namespace LanreNor
         AccountQuotaExceeded = 21,
         AccountSuspended = 22,
         AccountUserIdNotAvailable = 23,
-        AuthFailed = 24,
+        AuthFailed = ACTIVATION_ERR_WRONG_USER_OR_PASS,
         AuthenticationError = 25,
         BACKUP_NETWORK_FAILED_SSID = 26,
         BKP_ERR_FileFailed = 27,

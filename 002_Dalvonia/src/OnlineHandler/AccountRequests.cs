@@ -128,7 +128,7 @@ namespace Dalvonia.OnlineHandler
     // The custom encryption password of this machine (AccountManager.SendEncryptionPassword).
     public class SendEncryptionPassword : AccountRequestHandler
     {
-        protected override string sActionName { get { return "SendEncryptionPassword"; } }
+        protected override string sActionName { get { return "SetMachineEncryption"; } }
 
         protected override void vAppendFields(StringBuilder sbClientXml, MachineInfo oMachineInfo)
         {

@@ -251,6 +251,8 @@ namespace Dalvonia.OnlineHandler
                 }
             }
             while (indexOfFirstBS == 0);
+            if (Path.DirectorySeparatorChar == '/')
+                return Path.DirectorySeparatorChar + copyPath;
 
             string localPath = String.Empty;
 

@@ -819,12 +819,14 @@ namespace Dalvonia.SQLBackupManager
             {
                 result.ResultMessage = "SQL Server isn't installed";
                 result.IsSucceeded = false;
+                return result;
             }
             if (!this.BuildConnectionString(server))
             {
                 CoreStaticMembers.ologger.LogError("Failed creating connection string");
                 result.ResultMessage = "Failed creating connection string";
                 result.IsSucceeded = false;
+                return result;
             }
             CoreStaticMembers.ologger.LogToFile("Connection string: " + MaskPassword(this.connectionString));
             SqlConnection openConnection = new SqlConnection(this.connectionString);

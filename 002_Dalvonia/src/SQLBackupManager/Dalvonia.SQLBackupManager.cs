@@ -745,7 +745,7 @@ namespace Dalvonia.SQLBackupManager
                                                             }
                                                         }
                                                         if (!bComplBakExist)
-                                                            break;
+                                                            continue;
 
                                                     }
                                                     else
@@ -1302,7 +1302,7 @@ namespace Dalvonia.SQLBackupManager
             try
             {
                 //ADD BKP AUDIT -- START
-                string displayPath = String.Format("{0}/{1}", BkpSchdObj.ServerDBs.First().Key, DB);
+                string displayPath = String.Format("{0}/{1}", serverName, DB);
 
                 AddJobtoAuditQ(new SQLAudit
                 {
@@ -1332,7 +1332,7 @@ namespace Dalvonia.SQLBackupManager
             finally
             {
                 //ADD BKP AUDIT -- START
-                string displayPath = String.Format("{0}/{1}", BkpSchdObj.ServerDBs.First().Key, DB);
+                string displayPath = String.Format("{0}/{1}", serverName, DB);
                 AddJobtoAuditQ(new SQLAudit
                 {
                     DBName = displayPath.Replace('|', '/').Replace('\\', '/'),

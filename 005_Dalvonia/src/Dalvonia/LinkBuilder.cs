@@ -1,7 +1,7 @@
 /*
  * Opens the product's web pages that the window links to (forgot password, contact support,
  * upgrade, troubleshooting ...). A page is named by its link id and served by the account's
- * online service; an explicit address is opened as it is.
+ * online service; an explicit address is opened as it is (by the desktop's opener, xdg-open, on Linux).
  */
 using System;
 using System.Diagnostics;
@@ -35,7 +35,11 @@ namespace Dalvonia
                 return;
             try
             {
-                Process.Start(url);
+                // Mono's shell execute opens no address on Linux: the desktop's opener does.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+                else
+                    Process.Start(url);
             }
             catch (Exception ex)
             {

@@ -24,6 +24,7 @@ namespace QuavaNix
         {
             _form = form;
             _interactive = interactive;
+            _closing = false;
         }
 
         /// <summary>
