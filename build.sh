@@ -7,5 +7,7 @@ dotnet build Dalvonia.sln -nologo -v q
 if [ "$1" = "test" ]; then
     runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
     export MONO_IOMAP=all
-    mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
+    display=""
+    [ -z "${DISPLAY:-}" ] && display="xvfb-run -a"
+    $display mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
 fi

@@ -3932,7 +3932,9 @@ namespace Dalvonia
 
             try
             {
-                return _applicationKey.GetValue(KeyName.ToUpper()).ToString();
+                // Value names are not case-sensitive in the Windows registry, they are in Mono's: the name is
+                // read as it is written.
+                return _applicationKey.GetValue(KeyName).ToString();
             }
             catch (Exception)
             {

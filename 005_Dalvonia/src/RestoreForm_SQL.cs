@@ -204,7 +204,9 @@ namespace Dalvonia
                     bAuthDone = true;
                 }
 
+                Console.WriteLine("DBG1 " + bAuthDone);
                 DBBackup.FillServersList(AuthObj, dbInfo[0] + "\\" + dbInfo[1]);
+                Console.WriteLine("DBG2 " + DicRestoreCriteria.Count + " " + txtBoxBackupFile.Enabled + " " + txtBoxStandbyFile.Enabled + " [" + cmbLocalDrivesRestore.Text + "]");
 
                  //We can continue oly if the connection to server is made
                 SetSQLOptionsBrowserWorkingState();
@@ -239,6 +241,7 @@ namespace Dalvonia
                 if (bConnectionOK)
                 {    
                      // Apply restore options 
+                    Console.WriteLine("DBG3");
                     string fileNameExt = "";
 
                     // backup file
@@ -299,6 +302,7 @@ namespace Dalvonia
                 }
                      
 
+                Console.WriteLine("DBG4");
                 this._restoreWorker.eventWorkerDBRestoreComplete += new RestoreWorkers.WorkerDBRestoreCompleteDelegate(this.DBRestoreComplete);
                 this._restoreWorker.eventWorkerDBRestoreProgress += new RestoreWorkers.WorkerDBRestoreProgressDelegate(this.DBRestorationProgress);
                 this._restoreWorker.eventWorkerDBRestoreError += new RestoreWorkers.WorkerDBRestoreErrorDelegate(this.DBRestoreError);

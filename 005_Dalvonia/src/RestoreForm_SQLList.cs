@@ -188,8 +188,10 @@ namespace Dalvonia
         {
             if (e.RowIndex < 0 || e.ColumnIndex != SQLColSelect)
                 return;
+            // The grid's empty row for a new entry (Mono shows it on a read-only grid too) is no database.
             foreach (DataGridViewRow row in dgvDatabases.Rows)
-                row.Cells[SQLColSelect].Value = row.Index == e.RowIndex && !(bool)row.Cells[SQLColSelect].Value;
+                if (!row.IsNewRow)
+                    row.Cells[SQLColSelect].Value = row.Index == e.RowIndex && !Equals(row.Cells[SQLColSelect].Value, true);
             dgvDatabases.CurrentCell = dgvDatabases.Rows[e.RowIndex].Cells[SQLColDatabaseName];
         }
 
@@ -318,7 +320,7 @@ namespace Dalvonia
             DataGridViewRow selected = null;
             foreach (DataGridViewRow row in dgvDatabases.Rows)
             {
-                if ((bool)row.Cells[SQLColSelect].Value)
+                if (Equals(row.Cells[SQLColSelect].Value, true))
                     selected = row;
             }
             if (selected == null)

@@ -96,8 +96,7 @@ namespace XspServer
         // (007 HashGenerator / ManagedCPPDLL.MurWrapper).
         public static bool Matches(string normPath, ulong hash)
         {
-            // The engine names a deleted file by the hash of its full path (/home/a.txt on Linux).
-            return Murmur(normPath) == hash || Murmur(normPath.ToLowerInvariant()) == hash || Murmur("/" + normPath) == hash;
+            return Murmur(normPath) == hash || Murmur(normPath.ToLowerInvariant()) == hash;
         }
 
         public static ulong Murmur(string s)

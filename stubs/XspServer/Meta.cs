@@ -126,6 +126,15 @@ namespace XspServer
                 case "FinishListingFiles":
                     machine.SetAttribute("ListingFinished", now);
                     return new Reply(Codes.Success);
+                // The items the machine is asked to take out of its backup: its <Marked Path="" Type="0 file|1 folder"/>
+                // elements (put in account.xml by whoever marks them), paged; the confirmation drops them.
+                case "ListMarkedFiles":
+                    return Page(machine.SelectNodes("Marked").Cast<XmlElement>().ToList(), field,
+                        m => "<File Path=\"" + Escape(m.GetAttribute("Path")) + "\" Type=\"" + Escape(m.GetAttribute("Type")) + "\" />");
+                case "ConfirmMarkedFiles":
+                    foreach (XmlElement marked in machine.SelectNodes("Marked").Cast<XmlElement>().ToList())
+                        machine.RemoveChild(marked);
+                    return new Reply(Codes.Success);
                 case "ChangeEmail":
                     {
                         string newEmail = r.Header("NewEmail") ?? field("NewEmail");

@@ -531,7 +531,8 @@ namespace Dalvonia.BackupManager
 
                         #region VSS Stop
 
-                        this.oDeDupTempLimitSemaphore.Close();
+                        // The semaphore is left open: a handler still finishing a file releases it, and
+                        // under Mono a release of a closed semaphore aborts the process.
 
                         ologger.LogToFile("BackupManager :::  Stop.... BEGIN Abort XDelta Objects ", LogActionStatus.MESSAGE, LogActionType.FILE_IN_OUT_PUT);
 

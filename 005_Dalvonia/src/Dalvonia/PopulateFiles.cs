@@ -124,7 +124,9 @@ namespace Dalvonia
             {
                 if (_continueCS)
                 {
-                    // The list of a resumed Cold Storage restore is in the job's database.
+                    // The list of a resumed Cold Storage restore is in the job's database (the worker reports the
+                    // rows read through DBFileInfoProgressCbk).
+                    _worker.DBFileInfoProgressCbk = delegate(long count) { };
                     if (!(_worker.ReadFileInfoFromDB() && _worker.ReadDeltaItemsFromDB() && _worker.ReadChunksItemsFromDB() &&
                           _worker.ReadFinishedItemsFromDB() && _worker.ReadLastReadyItems()))
                     {
