@@ -9,5 +9,12 @@ if [ "$1" = "test" ]; then
     export MONO_IOMAP=all
     display=""
     [ -z "${DISPLAY:-}" ] && display="xvfb-run -a"
-    $display mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
+    # Each test class runs in a process of its own, as each program does: the settings, the engine and the
+    # window keep static state.
+    status=0
+    rm -f tests/bin/results*.xml
+    for c in $(grep -ho "public class [A-Za-z]*Tests\b" tests/*.cs | cut -d" " -f3); do
+        $display mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml "tests/bin/results-$c.xml" -class "Dalvonia.Tests.$c" || status=1
+    done
+    exit $status
 fi

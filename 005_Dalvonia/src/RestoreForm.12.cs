@@ -315,6 +315,7 @@ namespace Dalvonia
 
             lock (_feederLock)
             {
+                if (_bFormClosing) return;
                 SendColdStorageListCheckRequest();
             }
         }

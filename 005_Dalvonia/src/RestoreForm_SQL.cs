@@ -204,9 +204,7 @@ namespace Dalvonia
                     bAuthDone = true;
                 }
 
-                Console.WriteLine("DBG1 " + bAuthDone);
                 DBBackup.FillServersList(AuthObj, dbInfo[0] + "\\" + dbInfo[1]);
-                Console.WriteLine("DBG2 " + DicRestoreCriteria.Count + " " + txtBoxBackupFile.Enabled + " " + txtBoxStandbyFile.Enabled + " [" + cmbLocalDrivesRestore.Text + "]");
 
                  //We can continue oly if the connection to server is made
                 SetSQLOptionsBrowserWorkingState();
@@ -241,7 +239,6 @@ namespace Dalvonia
                 if (bConnectionOK)
                 {    
                      // Apply restore options 
-                    Console.WriteLine("DBG3");
                     string fileNameExt = "";
 
                     // backup file
@@ -302,7 +299,6 @@ namespace Dalvonia
                 }
                      
 
-                Console.WriteLine("DBG4");
                 this._restoreWorker.eventWorkerDBRestoreComplete += new RestoreWorkers.WorkerDBRestoreCompleteDelegate(this.DBRestoreComplete);
                 this._restoreWorker.eventWorkerDBRestoreProgress += new RestoreWorkers.WorkerDBRestoreProgressDelegate(this.DBRestorationProgress);
                 this._restoreWorker.eventWorkerDBRestoreError += new RestoreWorkers.WorkerDBRestoreErrorDelegate(this.DBRestoreError);

@@ -533,6 +533,7 @@ namespace Dalvonia.BackupManager
                     oPurgeOnlineHandler = new Delete(lstDeletedFiles);
                     oPurgeOnlineHandler.OnlineHandlerActionCompleteEvent += new OnlineHandlerBase.OnlineHandlerActionComplete(oPurgeOnlineHandler_OnlineHandlerActionCompleteEvent);
                     oPurgeOnlineHandler.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(oPurgeOnlineHandler_OnlineHandlerErrorEvent);
+                    oPurgeOnlineHandler.OnlineHandleDeleteFilesCompleteEvent += new OnlineHandlerBase.OnlineHandleDeleteFilesCompleteDelegate(oPurgeOnlineHandler_OnlineHandleDeleteFilesCompleteEvent);
                     oPurgeOnlineHandler.vSendOnlineHandlerRequest(new MachineInfo());
                     bShouldStartOMForPurge = true;//---purge finished and we can make a new instance of purge object
                 }

@@ -197,7 +197,7 @@ namespace LanreNor
         NETWORK_ERROR = 170,
         NO_ERROR = Success,
         NetWorkError = 172,
-        NetworkError = 173,
+        NetworkError = GENERAL_CONNECTION_ERROR,
         None = Success,
         ObjectInexistant = 175,
         OutOfTempDiskSpace = 176,

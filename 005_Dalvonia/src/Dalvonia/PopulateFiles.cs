@@ -233,7 +233,8 @@ namespace Dalvonia
         }
 
         // Each listed backup file is recorded under its restore-list id, for the database restore
-        // that runs once all of them are downloaded.
+        // that runs once all of them are downloaded; it is copied into the download location under
+        // its id (two logs of a database share a name) and restored from there.
         private void RecordSQLFiles()
         {
             ListDBForDownload._ListSQLBackupFiles = new Dictionary<ulong, RestoreWorkers.RestoreSQLItemInfo>();
@@ -248,6 +249,9 @@ namespace Dalvonia
                     RestoreFileInfoItem file = _worker.GetItemInRestoreListByID(key);
                     if (file != null && string.Compare(file.FilePath.Replace('\\', '/').TrimStart('/'), item.Path.Replace('\\', '/').TrimStart('/'), true) == 0)
                     {
+                        file.RestoreLocation = ZetaLongPaths.ZlpPathHelper.Combine(_worker.SQLOptions.DownloadLocation, key + "_" + ZetaLongPaths.ZlpPathHelper.GetFileNameFromFilePath(file.FilePath));
+                        _worker.AddOrUpdateItemInRestoreList(key, file, false);
+                        item.Path = file.RestoreLocation;
                         ListDBForDownload._ListSQLBackupFiles[key] = item;
                         break;
                     }

@@ -71,7 +71,14 @@ namespace QuavaNix
             {
                 CoreStaticMembers.ologger.LogException("Failed aborting Cold Storage jobs", ex);
             }
-            BeginInvoke(new MethodInvoker(Close));
+            try
+            {
+                BeginInvoke(new MethodInvoker(Close));
+            }
+            catch (InvalidOperationException)
+            {
+                // The program closed the dialog with its window meanwhile.
+            }
         }
     }
 }

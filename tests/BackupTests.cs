@@ -1,0 +1,457 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Dalvonia.CommonTypes;
+using LanreNor;
+using Xceed.Zip.ReaderWriter;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The backup engine as the service starts it (DalvoniaBackupManager.InitLogAndSettings(…, isService: true),
+    // new DalvoniaBackupManager(), vStartBackup) for a machine activated on the stand-in, on a folder the test makes.
+    // Each run has a class of its own, so that its engine is alone in its process as in the service.
+    public abstract class EngineRun : IDisposable
+    {
+        protected readonly Xsp xsp;
+        protected readonly Settings s = Home.Settings;
+        private readonly IDisposable env = Engine.Environment();
+        protected readonly string data = Home.MakeDir("backup", Guid.NewGuid().ToString("N"));
+        protected DalvoniaBackupManager engine;
+
+        protected EngineRun(Xsp xsp)
+        {
+            this.xsp = xsp;
+            Engine.Activate(xsp);
+            // A selection not scanned yet, as after the activation: the engine's first run scans it.
+            s._Configurations.LastSuccessScan = DateTime.MinValue;
+            s.SaveConfig();
+            File.WriteAllText(s._DalvoniaPaths.PolicyXMLPath, "<Policy><Data><CustomItems><item>" + data + "/</item></CustomItems></Data></Policy>");
+        }
+
+        public void Dispose()
+        {
+            if (engine != null)
+                engine.vAbortbackup();
+            new ActivationManager().SetEncryptionPassword("");
+            s._Configurations.BackupInterval = 60;
+            s._Configurations.EnableBackupInterval = true;
+            s.SaveConfig();
+            env.Dispose();
+        }
+
+        protected DalvoniaBackupManager Start()
+        {
+            DalvoniaBackupManager.InitLogAndSettings("ServiceLog.txt", true);
+            engine = new DalvoniaBackupManager();
+            engine._actionComplete += delegate { };
+            engine._actionError += delegate { };
+            engine._actionProgress += delegate { };
+            engine._SendUIStatus += delegate { };
+            engine._BackupProgress += delegate { };
+            engine.vStartBackup();
+            return engine;
+        }
+
+        protected string Write(string name, string text)
+        {
+            string path = Path.Combine(data, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        protected bool Waiting()
+        {
+            return engine.GetBackupManagerStatus() == BackupManagerStatus.WaitingFOrNextSchedule;
+        }
+    }
+
+    public class BackupTests : EngineRun, IClassFixture<Xsp>
+    {
+        public BackupTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void ScheduleWindowTakesTheChosenDayBetweenStartAndEndAndAnEndBeforeTheStartIsTheNextDay()
+        {
+            DalvoniaBackupManager manager = new DalvoniaBackupManager();
+            int now = (int)DateTime.Now.TimeOfDay.TotalMinutes, today = 1 << (int)DateTime.Now.DayOfWeek;
+            Func<int, int, int, bool> run = (days, start, end) =>
+            {
+                s._Configurations.EnableBackupInterval = false;
+                s._Configurations.ScheduleDays = days;
+                s._Configurations.ScheduleStartTime = start;
+                s._Configurations.ScheduleEndTime = end;
+                return manager.IsRunBackupNow();
+            };
+            Assert.True(run(today, now - 10, now + 10));
+            Assert.False(run(today, now + 10, now + 20));
+            Assert.False(run(today == 64 ? 1 : today << 1, now - 10, now + 10));
+            Assert.True(run(128, now - 10, 0));
+            Assert.True(run(128, now - 10, now - 20));
+            Assert.False(run(128, now - 20, now - 10));
+            s._Configurations.EnableBackupInterval = true;
+            Assert.True(manager.IsRunBackupNow());
+        }
+
+        [Fact]
+        public void CpuModeSwitchesBetweenSmartAndTurboAndOnlySmartModeSlowsThePlugins()
+        {
+            DalvoniaBackupManager manager = new DalvoniaBackupManager();
+            Dalvonia.BackupManager.FileCompressor compressor = new Dalvonia.BackupManager.FileCompressor();
+            Func<double> blocks = () =>
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                for (int i = 0; i < 10; i++)
+                    compressor.ThMonitor();
+                return watch.Elapsed.TotalMilliseconds;
+            };
+            manager.SetBackupMode(eunmCPUMode.SmartMode);
+            Assert.InRange(blocks(), 450, 5000);
+            manager.vChangeCPUMode();
+            Assert.Equal(eunmCPUMode.TurboMode, manager.vGetCurrentCPUMode());
+            Assert.False(CoreStaticMembers.oSettings.UserForcedCPUMode);
+            Assert.InRange(blocks(), 0, 100);
+            manager.vChangeCPUMode(true);
+            Assert.Equal(eunmCPUMode.SmartMode, manager.vGetCurrentCPUMode());
+            Assert.True(CoreStaticMembers.oSettings.UserForcedCPUMode);
+        }
+    }
+
+    public class FullBackupTests : EngineRun, IClassFixture<Xsp>
+    {
+        public FullBackupTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void FullBackupSendsEveryFileEncryptedAndTheStoredBytesGiveTheFileBack()
+        {
+            string text = string.Concat(Enumerable.Repeat("a line of text to back up\n", 200));
+            string big = string.Concat(Enumerable.Range(0, 150000).Select(i => i.ToString("D10")));
+            Write("a.txt", text);
+            Write("sub/b.doc", "bee");
+            Write("big.log", big);
+            new ActivationManager().SetEncryptionPassword("file key");
+            Engine.Activate(xsp);
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3), string.Join(",", xsp.Stored(data).Keys));
+            Assert.Equal(text, Engine.Restore(xsp, xsp.Stored(data)["a.txt"]));
+            Assert.Equal(big, Engine.Restore(xsp, xsp.Stored(data)["big.log"]));
+            Assert.Equal(6ul, ulong.Parse(xsp.Stored(data)["a.txt"].GetAttribute("Flag")) & 6);
+            Assert.True(Engine.Until(Waiting));
+            Assert.DoesNotContain(Directory.GetFiles(data, "*", SearchOption.AllDirectories), CoreStaticMembers.oVersioningManager.IsBackupNeeded);
+        }
+    }
+
+    public class NextRunTests : EngineRun, IClassFixture<Xsp>
+    {
+        public NextRunTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void NextRunSendsNewAndChangedFilesPurgesDeletedOnesAndRenamesOnTheServer()
+        {
+            Write("keep.txt", "same");
+            Write("change.txt", "old");
+            Write("gone.txt", "bye");
+            Write("old.txt", string.Concat(Enumerable.Repeat("renamed file ", 300)));
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 4 && Waiting(), 120));
+            string blob = xsp.Stored(data)["old.txt"].GetAttribute("Blob");
+            Write("change.txt", "new text");
+            File.Delete(Path.Combine(data, "gone.txt"));
+            File.Move(Path.Combine(data, "old.txt"), Path.Combine(data, "new.txt"));
+            Write("added.txt", "added");
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)) == "added.txt,change.txt,keep.txt,new.txt"
+                && xsp.Stored(data)["change.txt"].GetAttribute("V") == "2"));
+            Dictionary<string, XmlElement> stored = xsp.Stored(data);
+            Assert.Equal("1", stored["keep.txt"].GetAttribute("V"));
+            Assert.Equal(blob, stored["new.txt"].GetAttribute("Blob"));
+        }
+    }
+
+    public class VerificationTests : EngineRun, IClassFixture<Xsp>
+    {
+        public VerificationTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void VerificationDropsFromTheDatabaseWhatTheServerLacksAndMarkedFilesLeaveTheBackup()
+        {
+            string kept = Write("kept.txt", "kept"), lost = Write("lost.txt", "lost"), marked = Write("marked.txt", "marked");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3 && Waiting()));
+            string lostPath = xsp.Stored(data)["lost.txt"].GetAttribute("Path"), markedPath = xsp.Stored(data)["marked.txt"].GetAttribute("Path");
+            xsp.Edit(machine =>
+            {
+                machine.RemoveChild(machine.SelectSingleNode("File[@Path='" + lostPath + "']"));
+                XmlElement mark = (XmlElement)machine.AppendChild(machine.OwnerDocument.CreateElement("Marked"));
+                mark.SetAttribute("Path", markedPath);
+                mark.SetAttribute("Type", "0");
+            });
+            engine.VerifyInit();
+            Assert.True(Engine.Until(() => !engine.IsVerifyBackupRunning()));
+            Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(lost));
+            Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(kept));
+            engine.LMFInit();
+            Assert.True(Engine.Until(() => !engine.IsLMFRunning()));
+            Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(marked));
+            Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(kept));
+            xsp.Edit(machine =>
+            {
+                Assert.NotEmpty(machine.GetAttribute("ListingFinished"));
+                Assert.Null(machine.SelectSingleNode("Marked"));
+            });
+            Assert.Equal(DateTime.MinValue, s._Configurations.LastSuccessScan);
+        }
+    }
+
+    public class CesJobTests : EngineRun, IClassFixture<Xsp>
+    {
+        public CesJobTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void CesJobWritesEachFileEncryptedToTheDriveAndRecordsItInTheSignatureDatabase()
+        {
+            string drive = Home.MakeDir("usb", Guid.NewGuid().ToString("N"));
+            string text = string.Concat(Enumerable.Repeat("ces file ", 300));
+            Write("a.txt", text);
+            Write("b.txt", "bee");
+            s._DalvoniaCESConfig = new CESConfig { CESConfigured = true, CESEnabled = true, CESDrive = drive, CESPass = "usb key" };
+            s.SaveCESSettings();
+            try
+            {
+                Start();
+                string folder = Path.Combine(drive, "Dalvonia", CoreStaticMembers.oCSHandler.HDGUID);
+                Assert.True(Engine.Until(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length == 2));
+                // A sequence file is the file compressed, then zipped again encrypted with the drive's password.
+                Assert.True(Engine.Until(() =>
+                {
+                    try
+                    {
+                        return Directory.GetFiles(folder).Select(f => Engine.Unzip(new MemoryStream(Engine.Unzip(File.OpenRead(f), "usb key")), "")).Select(System.Text.Encoding.UTF8.GetString).Contains(text);
+                    }
+                    catch (Exception)
+                    {
+                        return false; // still being written
+                    }
+                }));
+                using (System.Data.SQLite.SQLiteConnection db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(s._DalvoniaPaths.CESSignTemp, "Signature.xml_" + CoreStaticMembers.oCSHandler.HDGUID)))
+                {
+                    db.Open();
+                    Assert.True(Engine.Until(() => Convert.ToInt32(new System.Data.SQLite.SQLiteCommand("select count(*) from CESFiles where FileDestination like '%/a.txt' or FileDestination like '%/b.txt'", db).ExecuteScalar()) == 2));
+                }
+                Assert.Empty(xsp.Stored(data));
+            }
+            finally
+            {
+                s._DalvoniaCESConfig = new CESConfig();
+                s.SaveCESSettings();
+            }
+        }
+    }
+
+    public class PausedBackupTests : EngineRun, IClassFixture<Xsp>
+    {
+        public PausedBackupTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void PausedBackupSendsNothingUntilResumedAndRunNowAndStopControlIt()
+        {
+            Write("a.txt", "one");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+            engine.vPauseBackup();
+            Assert.Equal(BackupManagerStatus.Paused, engine.GetBackupManagerStatus());
+            Write("b.txt", "two");
+            Assert.False(Engine.Until(() => xsp.Stored(data).Count == 2, 10));
+            engine.vResumeBackup();
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2));
+            engine.vAbortbackup();
+            Write("c.txt", "three");
+            Assert.False(Engine.Until(() => xsp.Stored(data).Count == 3, 10));
+            Assert.Equal(BackupManagerStatus.Aborted, engine.GetBackupManagerStatus());
+        }
+    }
+
+    public class ScheduledRunTests : EngineRun, IClassFixture<Xsp>
+    {
+        public ScheduledRunTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void ScheduledRunComesAtTheNextRunTimeTheStatusGivesAndNotBefore()
+        {
+            s._Configurations.BackupInterval = 1;
+            s.SaveConfig();
+            BackupStatus status = null;
+            Write("a.txt", "first");
+            Start()._SendUIStatus += st => status = st;
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting() && status != null));
+            DateTime next = status.dtiNextBackupRun;
+            Assert.InRange(next, DateTime.Now.AddSeconds(40), DateTime.Now.AddSeconds(61));
+            Write("b.txt", "second");
+            Assert.False(Engine.Until(() => xsp.Stored(data).Count == 2, (int)(next - DateTime.Now).TotalSeconds - 31));
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2, 90));
+        }
+    }
+
+    public class ArchiveTests : EngineRun, IClassFixture<Xsp>
+    {
+        public ArchiveTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void DataArchiveAndLogsReachTheServerAsTheMachinesDataAndALog()
+        {
+            Write("a.txt", "a");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+            new Dalvonia.ContinueBackupManager.BackupDataArchiveManager().ArchiveBackupData();
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs")); // the program's log folder, as installed
+            new Dalvonia.LogsManager.ForcedLogsManager().SendLogs();
+            string archive = null, logs = null;
+            Assert.True(Engine.Until(() =>
+            {
+                xsp.Edit(machine =>
+                {
+                    archive = machine.GetAttribute("DataBlob");
+                    logs = ((XmlElement)machine.SelectSingleNode("Log[@Name='logs.zip']"))?.GetAttribute("Blob");
+                });
+                return logs != null;
+            }));
+            Func<string, string[]> entries = blob =>
+            {
+                using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(Directory.GetFiles(xsp.Data, blob, SearchOption.AllDirectories).Single()))
+                    return zip.Entries.Select(e => Path.GetFileName(e.FileName.TrimEnd('/'))).ToArray();
+            };
+            Assert.Subset(new HashSet<string>(entries(archive)), new HashSet<string> { "MachineInfo.xml", "Snapshots.db", "Config.xml", "Policy.xml" });
+            Assert.Contains("Settings.log", entries(logs));
+
+            bool read;
+            Dalvonia.ContinueBackupManager.BackupDataArchiveManager.SaveMachineKeyInRegistry(1234567);
+            Assert.Equal(1234567ul, Dalvonia.ContinueBackupManager.BackupDataArchiveManager.ReadMachineKeyFromRegistry(out read));
+            Assert.True(read);
+        }
+
+    }
+    // What the engine tests share: the environment the engine runs in, the machine activated on the stand-in,
+    // waiting for a condition and reading what the stand-in stores.
+    public static class Engine
+    {
+        public static readonly string Config = Path.Combine(Home.Root, "config");
+
+        // The engine reads its job folder under XDG_CONFIG_HOME each time it loads the features, and Mono reads
+        // the certificates it trusts there: the tests' config folder gets a copy of the user's.
+        public static IDisposable Environment()
+        {
+            string mono = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), ".mono");
+            foreach (string file in Directory.GetFiles(mono, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(Config, ".mono", file.Substring(mono.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
+            return Home.Env("XDG_CONFIG_HOME", Config);
+        }
+
+        // This machine activated on the stand-in's account, its server address kept in Config.xml, and the
+        // account loaded into the settings as the service loads it on start.
+        public static void Activate(Xsp xsp)
+        {
+            Settings s = Home.Settings;
+            if (!xsp.Activated || !File.Exists(s._DalvoniaPaths.MachineInfoPath))
+            {
+                s.LoadConfigXML(null);
+                s._Configurations.OnlineServiceURL = xsp.Url;
+                ActivationManager a = new ActivationManager();
+                a._actionComplete += delegate { };
+                a._actionError += delegate { };
+                a.Activate(new Dictionary<string, string> { { "Email", Xsp.Email }, { "Password", Xsp.Password }, { "ActType", "0" }, { "Email3", "" }, { "ActCode", "" } });
+                s.SetState(Settings.ActivationState.AS_FULLY_ACTIVATED);
+                s._Configurations.OnlineServiceURL = xsp.Url;
+                s.SaveConfig();
+                xsp.Activated = true;
+            }
+            s.LoadState();
+            MachineInfo m = new MachineInfo();
+            m.bloadMachineInfoFromDisk();
+            s.LoadOnlineSettings(m.AccountEmail, m.AccountPassWord, m.MachineGUID, m.MachineName, m.SystemAccount, m.EncryptionPassWord, "");
+        }
+
+        // Changes this machine's record in the stand-in's account.xml (the stand-in reads it on each request).
+        public static void Edit(this Xsp xsp, Action<XmlElement> change)
+        {
+            string account = Directory.GetFiles(xsp.Data, "account.xml", SearchOption.AllDirectories).Single();
+            XmlDocument doc = new XmlDocument();
+            doc.Load(account);
+            change((XmlElement)doc.SelectSingleNode("//Machine[@GUID='" + Home.Settings._OnlineSettings.MachineGUID + "']"));
+            doc.Save(account);
+        }
+
+        public static bool Until(Func<bool> done, int seconds = 60)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
+                if (done())
+                    return true;
+            return done();
+        }
+
+        // The newest stored version of each file of this machine under folder, by its path relative to folder
+        // (deleted ones left out).
+        public static Dictionary<string, XmlElement> Stored(this Xsp xsp, string folder)
+        {
+            Dictionary<string, XmlElement> files = new Dictionary<string, XmlElement>();
+            string account = Directory.GetFiles(xsp.Data, "account.xml", SearchOption.AllDirectories).FirstOrDefault();
+            if (account == null)
+                return files;
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(File.ReadAllText(account));
+            string prefix = folder.Trim('/') + "/";
+            foreach (XmlElement f in doc.SelectNodes("//Machine[@GUID='" + Home.Settings._OnlineSettings.MachineGUID + "']/File[not(@Thumb)]"))
+                if (f.GetAttribute("Path").TrimStart('/').StartsWith(prefix) && (ulong.Parse(f.GetAttribute("Flag")) & 8) == 0)
+                    files[f.GetAttribute("Path").TrimStart('/').Substring(prefix.Length)] = f;
+            return files;
+        }
+
+        // The text of a stored file, read back from its stored (zipped, encrypted with the machine's encryption
+        // password when it has one) bytes as the restore reads them.
+        public static string Restore(Xsp xsp, XmlElement file)
+        {
+            string blob = Directory.GetFiles(xsp.Data, file.GetAttribute("Blob"), SearchOption.AllDirectories).Single();
+            return System.Text.Encoding.UTF8.GetString(Unzip(File.OpenRead(blob), Home.Settings._OnlineSettings.EncryptionPassword ?? ""));
+        }
+
+        // The bytes of the one entry of a zip.
+        public static byte[] Unzip(Stream stream, string password)
+        {
+            using (stream)
+            using (ZipReader zip = new ZipReader(stream, password))
+            using (MemoryStream text = new MemoryStream())
+            {
+                zip.ReadItemLocalHeader();
+                byte[] buffer = new byte[4096];
+                for (int n; (n = zip.ReadItemData(buffer, 0, buffer.Length)) > 0;)
+                    text.Write(buffer, 0, n);
+                return text.ToArray();
+            }
+        }
+    }
+}
