@@ -377,7 +377,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        // Next on the browse page, the other folder on the options page, Start; waits for the finish page.
+        // Next on the browse page, the other folder on the options page, Start.
         public static void RestoreTo(Window w, string target)
         {
             w.Click("btnRestoreViewNext");

@@ -467,7 +467,7 @@ namespace Dalvonia
 
                     if (!bIsThereMore)
                     {
-                        while (_restoreWorker.IsProcessingFiles())
+                        while (_restoreWorker.IsProcessingFiles() || _restoreWorker.GetCopyQueueCount() > 0 || _restoreWorker.GetDeltaQueueCount() > 0)
                         {
                             Thread.Sleep(500);
                         }

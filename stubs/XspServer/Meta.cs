@@ -521,14 +521,15 @@ namespace XspServer
                 return new Reply(Codes.ObjectInexistant, "Unknown job");
             var delivered = new HashSet<string>(job.GetAttribute("Delivered").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
             delivered.UnionWith((field("FileIDs") ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
-            job.SetAttribute("Delivered", string.Join("|", delivered));
             var xml = new StringBuilder("<Files IsThereMore=\"False\">");
-            foreach (string id in job.GetAttribute("Files").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Where(id => !delivered.Contains(id)))
+            // Each ready file is listed once: the client keeps what it was given in its restore DB.
+            foreach (string id in job.GetAttribute("Files").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Where(id => delivered.Add(id)).ToList())
             {
                 XmlElement f = Files.All(machine).FirstOrDefault(e => e.GetAttribute("ID") == id);
                 if (f != null)
                     xml.Append("<File ID=\"" + id + "\" Path=\"" + Escape(f.GetAttribute("Path")) + "\" Flag=\"" + f.GetAttribute("Flag") + "\" Status=\"1\" URL=\"" + Escape(Url(account, f)) + "\" Start=\"\" End=\"\" />");
             }
+            job.SetAttribute("Delivered", string.Join("|", delivered));
             return new Reply(Codes.Success).Text(xml.Append("</Files>").ToString());
         }
 

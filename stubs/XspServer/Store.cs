@@ -67,9 +67,15 @@ namespace XspServer
             return Path.Combine(Folder, "parts", BitConverter.ToString(h).Replace("-", "") + ".part");
         }
 
+        // Written whole and then swapped in, so that a reader never sees half a file.
         public void Save()
         {
-            Doc.Save(Path.Combine(Folder, "account.xml"));
+            string file = Path.Combine(Folder, "account.xml");
+            Doc.Save(file + ".new");
+            if (File.Exists(file))
+                File.Replace(file + ".new", file, null);
+            else
+                File.Move(file + ".new", file);
         }
 
         // Bytes stored for one machine (or all, machine null), hot or cold.
