@@ -352,6 +352,94 @@ namespace Dalvonia.Tests
         }
 
     }
+
+    public class BlockLevelTests : EngineRun, IClassFixture<Xsp>
+    {
+        public BlockLevelTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void BlockLevelFileGoesWholeWithASignatureThenAsAnRdiffDeltaThatPatchesItIntoTheChangedFile()
+        {
+            s._Configurations.BlockLevelInterval = 0;
+            s.SaveConfig();
+            string text = string.Concat(Enumerable.Range(0, 600000).Select(i => i.ToString("D10"))), changed = text.Insert(3000000, "new mail");
+            Write("mail.pst", text);
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting(), 120));
+            XmlElement source = xsp.Stored(data)["mail.pst"];
+            Write("mail.pst", changed);
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => xsp.Stored(data)["mail.pst"].GetAttribute("V") == "2", 120));
+            XmlElement delta = xsp.Stored(data)["mail.pst"];
+            Assert.Equal(64ul | 1024 | 8388608, ulong.Parse(source.GetAttribute("Flag")) & (64 | 1024 | 8388608));
+            Assert.Equal(64ul | 8388608, ulong.Parse(delta.GetAttribute("Flag")) & (64 | 1024 | 8388608));
+            Assert.InRange(long.Parse(delta.GetAttribute("C_Size")), 1, 100000);
+            // Restored as the restore rebuilds a block-level file: the block source patched with the delta by rdiff.
+            string restored = Path.Combine(Home.MakeDir("restore"), "mail.pst"), basis = restored + ".base", patch = restored + ".delta";
+            File.WriteAllText(basis, Engine.Restore(xsp, source));
+            File.WriteAllBytes(patch, Engine.Unzip(File.OpenRead(Directory.GetFiles(xsp.Data, delta.GetAttribute("Blob"), SearchOption.AllDirectories).Single()), ""));
+            Assert.Equal(Dalvonia.DeltaManagers.RSyncManager.ErrorCodes.Success, new Dalvonia.DeltaManagers.RSyncManager().PatchRSync(basis, patch, restored, new ManualResetEvent(false)));
+            Assert.Equal(changed, File.ReadAllText(restored));
+        }
+    }
+
+    public class SelectionTests : EngineRun, IClassFixture<Xsp>
+    {
+        public SelectionTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void PhotosCategorySendsOnlyPhotosOfThePicturesFolderLessWhatAutoExcludeAndFiltersDrop()
+        {
+            Write("a.jpg", "photo");
+            Write("sub/b.png", "png");
+            Write("notes.txt", "text");
+            Write("skip/c.jpg", "auto-excluded");
+            Write("d.gif", "filtered");
+            File.WriteAllText(s._DalvoniaPaths.PolicyXMLPath, "<Policy><Data><Photos>1</Photos></Data></Policy>");
+            File.WriteAllText(s._DalvoniaPaths.AutoExcludeXMLPath, "<Data><Item path='" + data + "/skip/' type='1' includeSub='1' exclude='1'/></Data>");
+            File.WriteAllText(s._DalvoniaPaths.FiltersPath, "<Filters><Filter Path='" + data + "' type='1' Mask='*.gif' MaskType='2' isRegEx='0'/></Filters>");
+            s._Configurations.EnableAutoExclude = true;
+            s.SaveConfig();
+            using (Home.Env("XDG_PICTURES_DIR", data))
+            {
+                Start();
+                Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting()), string.Join(",", xsp.Stored(data).Keys));
+                Assert.Equal("a.jpg,sub/b.png", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)));
+            }
+        }
+    }
+
+    public class SuspendedTests : EngineRun, IClassFixture<Xsp>
+    {
+        public SuspendedTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void SuspendedMachineStartsNoBackupUntilItsStateIsActivatedAgain()
+        {
+            Write("a.txt", "one");
+            // The state the service reads on start (Settings.LoadState) is the State of the machine info file.
+            string text = "";
+            Settings.LoadSecureFile(s._DalvoniaPaths.MachineInfoPath, s._MK, ref text);
+            XmlDocument info = new XmlDocument();
+            info.LoadXml(text);
+            info.SelectSingleNode("MachineInfo/State").InnerText = ((int)Settings.ActivationState.Suspended).ToString();
+            Settings.SaveSecureFile(s._DalvoniaPaths.MachineInfoPath, s._MK, info.InnerXml);
+            s.LoadState();
+            Start();
+            Assert.False(Engine.Until(() => xsp.Stored(data).Count > 0, 15));
+            Assert.Equal(BackupManagerStatus.WaitingFOrNextSchedule, engine.GetBackupManagerStatus());
+            Assert.True(s.SetState(Settings.ActivationState.AS_FULLY_ACTIVATED));
+            engine.vStartBackup();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+        }
+    }
+
     // What the engine tests share: the environment the engine runs in, the machine activated on the stand-in,
     // waiting for a condition and reading what the stand-in stores.
     public static class Engine

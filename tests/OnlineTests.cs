@@ -293,6 +293,7 @@ namespace Dalvonia.Tests
             Send(new Rename(new List<BackupManager.RenamedPath> { new BackupManager.RenamedPath { sOldFilePath = a, sNewFilePath = b } }));
             Assert.Equal(new[] { b }, Listed(docs));
             Send(new Delete(new List<Versioning.DeletedFile> { new Versioning.DeletedFile { sFilePath = b, sPathHash = Platform.ComputeHashEx(b).ToString() } }));
+            Assert.True(Engine.Until(() => states.Count > 0)); // the handler raises its event asynchronously (BeginInvoke)
             Assert.Equal(new[] { true }, states.SelectMany(d => d.Values));
             Assert.Equal("8", Stored().SelectNodes("File").Cast<XmlElement>().Single(f => b.EndsWith(f.GetAttribute("Path"))).GetAttribute("Flag"));
             Send(new RemoveFile(new List<string> { b }));

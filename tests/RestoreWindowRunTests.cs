@@ -164,6 +164,30 @@ namespace Dalvonia.Tests
             backup.Activate();
         }
 
+        // Before a cold storage restore the items whose target the code rejects (a file stands where their
+        // folder goes) are listed; Continue restores the rest.
+        [Fact]
+        public void NonRestorableItemsShownFirst()
+        {
+            string target = Home.MakeDir("restored", Guid.NewGuid().ToString("N"));
+            backup.Send("Cold/Sub/f.txt", "phi", 262144);
+            File.WriteAllText(Path.Combine(target, "Sub"), "mine");
+            using (Window w = Steps.SignedIn())
+            {
+                Steps.Open(w, "Cold Storage/" + backup.Source.TrimStart('/') + "/Cold");
+                Steps.Check(w, "d.txt", "Sub");
+                Steps.RestoreTo(w, target);
+                Form dialog = w.Dialog(typeof(QuavaNix.NonRestorableItemsDialog));
+                ListView list = w.On(() => dialog.Controls[0].Controls.OfType<ListView>().First());
+                Assert.Equal(new[] { Path.Combine(target, "Sub", "f.txt") + " " + GHelper.GetResourceString("IDS_ERR_INVALID_PATH") },
+                    w.On(() => list.Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[1].Text).ToArray()));
+                Assert.False(File.Exists(Path.Combine(target, "d.txt")));
+                w.Press(dialog, GHelper.GetResourceString("IDS_CONTINUE"));
+                w.Until(RestoreForm.Pages.PageFinish);
+                Assert.Equal(new Dictionary<string, string> { { "d.txt", "delta" }, { "Sub", "mine" } }, Steps.Files(target));
+            }
+        }
+
         // A restore the server asks for (remres.xml, written by the service): the window runs it with no page shown and ends.
         [Fact]
         public void RemoteRestore()

@@ -434,6 +434,10 @@ namespace Dalvonia
 					CoreStaticMembers.ologger.LogToFile("Getting non-restorable items");
 					Dictionary<ulong, RestoreWorkers.NonRestorableItems> nonRestorableItems = this.GetNonRestorableItems();
 					CoreStaticMembers.ologger.LogToFile("Non-restorableitems count: " + nonRestorableItems.Count);
+					if (nonRestorableItems.Count > 0)
+					{
+						this.PromptNonRestorableItems(nonRestorableItems);
+					}
 					nonRestorableItems.Clear();
 					if (!this.IsAbort())
 					{
