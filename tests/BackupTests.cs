@@ -440,6 +440,49 @@ namespace Dalvonia.Tests
         }
     }
 
+    public class HybridTests : EngineRun, IClassFixture<Xsp>
+    {
+        public HybridTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void EachBackedUpFileIsCopiedIntoTheHybridFolderAndItsDatabaseAndRemovalAndReIndexKeepThemInStep()
+        {
+            string hybrid = Home.MakeDir("hybrid", Guid.NewGuid().ToString("N"));
+            s._Configurations.EnbaleHybridBackup = true;
+            s._Configurations.HybridBackupFolder = hybrid;
+            s.SaveConfig();
+            string text = string.Concat(Enumerable.Repeat("hybrid copy ", 300));
+            string a = Write("a.txt", text), b = Write("sub/b.txt", "bee");
+            string copyA = Path.Combine(hybrid, a.TrimStart('/')) + ".zip", copyB = Path.Combine(hybrid, b.TrimStart('/'));
+            Func<string> recorded = () =>
+            {
+                using (System.Data.SQLite.SQLiteConnection db = new System.Data.SQLite.SQLiteConnection("Data Source=" + s._DalvoniaPaths.HybridDBPath))
+                {
+                    db.Open();
+                    using (System.Data.SQLite.SQLiteDataReader rows = new System.Data.SQLite.SQLiteCommand("select Path from Files order by Path", db).ExecuteReader())
+                        return string.Join(",", Enumerable.Range(0, 10).TakeWhile(i => rows.Read()).Select(i => rows.GetString(0)));
+                }
+            };
+            new ActivationManager().SetEncryptionPassword("file key");
+            Engine.Activate(xsp);
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting() && File.Exists(s._DalvoniaPaths.HybridDBPath)));
+            // a was sent compressed: its copy is zipped, encrypted with the file key; b, too small to compress, is copied as it is.
+            Assert.Equal(text, System.Text.Encoding.UTF8.GetString(Engine.Unzip(File.OpenRead(copyA), "file key")));
+            Assert.Equal("bee", File.ReadAllText(copyB));
+            Assert.True(Engine.Until(() => recorded() == a + "," + b), recorded());
+            engine.RemoveItems(new Dictionary<string, Dalvonia.Scheduler.ItemType> { { a, Dalvonia.Scheduler.ItemType.TypeFile } });
+            Assert.False(File.Exists(copyA));
+            Assert.True(File.Exists(a));
+            Assert.Equal(b, recorded());
+            File.Delete(copyB);
+            engine.ReIndexHybridBackup();
+            Assert.Equal("bee", File.ReadAllText(copyB));
+        }
+    }
+
     // What the engine tests share: the environment the engine runs in, the machine activated on the stand-in,
     // waiting for a condition and reading what the stand-in stores.
     public static class Engine

@@ -541,6 +541,7 @@ namespace Dalvonia.BackupManager
                 }
             });
             _hybridReIndexThread.Start();
+            _hybridReIndexThread.Join();
         }
 
         public void AbortHybridReIndexing()

@@ -353,7 +353,7 @@ namespace Dalvonia.BackupManager
         {
             string HPath = filePath.Replace(":", "");
             HPath = HPath.Replace(@"\\", @"\");
-            HPath = HPath.TrimStart('\\');
+            HPath = HPath.TrimStart('\\', Path.DirectorySeparatorChar);
             string destDir = ZlpPathHelper.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, HPath);
 
             if ((Flags & 64UL) == 64UL &&

@@ -103,7 +103,7 @@ namespace Dalvonia.HybridBackup
             {
                 if (_conn != null && _transaction == null)
                 {
-                    _transaction = _conn.BeginTransaction();
+                    _transaction = _conn.BeginTransaction(true);
                     _pendingWrites = 0;
                 }
             }

@@ -533,7 +533,7 @@ namespace Dalvonia.Scheduler
                         //Delete the hybrid file
                         if (settings._Configurations.EnbaleHybridBackup && !String.IsNullOrEmpty(settings._Configurations.HybridBackupFolder))
                         {
-                            string hybridFileName = item.Replace(":", "");
+                            string hybridFileName = item.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
                             string filePath = ZlpPathHelper.Combine(settings._Configurations.HybridBackupFolder, hybridFileName);
                             if (!ZlpIOHelper.FileExists(filePath))
                                 filePath += ".zip";
@@ -585,7 +585,7 @@ namespace Dalvonia.Scheduler
                         if (settings._Configurations.EnbaleHybridBackup && !String.IsNullOrEmpty(settings._Configurations.HybridBackupFolder))
                         {
                             //Delete the hybrid DIR
-                            string hybridDirName = sDir.Replace(":", "");
+                            string hybridDirName = sDir.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
                             string hybridPath = ZlpPathHelper.Combine(settings._Configurations.HybridBackupFolder, hybridDirName);
                             try
                             {
