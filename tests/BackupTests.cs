@@ -124,6 +124,94 @@ namespace Dalvonia.Tests
         }
     }
 
+    // The rules the engine's run rests on, through the objects the scheduler makes for it: the versioning record
+    // (backup needed or not, delayed extensions) and the backup manager's choice of reading a file through a snapshot.
+    public class EngineRuleTests : IDisposable
+    {
+        private readonly Settings s = Home.Settings;
+        private readonly IDisposable env = Engine.Environment();
+        private readonly string dir = Home.MakeDir("rules", Guid.NewGuid().ToString("N"));
+        private readonly Dalvonia.Versioning.VersioningManager engineRecord;
+        private readonly int interval;
+        private readonly string vss;
+
+        public EngineRuleTests()
+        {
+            DalvoniaBackupManager.InitLogAndSettings("ServiceLog.txt", true);
+            engineRecord = CoreStaticMembers.oVersioningManager;
+            interval = s._Configurations.BlockLevelInterval;
+            vss = s._Configurations.ForcedVssExt;
+        }
+
+        public void Dispose()
+        {
+            CoreStaticMembers.oVersioningManager = engineRecord;
+            s._Configurations.BlockLevelInterval = interval;
+            s._Configurations.ForcedVssExt = vss;
+            env.Dispose();
+        }
+
+        private string Write(string name, string text, double hoursAgo = 0)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            File.SetLastWriteTime(path, DateTime.Now.AddHours(-hoursAgo));
+            return path;
+        }
+
+        private Dalvonia.DataXMlHandler.DataXMLHandler Handler(Dalvonia.BackupManager.BackupList list)
+        {
+            File.WriteAllText(Path.Combine(dir, "Policy.xml"), "<Policy/>");
+            return new Dalvonia.DataXMlHandler.DataXMLHandler(Path.Combine(dir, "Policy.xml"), list);
+        }
+
+        [Fact]
+        public void ChangedSizeOrDateNeedsABackupAndDelayedExtensionsWaitTheirIntervalInItsUnit()
+        {
+            Dalvonia.Versioning.VersioningManager record = CoreStaticMembers.oVersioningManager = new Dalvonia.Versioning.DBVersioningManager(Path.Combine(dir, "Snapshots.db"), false);
+            File.WriteAllText(Path.Combine(dir, "Rules.xml"), "<Rulesxml><Root><SpecialRules><Rule ext='.log' freq='2' ft='hours'/></SpecialRules></Root></Rulesxml>");
+            Handler(new Dalvonia.BackupManager.BackupList()).vFillSpecialRulesExtensions(Path.Combine(dir, "Rules.xml"));
+            s._Configurations.BlockLevelInterval = 30;
+            string doc = Write("a.txt", "one", 1), log = Write("app.log", "log", 1), pst = Write("mail.pst", "pst", 1);
+            DateTime date = File.GetLastWriteTimeUtc(doc);
+            Assert.All(new[] { doc, log, pst }, path => Assert.True(record.IsBackupNeeded(path)));
+            foreach (string path in new[] { doc, log, pst })
+                record.AddItem(path, date, 3, 0); // as the upload's completion records a file
+            Assert.All(new[] { doc, log, pst }, path => Assert.False(record.IsBackupNeeded(path)));
+            File.WriteAllText(doc, "four");
+            File.SetLastWriteTimeUtc(doc, date);
+            Assert.True(record.IsBackupNeeded(doc));
+            record.AddItem(doc, date, 4, 0);
+            foreach (string path in new[] { doc, log, pst })
+                File.SetLastWriteTimeUtc(path, date.AddMinutes(5));
+            Assert.True(record.IsBackupNeeded(doc));
+            // Changed, but a delayed file waits its interval since its last backup: the rule's 2 hours, the block-level 30 minutes.
+            Assert.False(record.IsBackupNeeded(log));
+            Assert.False(record.IsBackupNeeded(pst));
+            record.DicManuallyWatchedFiles[log.ToLower()] = record.DicManuallyWatchedFiles[pst.ToLower()] = DateTime.Now.AddMinutes(-31);
+            Assert.False(record.IsBackupNeeded(log));
+            Assert.True(record.IsBackupNeeded(pst));
+            record.DicManuallyWatchedFiles[log.ToLower()] = DateTime.Now.AddHours(-3);
+            Assert.True(record.IsBackupNeeded(log));
+            record.vTerminateDBVersioningManager();
+        }
+
+        [Fact]
+        public void ASnapshotIsReadForForcedExtensionsAndFilesChangedInTheLastFiveMinutesOnLocalDrivesOnly()
+        {
+            s._Configurations.ForcedVssExt = ".db";
+            LocalDrivesEnumHandler.LoadLocalDrivesList(true);
+            Dalvonia.BackupManager.BackupList list = new Dalvonia.BackupManager.BackupList();
+            Dalvonia.BackupManager.BackupManager manager = new Dalvonia.BackupManager.BackupManager(Handler(list), list);
+            string old = Write("old.txt", "old", 1), fresh = Write("new.txt", "new"), db = Write("mail.db", "db", 1);
+            // Linux has one root: it is local where the machine reports it as a fixed drive, else no file is read through a snapshot.
+            bool local = LocalDrivesEnumHandler.IsDriveLocal(dir);
+            Assert.Equal(Dalvonia.BackupManager.BackupManager.VSSError.DoNotUseVSS, manager.EnableVSSForFile(old));
+            Assert.Equal(local ? Dalvonia.BackupManager.BackupManager.VSSError.VSSFirst : Dalvonia.BackupManager.BackupManager.VSSError.DoNotUseVSS, manager.EnableVSSForFile(fresh));
+            Assert.Equal(local ? Dalvonia.BackupManager.BackupManager.VSSError.ForceVSS : Dalvonia.BackupManager.BackupManager.VSSError.DoNotUseVSS, manager.EnableVSSForFile(db));
+        }
+    }
+
     public class FullBackupTests : EngineRun, IClassFixture<Xsp>
     {
         public FullBackupTests(Xsp xsp) : base(xsp)
@@ -480,6 +568,65 @@ namespace Dalvonia.Tests
             File.Delete(copyB);
             engine.ReIndexHybridBackup();
             Assert.Equal("bee", File.ReadAllText(copyB));
+            Assert.True(Engine.Until(Waiting)); // the engine restarted after the re-index, before it is stopped
+        }
+    }
+
+    public class PendingListTests : EngineRun, IClassFixture<Xsp>
+    {
+        public PendingListTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void WaitingFilesAreListedAndSearchedOnesSkippedOrRemovedAreNotSentAndARescanBringsBackOnlyTheSkipped()
+        {
+            Write("a.txt", "one");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+            engine.vPauseBackup();
+            string skipped = Write("b.txt", "two"), log = Write("c.log", "three"), removed = Write("d.txt", "four");
+            Func<string> pending = () => string.Join(",", engine.lstGetPendingFilesList().Select(p => Path.GetFileName(p.Path)).OrderBy(n => n));
+            Assert.True(Engine.Until(() => pending() == "b.txt,c.log,d.txt"), pending());
+            Assert.Equal(new[] { log }, engine.lstGetPendingFilesList("*.log").Select(p => p.Path));
+            engine.vSkipFileFromPending(new List<string> { skipped });
+            engine.vRemoveFileFromPending(new List<string> { removed });
+            Assert.Equal("c.log", pending());
+            engine.vResumeBackup();
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting()));
+            Assert.Equal("a.txt,c.log", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)));
+            // The removed file is in the auto-exclude list now, the skipped one is not.
+            engine.RestartScanner();
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3 && Waiting()));
+            Assert.Equal("a.txt,b.txt,c.log", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)));
+        }
+    }
+
+    public class QueueItemsTests : EngineRun, IClassFixture<Xsp>
+    {
+        public QueueItemsTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void QueueXmlAddsAFolderWhichIsWatchedAndSentAndTakesARemovedFileOffTheServerAndTheDatabase()
+        {
+            // The only file, so the last one hashed when the queue removes it.
+            string gone = Write("gone.txt", "gone");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+            string added = Home.MakeDir("added", Guid.NewGuid().ToString("N"));
+            File.WriteAllText(Path.Combine(added, "queued.txt"), "queued");
+            File.WriteAllText(Home.Job("Queue.xml"), "<Data><Item type=\"1\" path=\"" + added + "\" /><Item type=\"0\" path=\"" + gone + "\" exclude=\"1\" /></Data>");
+            new DataQueueHandler(engine).AddQueueItem();
+            File.WriteAllText(Path.Combine(added, "watched.txt"), "watched");
+            Assert.True(Engine.Until(() => engine.lstGetPendingFilesList().Count == 2));
+            engine.vStartBackupNow();
+            Assert.True(Engine.Until(() => xsp.Stored(added).Count == 2 && Waiting()), string.Join(",", xsp.Stored(added).Keys));
+            Assert.Empty(xsp.Stored(data));
+            Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(gone));
         }
     }
 

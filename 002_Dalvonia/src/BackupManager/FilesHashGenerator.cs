@@ -236,6 +236,7 @@ namespace Dalvonia.BackupManager
                     if (fsrSourceStream != null)
                         fsrSourceStream.Close();
                     fsrSourceStream = null;
+                    fsiSourceFile = null;
                     CoreStaticMembers.ologger.LogToFile("END Generating Hash for the file : " + fsiFile.FullName, LogActionStatus.Successful, LogActionType.NA);
                 }//finally
                 return sHash;
@@ -387,6 +388,7 @@ namespace Dalvonia.BackupManager
                 if (fsrLongPathStream != null)
                     fsrLongPathStream.Close();
                 fsrLongPathStream = null;
+                fsiSourceFile = null;
                 CoreStaticMembers.ologger.LogToFile("END Generating Hash for the file : " + sOriginalFilePath, LogActionStatus.Successful, LogActionType.NA);
             }//finally
 

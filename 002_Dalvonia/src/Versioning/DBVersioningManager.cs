@@ -1323,7 +1323,7 @@ namespace Dalvonia.Versioning
         {
             if (DicManuallyWatchedFiles.ContainsKey(oFileInfo.FullName.ToLower()))
             {
-                bool extensionTest = false; // valid for network copy
+                bool extensionTest = false; // the interval counts hours (also for network copy)
 
                 BackupInterval interval;
                 if (!DicSpecialRulesExetinsions.TryGetValue(oFileInfo.Extension, out interval))
@@ -1340,7 +1340,7 @@ namespace Dalvonia.Versioning
                     }
                 }
 
-                if (interval.enumIntervalDesc == IntervalDescription.Nextworkcopy)
+                if (interval.enumIntervalDesc != IntervalDescription.Minutes)
                 {
                     extensionTest = true;
                 }
