@@ -1,6 +1,6 @@
 using System.ServiceProcess;
 using Dalvonia;
-using Dalvonia.CommonTypes;
+using LanreNor;
 
 namespace DalvoniaService
 {
@@ -22,21 +22,27 @@ namespace DalvoniaService
         protected override void OnStart(string[] args)
         {
             DalvoniaBackupManager.InitLogAndSettings("ServiceLog.txt", true);
-            // The account and machine the engine backs up for, from the activation's machine info, as
-            // ActivationManager.GetActivationState loads them for an activated machine.
-            Settings settings = Settings.GetInstance();
-            settings.LoadState();
-            MachineInfo machineInfo = new MachineInfo();
-            if (machineInfo.bloadMachineInfoFromDisk())
-                settings.LoadOnlineSettings(machineInfo.AccountEmail, machineInfo.AccountPassWord, machineInfo.MachineGUID,
-                    machineInfo.MachineName, machineInfo.SystemAccount, machineInfo.EncryptionPassWord, "");
+            // ActivationManager.GetActivationState loads the account and machine the engine backs up for, on an
+            // activated machine only: the engine and its scheduled SQL jobs start there alone (these by the plan
+            // that the activation kept in the user info).
+            Settings.GetInstance().LoadState();
+            Settings.GetInstance().LoadUserInfo();
+            bool activated = false;
+            ActivationManager activation = new ActivationManager();
+            activation._actionComplete += (code, reply) => activated = code == DalvoniaErrorCodes.GET_ACTIVATION_STATUS_ACTIVATED;
+            activation.GetActivationState(null);
             backupManager = new DalvoniaBackupManager();
-            backupManager.vStartBackup();
+            if (activated)
+            {
+                backupManager.vStartBackup();
+                backupManager.vStartSQLBackup();
+            }
         }
 
         protected override void OnStop()
         {
             backupManager.vAbortbackup();
+            backupManager.vAbortSQLbackup();
         }
     }
 }
