@@ -28,9 +28,6 @@ namespace Dalvonia.Tests
         public Xsp()
         {
             DalvoniaBackupManager.InitLogAndSettings();
-            // The handlers send the version of the product's main program, which the installer puts in the root
-            // directory; the library's assembly stands in for it.
-            File.Copy(typeof(Settings).Assembly.Location, Home.Settings._DalvoniaPaths.RootDirectory + Home.Settings.MainExecName, true);
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
