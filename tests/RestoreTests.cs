@@ -79,12 +79,17 @@ namespace Dalvonia.Tests
         private readonly CountdownEvent left = new CountdownEvent(1);
 
         public Run(Backed b, RestoreOptions.RestoreLocation rl, RestoreOptions.ReplaceOptions ro, string alternative = null, string viewParent = "")
+            : this(b.Xsp, b.Machine, rl, ro, alternative, viewParent)
         {
-            machine = b.Machine;
+        }
+
+        public Run(Xsp xsp, MachineInfo machine, RestoreOptions.RestoreLocation rl, RestoreOptions.ReplaceOptions ro, string alternative = null, string viewParent = "")
+        {
+            this.machine = machine;
             W.Options = new RestoreOptions { RL = rl, RO = ro, sAlternativeLocation = alternative, sCurrentViewParentPath = viewParent,
                 sDownloadCacheFolder = Home.MakeDir("cache", Guid.NewGuid() + "") + "/" };
             W.SetMachineInfo(machine);
-            W.TempServer = b.Xsp.Url;
+            W.TempServer = xsp.Url;
             W.IsCustomEncrypted = true;
             W.EncryptionPassword = Backed.Key;
             W.eventWorkerCopyComplete += Copied;

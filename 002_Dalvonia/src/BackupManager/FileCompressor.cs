@@ -152,8 +152,8 @@ namespace Dalvonia.BackupManager
                     if (oStreamExtension != null)
                         bIsStreamableFile = oStreamExtension.bIsStreamable && bSkipCompression;
 
-                    if (fsiSourceFile.Length <= 1024)
-                        bIsStreamableFile = true;
+                    if (fsiSourceFile.Length <= 1024 && !bIsEncrypted)
+                        bIsStreamableFile = bSkipCompression = true;
 
                     if (bCopyOnly)
                         bSkipCompression = true;
@@ -581,8 +581,8 @@ namespace Dalvonia.BackupManager
                     if (oStreamExtension != null)
                         bIsStreamableFile = oStreamExtension.bIsStreamable && bSkipCompression;
 
-                    if (fsiSourceFile.Length <= 1024)
-                        bIsStreamableFile = true;
+                    if (fsiSourceFile.Length <= 1024 && !bIsEncrypted)
+                        bIsStreamableFile = bSkipCompression = true;
 
                     if (bCopyOnly)
                         bSkipCompression = true;
@@ -1148,8 +1148,8 @@ namespace Dalvonia.BackupManager
                     if (oStreamExtension != null)
                         bIsStreamableFile = oStreamExtension.bIsStreamable && bSkipCompression;
 
-                    if (fsiSourceFile.Length <= 1024)
-                        bIsStreamableFile = true;
+                    if (fsiSourceFile.Length <= 1024 && !bIsEncrypted)
+                        bIsStreamableFile = bSkipCompression = true;
 
                     if (bCopyOnly)
                         bSkipCompression = true;
@@ -1629,8 +1629,8 @@ namespace Dalvonia.BackupManager
                     if (oStreamExtension != null)
                         bIsStreamableFile = oStreamExtension.bIsStreamable && bSkipCompression;
 
-                    if (fsiSourceFile.Length <= 1024)
-                        bIsStreamableFile = true;
+                    if (fsiSourceFile.Length <= 1024 && !bIsEncrypted)
+                        bIsStreamableFile = bSkipCompression = true;
 
                     if (bCopyOnly)
                         bSkipCompression = true;
