@@ -135,7 +135,7 @@ namespace Dalvonia.BackupManager
                         if (!m_dicItemPathToInfo.ContainsKey(strPath))
                         {
                             m_dicIndexToItemPath[index] = fileNode;
-                            m_dicItemPathToInfo[strPath] = null;
+                            m_dicItemPathToInfo[strPath] = new BackupItem(ZlpIOHelper.DirectoryExists(path) ? (IZlpFileSystemInfo)new ZlpDirectoryInfo(path) : new ZlpFileInfo(path), BackupItemStatus.NotProcessed);
                         }
                     }
 

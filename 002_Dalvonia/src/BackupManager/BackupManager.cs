@@ -134,6 +134,8 @@ namespace Dalvonia.BackupManager
                     }
 
                     //version
+                    dbReader.Dispose();
+                    getVersion.Dispose();
                     getVersion = new SQLiteCommand("SELECT * FROM Version;", conn);
                     dbReader = getVersion.ExecuteReader();
                     if (dbReader == null)
