@@ -543,7 +543,7 @@ namespace Dalvonia.Tests
             s.SaveConfig();
             string text = string.Concat(Enumerable.Repeat("hybrid copy ", 300));
             string a = Write("a.txt", text), b = Write("sub/b.txt", "bee");
-            string copyA = Path.Combine(hybrid, a.TrimStart('/')) + ".zip", copyB = Path.Combine(hybrid, b.TrimStart('/'));
+            string copyA = Path.Combine(hybrid, a.TrimStart('/')) + ".zip", copyB = Path.Combine(hybrid, b.TrimStart('/')) + ".zip";
             Func<string> recorded = () =>
             {
                 using (System.Data.SQLite.SQLiteConnection db = new System.Data.SQLite.SQLiteConnection("Data Source=" + s._DalvoniaPaths.HybridDBPath))
@@ -557,9 +557,9 @@ namespace Dalvonia.Tests
             Engine.Activate(xsp);
             Start();
             Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting() && File.Exists(s._DalvoniaPaths.HybridDBPath)));
-            // a was sent compressed: its copy is zipped, encrypted with the file key; b, too small to compress, is copied as it is.
+            // Both were sent compressed (b too, small as it is, as the file key applies only inside a zip): each copy is zipped, encrypted with the file key.
             Assert.Equal(text, System.Text.Encoding.UTF8.GetString(Engine.Unzip(File.OpenRead(copyA), "file key")));
-            Assert.Equal("bee", File.ReadAllText(copyB));
+            Assert.Equal("bee", System.Text.Encoding.UTF8.GetString(Engine.Unzip(File.OpenRead(copyB), "file key")));
             Assert.True(Engine.Until(() => recorded() == a + "," + b), recorded());
             engine.RemoveItems(new Dictionary<string, Dalvonia.Scheduler.ItemType> { { a, Dalvonia.Scheduler.ItemType.TypeFile } });
             Assert.False(File.Exists(copyA));
@@ -567,7 +567,7 @@ namespace Dalvonia.Tests
             Assert.Equal(b, recorded());
             File.Delete(copyB);
             engine.ReIndexHybridBackup();
-            Assert.Equal("bee", File.ReadAllText(copyB));
+            Assert.Equal("bee", System.Text.Encoding.UTF8.GetString(Engine.Unzip(File.OpenRead(copyB), "file key")));
             Assert.True(Engine.Until(Waiting)); // the engine restarted after the re-index, before it is stopped
         }
     }
@@ -601,6 +601,52 @@ namespace Dalvonia.Tests
             engine.vStartBackupNow();
             Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3 && Waiting()));
             Assert.Equal("a.txt,b.txt,c.log", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)));
+        }
+    }
+
+    public class SmallFileTests : EngineRun, IClassFixture<Xsp>
+    {
+        public SmallFileTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void AFileOfAFewBytesAndOneOfSomeKilobytesAreRestoredByteForByte()
+        {
+            string small = Write("report.txt", "tiny"), large = Write("notes.txt", string.Concat(Enumerable.Repeat("some kilobytes ", 400)));
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting()));
+            MachineInfo machine = new MachineInfo();
+            machine.bloadMachineInfoFromDisk();
+            string to = Home.MakeDir("to", Guid.NewGuid().ToString("N"));
+            Run run = new Run(xsp, machine, RestoreOptions.RestoreLocation.Alternate, RestoreOptions.ReplaceOptions.ReplaceExisting, to, data);
+            run.List(Run.Item(data, true));
+            Assert.True(run.Restore());
+            Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(Path.Combine(to, "report.txt")));
+            Assert.Equal(File.ReadAllBytes(large), File.ReadAllBytes(Path.Combine(to, "notes.txt")));
+        }
+    }
+
+    public class PendingRestartTests : EngineRun, IClassFixture<Xsp>
+    {
+        public PendingRestartTests(Xsp xsp) : base(xsp)
+        {
+        }
+
+        [Fact]
+        public void FilesPendingWhenTheEngineStopsInAFolderWithCapitalsAreSentAfterItStartsAgain()
+        {
+            Write("a.txt", "one");
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
+            engine.vPauseBackup();
+            Write("My Reports/B.txt", "two");
+            Write("My Reports/C.txt", "three");
+            Assert.True(Engine.Until(() => engine.lstGetPendingFilesList().Count == 2));
+            engine.vAbortbackup();
+            Start();
+            Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3 && Waiting()), string.Join(",", xsp.Stored(data).Keys));
+            Assert.Equal("My Reports/B.txt,My Reports/C.txt,a.txt", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k, StringComparer.Ordinal)));
         }
     }
 
