@@ -620,7 +620,7 @@ namespace Dalvonia.BackupManager
                 Settings oSettings = Settings.GetInstance();
 
                 string ProductVar = (oSettings._brandingVars.IsBranded) ? oSettings._brandingVars.ProductName : "Dalvonia";
-                CESPath = ZetaLongPaths.ZlpPathHelper.Combine(this.oSettings._DalvoniaCESConfig.CESDrive + "\\" + ProductVar, CoreStaticMembers.oCSHandler.HDGUID);
+                CESPath = ZetaLongPaths.ZlpPathHelper.Combine(ZetaLongPaths.ZlpPathHelper.Combine(this.oSettings._DalvoniaCESConfig.CESDrive, ProductVar), CoreStaticMembers.oCSHandler.HDGUID);
                 CoreStaticMembers.ologger.LogToFile("BackupManager... vResetCompressorBackupDestination ... CESDrive : " + this.oSettings._DalvoniaCESConfig.CESDrive, GenieLog.LogActionStatus.debug, GenieLog.LogActionType.log);
 
                 try
