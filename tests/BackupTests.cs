@@ -497,6 +497,8 @@ namespace Dalvonia.Tests
                 Start();
                 Assert.True(Engine.Until(() => xsp.Stored(data).Count == 2 && Waiting()), string.Join(",", xsp.Stored(data).Keys));
                 Assert.Equal("a.jpg,sub/b.png", string.Join(",", xsp.Stored(data).Keys.OrderBy(k => k)));
+                // The folder aliases of the categories are mapped past Downloads (which reads USERPROFILE, unset here).
+                Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Dalvonia.DataXMlHandler.XmlProfileDataSource.m_mapLocAliasToActual["FOLDERID_RoamingAppData"]);
             }
         }
     }

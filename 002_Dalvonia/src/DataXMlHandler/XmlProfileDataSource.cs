@@ -91,7 +91,7 @@ namespace Dalvonia.DataXMlHandler
                     Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                 m_mapLocAliasToActual["FOLDERID_Music"] = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
 
-                m_mapLocAliasToActual["FOLDERID_Downloads"] = ZlpPathHelper.Combine( ZlpPathHelper.GetParentPath(Environment.GetEnvironmentVariable("USERPROFILE")).ToString() ,"Downloads");
+                m_mapLocAliasToActual["FOLDERID_Downloads"] = ZlpPathHelper.Combine( ZlpPathHelper.GetParentPath(Environment.GetEnvironmentVariable("USERPROFILE") ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).ToString() ,"Downloads");
 
                 string sTempPath = string.Empty;
                 try
