@@ -289,6 +289,28 @@ namespace Dalvonia.Tests
             }
         }
 
+        // The bar's fill is the share the label shows, also when records come faster than its 200 ms animation
+        // (as a resumed cold storage restore replays its progress, each record forced and sent on its own).
+        [Fact]
+        public void ProgressBarFollowsTheLabel()
+        {
+            using (Window w = new Window())
+            {
+                System.Reflection.MethodInfo compute = typeof(RestoreForm).GetMethod("ComputeProgress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                w.On(() =>
+                {
+                    foreach (var field in new[] { Tuple.Create("_restoreWorker", (object)new RestoreWorkers()), Tuple.Create("_totalRestoreSize", (object)1000UL), Tuple.Create("_totalFilesCount", (object)40UL) })
+                        typeof(RestoreForm).GetField(field.Item1, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(w.Form, field.Item2);
+                    return 0;
+                });
+                for (ulong bytes = 100; bytes <= 1000; bytes += 100)
+                    w.On(() => compute.Invoke(w.Form, new object[] { new object[] { new ProgressInfo { type = ProgressInfo.ProgressType.Download, fileId = 1, fileName = "a.txt", ProgressSizeBytes = bytes, TotalFileSizeBytes = 1000, bForceRefresh = true } } }));
+                Thread.Sleep(1000);
+                int share = int.Parse(w.Get<Label>("lblRestoreProgress").Text.TrimEnd('%'));
+                Assert.InRange(w.Get<Panel>("panelProgressBar").Width - 10 - w.Get<Panel>("panelProgressBarInner").Width * share / 100, 0, w.Get<Panel>("panelProgressBarInner").Width / 100);
+            }
+        }
+
         // Existing files at the destination: only older ones are replaced, none, or all.
         [Fact]
         public void ReplaceRules()

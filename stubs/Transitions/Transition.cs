@@ -1,7 +1,8 @@
 // Stands in for Transitions.Transition of the Transitions library (dot-net-transitions): animates
 // numeric properties of objects (a control's Left, Width, Height ...) from their current values to
 // the given ones over the transition type's duration, on a Windows Forms timer of the thread that
-// runs it, and raises TransitionCompletedEvent when the values are reached.
+// runs it, and raises TransitionCompletedEvent when the values are reached. A transition that starts
+// takes its properties over from the transitions still running, as the library's manager does.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -25,6 +26,7 @@ namespace Transitions
 
         private readonly ITransitionType _type;
         private readonly List<TransitionedProperty> _properties = new List<TransitionedProperty>();
+        private static readonly List<Transition> _running = new List<Transition>();
         private Timer _timer;
         private DateTime _started;
 
@@ -56,6 +58,12 @@ namespace Transitions
         /// </summary>
         public void run()
         {
+            lock (_running)
+            {
+                foreach (Transition t in _running)
+                    t._properties.RemoveAll(o => _properties.Exists(p => p.Target == o.Target && p.Property.Name == o.Property.Name));
+                _running.Add(this);
+            }
             foreach (TransitionedProperty p in _properties)
                 p.Start = Convert.ToDouble(p.Property.GetValue(p.Target, null));
             _started = DateTime.Now;
@@ -80,6 +88,8 @@ namespace Transitions
             {
                 _timer.Stop();
                 _timer.Dispose();
+                lock (_running)
+                    _running.Remove(this);
                 if (TransitionCompletedEvent != null)
                     TransitionCompletedEvent(this, new Args());
             }
