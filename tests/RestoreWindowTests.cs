@@ -58,6 +58,34 @@ namespace Dalvonia.Tests
             }
         }
 
+        // With saved credentials the window opens on the machines; the machine list asked for again at start is no error.
+        [Fact]
+        public void StartWithSavedCredentials()
+        {
+            backup.Activate(false);
+            try
+            {
+                using (Window w = new Window())
+                {
+                    w.Until(RestoreForm.Pages.PageBrowse);
+                    // As at start, the list is asked for again while the request before is at one stage or another.
+                    foreach (int pause in new[] { 20, 60, 120 })
+                    {
+                        w.Do("GetMachines");
+                        Thread.Sleep(pause);
+                    }
+                    Window.Until(() => !w.Get<Thread>("_GetMachinesThread").IsAlive, "the machine list");
+                    Thread.Sleep(500);
+                    Assert.Equal(new[] { Environment.MachineName }, w.On(() => w.Get<ComboBox>("MachinesCBox").Items.Cast<QuavaNix.BrowserManage.MachineItem>().Select(m => m.ComputerName).ToArray()));
+                    Assert.Empty(w.On(() => Application.OpenForms.Cast<Form>().Where(f => f != w.Form && f.Visible).ToArray()));
+                }
+            }
+            finally
+            {
+                Home.Unactivate();
+            }
+        }
+
         [Fact]
         public void Browse()
         {

@@ -3,11 +3,12 @@
  * handlers (GetServerURL, ListMachines, ListFilesForView), for the account's server, the
  * account's machines and the folders of one machine, and raises the window's events with the
  * answers turned into MachineItem, PlanInfo and Files rows. Each call runs on the caller's thread
- * (the window starts one thread per request).
+ * (the window starts one thread per request; a request whose thread it aborts raises no error).
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 using System.Xml;
 using Dalvonia;
 using Dalvonia.CommonTypes;
@@ -182,7 +183,7 @@ namespace QuavaNix
                     catch (Exception ex)
                     {
                         CoreStaticMembers.ologger.LogException("Failed parsing machines list", ex);
-                        if (eventMachinesListError != null)
+                        if (eventMachinesListError != null && (Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                             eventMachinesListError(DalvoniaErrorCodes.RequestFailed);
                         return;
                     }
@@ -191,7 +192,7 @@ namespace QuavaNix
                 };
                 handler.OnlineHandlerErrorEvent += delegate(DalvoniaErrorCodes code, string response)
                 {
-                    if (eventMachinesListError != null)
+                    if (eventMachinesListError != null && (Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                         eventMachinesListError(code);
                 };
                 handler.isManualLogin(info.IsManualLogin);
@@ -202,7 +203,7 @@ namespace QuavaNix
             catch (Exception ex)
             {
                 CoreStaticMembers.ologger.LogException("GetMachinesList failed", ex);
-                if (eventMachinesListError != null)
+                if (eventMachinesListError != null && (Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                     eventMachinesListError(DalvoniaErrorCodes.FailedToConnect);
             }
         }
