@@ -121,6 +121,7 @@ namespace Dalvonia.Tests
             File.Delete(ServiceLog);
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "-d:008_DalvoniaService/bin/Debug/net48 -l:" + lockFile + " DalvoniaService.exe") { UseShellExecute = false, WorkingDirectory = Repo };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+            start.EnvironmentVariables.Remove("MONO_IOMAP"); // README's command does not set it
             Process.Start(start).WaitForExit();
             Assert.True(Engine.Until(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim() != ""));
             string pid = File.ReadAllText(lockFile).Trim();
@@ -157,6 +158,17 @@ namespace Dalvonia.Tests
             Assert.Equal(DalvoniaErrorCodes.GET_ACTIVATION_STATUS_ACTIVATED, Activate());
             Assert.Contains("Stop Backup", Service(() => xsp.Stored(data).ContainsKey("a.txt")
                 && Account().SelectSingleNode("Machine[@GUID='" + Home.Settings._OnlineSettings.MachineGUID + "']/@BackupDate") != null));
+
+            // With the external-drive copy that CESConfig.xml enables, the file, compressed then zipped with the drive's password, is in the drive's folder.
+            string drive = Home.MakeDir("usb", Guid.NewGuid().ToString("N"));
+            Home.Settings._DalvoniaCESConfig = new CESConfig { CESConfigured = true, CESEnabled = true, CESDrive = drive, CESPass = "usb key" };
+            Home.Settings.SaveCESSettings();
+            Service(() => Directory.Exists(Path.Combine(drive, "Dalvonia")) && Directory.GetFiles(Path.Combine(drive, "Dalvonia"), "*", SearchOption.AllDirectories).Any(f =>
+            {
+                try { return Engine.Unzip(new MemoryStream(Engine.Unzip(File.OpenRead(f), "usb key")), "").SequenceEqual(File.ReadAllBytes(Path.Combine(data, "a.txt"))); }
+                catch (Exception) { return false; } // still being written
+            }));
+            File.Delete(Home.Settings._DalvoniaPaths.CESConfigPath);
 
             // A scheduled SQL job, on an instance of SQL Server, with a business edition's Features.xml (DB backup), goes up to
             // the SQL Server call, which fails here: the stand-in has its start and end audits.

@@ -27,6 +27,7 @@ namespace DalvoniaService
             // that the activation kept in the user info).
             Settings.GetInstance().LoadState();
             Settings.GetInstance().LoadUserInfo();
+            Settings.GetInstance().LoadCESSettings();
             bool activated = false;
             ActivationManager activation = new ActivationManager();
             activation._actionComplete += (code, reply) => activated = code == DalvoniaErrorCodes.GET_ACTIVATION_STATUS_ACTIVATED;
