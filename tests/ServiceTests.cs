@@ -128,6 +128,8 @@ namespace Dalvonia.Tests
             try
             {
                 Assert.True(Engine.Until(done));
+                // OnStart may still be running (the unactivated run is done at once): a stop before it returns leaves the lock file.
+                System.Threading.Thread.Sleep(2000);
             }
             finally
             {
