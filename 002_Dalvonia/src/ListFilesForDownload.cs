@@ -452,6 +452,14 @@ namespace Dalvonia
                             return;
                         }
 
+                        if (Convert.ToInt32(errorCode.InnerText) == 2042)
+                        {
+                            this._lastErrorCode = (LanreNor.DalvoniaErrorCodes)2042;
+                            this._bLastResultSuccess = false;
+                            this._batchCompleteEvent.Set();
+                            return;
+                        }
+
                         if (this._info != null)
                         {
                             this._delSendReq.BeginInvoke(this._info, this._isFolder, null, null);
@@ -989,6 +997,7 @@ namespace Dalvonia
                         }
                     }
                     sbNewString.Append("<Skip><![CDATA["+abortList.ToString()+"]]></Skip>");
+                    sbNewString.Append("<ForceResetCSJobs><![CDATA[" + ForceResetCSJobs.ToString() + "]]></ForceResetCSJobs>");
                 }
 
                 sbNewString.Append("<IsFolder><![CDATA[" + isFolder.ToString() + "]]></IsFolder>");

@@ -387,6 +387,14 @@ namespace Dalvonia
                 if ((xErrorNode != null) &&
                     (Convert.ToInt32(xErrorNode.InnerText) != (int)DalvoniaErrorCodes.ONLINEAPI_SUCCESS))
                 {
+                    if (Convert.ToInt32(xErrorNode.InnerText) == 2042)
+                    {
+                        _lastErrorCode = (DalvoniaErrorCodes)2042;
+                        _bLastResultSuccess = false;
+                        _batchCompleteEvent.Set();
+                        return;
+                    }
+
                     if (_info != null)
                         _delSendReq.BeginInvoke(_info, _isFolder, null, null);
 
@@ -910,6 +918,7 @@ namespace Dalvonia
                     }
 
                     sbInnerXml.Append("<Skip><![CDATA[" + sbIDs.ToString() + "]]></Skip>");
+                    sbInnerXml.Append("<ForceResetCSJobs><![CDATA[" + ForceResetCSJobs.ToString() + "]]></ForceResetCSJobs>");
                 }
 
                 sbInnerXml.Append("<IsFolder><![CDATA[" + isFolder.ToString() + "]]></IsFolder>");

@@ -50,6 +50,8 @@ namespace XspServer
         public const int XSPS_ERROR_MACHINE_DELETED = 227;
         public const int XSPS_ERROR_UNKNOWN_USER = 232;
         public const int xspIOException = 237;
+        // The fail reason of a cold restore refused while earlier ones run (RestoreForm.10.cs); the enum has no name for it.
+        public const int ColdJobsPending = 2042;
     }
 
     // The codes one family of actions answers with: unknown user, wrong password, unknown machine,

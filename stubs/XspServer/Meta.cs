@@ -477,6 +477,12 @@ namespace XspServer
                 XmlElement job = Job(machine, field("JobID"));
                 if (job == null)
                 {
+                    // A new job is refused while an earlier one has files not delivered, unless the client cancels those (ForceResetCSJobs).
+                    List<XmlElement> pending = machine.SelectNodes("Job").Cast<XmlElement>().Where(j => j.GetAttribute("Files").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Except(j.GetAttribute("Delivered").Split('|')).Any()).ToList();
+                    if (pending.Count > 0 && !string.Equals(field("ForceResetCSJobs"), "True", StringComparison.OrdinalIgnoreCase))
+                        return new Reply(Codes.ColdJobsPending, "Earlier cold storage restores of this machine have not ended");
+                    pending.ForEach(j => machine.RemoveChild(j));
                     job = (XmlElement)machine.AppendChild(account.Doc.CreateElement("Job"));
                     job.SetAttribute("ID", account.NextID().ToString());
                     job.SetAttribute("Files", "");
