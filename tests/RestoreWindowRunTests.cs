@@ -164,6 +164,35 @@ namespace Dalvonia.Tests
             backup.Activate();
         }
 
+        // A cold storage restore while an earlier one of the machine has not ended (listed on the server, not fetched):
+        // the window asks whether to cancel the earlier jobs; No aborts, Yes cancels them and restores.
+        [Fact]
+        public void EarlierColdStorageJobsAreCancelledWhenTheUserSaysSo()
+        {
+            string cold = "Cold Storage/" + backup.Source.TrimStart('/') + "/Cold", target = Home.MakeDir("restored", Guid.NewGuid().ToString("N"));
+            RestoreWorkers earlier = new RestoreWorkers { bIsColdStorageRestore = true, TempServer = backup.Xsp.Url };
+            earlier.SetMachineInfo(backup.Machine);
+            Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> { { backup.Machine.MachineGUID, new RestoreWorkers.RestoreMachineItemInfo() } };
+            files[backup.Machine.MachineGUID].Items.Add(new RestoreWorkers.RestoreItemInfo { Path = cold, Folder = true, Version = -1 });
+            ListFilesForDownload list = new ListFilesForDownload();
+            list.eventDownloadListFilesComplete += delegate { };
+            list.eventDownloadListFilesProgress += delegate { };
+            list.SetSettings(Home.Settings);
+            list.GetFilesList(backup.Machine, ref files, earlier, true);
+            int jobs = backup.Stored().SelectNodes("Job").Count;
+            foreach (string answer in new[] { "IDS_NO", "IDS_YES" })
+                using (Window w = Steps.SignedIn())
+                {
+                    Steps.Open(w, cold);
+                    Steps.Check(w, "d.txt");
+                    Steps.RestoreTo(w, target);
+                    w.Press(w.Dialog(typeof(QuavaNix.AbortPreviousJobsNotification)), GHelper.GetResourceString(answer));
+                    w.Until(RestoreForm.Pages.PageFinish);
+                    Assert.Equal(answer == "IDS_NO" ? new string[0] : new[] { "d.txt" }, Steps.Files(target).Keys.ToArray());
+                }
+            Assert.Equal(jobs, backup.Stored().SelectNodes("Job").Count);
+        }
+
         // Before a cold storage restore the items whose target the code rejects (a file stands where their
         // folder goes) are listed; Continue restores the rest.
         [Fact]
