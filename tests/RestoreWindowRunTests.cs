@@ -170,15 +170,9 @@ namespace Dalvonia.Tests
         public void EarlierColdStorageJobsAreCancelledWhenTheUserSaysSo()
         {
             string cold = "Cold Storage/" + backup.Source.TrimStart('/') + "/Cold", target = Home.MakeDir("restored", Guid.NewGuid().ToString("N"));
-            RestoreWorkers earlier = new RestoreWorkers { bIsColdStorageRestore = true, TempServer = backup.Xsp.Url };
-            earlier.SetMachineInfo(backup.Machine);
-            Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> files = new Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> { { backup.Machine.MachineGUID, new RestoreWorkers.RestoreMachineItemInfo() } };
-            files[backup.Machine.MachineGUID].Items.Add(new RestoreWorkers.RestoreItemInfo { Path = cold, Folder = true, Version = -1 });
-            ListFilesForDownload list = new ListFilesForDownload();
-            list.eventDownloadListFilesComplete += delegate { };
-            list.eventDownloadListFilesProgress += delegate { };
-            list.SetSettings(Home.Settings);
-            list.GetFilesList(backup.Machine, ref files, earlier, true);
+            Run earlier = new Run(backup.Xsp, backup.Machine, RestoreOptions.RestoreLocation.Original, RestoreOptions.ReplaceOptions.ReplaceExisting);
+            earlier.W.bIsColdStorageRestore = true;
+            earlier.List(Run.Item(cold, true));
             int jobs = backup.Stored().SelectNodes("Job").Count;
             foreach (string answer in new[] { "IDS_NO", "IDS_YES" })
                 using (Window w = Steps.SignedIn())
