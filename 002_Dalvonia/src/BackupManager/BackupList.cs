@@ -77,7 +77,8 @@ namespace Dalvonia.BackupManager
                     return;
                 _dbManager._bTerminated = true;
                 _dbManager.Abort();
-                _dbManager = null;
+                lock (DBLock)
+                    _dbManager = null;
                 CoreStaticMembers.ologger.LogToFile("Pending DB connection terminated");
             }
             catch (Exception e)
