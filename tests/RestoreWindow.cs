@@ -24,6 +24,9 @@ namespace Dalvonia.Tests
             Settings settings = Settings.GetInstance();
             bool continueCSJob = File.Exists(Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, "RestoreInfo.xml"));
             bool remote = File.Exists(settings._DalvoniaPaths.RemoteRestoreInfoPath);
+            // Mono keeps the connection of a request whose thread is aborted (the window aborts the machine-list request
+            // it asks for again) in use for good: with its two connections a server, later requests would wait for ever.
+            System.Net.ServicePointManager.FindServicePoint(new Uri(settings._Configurations.OnlineServiceURL.Replace("http://", "https://"))).ConnectionLimit = 100;
             ManualResetEvent made = new ManualResetEvent(false);
             ui = new Thread(() =>
             {
