@@ -53,7 +53,11 @@ namespace Dalvonia.Tests
         public void Dispose()
         {
             if (ui.IsAlive)
+            {
+                // As a person closes it once the list shows sorted: the sort thread hands the sort to the window's thread.
+                ((Thread)((FieldInfo)Member("_tsortThread")).GetValue(Form))?.Join(30000);
                 Form.BeginInvoke(new MethodInvoker(QuavaNix.QuavaNixMain.CloseApp));
+            }
             ui.Join(30000);
             foreach (string timer in new[] { "_retryTimer", "_coldStorageListCheckTimer" })
                 ((System.Timers.Timer)((FieldInfo)Member(timer)).GetValue(Form))?.Stop();
