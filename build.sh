@@ -14,7 +14,15 @@ if [ "$1" = "test" ]; then
     status=0
     rm -f tests/bin/results*.xml
     for c in $(grep -ho "public class [A-Za-z]*Tests\b" tests/*.cs | cut -d" " -f3); do
-        $display mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml "tests/bin/results-$c.xml" -class "Dalvonia.Tests.$c" || status=1
+        # Now and then Mono itself aborts (SIGABRT: an assertion or FailFast of the runtime) when the window aborts a
+        # request thread at a point the runtime does not survive; that class, which gave no result, runs once more.
+        for run in 1 2; do
+            rc=0
+            $display mono "$runner" tests/bin/Debug/net48/Dalvonia.Tests.dll -noshadow -parallel none -xml "tests/bin/results-$c.xml" -class "Dalvonia.Tests.$c" || rc=$?
+            [ $rc = 134 ] && [ $run = 1 ] || break
+            echo "Dalvonia.Tests.$c: Mono aborted (exit 134); the class runs again"
+        done
+        [ $rc = 0 ] || status=1
     done
     exit $status
 fi
