@@ -62,7 +62,7 @@ namespace VSSManager
         private void WriteLogException(string message, Exception ex = null)
         {
             if (_logger != null)
-                _logger.LogException(message);
+                _logger.LogException(ex == null ? message : message + " " + ex);
         }
         #endregion
 
@@ -162,7 +162,7 @@ namespace VSSManager
                         {
                             // Create manual reset event shared with the calling process to check if the process has been stopped
                             string vssAbortGuid = (string)Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.IniFile);
-                            if (!String.IsNullOrEmpty(vssAbortGuid))
+                            if (vssMutex == null && !String.IsNullOrEmpty(vssAbortGuid))
                             {
                                 try
                                 {
@@ -216,6 +216,9 @@ namespace VSSManager
 
                     if (vssMutex != null)
                         vssMutex.Close();
+
+                    if (!isSnapshotCreated)
+                        throw new Exception("Could not start VSS snapshot set, another snapshot set is in progress");
                 }
                 catch (ExternalException e)
                 {
