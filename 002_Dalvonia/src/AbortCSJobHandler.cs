@@ -97,6 +97,10 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogException("Exception sending abort request to server");
                 CoreStaticMembers.ologger.LogException("Exception message: ", e);
+                if (this.eventAbortCSJobError != null)
+                {
+                    this.eventAbortCSJobError.Invoke(DalvoniaErrorCodes.ERR_SERVER_4xx);
+                }
             }
         }
 
@@ -158,14 +162,14 @@ namespace Dalvonia
                 sXml.Append("<Root><Settings>");
 
                 sXml.Append("<Action>AbortJob</Action>");
-                sXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
-                sXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
-                sXml.Append("<JobID><![CDATA[" + this._coldJobID + "]]></JobID>");
+                sXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
+                sXml.Append("<GUID><![CDATA[" + sEscapeCData(oMachineInfo.MachineGUID) + "]]></GUID>");
+                sXml.Append("<JobID><![CDATA[" + sEscapeCData(this._coldJobID) + "]]></JobID>");
 
                 if (Settings.GetInstance().IsIntelli())
                 {
-                    sXml.Append("<SourceMachinGUID><![CDATA[" + this._sourceMachineGUID + "]]></SourceMachinGUID>");
+                    sXml.Append("<SourceMachinGUID><![CDATA[" + sEscapeCData(this._sourceMachineGUID) + "]]></SourceMachinGUID>");
                 }
 
                 sXml.Append("</Settings></Root>");
@@ -180,9 +184,15 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogToFile("ListMachines --- sCreateListMachinesActionXML Exception ::: "
                     + ex.Message, LogActionStatus.Fail, LogActionType.Exception);
+                throw;
             }
 
             return oDoc;
+        }
+
+        private static string sEscapeCData(string value)
+        {
+            return value == null ? value : value.Replace("]]>", "]]]]><![CDATA[>");
         }
         #endregion
 
