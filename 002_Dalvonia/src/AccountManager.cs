@@ -303,18 +303,26 @@ namespace Dalvonia
                 List<InsertFailedBackedUpFiles.FailedFileInfo> lstFailedFiles = new List<InsertFailedBackedUpFiles.FailedFileInfo>();
 
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(filePath);
-                foreach (XmlNode node in xDoc.SelectNodes("Data/Item"))
+                try
                 {
-                    string _filePath = node.Attributes["path"].Value.ToString();
-                    if (!string.IsNullOrEmpty(_filePath))
+                    xDoc.Load(filePath);
+                    foreach (XmlNode node in xDoc.SelectNodes("Data/Item"))
                     {
-                        int _reason = Convert.ToInt32(node.Attributes["Reason"].Value.ToString());
-                        int _status = Convert.ToInt32(node.Attributes["Status"].Value.ToString());
+                        string _filePath = node.Attributes["path"].Value.ToString();
+                        if (!string.IsNullOrEmpty(_filePath))
+                        {
+                            int _reason = Convert.ToInt32(node.Attributes["Reason"].Value.ToString());
+                            int _status = Convert.ToInt32(node.Attributes["Status"].Value.ToString());
 
-                        InsertFailedBackedUpFiles.FailedFileInfo failedFileInfo = new InsertFailedBackedUpFiles.FailedFileInfo() { FilePath = _filePath, Reason = (PendingReason)_reason, Status = (FailedBackedUpFilesStatus)_status };
-                        lstFailedFiles.Add(failedFileInfo);
+                            InsertFailedBackedUpFiles.FailedFileInfo failedFileInfo = new InsertFailedBackedUpFiles.FailedFileInfo() { FilePath = _filePath, Reason = (PendingReason)_reason, Status = (FailedBackedUpFilesStatus)_status };
+                            lstFailedFiles.Add(failedFileInfo);
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    CoreStaticMembers.ologger.LogException("Failed reading PendingFilesIgnoredFromClient file", ex);
+                    return;
                 }
 
                 if (lstFailedFiles.Count == 0)
@@ -447,9 +455,14 @@ namespace Dalvonia
                    
                     _actionComplete.Invoke(enumErrorCode, results);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     enumErrorCode = DalvoniaErrorCodes.UnExpectedError;
+                    CoreStaticMembers.ologger.LogException("Failed handling user flags response", ex);
+                    if (_actionError != null)
+                    {
+                        _actionError(enumErrorCode, null);
+                    }
                 }
 
             }
@@ -521,6 +534,10 @@ namespace Dalvonia
 
         void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
+            if (_actionError != null)
+            {
+                _actionError(enumErrorCode, null);
+            }
         }
 
         void GetPolicyObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
@@ -544,8 +561,11 @@ namespace Dalvonia
                     }
                 }
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogException("Failed handling policy response", ex);
+                GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.UnExpectedError, sXMLResponse);
+            }
         }
 
         public void GetUserMachinesInfo(object param = null)
