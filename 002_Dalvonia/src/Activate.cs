@@ -289,7 +289,7 @@ namespace Dalvonia
             catch (Exception exObj)
             {
                 CoreStaticMembers.ologger.LogException("Activate --- sCreateActivateActionXML Exception ::: ", exObj);
-                CoreStaticMembers.ologger.LogException("Xml so far: " + sbClientXMLInnerXML.ToString());
+                CoreStaticMembers.ologger.LogException("Xml so far (length): " + sbClientXMLInnerXML.Length);
             }
             return xActionDoc;
         }
