@@ -41,6 +41,8 @@ namespace Dalvonia
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
+            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             try
             {
                 XmlDocument xDoc = new XmlDocument();
