@@ -733,7 +733,7 @@ namespace Dalvonia
 
             machineInfo = new MachineInfo();
 
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
                 Dictionary<string, string> Params = (Dictionary<string, string>)param;
                 if (!string.IsNullOrEmpty(Params["Email"]))
@@ -752,11 +752,21 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogError("Invalid or NO Parameters specified for activation");
                     ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                    if (_actionError != null)
+                    {
+                        _actionError(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, null);
+                    }
+                    return;
                 }
                 if (string.IsNullOrEmpty(Params["ActType"]))
                 {
                     CoreStaticMembers.ologger.LogError("Invalid or NO Activation type parameter specified for activation");
                     ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                    if (_actionError != null)
+                    {
+                        _actionError(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, null);
+                    }
+                    return;
                 }
                 else
                 {
@@ -776,6 +786,11 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogError("Invalid or NO Parameters specified for activation");
                 ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                if (_actionError != null)
+                {
+                    _actionError(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, null);
+                }
+                return;
             }
 
             machineInfo.vGenerateAuthenticationGUIDz();
@@ -795,6 +810,7 @@ namespace Dalvonia
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo(string.Empty);
             _activateWithToken = true;
+            LastActError = DalvoniaErrorCodes.NO_ERROR;
             CoreStaticMembers.ologger.LogToFile("ENTER ActivateWithToken", LogActionStatus.Info, LogActionType.Info6);
 
             ActTok = new ActivateWithToken();
@@ -822,12 +838,22 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogError("Invalid or NO Parameters specified for activation");
                     ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                    if (_actionError != null)
+                    {
+                        _actionError(LastActError, null);
+                    }
+                    return;
                 }
 
                 if (String.IsNullOrEmpty(token))
                 {
                     CoreStaticMembers.ologger.LogError("Invalid or NO Token specified for activation");
                     ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                    if (_actionError != null)
+                    {
+                        _actionError(LastActError, null);
+                    }
+                    return;
                 }
 
                 machineInfo.IsPasswordPreHashed = true;
@@ -842,6 +868,11 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogError("Invalid or NO Parameters specified for activation");
                 ActivationgObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes.MACHINE_INFO_EMPTY_DATA, "");
+                if (_actionError != null)
+                {
+                    _actionError(LastActError, null);
+                }
+                return;
             }
 
             machineInfo.vGenerateAuthenticationGUIDz();
@@ -876,7 +907,7 @@ namespace Dalvonia
 
             machineInfo = new MachineInfo();
 
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
                 Dictionary<string, string> Params = (Dictionary<string, string>)param;
                 if (!string.IsNullOrEmpty(Params["Email"]))
@@ -1836,6 +1867,10 @@ namespace Dalvonia
                 if (iStartMin > iEndMin)
                 {
                     iEndMin += 1440;
+                    if (iNowMin < iStartMin)
+                    {
+                        iNowMin += 1440;
+                    }
                 }
 
                 // Check if throttle speed should be enabled at the moment or not.
