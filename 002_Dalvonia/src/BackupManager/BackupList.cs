@@ -173,7 +173,14 @@ namespace Dalvonia.BackupManager
                         int maxCount = 0;
                         while (ZlpIOHelper.FileExists(_pendingDBPath) && maxCount++ < 10)
                         {
-                            ZlpIOHelper.DeleteFile(_pendingDBPath);
+                            try
+                            {
+                                ZlpIOHelper.DeleteFile(_pendingDBPath);
+                            }
+                            catch (Exception de)
+                            {
+                                CoreStaticMembers.ologger.LogException("failed deleting pending DB", de);
+                            }
                         }
                         _dbManager = new PendingDBManager(_pendingDBPath);
                     }
@@ -214,9 +221,9 @@ namespace Dalvonia.BackupManager
                     _dbManager = new PendingDBManager(_pendingDBPath);
                     _dbManager.CreateDB();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    CoreStaticMembers.ologger.LogException("Failed recreating pending DB", e);
                 }
             }
         }
@@ -938,6 +945,7 @@ namespace Dalvonia.BackupManager
                                         m_dicItemPathToInfo[strfilepath] = new BackupItem(new ZlpFileInfo(PathHelper.GetWindowsPhysicalPath(strfilepath)), BackupItemStatus.NotProcessed);
                                 }
                                 reason = m_dicIndexToItemPath[m_nCurrentIndex].reason;
+                                m_nCurrentIndex++;
                                 return m_dicItemPathToInfo[strfilepath];
                             }
                         }
@@ -998,6 +1006,7 @@ namespace Dalvonia.BackupManager
                             {
                                 m_nCurrentIndex = intArray[i];
                                 string strfilepath = m_dicIndexToItemPath[m_nCurrentIndex].lowPath;
+                                m_nCurrentIndex++;
                                 if (m_dicItemPathToInfo[strfilepath] == null)
                                 {
                                     if (ZlpIOHelper.DirectoryExists(strfilepath))
@@ -1026,7 +1035,7 @@ namespace Dalvonia.BackupManager
                 reason = PendingReason.NotBackedUp;
                 try
                 {
-                    if ((n < 0) || (n >= m_dicItemPathToInfo.Count))
+                    if (!m_dicIndexToItemPath.ContainsKey(n))
                         return null;
 
                     CoreStaticMembers.ologger.LogToFile("Fetching item from BackupList at index: " + n);
@@ -1116,9 +1125,10 @@ namespace Dalvonia.BackupManager
 
         public string[] lstGetCopyOfList()
         {
-            string[] strArray = new string[m_dicItemPathToInfo.Keys.Count];
-            lock (m_dicItemPathToInfo)
+            string[] strArray;
+            lock (this)
             {
+                strArray = new string[m_dicItemPathToInfo.Keys.Count];
                 int i = 0;
                 foreach (KeyValuePair<string, BackupItem> entry in m_dicItemPathToInfo)
                 {
