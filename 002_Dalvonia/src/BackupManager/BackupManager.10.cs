@@ -65,7 +65,17 @@ namespace Dalvonia.BackupManager
 
             var sourceDB = new ZlpFileInfo(source).OpenRead();
 
-            var destinationDB = new ZlpFileInfo(destination).OpenCreate();
+            FileStream destinationDB = null;
+            try
+            {
+                destinationDB = new ZlpFileInfo(destination).OpenCreate();
+            }
+            catch (Exception)
+            {
+                sourceDB.Close();
+                sourceDB.Dispose();
+                throw;
+            }
 
             bool bFailed = false;
 
@@ -100,6 +110,7 @@ namespace Dalvonia.BackupManager
             {
                 CoreStaticMembers.ologger.LogException("Failed copying hybrid file: " + destination);
                 CoreStaticMembers.ologger.LogException("Reason: ", ex);
+                bFailed = true;
             }
 
             if (!bFailed)
@@ -132,6 +143,7 @@ namespace Dalvonia.BackupManager
                     if (fiSource == null || fiDest.Length != fiSource.Length)
                     {
                         bVerificationSuccessful = false;
+                        bFailed = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
@@ -415,13 +427,36 @@ namespace Dalvonia.BackupManager
                         ZipDestination.CloseZipFile();
                         ZipDestination.Dispose();
                     }
+                }
+                catch (Exception ex)
+                {
+                    CoreStaticMembers.ologger.LogException("Exception finalizing Hybrid+ file: " + source, ex);
+                    bFailed = true;
+                }
 
+                try
+                {
                     fileDestination.Close();
                     fileDestination.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    CoreStaticMembers.ologger.LogException("Exception closing Hybrid+ file: " + destination, ex);
+                    bFailed = true;
+                }
 
+                try
+                {
                     Source.Close();
                     Source.Dispose();
+                }
+                catch (Exception)
+                {
 
+                }
+
+                try
+                {
                     if (fsSource != null)
                     {
                         fsSource.Close();
@@ -455,6 +490,7 @@ namespace Dalvonia.BackupManager
                     if (oSourceFile.Length != (long)sizeRead)
                     {
                         bVerificationSuccessful = false;
+                        bFailed = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
