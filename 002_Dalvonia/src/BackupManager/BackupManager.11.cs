@@ -202,6 +202,11 @@ namespace Dalvonia.BackupManager
                     if (_oset._Configurations.LimitHybridBackupSize)
                     {
                         desiredBackupsize = (ulong)_oset._Configurations.HybridSizeinGB * 1073741824UL;
+                        if (desiredBackupsize < currentFileSize)
+                        {
+                            CoreStaticMembers.ologger.LogError("The file will not fit the hybrid size limit even if we deleted all files");
+                            return false;
+                        }
                     }
                     string minPurgeSize = (string)_oset.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Configurations);
                     ulong minPurgeSizeUlong = 0;
@@ -263,6 +268,7 @@ namespace Dalvonia.BackupManager
                                 {
                                     currentBackupsize -= currentFile.FileSize;
                                     sizePurged += currentFile.FileSize;
+                                    freeDriveSpace += currentFile.FileSize;
                                 }
 
                                 //check the purge
