@@ -428,6 +428,7 @@ namespace Dalvonia.BackupManager
                             CoreStaticMembers.ologger.LogToFile("Last success scan: " + Settings.GetInstance()._Configurations.LastSuccessScan.ToLongDateString());
                             if (Settings.GetInstance()._Configurations.LastSuccessScan == DateTime.MinValue)
                             {
+                                oFilesPopulator.MrePopulaterStart.Set();
                                 oFilesPopulator.Start(true);
                                 bScanningStarted = true;
                                 vSendGenericUIProgress(BackupProgressState.Scanning);
@@ -473,8 +474,9 @@ namespace Dalvonia.BackupManager
                 {
                     this.BackgroundBackup.RunWorkerAsync();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    CoreStaticMembers.ologger.LogException("Failed starting background backup worker", ex);
                     return;
                 }
 
@@ -603,8 +605,9 @@ namespace Dalvonia.BackupManager
                 _ICompressorBackupPlugin.bSetSettings(xdoc_CompressorPluginSettings);
                 CoreStaticMembers.oSettings.nLoadGlobalSettings("MainLog.txt", false);
             }
-            catch (Exception)
-            {              
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogException("Failed changing backup cache destination", ex);
             }
         }
 
