@@ -119,7 +119,7 @@ namespace Dalvonia.BackupManager
 							}
 
 							//if there were no items present related to deleted folder than add folder alone to the rename delete
-							if (lstWatcherDeletedFiles.Count == 0)
+							if (lstDeletedItems == null || lstDeletedItems.Count == 0)
 							{
 								successfulDeletedItems.Add(oFileDeleteEventParam.Path.FullName);
 							}
@@ -208,7 +208,7 @@ namespace Dalvonia.BackupManager
 				{
 					CoreStaticMembers.ologger.LogToFile("Old path found, updating entry");
 
-					ro.lastRenameTime = DateTime.Now;
+					ro.lastRenameTime = DateTime.UtcNow;
 
 					ro.renamedPath.sNewFilePath = newPath;
 					ro.HitsDetected ++;
@@ -388,7 +388,7 @@ namespace Dalvonia.BackupManager
 				if (CoreStaticMembers.oVersioningManager.IsBackupNeeded(oChangeEventParam.OldPath.FullName))
 				{
 					//Save memory by not loading the persistant queue
-					if (m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp))
+					if (m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp) && oFilesPopulator != null)
 					{
 						oFilesPopulator.nPopulatedCount++;
 					}
