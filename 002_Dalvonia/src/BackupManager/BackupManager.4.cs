@@ -213,6 +213,11 @@ namespace Dalvonia.BackupManager
                 catch (Exception)
                 {
                 }
+                finally
+                {
+                    if (oMutexObjVssAbort != null)
+                        oMutexObjVssAbort.Close();
+                }
             }
         }
 
@@ -367,12 +372,7 @@ namespace Dalvonia.BackupManager
                             {
                                 try
                                 {
-                                    try
-                                    {
-                                        ZlpIOHelper.DeleteFile(fileName);
-                                    }
-                                    catch { }
-                                    if (ZlpPathHelper.GetExtension(fileName) == ".gsxml")
+                                    if (string.Equals(ZlpPathHelper.GetExtension(fileName), ".gsxml", StringComparison.OrdinalIgnoreCase))
                                     {
 
                                         string strFilePath = String.Empty;
@@ -382,6 +382,11 @@ namespace Dalvonia.BackupManager
                                             m_backupList.GetEntry(strFilePath, false).enumFileStatus = BackupItemStatus.NotProcessed;
                                         }
                                     }
+                                    try
+                                    {
+                                        ZlpIOHelper.DeleteFile(fileName);
+                                    }
+                                    catch { }
 
                                 }
                                 catch (Exception)
@@ -604,7 +609,7 @@ namespace Dalvonia.BackupManager
         {
             ologger.LogToFile("BackupManager :::  vAbrotFile.... BEGIN REMOVE FILES ", LogActionStatus.MESSAGE, LogActionType.FILE_IN_OUT_PUT);
 
-            if (bExcludeFromWatcher)
+            if (bExcludeFromWatcher && CoreStaticMembers.oVersioningManager != null)
             {
                 CoreStaticMembers.oVersioningManager.RemoveMultiItems(lstFilePath);
             }
@@ -613,8 +618,8 @@ namespace Dalvonia.BackupManager
             {
                 try
                 {
-                    this._IHashGeneratorPlugin.vAbortFile(strFilePath);
-                    this._ICompressorBackupPlugin.vAbortFile(strFilePath);
+                    if (this._IHashGeneratorPlugin != null) { this._IHashGeneratorPlugin.vAbortFile(strFilePath); }
+                    if (this._ICompressorBackupPlugin != null) { this._ICompressorBackupPlugin.vAbortFile(strFilePath); }
 
                     try
                     {
