@@ -50,8 +50,9 @@ namespace Dalvonia.BackupManager
                 if (b != a)
                     ZetaLongPaths.ZlpIOHelper.DeleteFile((info.m_flags & 8388608UL) == 8388608UL ? RSyncManager.GetSignatureFilePath(info.m_sItemFullPath) : xDeltaManager.xdeltaManager.GetBaseFilePath(info.m_sItemFullPath));
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                CoreStaticMembers.ologger.LogToFile("Exception while verifying block level single file storage for " + info.m_sItemFullPath + " ... Ex.Message " + ex.Message, LogActionStatus.Error, LogActionType.Write);
             }
         }
 
