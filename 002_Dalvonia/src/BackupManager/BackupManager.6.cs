@@ -1110,7 +1110,7 @@ namespace Dalvonia.BackupManager
                         {
                             m_backupList.RemoveEntry(zlpFSI);
                             
-                            if (ZlpIOHelper.FileExists(zlpFSI.FullName))
+                            if (ZlpIOHelper.FileExists(zlpFSI.FullName) || ZlpIOHelper.DirectoryExists(zlpFSI.FullName))
                             {
                                 //for processing only those items that has not been processed.
                                 IZlpFileSystemInfo fis;
