@@ -79,6 +79,7 @@ namespace Dalvonia.BackupManager
                 {
                     System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(string.Empty);
 
+                    lock (OnewfolderLockObject)
                     if (bShouldStartOMFornewfolder)
                     {
                         CoreStaticMembers.ologger.LogToFile("Create newfolder OnlinHandler Object ", GenieLog.LogActionStatus.Information, GenieLog.LogActionType.Code);
@@ -96,6 +97,8 @@ namespace Dalvonia.BackupManager
                         onewfolderOnlineHandler.RemoveDeletedItemEvent += new LanreNor.SharedEvents.RemoveItemDelegate(OCheckDeDupOnlineHandler_RemoveItemEvent);
 
                         //Start the newfolder timer
+                        if (onewfolderTimer != null)
+                            onewfolderTimer.Dispose();
                         onewfolderTimer = new System.Timers.Timer();
                         onewfolderTimer.Interval = 15000;
                         onewfolderTimer.Elapsed += new System.Timers.ElapsedEventHandler(onewfolderTimer_Elapsed);
@@ -155,7 +158,7 @@ namespace Dalvonia.BackupManager
                 m_backupList.eventWaitForBulkProcessing.WaitOne();
                 m_backupList.RemoveEntry(new ZlpFileInfo(sDecodedFilePath));
 
-                if(ZlpPathHelper.GetExtension(filesName[i].sFileGUID)==".sgsthumb")
+                if(ZlpPathHelper.GetExtension(sDecodeFrom64(filesName[i].sFileGUID))==".sgsthumb")
                 {
                     string _tempPath = ZlpPathHelper.Combine(CoreStaticMembers.oSettings.TempFolderPath, ZlpPathHelper.GetFileNameFromFilePath(sDecodeFrom64(filesName[i].sFileGUID)));
                     ZlpIOHelper.DeleteFile(_tempPath);
