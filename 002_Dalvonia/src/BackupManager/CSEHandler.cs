@@ -435,19 +435,21 @@ namespace Dalvonia.BackupManager
                 CoreStaticMembers.ologger.LogToFile("Saving file to Sig .xml , File Path  : " + sSignutureDBFilePath, LogActionStatus.Success, LogActionType.SystemLogs);
                 try
                 {
-                    SQLiteCommand sqliteCmdForQuota = new SQLiteCommand(string.Format("insert or replace into {0} values(@FileHash,@lFileSequeceNumber,@sCSEHash,@sFileEncryptionPWD ,@FileFlags, @FileModifcationDate, @FileCreationDate,@FileUnCompressedSize , @FileCompressedSize , @FileDestination ,@FileIDFromServer)", sSigDBTableFIleName), m_dbConn);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileFlags", oCSEFile.OnlineFile.FileFlags);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileDestination", oCSEFile.OnlineFile.FileDestination);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileUnCompressedSize", oCSEFile.OnlineFile.FileUnCompressedSize);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileCompressedSize", oCSEFile.OnlineFile.FileCompressedSize);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileModifcationDate", oCSEFile.OnlineFile.FileModifcationDate);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileCreationDate", oCSEFile.OnlineFile.FileCreationDate);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@sCSEHash", oCSEFile.sCSEHash);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@lFileSequeceNumber", oCSEFile.lFileSequeceNumber);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@sFileEncryptionPWD", oCSEFile.sFileEncryptionPWD);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileHash", oCSEFile.OnlineFile.FileHash);
-                    sqliteCmdForQuota.Parameters.AddWithValue("@FileIDFromServer", oCSEFile.sFileIDFromServer);
-                    sqliteCmdForQuota.ExecuteNonQuery();
+                    using (SQLiteCommand sqliteCmdForQuota = new SQLiteCommand(string.Format("insert or replace into {0} values(@FileHash,@lFileSequeceNumber,@sCSEHash,@sFileEncryptionPWD ,@FileFlags, @FileModifcationDate, @FileCreationDate,@FileUnCompressedSize , @FileCompressedSize , @FileDestination ,@FileIDFromServer)", sSigDBTableFIleName), m_dbConn))
+                    {
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileFlags", oCSEFile.OnlineFile.FileFlags);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileDestination", oCSEFile.OnlineFile.FileDestination);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileUnCompressedSize", oCSEFile.OnlineFile.FileUnCompressedSize);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileCompressedSize", oCSEFile.OnlineFile.FileCompressedSize);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileModifcationDate", oCSEFile.OnlineFile.FileModifcationDate);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileCreationDate", oCSEFile.OnlineFile.FileCreationDate);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@sCSEHash", oCSEFile.sCSEHash);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@lFileSequeceNumber", oCSEFile.lFileSequeceNumber);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@sFileEncryptionPWD", oCSEFile.sFileEncryptionPWD);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileHash", oCSEFile.OnlineFile.FileHash);
+                        sqliteCmdForQuota.Parameters.AddWithValue("@FileIDFromServer", oCSEFile.sFileIDFromServer);
+                        sqliteCmdForQuota.ExecuteNonQuery();
+                    }
                 }
                 catch (SQLiteException ex)
                 {
@@ -505,6 +507,8 @@ namespace Dalvonia.BackupManager
 
             try
             {
+                if (m_dbConn != null)
+                    m_dbConn.Dispose();
                 m_dbConn = new SQLiteConnection(connectionBuilder.ConnectionString);
                 m_dbConn.Open();
 
