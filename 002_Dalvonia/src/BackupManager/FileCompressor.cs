@@ -548,6 +548,13 @@ namespace Dalvonia.BackupManager
 
                         
 
+                        if (!bCompressOnly && oHashClculatorThread != null && oHashClculatorThread.IsAlive)
+                        {
+                            bIsFinalBlock = true;
+                            mreBufferRead.Set();
+                            oHashClculatorThread.Join();
+                        }
+
                         CoreStaticMembers.ologger.LogToFile("END COMPRESSION  FILE :" + sFileName, GenieLog.LogActionStatus.LogStatusInfo);
                     }
 
@@ -655,7 +662,6 @@ namespace Dalvonia.BackupManager
                                 FileProcessingCompletedEvent(fsiSourceFile.FullName, LanreNor.DalvoniaErrorCodes.NoError, false);
 
                             FileStream streamDestStream = new ZlpFileInfo(sFinalDestinationPath).OpenCreate();
-                            FileProcessingCompletedEvent(fsiSourceFile.FullName, LanreNor.DalvoniaErrorCodes.NoError, false);
                             bAborted = false;
                             if (streamDestStream != null)
                             {
@@ -1266,11 +1272,8 @@ namespace Dalvonia.BackupManager
                             if (bIsEncrypted | bCESEnabled)
                             {
                                 fileHeader.EncryptionMethod = EncryptionMethod.WinZipAes;
-                                if (encrypt)
-                                {
 
-                                    fileHeader.EncryptionPassword = encrypt ? Settings.GetInstance()._OnlineSettings.EncryptionPassword : sEncryptionPassWord;
-                                }
+                                fileHeader.EncryptionPassword = encrypt ? Settings.GetInstance()._OnlineSettings.EncryptionPassword : sEncryptionPassWord;
                             }
 
                             writer = new ZipWriter(streamDest, true);
@@ -2103,6 +2106,17 @@ namespace Dalvonia.BackupManager
 
 
                         CoreStaticMembers.ologger.LogException("Exception while Copying File: " + fsiSourceFile.FullName + ioException.Message, ioException);
+
+                        if (streamDest != null)
+                            streamDest.Close();
+                        if (sourceCSW != null)
+                            sourceCSW.Close();
+                        if (streamFileStream != null)
+                            streamFileStream.Close();
+                        streamDest = null;
+                        sourceCSW = null;
+
+                        vDeleteFailedFile(sFinalDestinationPath);
                         bAborted = false;
 
                         #endregion
@@ -2344,7 +2358,7 @@ namespace Dalvonia.BackupManager
                 if (Settings.GetInstance()._DalvoniaCESConfig.CESEnabled)
                 {
                     bool addtoPreDuplicate = true;
-                    if ((!ExtraFileInfo.bIsBlockLevel && !ExtraFileInfo.bIsBlockSource))
+                    if (ExtraFileInfo != null && !ExtraFileInfo.bIsBlockLevel && !ExtraFileInfo.bIsBlockSource)
                     {
                         addtoPreDuplicate = false;
                     }
@@ -2460,7 +2474,7 @@ namespace Dalvonia.BackupManager
                 {
                     long nAvailableFreeSpace;
                     bool result = false;
-                    if (result && !bForceCheckSystemDrive)
+                    if (!result && bForceCheckSystemDrive)
                     {
                         string sSystemDrive = ZlpPathHelper.GetPathRoot(Environment.SystemDirectory);
                         nAvailableFreeSpace = new DriveInfo(sSystemDrive + Path.DirectorySeparatorChar).AvailableFreeSpace;
@@ -2687,12 +2701,18 @@ namespace Dalvonia.BackupManager
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.ReadingError, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + ioException.Message, ioException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             catch (Exception generalException)
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.Exception, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + generalException.Message, generalException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             finally
@@ -2891,12 +2911,18 @@ namespace Dalvonia.BackupManager
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.ReadingError, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + ioException.Message, ioException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             catch (Exception generalException)
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.Exception, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + generalException.Message, generalException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             finally
@@ -3095,12 +3121,18 @@ namespace Dalvonia.BackupManager
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.ReadingError, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + ioException.Message, ioException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             catch (Exception generalException)
             {
                 FileProcessingCompletedEvent(sFilePath, LanreNor.DalvoniaErrorCodes.Exception, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + generalException.Message, generalException);
+                if (fsEncryptedFileStream != null)
+                    fsEncryptedFileStream.Close();
+                vDeleteFailedFile(sTempDestinationStreamCompressedFile);
                 return null;
             }
             finally
