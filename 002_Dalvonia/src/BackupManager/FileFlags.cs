@@ -76,6 +76,8 @@ namespace Dalvonia.BackupManager
             isWebDeleted    =   Convert.ToBoolean(flags & (ulong)FlagsNumbers.WebDeleted);
             isColdStorage  =  Convert.ToBoolean(flags & (ulong)FlagsNumbers.ColdStorage);
             isOCR          = Convert.ToBoolean(flags & (ulong)FlagsNumbers.OCR);
+            isDeleted      = Convert.ToBoolean(flags & (ulong)FlagsNumbers.Deleted);
+            isHybrid       = Convert.ToBoolean(flags & (ulong)FlagsNumbers.HybridEnabled);
   
         }
 
