@@ -138,6 +138,11 @@ namespace Dalvonia.BackupManager
                 bAborted = false;
                 return string.Empty;
             }
+            catch
+            {
+                if (fsSrc != null) fsSrc.Close();
+                throw;
+            }
 
 
             try
@@ -200,12 +205,20 @@ namespace Dalvonia.BackupManager
                 FileProcessingCompletedEvent(fsiFile.FullName, DalvoniaErrorCodes.COR_ERR_COPY_File, false);
                 CoreStaticMembers.ologger.LogToFile("Exception while Copying " + ioexp.Message, GenieLog.LogActionStatus.Failure, GenieLog.LogActionType.SourceFileAccessing);
                 bAborted = false;
+                if (fsDst != null) fsDst.Close();
+                if (fsSrc != null) fsSrc.Close();
+                ZlpIOHelper.DeleteFile(sDstFileName);
+                return string.Empty;
             }
             catch (Exception exp)
             {
                 FileProcessingCompletedEvent(fsiFile.FullName, DalvoniaErrorCodes.BKP_ERR_FileFailed, false);
                 CoreStaticMembers.ologger.LogToFile("Exception while Copying " + exp.Message, GenieLog.LogActionStatus.Failure, GenieLog.LogActionType.SourceFileAccessing);
                 bAborted = false;
+                if (fsDst != null) fsDst.Close();
+                if (fsSrc != null) fsSrc.Close();
+                ZlpIOHelper.DeleteFile(sDstFileName);
+                return string.Empty;
             }
             finally
             {
@@ -365,7 +378,10 @@ namespace Dalvonia.BackupManager
         {
             string sFileHash = string.Empty;
             //Calculate File Hash
-            byte[] abyFileSha256 = SHA256.Create().ComputeHash(new ZlpFileInfo(sFilePath).OpenRead());
+            byte[] abyFileSha256;
+            using (SHA256 oSha256 = SHA256.Create())
+            using (FileStream fsHash = new ZlpFileInfo(sFilePath).OpenRead())
+                abyFileSha256 = oSha256.ComputeHash(fsHash);
             string sHashPart = "";
             foreach (Byte singleByte in abyFileSha256)
             {
