@@ -90,6 +90,7 @@ namespace Dalvonia.BackupManager
             fsiSourceFile = fsiFile;
             if ((fsiFile.Attributes & System.IO.FileAttributes.Directory) > 0)
             {
+                sHash = string.Empty;
                 bAborted = false;
                 FileProcessingCompletedEvent(fsiFile.FullName, LanreNor.DalvoniaErrorCodes.Success, false);
                 return string.Empty;
