@@ -121,6 +121,7 @@ namespace Dalvonia.BackupManager
                 bool bIsFileInAnyOfInclueDir = false;
                 foreach (SearchDir dir in lstSearchDir.Values)
                 {
+                    dir.eventSearchStarted -= new SearchDir.delegateSearchStarting(dir_eventSearchStarted);
                     dir.eventSearchStarted += new SearchDir.delegateSearchStarting(dir_eventSearchStarted);
                     if (dir.bCheckForIncludeCacheFiles(sFileName))                        bIsFileInAnyOfInclueDir = true;                    
                 }
@@ -146,6 +147,7 @@ namespace Dalvonia.BackupManager
             VolumesPopulator.Instance().LoadVolumes();
             foreach (SearchDir dir in lstSearchDir.Values)
             {
+                dir.eventSearchStarted -= new SearchDir.delegateSearchStarting(dir_eventSearchStarted);
                 dir.eventSearchStarted += new SearchDir.delegateSearchStarting(dir_eventSearchStarted);
 
                 CoreStaticMembers.ologger.LogToFile("FilesPopulator  ..... TRY  Get Direcotry Root for :  + " + dir.m_sRootDirectory, LogActionStatus.Success, LogActionType.AddOperation);
