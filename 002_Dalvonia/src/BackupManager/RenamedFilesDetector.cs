@@ -18,11 +18,11 @@ namespace Dalvonia.BackupManager
         public DateTime firstRenameTime { get; set; }
         public int SecondsSinceFirstRename
         {
-            get { return (int)(DateTime.Now - firstRenameTime).TotalSeconds; }
+            get { return (int)(DateTime.UtcNow - firstRenameTime).TotalSeconds; }
         }
         public int SecondsSinceLastRename
         {
-            get { return (int)(DateTime.Now - lastRenameTime).TotalSeconds; }
+            get { return (int)(DateTime.UtcNow - lastRenameTime).TotalSeconds; }
         }
     }
 
@@ -57,14 +57,7 @@ namespace Dalvonia.BackupManager
         {            
             int aDepth = CountSlashes(a.sNewFilePath);
             int bDepth = CountSlashes(b.sNewFilePath);
-            if (aDepth <= bDepth)
-            {
-                return -1;
-            }
-            else
-            {
-                return 1;
-            }
+            return aDepth.CompareTo(bDepth);
         }
 
         public int CountSlashes(string sPath)
