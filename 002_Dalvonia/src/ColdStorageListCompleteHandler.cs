@@ -188,7 +188,7 @@ namespace Dalvonia
                     }
                 }
 
-                XmlNodeList fileNodes = xConfig.SelectNodes("File");
+                XmlNodeList fileNodes = xConfig != null ? xConfig.SelectNodes("File") : null;
 
                 if (fileNodes != null)
                 {
@@ -488,8 +488,8 @@ namespace Dalvonia
                 sXml.Append("<Root><Settings>");
 
                 sXml.Append("<Action>ListCompletedCold</Action>");
-                sXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                sXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 sXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sXml.Append("<JobID><![CDATA[" + this._coldJobId + "]]></JobID>");
 
@@ -527,6 +527,7 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogToFile("ListMachines --- sCreateListMachinesActionXML Exception ::: "
                     + ex.Message, LogActionStatus.Fail, LogActionType.Exception);
+                oDoc = null;
             }
 
             return oDoc;
