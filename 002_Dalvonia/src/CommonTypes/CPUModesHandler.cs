@@ -18,6 +18,10 @@ namespace Dalvonia.CommonTypes
 
         System.Timers.Timer oIdleTimer;
 
+        readonly object oTimerLock = new object();
+        bool bListenersActive = false;
+        bool bSuspendApplied = false;
+
         [StructLayout(LayoutKind.Sequential)]
         struct LASTINPUTINFO
         {
@@ -33,21 +37,33 @@ namespace Dalvonia.CommonTypes
 
         public void vIntializeWindowsEventsListiners()
         {
+            Microsoft.Win32.SystemEvents.SessionSwitch -= new Microsoft.Win32.SessionSwitchEventHandler(SystemEvents_SessionSwitch);
+            Microsoft.Win32.SystemEvents.SessionSwitch += new Microsoft.Win32.SessionSwitchEventHandler(SystemEvents_SessionSwitch);
+
             if (oIdleTimer == null)
             {
-                Microsoft.Win32.SystemEvents.SessionSwitch += new Microsoft.Win32.SessionSwitchEventHandler(SystemEvents_SessionSwitch);
                 
                  oIdleTimer = new System.Timers.Timer();   
                 oIdleTimer.Interval = 1000;
             oIdleTimer.Elapsed += new ElapsedEventHandler(oIdleTimer_Elapsed);
             }
             
-            oIdleTimer.Enabled = true;
+            lock (oTimerLock)
+            {
+                bListenersActive = true;
+                oIdleTimer.Enabled = true;
+            }
         }
 
         public void vStopWindowsEventsListiners()
         {
-            oIdleTimer.Stop();
+            Microsoft.Win32.SystemEvents.SessionSwitch -= new Microsoft.Win32.SessionSwitchEventHandler(SystemEvents_SessionSwitch);
+
+            lock (oTimerLock)
+            {
+                bListenersActive = false;
+                oIdleTimer.Stop();
+            }
         }
 
         void oIdleTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -75,6 +91,7 @@ namespace Dalvonia.CommonTypes
                     if (!bSessionLockedFired)
                     {
                         SystemEvents_PowerModeChanged(null, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Suspend));
+                        bSessionUnLockedFired = false;
                     }
 
                     bResumeCalled = false;
@@ -98,7 +115,13 @@ namespace Dalvonia.CommonTypes
             }
             }
 
-            oIdleTimer.Enabled = true;
+            lock (oTimerLock)
+            {
+                if (bListenersActive)
+                {
+                    oIdleTimer.Enabled = true;
+                }
+            }
         }
 
         void SystemEvents_SessionSwitch(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
@@ -140,7 +163,11 @@ namespace Dalvonia.CommonTypes
             {
                 if (e.Mode == Microsoft.Win32.PowerModes.Suspend)
                 {
-                    enumLastCPUModeBeforeSuspend = CoreStaticMembers.oSettings.CPUMode;
+                    if (!bSuspendApplied)
+                    {
+                        enumLastCPUModeBeforeSuspend = CoreStaticMembers.oSettings.CPUMode;
+                        bSuspendApplied = true;
+                    }
 
                     CoreStaticMembers.oSettings.CPUMode = eunmCPUMode.TurboMode;
 
@@ -150,6 +177,7 @@ namespace Dalvonia.CommonTypes
                 else if (e.Mode == Microsoft.Win32.PowerModes.Resume)
                 {
                     CoreStaticMembers.oSettings.CPUMode = enumLastCPUModeBeforeSuspend;
+                    bSuspendApplied = false;
 
                     if (CoreStaticMembers.oSettings.CPUMode == eunmCPUMode.TurboMode)
                     {
