@@ -1066,7 +1066,7 @@ namespace Dalvonia.ContinueBackupManager
                     folderPaths.Add(folder.FullName);
                 }
                 string[] folderSource = folderPaths.ToArray();
-                AddFoldersToArchive(folderSource, destination);
+                bResult = AddFoldersToArchive(folderSource, destination);
             }
             
             return bResult;
@@ -1149,6 +1149,7 @@ namespace Dalvonia.ContinueBackupManager
                         {
                             zipWriter.CloseZipFile();
                         }
+                        throw;
                     }
                     // close the destination stream
                     if (fileStream != null)
@@ -1186,6 +1187,7 @@ namespace Dalvonia.ContinueBackupManager
                 catch (Exception)
                 {
                     CoreStaticMembers.ologger.LogException("Failed adding SQL job info to zip archive");
+                    throw;
                 }
             }
             catch (Exception e)
