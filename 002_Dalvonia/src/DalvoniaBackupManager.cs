@@ -201,6 +201,8 @@ namespace Dalvonia
                 }
                 catch
                 {
+                    if (CoreStaticMembers.ologger == null)
+                        CoreStaticMembers.oSettings = null;
                 }
             }
         }
@@ -726,7 +728,12 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + _endTime.ToLongTimeString());
 
                 if ((_startTime > _endTime) && _endTime != DateTime.MinValue)
-                    _endTime = _endTime.AddDays(1);
+                {
+                    if (DateTime.Now < _endTime)
+                        _startTime = _startTime.AddDays(-1);
+                    else
+                        _endTime = _endTime.AddDays(1);
+                }
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + _endTime.ToLongTimeString());
 
                 DaysOfWeek.enumDaysOfTheWeek DaysToRun = (DaysOfWeek.enumDaysOfTheWeek)_configurations.ScheduleDays;
@@ -911,7 +918,7 @@ namespace Dalvonia
             }
             catch (Exception ex)
             {
-
+                CMF_OnlineHandlerErrorEvent(default(DalvoniaErrorCodes), null);
             }
         }
         System.Timers.Timer _reauthRetryTimer;
@@ -1114,7 +1121,7 @@ namespace Dalvonia
             }
             catch (Exception ex)
             {
-
+                VerifyConfirm_OnlineHandlerErrorEvent(default(DalvoniaErrorCodes), null);
             }
         }
 
