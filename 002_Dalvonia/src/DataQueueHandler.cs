@@ -213,7 +213,7 @@ namespace Dalvonia
                                         if (Fltr.enumFilterMode == DalvoniaWatcher.GSFilters.FilterMode.Exclude)
                                         {
                                             //nothing needed for directories, because we do real time crawling while backup now!
-                                            RemovedFiles.Add(Fltr.sItemPath, (Fltr.enumItemType == DalvoniaWatcher.GSFilters.ItemType.TypeFile ? Dalvonia.Scheduler.ItemType.TypeFile : Dalvonia.Scheduler.ItemType.TypeFolder));
+                                            RemovedFiles[Fltr.sItemPath] = (Fltr.enumItemType == DalvoniaWatcher.GSFilters.ItemType.TypeFile ? Dalvonia.Scheduler.ItemType.TypeFile : Dalvonia.Scheduler.ItemType.TypeFolder);
                                         }
                                         //this filter is include, so some items are added
                                         else
@@ -249,6 +249,10 @@ namespace Dalvonia
                                     }
                                 }
                             }
+                        }
+                        else if (sFileToOpen == sPath)
+                        {
+                            break;
                         }
                 } while (ZlpIOHelper.FileExists(sPath));
             }
@@ -489,6 +493,10 @@ namespace Dalvonia
                                 eInclude.SetAttribute("path", fltr.sItemPath);
                                 if (fltr.enumItemType == DalvoniaWatcher.GSFilters.ItemType.TypeFolder)
                                     eInclude.SetAttribute("includeSub", "1");
+                                if (fltr.bIsColdStorage)
+                                {
+                                    eInclude.SetAttribute("IsColdStorage", "1");
+                                }
                                 root.AppendChild(eInclude);
                             }
                             catch (Exception ex)
@@ -991,7 +999,8 @@ namespace Dalvonia
                             sMasks = Filter.sMasks,
                             sItemPath = Filter.sItemPath,
                             lSizeMask = Filter.lSizeMask,
-                            lMDateMask = Filter.lMDateMask
+                            lMDateMask = Filter.lMDateMask,
+                            bIsColdStorage = Filter.bIsColdStorage
                         };
 
                         //swap filter items (effectively adding exclude)
