@@ -25,6 +25,7 @@ namespace Dalvonia
         Thread othread9 = null;
         Thread othread10 = null;
         Thread othread11 = null;
+        Thread othreadOCR = null;
         Thread othreadCSSDesktop = null;
         Thread othreadCSSDocs = null;
         Thread othreadCSSMail = null;
@@ -105,6 +106,9 @@ namespace Dalvonia
             if (othread11 != null)
                 othread11.Abort();
 
+            if (othreadOCR != null)
+                othreadOCR.Abort();
+
             if (othreadCSSBookmarks != null)
                 othreadCSSBookmarks.Abort();
             if (othreadCSSBooks != null)
@@ -129,65 +133,64 @@ namespace Dalvonia
 
         public void Stop(DataSelectionType DataType)
         {
-            _counter = 0;
             if (othread != null && DataType == DataSelectionType.DESKTOP)
             {
-                othread.Abort();
+                AbortScan(othread);
             }
 
             if (othread1 != null && DataType == DataSelectionType.PICTURE)
             {
-                othread1.Abort();
+                AbortScan(othread1);
             }
 
             if (othread2 != null && DataType == DataSelectionType.MUSIC)
             {
-                othread2.Abort();
+                AbortScan(othread2);
             }
 
             if (othread3 != null && DataType == DataSelectionType.VIDEO)
             {
-                othread3.Abort();
+                AbortScan(othread3);
             }
 
             if (othread4 != null && DataType == DataSelectionType.FINCANDTAX)
             {
-                othread4.Abort();
+                AbortScan(othread4);
             }
 
             if (othread5 != null && DataType == DataSelectionType.OFFICE)
             {
-                othread5.Abort();
+                AbortScan(othread5);
             }
 
             if (othread6 != null && DataType == DataSelectionType.BOOKS)
             {
-                othread6.Abort();
+                AbortScan(othread6);
             }
 
             if (othread7 != null && DataType == DataSelectionType.BOOKMARKS)
             {
-                othread7.Abort();
+                AbortScan(othread7);
             }
 
             if (othread8 != null && DataType == DataSelectionType.DOCUMENTS)
             {
-                othread8.Abort();
+                AbortScan(othread8);
             }
 
             if (othread9 != null && DataType == DataSelectionType.EMAIL)
             {
-                othread9.Abort();
+                AbortScan(othread9);
             }
 
             if (othread10 != null && DataType == DataSelectionType.FILES_FOLDERS)
             {
-                othread10.Abort();
+                AbortScan(othread10);
             }
 
             if (othread11 != null && DataType == DataSelectionType.COLD_SS)
             {
-                othread11.Abort();
+                AbortScan(othread11);
             }
         }
 
@@ -202,6 +205,7 @@ namespace Dalvonia
         public void Start()
         {
             Scanner.InitFilesList();
+            Interlocked.Add(ref _counter, 10);
             Dictionary<string, string> param = new Dictionary<string, string>();
 
             othread = new Thread(new ParameterizedThreadStart(DoScanDesktop));
@@ -237,7 +241,7 @@ namespace Dalvonia
 
         public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null, DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.Data_None)
         {
-            _counter++;
+            Interlocked.Increment(ref _counter);
             Dictionary<string, object> param = new Dictionary<string, object>();
             switch (DataType)
             {
@@ -302,63 +306,66 @@ namespace Dalvonia
                     {
                         case DalvoniaDataManager.DalvoniaData.Desktop:
                             if (othreadCSSDesktop != null)
-                                othreadCSSDesktop.Abort();
+                                AbortScan(othreadCSSDesktop);
                             othreadCSSDesktop = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDesktop.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Documents:
                             if (othreadCSSDocs != null)
-                                othreadCSSDocs.Abort();
+                                AbortScan(othreadCSSDocs);
                             othreadCSSDocs = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDocs.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Email:
                             if (othreadCSSMail != null)
-                                othreadCSSMail.Abort();
+                                AbortScan(othreadCSSMail);
                             othreadCSSMail = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMail.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Office:
                             if (othreadCSSOffice != null)
-                                othreadCSSOffice.Abort();
+                                AbortScan(othreadCSSOffice);
                             othreadCSSOffice = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSOffice.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Pictures:
                             if (othreadCSSPictures != null)
-                                othreadCSSPictures.Abort();
+                                AbortScan(othreadCSSPictures);
                             othreadCSSPictures = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSPictures.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Music:
                             if (othreadCSSMusic != null)
-                                othreadCSSMusic.Abort();
+                                AbortScan(othreadCSSMusic);
                             othreadCSSMusic = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMusic.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Videos:
                             if (othreadCSSVideos != null)
-                                othreadCSSVideos.Abort();
+                                AbortScan(othreadCSSVideos);
                             othreadCSSVideos = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSVideos.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Books:
                             if (othreadCSSBooks != null)
-                                othreadCSSBooks.Abort();
+                                AbortScan(othreadCSSBooks);
                             othreadCSSBooks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSBooks.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Bookmarks:
                             if (othreadCSSBookmarks != null)
-                                othreadCSSBookmarks.Abort();
+                                AbortScan(othreadCSSBookmarks);
                             othreadCSSBookmarks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSBookmarks.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.FinancialAndTax:
                             if (othreadCSSFinc != null)
-                                othreadCSSFinc.Abort();
+                                AbortScan(othreadCSSFinc);
                             othreadCSSFinc = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSFinc.Start();
+                            break;
+                        default:
+                            Interlocked.Decrement(ref _counter);
                             break;
                     }
                     break;
@@ -374,14 +381,15 @@ namespace Dalvonia
 
                 case DataSelectionType.OCR:
 
-                    othread11 = null;
-                    othread11 = new Thread(new ParameterizedThreadStart(DoScanOCR));
+                    othreadOCR = null;
+                    othreadOCR = new Thread(new ParameterizedThreadStart(DoScanOCR));
                     param.Add("OCRList", FilesFoldersList);
-                    othread11.Start(param);
+                    othreadOCR.Start(param);
 
                     break;
 
                 default:
+                    Interlocked.Decrement(ref _counter);
                     break;
             }
         }//End Start(DataSelectionType)//
@@ -813,7 +821,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> param = new Dictionary<string, string>();
                     param["DataType"] = DataSelectionType.FILES_FOLDERS.ToString();
                     _actionComplete(DalvoniaErrorCodes.Success, param);
@@ -876,7 +884,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> param = new Dictionary<string, string>();
                     param["DataType"] = DataSelectionType.COLD_SS.ToString();
                     _actionComplete(DalvoniaErrorCodes.Success, param);
@@ -938,9 +946,9 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> param = new Dictionary<string, string>();
-                    param["DataType"] = DataSelectionType.COLD_SS.ToString();
+                    param["DataType"] = DataSelectionType.OCR.ToString();
                     _actionComplete(DalvoniaErrorCodes.Success, param);
                 }
             }
@@ -952,6 +960,15 @@ namespace Dalvonia
         }
 
         #region Private Methods
+
+        private void AbortScan(Thread scanThread)
+        {
+            if (scanThread.IsAlive)
+            {
+                scanThread.Abort();
+                Interlocked.Decrement(ref _counter);
+            }
+        }
 
         void dataSelectionScaner__actionProgress(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
@@ -969,6 +986,7 @@ namespace Dalvonia
 
         private void SearchDataDirectory(List<DalvoniaDataManager.ZDataObj> zDataobjs, DataSelectionType DataType, ref long size, ref long realSize, DataSelectionType coldSSType = DataSelectionType.NULL)
         {
+            bool scanCounted = false;
             try
             {
                 if (zDataobjs == null)
@@ -1014,7 +1032,8 @@ namespace Dalvonia
                         }
                     }
                 }
-                _counter--;
+                Interlocked.Decrement(ref _counter);
+                scanCounted = true;
                 Dictionary<string, string> param = new Dictionary<string, string>();
                 param["DataType"] = DataType.ToString();
                 _actionComplete(DalvoniaErrorCodes.Success, param);
@@ -1023,6 +1042,13 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 CoreStaticMembers.ologger.LogException("Message: ", ex);
+                if (!scanCounted && !(ex is ThreadAbortException))
+                {
+                    Interlocked.Decrement(ref _counter);
+                    Dictionary<string, string> param = new Dictionary<string, string>();
+                    param["DataType"] = DataType.ToString();
+                    _actionComplete(DalvoniaErrorCodes.Success, param);
+                }
             }
         } // End SearchDataDirectory(Function) //
 
