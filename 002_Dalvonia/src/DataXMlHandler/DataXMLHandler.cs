@@ -1033,7 +1033,7 @@ namespace Dalvonia.DataXMlHandler
                             location.isBackupAndOCR = rule.bIsBackupAndOCR;
                             location.oScanOption = searchOptions;
 
-                            this.m_searchDirectories.Add(mountPoint, location);
+                            this.m_searchDirectories.Add(sb.ToString(), location);
                         }
 
                         location.oScanOption = searchOptions;
