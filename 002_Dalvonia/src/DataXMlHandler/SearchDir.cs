@@ -65,7 +65,7 @@ namespace Dalvonia.DataXMlHandler
             m_sRootDirectory = (bValidPath == false) ? sDir : PathHelper.AddBS(sDir);
 
             m_includedExtensions = new Dictionary<string, bool>(12);
-            m_excludedExtensions = new Dictionary<string, bool>(12);
+            m_excludedExtensions = new Dictionary<string, bool>(12, StringComparer.OrdinalIgnoreCase);
 
             m_excludedChilds = new Dictionary<string, bool>(12);
             m_pBackupList = bl;
@@ -469,8 +469,9 @@ namespace Dalvonia.DataXMlHandler
 
 									}
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    CoreStaticMembers.ologger.LogToFile("DataXmLTypes --- recursiveSearch skipping File :: " + f.FullName + " Ex Message : " + ex.Message, LogActionStatus.Success, LogActionType.ExceptionException);
                                 }
 						    }
 
