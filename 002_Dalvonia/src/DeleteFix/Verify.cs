@@ -20,6 +20,8 @@ namespace Dalvonia.DeleteFix
 
         private Settings thisSettings;
 
+        private Exception _failure;
+
         public override event OnlineHandlerActionProgress OnlineHandlerActionProgressEvent;
 
         public override event OnlineHandlerActionComplete OnlineHandlerActionCompleteEvent;
@@ -67,11 +69,17 @@ namespace Dalvonia.DeleteFix
             _info = Info;
             _Index = 0;
             isColdStorage = !(Instant);
+            _failure = null;
             _batchCompleteEvent.Reset();
             vSendOnlineHandlerRequest(Info);
             while (!_batchCompleteEvent.WaitOne(0))
             {
                 Thread.Sleep(500);
+            }
+            if (_failure != null)
+            {
+                OnlineHandlerErrorEvent(LanreNor.DalvoniaErrorCodes.RequestFailed, _failure.Message);
+                throw new InvalidOperationException("Listing files failed: " + _failure.Message, _failure);
             }
         }
 
@@ -85,7 +93,8 @@ namespace Dalvonia.DeleteFix
         {
             if (_info != null)
             {
-                _delSendReq.BeginInvoke(_info, null, null);
+                _failure = new Exception(errorCode + ": " + errorMessage);
+                _batchCompleteEvent.Set();
             }
             else OnlineHandlerErrorEvent(errorCode, errorMessage);
         }
@@ -100,7 +109,11 @@ namespace Dalvonia.DeleteFix
                 var nErrorCode = doc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
                 if (nErrorCode != null && Convert.ToInt32(nErrorCode.InnerText) != 0)
                 {
-                    if (_info != null) _delSendReq.BeginInvoke(_info, null, null);
+                    if (_info != null)
+                    {
+                        _failure = new Exception("Server returned error code " + nErrorCode.InnerText);
+                        _batchCompleteEvent.Set();
+                    }
                     return;
                 }
 
@@ -198,7 +211,8 @@ namespace Dalvonia.DeleteFix
                     GenieLog.LogActionStatus.Error, GenieLog.LogActionType.NotSpecified);
                 CoreStaticMembers.ologger.LogToFile("Exception message: " + en.Message);
 
-                _delSendReq.BeginInvoke(_info, null, null);
+                _failure = en;
+                _batchCompleteEvent.Set();
                 return;
             }
         }
@@ -223,8 +237,8 @@ namespace Dalvonia.DeleteFix
                 clientXml.Append("<Root><Settings>");
 
                 clientXml.Append("<Action>ListAllFiles</Action>");
-                clientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                clientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                clientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                clientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 clientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 clientXml.Append("<IsColdStorage><![CDATA[" + (isColdStorage ? "True" : "False") + "]]></IsColdStorage>");
                 clientXml.Append("<Index><![CDATA[" + _Index + "]]></Index>");
@@ -238,6 +252,7 @@ namespace Dalvonia.DeleteFix
             catch (Exception e)
             {
                 CoreStaticMembers.ologger.LogToFile("ListFiles --- sCreateListMachinesActionXML Exception ::: " + e.Message, GenieLog.LogActionStatus.Error, GenieLog.LogActionType.NotSpecified);
+                throw;
             }
 
             return xMasterDoc;
