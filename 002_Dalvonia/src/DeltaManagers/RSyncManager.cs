@@ -13,7 +13,7 @@ namespace Dalvonia.DeltaManagers
     public class RSyncManager
     {
         // ReSharper disable once InconsistentNaming
-        private bool _bIsrdiffRunning;
+        private volatile bool _bIsrdiffRunning;
         private Process _rdiffProc;
 
         public enum ErrorCodes
@@ -26,11 +26,23 @@ namespace Dalvonia.DeltaManagers
         }
         public void AbortRSyncOPs()
         {
-            if(_rdiffProc == null)
+            var proc = _rdiffProc;
+            if(proc == null)
                 return;
 
             if (IsrdiffRunning())
-                _rdiffProc.Kill();
+            {
+                try
+                {
+                    proc.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                }
+            }
         }
         public bool IsrdiffRunning()
         {
@@ -179,6 +191,8 @@ namespace Dalvonia.DeltaManagers
             CoreStaticMembers.ologger.LogToFile("Begin creating signature file: " + sigPath);
 
             var sArgs = String.Format("signature -c {0} \"{1}\" \"{2}\"", cpuCores, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, sigPath);
+            if (_rdiffProc != null)
+                _rdiffProc.Dispose();
             Settings oSettings = Settings.GetInstance();
             try
             {
@@ -358,6 +372,8 @@ namespace Dalvonia.DeltaManagers
 
             var sArgs = String.Empty;
             sArgs = String.Format("delta -c {0} \"{1}\" \"{2}\" \"{3}\"", cpuCores, sigPath, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, deltaOutPath);
+            if (_rdiffProc != null)
+                _rdiffProc.Dispose();
             Settings oSettings = Settings.GetInstance();
             try
             {
@@ -453,6 +469,8 @@ namespace Dalvonia.DeltaManagers
 
             var sArgs = String.Empty;
             sArgs = String.Format("patch \"{0}\" \"{1}\" \"{2}\"", SourceFile, DeltaFile, DestinationFile);
+            if (_rdiffProc != null)
+                _rdiffProc.Dispose();
             Settings oSettings = Settings.GetInstance();
             try
             {
@@ -507,13 +525,35 @@ namespace Dalvonia.DeltaManagers
             if      (!string.IsNullOrEmpty(DestinationFile) && ZlpIOHelper.FileExists(DestinationFile))
             {
                 if (!string.IsNullOrEmpty(DestinationFile) && !string.IsNullOrEmpty(longFilePath))
-                    ZlpIOHelper.MoveFile(DestinationFile, longFilePath);
+                {
+                    try
+                    {
+                        ZlpIOHelper.MoveFile(DestinationFile, longFilePath);
+                    }
+                    catch (Exception e)
+                    {
+                        CoreStaticMembers.ologger.LogToFile("Failed moving file to: " + longFilePath, LogActionStatus.Fail, LogActionType.Create);
+                        CoreStaticMembers.ologger.LogToFile("Exception: " + e.Message, LogActionStatus.Fail, LogActionType.Create);
+                        try
+                        {
+                            ZlpIOHelper.DeleteFile(DestinationFile);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        CoreStaticMembers.ologger.LogToFile("PatchRSync.End");
+                        return ErrorCodes.FailedRSync;
+                    }
+                }
 
                 CoreStaticMembers.ologger.LogToFile("Operation completed successfully");
                 CoreStaticMembers.ologger.LogToFile("File generated: " + DestinationFile);
             }
             else
+            {
                 CoreStaticMembers.ologger.LogToFile(string.IsNullOrEmpty(DestinationFile) ? "rdiff completed but output block path string got corrupted in memory" : "rdiff Completed but no block file was generated", LogActionStatus.Fail, LogActionType.Create);
+                return ErrorCodes.FailedRSync;
+            }
 
             return ErrorCodes.Success;
         }
