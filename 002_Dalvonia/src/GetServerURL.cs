@@ -69,8 +69,10 @@ namespace Dalvonia
             
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CommonTypes.CoreStaticMembers.ologger.LogToFile("GetServerURL --- oDalvoniaManager_MetaFunctionCompleteEvent Exception ::: " + ex.Message);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.SETTINGS_ERROR_LOGIN, ex.Message);
             }
            
         }
@@ -105,11 +107,11 @@ namespace Dalvonia
                 }
                 
 
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
                                                        
                 if (!String.IsNullOrEmpty(_deploymentToken))
                 {
-                    sRootInnerXml.Append("<AccountToken><![CDATA[" + _deploymentToken + "]]></AccountToken>");
+                    sRootInnerXml.Append("<AccountToken><![CDATA[" + sEscapeCData(_deploymentToken) + "]]></AccountToken>");
                 }
                 
                 sRootInnerXml.Append("</Settings></Root>");
@@ -127,6 +129,11 @@ namespace Dalvonia
             }
 
             return xDocActionXml;
+        }
+
+        private static string sEscapeCData(string sValue)
+        {
+            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
         }
 
 
