@@ -73,8 +73,10 @@ namespace Dalvonia
                 }
                 OnlineHandlerActionCompleteEvent(sMetaActionResult);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CoreStaticMembers.ologger.LogToFile("GetServerURLFromIP --- oDalvoniaManager_MetaFunctionCompleteEvent Exception ::: " + ex.Message);
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.SETTINGS_ERROR_LOGIN, ex.Message);
             }
         }
 
