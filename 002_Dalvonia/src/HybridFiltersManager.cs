@@ -124,7 +124,7 @@ namespace Dalvonia
 			catch (Exception exception)
 			{
 				CoreStaticMembers.ologger.LogException("Failed reading Hybrid+ filters", exception);
-				_filtersList = null;
+				_filtersList = new SortedDictionary<string, HybridFilter>(new PathComparer());
 			}
 			return false;
 		}
