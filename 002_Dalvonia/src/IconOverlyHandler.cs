@@ -162,7 +162,12 @@ namespace Dalvonia
 								{
 									string normal = JunctionPoint.GetTarget(dir.FullName, true);
 									if (!string.IsNullOrEmpty(normal))
+									{
 										targetDir = new ZlpDirectoryInfo(normal);
+										// Skip junctions that point back to this folder or one of its ancestors
+										if ((theDirInfo.FullName.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar).StartsWith(targetDir.FullName.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+											continue;
+									}
 								}
 								else continue;
 							}
