@@ -19,12 +19,13 @@ namespace Dalvonia
 
         public override void vSendOnlineHandlerRequest(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
         {
-            this.oDalvoniaManager.MetaFunctionCompleteEvent += this.oDalvoniaManager_MetaFunctionCompleteEvent;
-            this.oDalvoniaManager.ErrorOccurred += this.oDalvoniaManager_ErrorOccurred;
-            this.oDalvoniaManager.vPrepareActions(new XmlDocument[] {
+            XmlDocument[] aActionDocs = new XmlDocument[] {
                 this.xDocCreateSettingsXMLforOMCall(null, false, false),
                 this.xDocCreateListActiveAccountUsersActionXML(oMachineInfo)
-            }, true);
+            };
+            this.oDalvoniaManager.MetaFunctionCompleteEvent += this.oDalvoniaManager_MetaFunctionCompleteEvent;
+            this.oDalvoniaManager.ErrorOccurred += this.oDalvoniaManager_ErrorOccurred;
+            this.oDalvoniaManager.vPrepareActions(aActionDocs, true);
         }
 
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
@@ -63,8 +64,8 @@ namespace Dalvonia
                 Settings thisSettings = Settings.GetInstance();
                 sRootInnerXml.Append("<Root><Settings>");
                 sRootInnerXml.Append("<Action>ListActiveAccountUsers</Action>");
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sRootInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sRootInnerXml.Append("</Settings></Root>");
                 xElementClientXml.InnerXml = sRootInnerXml.ToString();
@@ -73,9 +74,15 @@ namespace Dalvonia
             catch (Exception e)
             {
                 CommonTypes.CoreStaticMembers.ologger.LogToFile("ListActiveUsers --- sCreateGetUserInfoActionXML Exception ::: " + e.Message, GenieLog.LogActionStatus.log_DANGER, GenieLog.LogActionType.ACT_MACHINE_ADD);
+                throw;
             }
 
             return xDocActionXml;
+        }
+
+        private static string sEscapeCData(string sValue)
+        {
+            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
         }
 
         #endregion private methods
