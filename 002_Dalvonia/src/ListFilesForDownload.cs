@@ -138,7 +138,8 @@ namespace Dalvonia
         {
             if (machinesList == null || machinesList.Count == 0 || worker == null || Info == null)
             {
-                this.oDalvoniaManager_ErrorOccurred(LanreNor.DalvoniaErrorCodes.FilesListInvalidArguments, "Invalid argument specified to download");
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Invalid argument specified to download");
+                this.eventDownloadListFilesError(LanreNor.DalvoniaErrorCodes.FilesListInvalidArguments);
                 return;
             }
 
@@ -152,10 +153,12 @@ namespace Dalvonia
             this._RestoreWorker = worker;
             this._ListfilesRequest = new Dictionary<string, bool>();
 
+            oDalvoniaManager.MetaFunctionCompleteEvent -= new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
+            oDalvoniaManager.ErrorOccurred -= new LanreNor.SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
             oDalvoniaManager.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
             oDalvoniaManager.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
 
-            this._delSendReq += new SendRequestDel(vSendOnlineHandlerRequestWithType);
+            this._delSendReq = new SendRequestDel(vSendOnlineHandlerRequestWithType);
 
             if(_RestoreWorker.bIsColdStorageRestore)
             {
@@ -170,6 +173,11 @@ namespace Dalvonia
                 foreach (KeyValuePair<string, RestoreWorkers.RestoreMachineItemInfo> sourceMachine in machinesList)
                 {
                     this._bLastResultSuccess = false;
+                    foldersList.Clear();
+                    filesList.Clear();
+                    this._versionsList.Clear();
+                    this._VersionRestore = false;
+                    this._VersionNumber = -1;
                     _sourceMachineGUID = sourceMachine.Key;
                     //Blackbird
                     this._sourceMachineFlags = sourceMachine.Value.MachineFlags;
@@ -358,15 +366,9 @@ namespace Dalvonia
 
         private void oDalvoniaManager_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            if (Settings.GetInstance().IsSystemBackup())
-            {
-                eventDownloadListFilesError(this._lastErrorCode);
-                return;
-            }
-            if (this._info != null)
-            {
-                this._delSendReq.BeginInvoke(this._info, this._isFolder, null, null);
-            }
+            this._lastErrorCode = errorCode;
+            this._bLastResultSuccess = false;
+            this._batchCompleteEvent.Set();
         }
         /// <summary>
         /// Called when the response to the cold storage job has been revieved successfuly
@@ -483,7 +485,7 @@ namespace Dalvonia
                     }
                     try
                     {
-                        this._MarkerID = Convert.ToInt32(MarkerIDNode.InnerText.Trim());
+                        this._MarkerID = Convert.ToInt64(MarkerIDNode.InnerText.Trim());
                     }
                     catch (Exception e)
                     {
@@ -872,8 +874,8 @@ namespace Dalvonia
 
                 sbNewString.Append("<Root><Settings>");
                 sbNewString.Append("<Action>StartRestoreCold</Action>");
-                sbNewString.Append("<AccountEmail><![CDATA["+oMachineInfo.AccountEmail+"]]></AccountEmail>");
-                sbNewString.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbNewString.Append("<AccountEmail><![CDATA["+(oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountEmail>");
+                sbNewString.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
 
                 sbNewString.Append("<GUID><![CDATA["+oMachineInfo.MachineGUID+"]]></GUID>");
 
@@ -939,8 +941,8 @@ namespace Dalvonia
 
                 sbNewString.Append("<Root><Settings>");
                 sbNewString.Append(_RestoreWorker.bIsColdStorageRestore && !_RestoreWorker.bIsGlacierVault ?"<Action>DownloadMultipleCold</Action>" : "<Action>Download</Action>");
-                sbNewString.Append("<AccountEmail><![CDATA["+oMachineInfo.AccountEmail+"]]></AccountEmail>");
-                sbNewString.Append("<AccountPassWord><![CDATA["+oMachineInfo.AccountPassWord+"]]></AccountPassWord>");
+                sbNewString.Append("<AccountEmail><![CDATA["+(oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountEmail>");
+                sbNewString.Append("<AccountPassWord><![CDATA["+(oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountPassWord>");
                 sbNewString.Append("<Index><![CDATA[" + this._Index + "]]></Index>");
                 sbNewString.Append("<MarkerID><![CDATA[" + this._MarkerID + "]]></MarkerID>");
                 sbNewString.Append("<Limit><![CDATA[" + (_RestoreWorker.bIsColdStorageRestore ? _LimitCS : _Limit).ToString() + "]]></Limit>");
