@@ -148,8 +148,7 @@ namespace Dalvonia
                         {
                             absolutePath = string.Format("{0}/{1}", _PathToBrowse, sCurrentFilePath);
                         }
-                        absolutePath.Replace('/', Path.AltDirectorySeparatorChar);
-                        absolutePath.Replace('\\', Path.AltDirectorySeparatorChar);
+                        absolutePath = absolutePath.Replace('\\', '/');
                        
                         if (_isMobile && (absolutePath.Contains(Path.AltDirectorySeparatorChar.ToString()) || absolutePath.Contains(Path.DirectorySeparatorChar.ToString())))
                         {
@@ -212,7 +211,7 @@ namespace Dalvonia
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Exception while parsing node, possible xml malformation or invalid windows path",
                         GenieLog.LogActionStatus.Error,
                         GenieLog.LogActionType.Exception);
-                        Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Returned node: " + xNodeFile.ToString(),
+                        Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Returned node: " + xNodeFile.OuterXml,
                             GenieLog.LogActionStatus.Error,
                             GenieLog.LogActionType.Exception);
 
@@ -279,8 +278,8 @@ namespace Dalvonia
                 xDocProductAuthenticationInfo.Append("<Root>");
                 xDocProductAuthenticationInfo.Append("<Settings>");
                 xDocProductAuthenticationInfo.Append("<Action>ListFiles</Action>");
-                xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 xDocProductAuthenticationInfo.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 xDocProductAuthenticationInfo.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");
                 xDocProductAuthenticationInfo.Append("<Path><![CDATA[" + _PathToBrowse + "]]></Path>");
