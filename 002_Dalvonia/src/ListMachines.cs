@@ -107,6 +107,8 @@ namespace Dalvonia
 			}
 			catch (Exception exp)
 			{
+				Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("ListMachines --- MetaFunctionCompleteEvent Exception ::: " + exp.Message, GenieLog.LogActionStatus.Error, GenieLog.LogActionType.Exception);
+				OnlineHandlerErrorEvent(DalvoniaErrorCodes.RequestFailed, exp.Message);
 			}
 		}
 		/// <summary>
@@ -134,13 +136,13 @@ namespace Dalvonia
 				xDocProductAuthenticationInfo.Append("<Root>");
 				xDocProductAuthenticationInfo.Append("<Settings>");
 				xDocProductAuthenticationInfo.Append("<Action>ListMachines</Action>");
-				xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-				xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+				xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+				xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
 				xDocProductAuthenticationInfo.Append("<IsDeploy><![CDATA[" + ((!string.IsNullOrEmpty(_token) || ADFS) ? "1" : "0") + "]]></IsDeploy>");
 				xDocProductAuthenticationInfo.Append("<IsSigninRequest><![CDATA[" + _isManualLogin.ToString() + "]]></IsSigninRequest>");
 				if (!string.IsNullOrEmpty(_token))
 				{
-					xDocProductAuthenticationInfo.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken>");
+					xDocProductAuthenticationInfo.Append("<AccountToken><![CDATA[" + sEscapeCData(_token) + "]]></AccountToken>");
 				}
 				if ((!string.IsNullOrEmpty(_token)) || ADFS)
 				{
@@ -163,6 +165,11 @@ namespace Dalvonia
 			}
 			return xDocActionPacket;
 
+		}
+
+		private static string sEscapeCData(string sValue)
+		{
+			return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
 		}
 
 		/// <summary>
