@@ -142,6 +142,7 @@ namespace Dalvonia
                            (worker == null) || Info == null)
             {
                 oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes.API_INVALIDARGUMENT, "Invalid argument specified to download");
+                eventDownloadListFilesError(DalvoniaErrorCodes.API_INVALIDARGUMENT);
                 return;
             }
 
@@ -172,6 +173,8 @@ namespace Dalvonia
             foreach (KeyValuePair<string, RestoreWorkers.RestoreMachineItemInfo> item in machinesList)
             {
                 _bLastResultSuccess = false;
+                _folders.Clear();
+                _files.Clear();
                 _sourceMachineGUID = item.Key;
                 _sourceMachineFlags = item.Value.MachineFlags;
                 _coldRestoreJob = item.Value.ColdJobID;
@@ -317,10 +320,9 @@ namespace Dalvonia
 
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            if (_info != null)
-            {
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-            }
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
         private void oDalvoniaManager_CSStartSuccess(string sMetaActionResult)
         {
@@ -415,7 +417,7 @@ namespace Dalvonia
 
                     try
                     {
-                        _MarkerID = Convert.ToInt32(MarkerIDNode.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(MarkerIDNode.InnerText.Trim());
                     }
                     catch (Exception ex)
                     {
@@ -809,8 +811,8 @@ namespace Dalvonia
                 StringBuilder sbInnerXml = new StringBuilder();
                 sbInnerXml.Append("<Root><Settings>");
                 sbInnerXml.Append("<Action>StartRestoreCold</Action>");
-                sbInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbInnerXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                sbInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 sbInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (_RestoreWorker.bIsColdStorageRestore)
@@ -871,8 +873,8 @@ namespace Dalvonia
 
                 sbInnerXml.Append("<Root><Settings>");
                 sbInnerXml.Append(_RestoreWorker.bIsColdStorageRestore && !_RestoreWorker.bIsGlacierVault ? "<Action>DownloadMultipleColdRange</Action>" : "<Action>DownloadRange</Action>");
-                sbInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbInnerXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                sbInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 sbInnerXml.Append("<Index><![CDATA[" + this._Index + "]]></Index>");
                 sbInnerXml.Append("<MarkerID><![CDATA[" + this._MarkerID + "]]></MarkerID>");
                 sbInnerXml.Append("<Limit><![CDATA[" + (_RestoreWorker.bIsColdStorageRestore ? _LimitCS : _Limit) + "]]></Limit>");
