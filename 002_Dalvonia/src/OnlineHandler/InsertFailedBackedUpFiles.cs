@@ -64,6 +64,8 @@ namespace Dalvonia.OnlineHandler
 
             Success = false;
 
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
             oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
 
@@ -77,7 +79,9 @@ namespace Dalvonia.OnlineHandler
         /// <param name="errorMessage"> error message returned from online manager</param>
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            OnlineHandlerErrorEvent(errorCode, errorMessage);
+            OnlineHandlerError handler = OnlineHandlerErrorEvent;
+            if (handler != null)
+                handler(errorCode, errorMessage);
         }
 
         /// <summary>
@@ -98,7 +102,9 @@ namespace Dalvonia.OnlineHandler
 				if (eErrorCode != DalvoniaErrorCodes.OK_NoError)
 				{
 					Success = false;
-					OnlineHandlerErrorEvent(eErrorCode, "");
+					OnlineHandlerError handler = OnlineHandlerErrorEvent;
+					if (handler != null)
+						handler(eErrorCode, "");
 					return;
 				}
 				Success = true;
@@ -132,8 +138,8 @@ namespace Dalvonia.OnlineHandler
                 {
                     sbClientXml.Append("<Action>InsertFailedBackedUpFiles</Action>");
                 }
-                sbClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA[" + sSplitCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + sSplitCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (!IsUpdate)
@@ -186,6 +192,14 @@ namespace Dalvonia.OnlineHandler
             }
 
             return xDoc;
+        }
+
+        /// <summary>
+        /// splits any character-data end marker so the text stays inside its CDATA section
+        /// </summary>
+        private static string sSplitCData(string sValue)
+        {
+            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
         }
 
         /// <summary>
