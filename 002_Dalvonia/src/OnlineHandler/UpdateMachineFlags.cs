@@ -22,6 +22,8 @@ namespace Dalvonia.OnlineHandler
         /// </summary>
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
             oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
             
@@ -30,6 +32,8 @@ namespace Dalvonia.OnlineHandler
 
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             OnlineHandlerErrorEvent(errorCode, errorMessage);
         }
 
@@ -38,6 +42,8 @@ namespace Dalvonia.OnlineHandler
         /// </summary>
         private void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(sMetaActionResult);
 
@@ -74,8 +80,8 @@ namespace Dalvonia.OnlineHandler
                 sbClientXml.Append("<Root><Settings>");
 
                 sbClientXml.Append("<Action>UpdateMachineFlags</Action>");
-                sbClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 sbClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 sbClientXml.Append("<FlagNumber><![CDATA[" + FlagNumber + "]]></FlagNumber>");
