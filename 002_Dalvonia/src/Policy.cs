@@ -1790,7 +1790,7 @@ namespace Dalvonia
 
                     xdocActivationResult.GetElementsByTagName("Policy")[0].AppendChild(root);
 
-                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("OnlineApi/Response/Message/root/Machines/Machine/Policy/Settings").OuterXml, false, false, false);
+                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("Policy/Settings").OuterXml, false, false, false);
 
                 }
 
@@ -2815,7 +2815,7 @@ namespace Dalvonia
             {
                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
                 DalvoniaDataManager mEngine = new DalvoniaDataManager();
-                var videosData = mEngine.GetDataObject(DalvoniaDataManager.DalvoniaData.MUSIC);
+                var videosData = mEngine.GetDataObject(DalvoniaDataManager.DalvoniaData.Videos);
 
                 foreach (var videos in videosData)
                 {
@@ -3129,7 +3129,7 @@ namespace Dalvonia
                         {
                             CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
                             DalvoniaDataManager mEngine = new DalvoniaDataManager();
-                            var videosData = mEngine.GetDataObject(DalvoniaDataManager.DalvoniaData.MUSIC);
+                            var videosData = mEngine.GetDataObject(DalvoniaDataManager.DalvoniaData.Videos);
 
                             foreach (var videos in videosData)
                             {
@@ -3542,7 +3542,7 @@ namespace Dalvonia
                     {
                         XmlElement CsSS = xdoc.CreateElement("CSSS");
                         CsSS.InnerText = Convert.ToInt32(ColdStorageSSTypes).ToString();
-                        customItems.AppendChild(CsSS);
+                        root.AppendChild(CsSS);
                     }
                 }
                 catch (Exception) { }
@@ -3559,6 +3559,7 @@ namespace Dalvonia
             catch (Exception ex)
             {
                 CommonTypes.CoreStaticMembers.ologger.LogException("Exception applying data on policy: ", ex);
+                return false;
             }
 
             try
@@ -3679,6 +3680,9 @@ namespace Dalvonia
             n.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelInterval", Settings.SettingsType.AppSettings).ToString();
             root.AppendChild(n);            
 
+            XmlNode oldSettings = xdoc.SelectSingleNode("Policy/Settings");
+            if (oldSettings != null)
+                xdoc.GetElementsByTagName("Policy")[0].RemoveChild(oldSettings);
             xdoc.GetElementsByTagName("Policy")[0].AppendChild(root);
             Settings.SaveXml(xdoc, _settingsObj._DalvoniaPaths.PolicyXMLPath);
 
@@ -4265,10 +4269,11 @@ namespace Dalvonia
             if (regKey == null)
                 return tasks;
 
-            foreach (var name in regKey.GetSubKeyNames())
+            foreach (var name in regKey.GetValueNames())
             {
                 tasks.Add(name);
             }
+            regKey.Close();
 
             return tasks;
         }
