@@ -27,7 +27,8 @@ namespace Dalvonia
 
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
-
+            if (OnlineHandlerErrorEvent != null)
+                OnlineHandlerErrorEvent(errorCode, errorMessage);
         }
 
         private void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -70,8 +71,8 @@ namespace Dalvonia
 
                 oClientXml.Append("<Root><Settings>");
                 oClientXml.Append("<Action>ResetHashDeletedFlag</Action>");
-                oClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oClientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                oClientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 oClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 oClientXml.Append("</Settings></Root>");
 
