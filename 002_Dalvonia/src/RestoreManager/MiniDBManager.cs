@@ -51,9 +51,11 @@ namespace Dalvonia.RestoreManager
                 connected = true;
 
                 const string createDb = @"CREATE TABLE IF NOT EXISTS BackupSnapshot (hash TEXT PRIMARY KEY , moddate TEXT, size INTEGER ,ItemPath TEXT, flags INTEGER)";
-                DbCommand command = new SQLiteCommand(connection);
-                command.CommandText = createDb;
-                command.ExecuteNonQuery();
+                using (DbCommand command = new SQLiteCommand(connection))
+                {
+                    command.CommandText = createDb;
+                    command.ExecuteNonQuery();
+                }
 
                 connection.Close();                  //close connection at the end
 
