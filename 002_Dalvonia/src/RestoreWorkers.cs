@@ -352,6 +352,7 @@ namespace Dalvonia
         private string _serverName;
         private ulong TotalDB;
         private ulong TotalFilesSize;
+        private ulong _lastSizedFileID;
         private double Diff;
         private DateTime _LastProgress = DateTime.Now;
         private DateTime _lastSentProgressDate = DateTime.MinValue;
@@ -1407,7 +1408,7 @@ namespace Dalvonia
             {
                 _FinishedItems.Clear();
             }
-            lock (_RestoreListLock)
+            lock (_ChunkReferenceLock)
             {
                 _ChunksReferenceList.Clear();
             }
@@ -1686,7 +1687,7 @@ namespace Dalvonia
                         if (baseRItem == null)
                             continue;
                         string sFilePath = baseRItem.RestoreLocation;
-                        if (string.IsNullOrEmpty(sFilePath) && VerifyRestoreRequirements.BuildRestoreDestiantion(ref baseRItem, Options))
+                        if (!string.IsNullOrEmpty(sFilePath) || VerifyRestoreRequirements.BuildRestoreDestiantion(ref baseRItem, Options))
                         {
                             sFilePath = baseRItem.RestoreLocation + ".zlztmp";
                             int nTimes = 0;
@@ -2173,7 +2174,11 @@ namespace Dalvonia
                         Diff = FileSize * (dPercentComplete / 100) - TotalPerFile;
                         TotalPerFile = FileSize * (dPercentComplete / 100);
                         TotalDB += Convert.ToUInt64(Diff);
-                        TotalFilesSize += FileSize;
+                        if (FileID != _lastSizedFileID)
+                        {
+                            TotalFilesSize += FileSize;
+                            _lastSizedFileID = FileID;
+                        }
                         eventWorkerDBRestoreProgress(TotalDB, TotalFilesSize, FileID);
                     }
                 }
