@@ -1046,10 +1046,7 @@ namespace Dalvonia.Scheduler
 
         public bool IsBackupDBLoaded()
         {
-            lock (_backupThreadLock)
-            {
-                return bLoadingDBFinished;
-            }
+            return Volatile.Read(ref bLoadingDBFinished);
         }
 
         public bool IsBackupInitialized()
@@ -1160,6 +1157,7 @@ namespace Dalvonia.Scheduler
                                 {
                                     return;
                                 }
+                                SQLBackupInitializationInProgress = true;
                                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("");
 
                                 CoreStaticMembers.ologger.LogToFile("***************************** New SQL Backup Thread ***********************************");
@@ -1509,7 +1507,8 @@ namespace Dalvonia.Scheduler
 
                     this.m_currentBM.Start(scanType);
 
-                    this.oCPUModesHandler = new CPUModesHandler();
+                    if (this.oCPUModesHandler == null)
+                        this.oCPUModesHandler = new CPUModesHandler();
                     this.oCPUModesHandler.vIntializeWindowsEventsListiners();
                     this.BackupInitialized = true;
                 }
