@@ -79,6 +79,7 @@ namespace Dalvonia.ThumbnailsManager
                     // success.
                     myProcess.WaitForExit();
                     CoreStaticMembers.ologger.LogToFile("vGetRWAThumbnailAsJPG ...  DCRAW exited with Exit Code " + myProcess.ExitCode);
+                    myProcess.Dispose();
                 }
 
                 string sThumb = sOutputFileName + ".thumb.ppm";
@@ -92,7 +93,10 @@ namespace Dalvonia.ThumbnailsManager
        
                     PixelMap oPixelMap = new PixelMap(sThumb);
                     CoreStaticMembers.ologger.LogToFile("vGetRWAThumbnailAsJPG ... END Use DCRAW");
-                    oPixelMap.BitMap.Save(sThumbJpg);
+                    using (var oBitmap = oPixelMap.BitMap)
+                    {
+                        oBitmap.Save(sThumbJpg);
+                    }
                     // The .ppm is removed once the JPEG is written, so only one output stays in
                     // the cache. If saving throws, this delete is skipped and the catch returns
                     // null.
