@@ -277,8 +277,12 @@ namespace Dalvonia.ThumbnailsManager
 
                 return sHashEx;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CoreStaticMembers.ologger.LogToFile("sGenerateImageThumbnail --- Exception while generating thumbnail for the image :  " + sLocalImagePath + " Ex Message : " + ex.Message
+                    , GenieLog.LogActionStatus.Failure
+                    , GenieLog.LogActionType.Error
+                    );
                 return string.Empty;
             }
         }
@@ -293,8 +297,7 @@ namespace Dalvonia.ThumbnailsManager
         {
 
            CoreStaticMembers.ologger.LogToFile(
-                             "BEGIN oGenerateThumbnailGSXML FUNCITON", GenieLog.LogActionStatus.Failure
-                             , GenieLog.LogActionType.Error);
+                             "BEGIN oGenerateThumbnailGSXML FUNCITON");
            
             try
             {
@@ -516,8 +519,7 @@ namespace Dalvonia.ThumbnailsManager
                 Settings.SaveXml(oXmlDocGS, sSource + ".gsxml");
                 
                 CoreStaticMembers.ologger.LogToFile(
-                               "END oGenerateThumbnailGSXML FUNCITON", GenieLog.LogActionStatus.Failure
-                               , GenieLog.LogActionType.Error);
+                               "END oGenerateThumbnailGSXML FUNCITON");
 
             }
             catch (Exception Exc)
