@@ -73,8 +73,8 @@ namespace Dalvonia
 
                 oClientXml.Append("<Root><Settings>");
                 oClientXml.Append("<Action>UpdateBackupDate</Action>");
-                oClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oClientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 oClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 oClientXml.Append("</Settings></Root>");
 
@@ -86,6 +86,11 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("UpdateBackupDate --- sCreateGetUserInfoActionXML Exception ::: " + e.Message, GenieLog.LogActionStatus.Error, GenieLog.LogActionType.Undefined);
             }
             return oModifyAccDoc;
+        }
+
+        private static string sEscapeCData(string sValue)
+        {
+            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
         }
 
         #endregion
