@@ -26,11 +26,11 @@ namespace Dalvonia
         #endregion
         public override void vSendOnlineHandlerRequest(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
         {
-            oDalvoniaManager.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
-            oDalvoniaManager.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
-
             XmlDocument[] oActions = { xDocCreateSettingsXMLforOMCall(null, false, false),
                                         xDocCreateGetUserInfoActionXML(oMachineInfo)};
+
+            oDalvoniaManager.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
+            oDalvoniaManager.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
 
             oDalvoniaManager.vPrepareActions(oActions, true);
         }
@@ -75,8 +75,8 @@ namespace Dalvonia
 
                 oClientXml.Append("<Root><Settings>");
                 oClientXml.Append("<Action>SetADP</Action>");
-                oClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                oClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                oClientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
+                oClientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
                 oClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 oClientXml.Append("<DeploymentPassword><![CDATA[" + EncryptPass(oMachineInfo.AccountPassWord) + "]]></DeploymentPassword>");
