@@ -34,14 +34,14 @@ namespace Dalvonia
         private void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             CommonTypes.CoreStaticMembers.ologger.LogToFile("Error sending UpdateUserState request: " + errorCode + " " + errorMessage);
-            OnlineHandlerErrorEvent(errorCode, errorMessage);
+            if (OnlineHandlerErrorEvent != null) OnlineHandlerErrorEvent(errorCode, errorMessage);
             this.oDalvoniaManager.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
             this.oDalvoniaManager.ErrorOccurred -= new SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
         }
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
-            OnlineHandlerActionCompleteEvent(sMetaActionResult);
+            if (OnlineHandlerActionCompleteEvent != null) OnlineHandlerActionCompleteEvent(sMetaActionResult);
             this.oDalvoniaManager.MetaFunctionCompleteEvent -= new SharedEvents.MetaFunctionsCompleteDelegate(oDalvoniaManager_MetaFunctionCompleteEvent);
             this.oDalvoniaManager.ErrorOccurred -= new SharedEvents.ErrorDelegate(oDalvoniaManager_ErrorOccurred);
         }
@@ -66,9 +66,9 @@ namespace Dalvonia
                 StringBuilder sRootInnerXml = new StringBuilder();
                 sRootInnerXml.Append("<Root><Settings>");
                 sRootInnerXml.Append("<Action>UpdateUsersStatus</Action>");
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
-                sRootInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<GUID><![CDATA[" + sCData(oMachineInfo.MachineGUID) + "]]></GUID>");
                 sRootInnerXml.Append("<Users>");
 
                 foreach (string email in Emails)
@@ -87,6 +87,11 @@ namespace Dalvonia
             }
 
             return xDocActionXml;
+        }
+
+        private static string sCData(object oValue)
+        {
+            return oValue == null ? null : oValue.ToString().Replace("]]>", "]]]]><![CDATA[>");
         }
 
         #endregion private methods
