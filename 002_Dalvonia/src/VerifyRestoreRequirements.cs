@@ -35,7 +35,7 @@ namespace Dalvonia
                 if (!ZlpIOHelper.DirectoryExists(dir))
                     ZlpIOHelper.CreateDirectory(dir);
                 ZlpFileInfo fi = new ZlpFileInfo(item.RestoreLocation);
-                fi.OpenCreate();
+                fi.OpenCreate().Close();
             }
             catch (Exception e)
             {
@@ -75,7 +75,7 @@ namespace Dalvonia
                     bFailed = true;
                     return false;
                 }
-                if (restoreItem.FileSizeFlat <= 0 || restoreItem.FileSizeCompressed <= 0)
+                if ((restoreItem.FileSizeFlat <= 0 || restoreItem.FileSizeCompressed <= 0) && !ZlpIOHelper.FileExists(restoreItem.RestoreLocation))
                 {
                     CoreStaticMembers.ologger.LogToFile("Skip download 0 byte file: " + restoreItem.FilePath);
                     CreateZeroByteFile(restoreItem);
@@ -150,8 +150,7 @@ namespace Dalvonia
             if (restoreItem.FileSizeFlat <= 0 || restoreItem.FileSizeCompressed <= 0)
             {
                 CoreStaticMembers.ologger.LogToFile("Skip download 0 byte file: " + restoreItem.FilePath);
-                CreateZeroByteFile(restoreItem);
-                bFailed = false;
+                bFailed = !CreateZeroByteFile(restoreItem);
                 return false;
             }
             return true;
@@ -295,7 +294,7 @@ namespace Dalvonia
                     return false;
                 }
             }
-            fname = dir + "dummy.txt";
+            fname = dir + "dummy" + Guid.NewGuid().ToString("N") + ".txt";
             fs = null;
             try
             {
@@ -498,6 +497,7 @@ namespace Dalvonia
                                     {
                                         bRet = true;
                                     }
+                                    subMapedDriveKey.Close();
                                     break;
                                 }
                                 catch (Exception e)
@@ -506,6 +506,7 @@ namespace Dalvonia
                                     CoreStaticMembers.ologger.LogToFile("Exception: " + e.Message, GenieLog.LogActionStatus.SAS_FAILIURE, GenieLog.LogActionType.SAT_FILE_SYSTEM); 
                                     CoreStaticMembers.ologger.LogToFile("########################### Assuming it is connected ################################", GenieLog.LogActionStatus.SAS_FAILIURE, GenieLog.LogActionType.SAT_FILE_SYSTEM);
                                     bRet = true;
+                                    subMapedDriveKey.Close();
                                     break;
                                     
                                 }
@@ -737,6 +738,10 @@ namespace Dalvonia
                             string sFileName = ZlpPathHelper.GetFileNameFromFilePath(strDest);
                             strDest = Options.sAlternativeLocation;
                             strDest = PathHelper.AddBS(strDest);
+                            if (Settings.GetInstance().IsSystemBackup())
+                            {
+                                strDest = InvisibleMappedDrives.GetInstance().MappedDriveToUNC(strDest);
+                            }
                             strDest += CoreStaticMembers.LONG_PATH_FOLDER_NAME;
                             strDest = PathHelper.AddBS(strDest);
                             strDest += sFileName;
@@ -747,7 +752,7 @@ namespace Dalvonia
                                 return false;
                             }
                             int iRetry = 0;
-                            string sFileA = ZlpPathHelper.GetFileNameFromFilePath(strDest);
+                            string sFileA = ZlpPathHelper.GetFileNameWithoutExtension(strDest);
                             string sExtA = ZlpPathHelper.GetExtension(strDest);
                             string sDirA = ZlpPathHelper.GetDirectoryPathNameFromFilePath(strDest);
                             if (!string.IsNullOrEmpty(sDirA))
