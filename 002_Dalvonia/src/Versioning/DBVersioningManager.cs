@@ -595,22 +595,25 @@ namespace Dalvonia.Versioning
                 {
                     case ProcessingType.PROCESS_SERIALIZE:
                         {
+                            dbConn = new SQLiteConnection(dcs.ConnectionString);
+                            dbConn.Open();
                             using (SQLiteTransaction sqliteTranscation = dbConn.BeginTransaction())
                             {
-                                using (SQLiteCommand command = new SQLiteCommand(this.m_dbConn))
+                                using (SQLiteCommand command = new SQLiteCommand(dbConn))
                                 {
-                                    SQLiteParameter hashParam = new SQLiteParameter();
-                                    SQLiteParameter modDateParam = new SQLiteParameter();
-                                    SQLiteParameter sizeParam = new SQLiteParameter();
-                                    SQLiteParameter ItemPathParam = new SQLiteParameter();
-                                    SQLiteParameter flagsParam = new SQLiteParameter();
-                                    SQLiteParameter backupDateParam = new SQLiteParameter();
+                                    SQLiteParameter hashParam = new SQLiteParameter("@hash");
+                                    SQLiteParameter modDateParam = new SQLiteParameter("@moddate");
+                                    SQLiteParameter sizeParam = new SQLiteParameter("@size");
+                                    SQLiteParameter ItemPathParam = new SQLiteParameter("@ItemPath");
+                                    SQLiteParameter flagsParam = new SQLiteParameter("@flags");
+                                    SQLiteParameter backupDateParam = new SQLiteParameter("@backupdate");
 
-                                    command.CommandText = string.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@backupdate,@ItemPath,@flags)", s_sSnapshotTableName);
+                                    command.CommandText = string.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags,@backupdate)", s_sSnapshotTableName);
 
                                     command.Parameters.Add(hashParam);
                                     command.Parameters.Add(modDateParam);
                                     command.Parameters.Add(sizeParam);
+                                    command.Parameters.Add(ItemPathParam);
                                     command.Parameters.Add(flagsParam);
                                     command.Parameters.Add(backupDateParam);
 
@@ -618,10 +621,10 @@ namespace Dalvonia.Versioning
                                     {
                                         VersioningInfo vInfo = m_dicCachedDBRecords[pathHash];
 
-                                        hashParam.Value = pathHash;
-                                        modDateParam.Value = vInfo.m_ModDate;
+                                        hashParam.Value = pathHash.ToString();
+                                        modDateParam.Value = vInfo.m_ModDate.ToFileTimeUtc();
                                         sizeParam.Value = vInfo.m_llSize;
-                                        flagsParam.Value = vInfo.m_flags;
+                                        flagsParam.Value = (long)vInfo.m_flags;
                                         backupDateParam.Value = DateTime.Now.ToFileTimeUtc();
 
                                         command.ExecuteNonQuery();
@@ -706,6 +709,10 @@ namespace Dalvonia.Versioning
                     sqliteReader.Close();
                     sqliteReader.Dispose();
                 }
+                if (dbConn != null)
+                {
+                    dbConn.Close();
+                }
             }
 
             return 1;
@@ -767,7 +774,8 @@ namespace Dalvonia.Versioning
         {
             vi = new VersioningInfoEx();
 
-            SQLiteDataReader sqliteReader = new SQLiteCommand(string.Format("SELECT * FROM {0} where hash = \"{1}\";", s_sSnapshotTableName, key), this.m_dbConn).ExecuteReader();
+            using (SQLiteCommand command = new SQLiteCommand(string.Format("SELECT * FROM {0} where hash = \"{1}\";", s_sSnapshotTableName, key), this.m_dbConn))
+            using (SQLiteDataReader sqliteReader = command.ExecuteReader())
             while (sqliteReader.Read())
             {
                 try
@@ -819,6 +827,7 @@ namespace Dalvonia.Versioning
             {
                 CoreStaticMembers.ologger.LogToFile("Init delete list");
                 List<DeletedFile> lsDeletedFiles = new List<DeletedFile>();
+                List<ulong> lsDeletedKeys = new List<ulong>();
                 VersioningInfoEx VersioningInfoEx = new VersioningInfoEx();
                 CoreStaticMembers.ologger.LogToFile("Iterate prev snapshot");
                 foreach (ulong key in m_dicBackedUpSnapshotPrev)
@@ -853,6 +862,7 @@ namespace Dalvonia.Versioning
                             if (deleteCommand.ExecuteNonQuery() > 0)
                             {
                                 lsDeletedFiles.Add(new DeletedFile(VersioningInfoEx.m_sItemFullPath, Platform.ComputeHashEx(FixNetworkPathPath(VersioningInfoEx.m_sItemFullPath)).ToString(), VersioningInfoEx.m_llSize, VersioningInfoEx.m_llSize, "", 0, VersioningInfoEx.m_ModDate.ToFileTimeUtc(), VersioningInfoEx.m_flags));
+                                lsDeletedKeys.Add(key);
                             }
                         }
                     }
@@ -863,10 +873,10 @@ namespace Dalvonia.Versioning
                 }
 
                 //remove deleted files from the dictionary
-                foreach (DeletedFile murder in lsDeletedFiles)
+                foreach (ulong murder in lsDeletedKeys)
                 {
-                    lock (this.m_dicBackedUpSnapshotPrev) { m_dicBackedUpSnapshotPrev.Remove(Convert.ToUInt64(murder.sPathHash)); }
-                    lock (this.m_dicCachedDBRecords) { m_dicCachedDBRecords.Remove(Convert.ToUInt64(murder.sPathHash)); }
+                    lock (this.m_dicBackedUpSnapshotPrev) { m_dicBackedUpSnapshotPrev.Remove(murder); }
+                    lock (this.m_dicCachedDBRecords) { m_dicCachedDBRecords.Remove(murder); }
                 }
                 return lsDeletedFiles;
             }
@@ -917,7 +927,7 @@ namespace Dalvonia.Versioning
 
                     string newFilePath = string.Empty;
                     CoreStaticMembers.ologger.LogToFile(string.Format("Comapring: {0} to {1}", LanreNor.PathHelper.TrimLongPathSymbol(ZlpPathHelper.GetParentPath(VersioningInfoEx.m_sItemFullPath).ToString()), sOldPath));
-                    if (string.Compare(LanreNor.PathHelper.AddBS(LanreNor.PathHelper.TrimLongPathSymbol(ZlpPathHelper.GetParentPath(VersioningInfoEx.m_sItemFullPath).ToString())), 0, sOldPath, 0, sOldPath.Length, true) == 0)
+                    if (string.Compare(LanreNor.PathHelper.AddBS(LanreNor.PathHelper.TrimLongPathSymbol(ZlpPathHelper.GetParentPath(VersioningInfoEx.m_sItemFullPath).ToString())), 0, LanreNor.PathHelper.AddBS(sOldPath), 0, LanreNor.PathHelper.AddBS(sOldPath).Length, true) == 0)
                     {
                         string renamedFile = VersioningInfoEx.m_sItemFullPath.Remove(0, sOldPath.Length).TrimStart('\\');
                         newFilePath = ZlpPathHelper.Combine(sNewPath, renamedFile);
@@ -955,7 +965,7 @@ namespace Dalvonia.Versioning
                 vUpdateRenameFileOnDB(oldHash.ToString(), newHash.ToString(), sNewPath);
                 lock (this.m_dicBackedUpSnapshotPrev) { m_dicBackedUpSnapshotPrev.Remove(oldHash); }
                 lock (this.m_dicCachedDBRecords) { m_dicCachedDBRecords.Remove(oldHash); }
-                lock (this.m_dicCachedDBRecords) { m_dicCachedDBRecords.Add(newHash, vi); }
+                lock (this.m_dicCachedDBRecords) { m_dicCachedDBRecords[newHash] = vi; }
             }
             else
             {
@@ -991,7 +1001,7 @@ namespace Dalvonia.Versioning
 
         void vUpdateRenameFileOnDB(string sOldPathHash, string sNewPathHash, string sNewNamepath)
         {
-            SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName), this.m_dbConn);
+            SQLiteCommand command = new SQLiteCommand(string.Format("UPDATE OR REPLACE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName), this.m_dbConn);
 
             command.Parameters.AddWithValue("@hash", sOldPathHash);
             command.Parameters.AddWithValue("@ItemPath", sNewNamepath);
@@ -1418,6 +1428,7 @@ namespace Dalvonia.Versioning
 
         public override bool DeleteCorruptPSTFiles()
         {
+            SQLiteDataReader sqliteReader = null;
             try
             {
                 int iOnlineProductCode = Convert.ToInt32(Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.MACHINE));
@@ -1428,7 +1439,7 @@ namespace Dalvonia.Versioning
                 }
 
                 SQLiteCommand compEngCmd = new SQLiteCommand(string.Format("Select * from {0} where ItemPath LIKE '%.pst'", s_sSnapshotTableName), m_dbConn);
-                SQLiteDataReader sqliteReader = sqliteReader = compEngCmd.ExecuteReader();
+                sqliteReader = compEngCmd.ExecuteReader();
                 List<ulong> idsToDelete = new List<ulong>();
 
                 while (sqliteReader.Read())
@@ -1464,6 +1475,7 @@ namespace Dalvonia.Versioning
                     idsToDelete.Add(itemHash);
                 }
 
+                sqliteReader.Close();
                 if (idsToDelete.Count > 0)
                 {
                     RemoveMultiItemsHashIds(idsToDelete);
@@ -1475,6 +1487,10 @@ namespace Dalvonia.Versioning
             {
                 CoreStaticMembers.ologger.LogException("Failed deleting PST file entries from DB.", ex);
             }
+            finally
+            {
+                if (sqliteReader != null) sqliteReader.Close();
+            }
 
             return false;
         }
@@ -1483,9 +1499,10 @@ namespace Dalvonia.Versioning
         {
             SQLiteConnectionStringBuilder connectionString = new SQLiteConnectionStringBuilder();
             connectionString.Add("Data Source", DBFile);
+            SQLiteConnection dbConnection = null;
             try
             {
-                SQLiteConnection dbConnection = new SQLiteConnection(connectionString.ConnectionString);
+                dbConnection = new SQLiteConnection(connectionString.ConnectionString);
 
                 StringBuilder sb = new StringBuilder();
                 foreach (string path in files)
@@ -1496,13 +1513,19 @@ namespace Dalvonia.Versioning
 
                 dbConnection.Open();
 
-                SQLiteCommand sCommand = new SQLiteCommand(string.Format("DELETE FROM {0} where ItemPath in ({1});", s_sSnapshotTableName, pathsString), dbConnection);
-                sCommand.ExecuteNonQuery();
+                using (SQLiteCommand sCommand = new SQLiteCommand(string.Format("DELETE FROM {0} where ItemPath in ({1});", s_sSnapshotTableName, pathsString), dbConnection))
+                {
+                    sCommand.ExecuteNonQuery();
+                }
 
             }
             catch (SQLiteException ex)
             {
                 CoreStaticMembers.ologger.LogToFile("DBVersioningManager --- DBVersioningManager Exception ::: " + ex.Message, LogActionStatus.Error, LogActionType.C);
+            }
+            finally
+            {
+                if (dbConnection != null) dbConnection.Close();
             }
         }
     }
