@@ -117,8 +117,8 @@ namespace Timeline.Online.Classes
             {
                 _failedItems = new Dictionary<ulong, DateTime>();
 
-                SQLiteCommand sqlCommand = new SQLiteCommand(String.Format(@"SELECT hash, insertdate FROM Files"), m_dbConn);
-                SQLiteDataReader sqlReader = sqlCommand.ExecuteReader();
+                using (SQLiteCommand sqlCommand = new SQLiteCommand(String.Format(@"SELECT hash, insertdate FROM Files"), m_dbConn))
+                using (SQLiteDataReader sqlReader = sqlCommand.ExecuteReader())
                 while (sqlReader.Read())
                 {
                     try
@@ -152,11 +152,13 @@ namespace Timeline.Online.Classes
                 {
                     _failedItems[hash] = DateTime.Now;
 
-                    SQLiteCommand com = new SQLiteCommand(String.Format(@"insert or replace into {0} values(@hash,@insertdate)", "Files"), m_dbConn);
-                    com.Parameters.AddWithValue("@hash", hash.ToString());
-                    com.Parameters.AddWithValue("@insertdate", DateTime.Now.ToFileTimeUtc());
+                    using (SQLiteCommand com = new SQLiteCommand(String.Format(@"insert or replace into {0} values(@hash,@insertdate)", "Files"), m_dbConn))
+                    {
+                        com.Parameters.AddWithValue("@hash", hash.ToString());
+                        com.Parameters.AddWithValue("@insertdate", DateTime.Now.ToFileTimeUtc());
 
-                    com.ExecuteNonQuery();
+                        com.ExecuteNonQuery();
+                    }
 
                     return true;
                 }
@@ -177,14 +179,15 @@ namespace Timeline.Online.Classes
                 {
                     if (!IsFileFailed(hash)) // no item in db
                         return true;
-                    System.Data.Common.DbCommand com = new SQLiteCommand(String.Format(@"DELETE FROM Files WHERE hash = @hash"), m_dbConn);
+                    using (System.Data.Common.DbCommand com = new SQLiteCommand(String.Format(@"DELETE FROM Files WHERE hash = @hash"), m_dbConn))
+                    {
+                        System.Data.Common.DbParameter p1 = com.CreateParameter();
+                        p1.ParameterName = "@hash";
+                        com.Parameters.Add(p1);
+                        p1.Value = hash.ToString();
 
-                    System.Data.Common.DbParameter p1 = com.CreateParameter();
-                    p1.ParameterName = "@hash";
-                    com.Parameters.Add(p1);
-                    p1.Value = hash.ToString();
-                    
-                    com.ExecuteNonQuery();
+                        com.ExecuteNonQuery();
+                    }
 
                     _failedItems.Remove(hash);
                     return true;
