@@ -249,8 +249,10 @@ namespace Timeline.Online
                 request.UserAgent = _userAgent;
                 request.Headers.Add("Accept-Language", "en-us");
 
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(sendData, 0, sendData.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(sendData, 0, sendData.Length);
+                }
                 #endregion
 
                 #region 3) Receive response from serever
@@ -280,7 +282,7 @@ namespace Timeline.Online
                             {
                                 string strRS = rspStreamReader.ReadToEnd();
                                 _logger.LogToFile("     XspManager GeneralSOAPFunction ErrorCode From Server: " + _ServerCode.ToString(), LogActionStatus.START, LogActionType.ERROR);
-                                _logger.LogToFile("     XspManager GeneralSOAPFunction Error Message From Server: " + _ServerMSG.ToString(), LogActionStatus.START, LogActionType.ERROR);
+                                _logger.LogToFile("     XspManager GeneralSOAPFunction Error Message From Server: " + _ServerMSG, LogActionStatus.START, LogActionType.ERROR);
                                 _logger.LogToFile("     XspManager GeneralSOAPFunction Returned XML from Server: " + strRS.ToString(), LogActionStatus.START, LogActionType.ERROR);
                                 
                                 //get machine info now
@@ -666,7 +668,8 @@ namespace Timeline.Online
                 {
                     xmlserializer.Serialize(sw, objToXml);
                 }
-                string xml = System.Text.Encoding.UTF8.GetString(ms.GetBuffer());
+                sw.Flush();
+                string xml = System.Text.Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
                 return xml.Split(new string[] { "?>" }, StringSplitOptions.None)[1];
             }
             catch (Exception ex)
