@@ -277,6 +277,9 @@ namespace Timeline.Online
                     // one, so one piece is always read ahead.
                     s.Write(buff, 0, bytes);
                     totalBytes += bytes;
+                    // llLocalSentBytes adds the size of the piece just written and is reset after
+                    // each report, so every report carries the increment since the previous one.
+                    llLocalSentBytes += bytes;
                     totalToRead -= bytes;
                     try
                     {
@@ -295,9 +298,6 @@ namespace Timeline.Online
                     // plus the bytes written so far, which is what the progress event reports
                     // against lFileSize.
                     lSentBytes = lChunkOffset + totalBytes;
-                    // llLocalSentBytes adds the size of the piece just read and is reset after
-                    // each report, so every report carries the increment since the previous one.
-                    llLocalSentBytes += bytes;
                     // Progress is raised when more than 250 ms have passed or when the last bytes
                     // are written. BeginInvoke runs the handler asynchronously so a slow listener
                     // does not hold up the upload.
@@ -362,7 +362,7 @@ namespace Timeline.Online
                     // one. The finally block runs only after that nested call returns, so the
                     // shared stream is still open for it.
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password,
-                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, false);
+                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, false);
                 }
                 else
                 {
@@ -407,7 +407,7 @@ namespace Timeline.Online
                     Thread.Sleep(5000);
                     gsFile.offset = nChunkOffset;
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password,
-                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, bNeedToRetry);
+                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, bNeedToRetry);
                 }
                 else
                 {
@@ -421,6 +421,7 @@ namespace Timeline.Online
             }
 
             _logger.LogToFile("     XspManager UploadChunks END WRITING ON NETWORK STREAM .....  ", LogActionStatus.Start, LogActionType.Activity);
+            s.Close();
 
             // This check runs after the loop too, catching an abort raised while the last piece
             // was being written, before waiting on a response that would never be read.
@@ -444,6 +445,8 @@ namespace Timeline.Online
                     return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE).ToString(), gsFile);
                 }
             }
+            // Kept so the chunk bytes stay reachable after the finally block drops oMemoryStream.
+            MemoryStream oSentStream = oMemoryStream;
             // These start empty and are filled only from response headers, so responseCode stays
             // empty when the server sends no errorCode.
             string responseCode = string.Empty;
@@ -578,7 +581,7 @@ namespace Timeline.Online
                     // Here gsFile.offset is set to the chunk's byte offset before retrying.
                     gsFile.offset = (nChunkOffset * chunkSize);
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password,
-                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, bNeedToRetry);
+                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, bNeedToRetry);
                 }
                 else
                 {
@@ -627,8 +630,8 @@ namespace Timeline.Online
                     }
                     catch { }
                     gsFile.offset = (nChunkOffset * chunkSize);
-                    return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password,
-                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, false);
+                    return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password,
+                        machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, false);
                 }
                 else
                 {
@@ -657,7 +660,7 @@ namespace Timeline.Online
 
             // The server's errorCode string is converted to int and cast to the error enum, so the
             // numeric code maps directly to an enum member.
-            DalvoniaErrorCodes zecRes = (DalvoniaErrorCodes)Convert.ToInt32(responseCode);
+            DalvoniaErrorCodes zecRes = String.IsNullOrEmpty(responseCode) ? DalvoniaErrorCodes.ERROR_UNKNOWN : (DalvoniaErrorCodes)Convert.ToInt32(responseCode);
 
             // On ERROR_TIMESTAMP_CHANGING, the local time offset is corrected from the server's
             // TimeDifference and the send is called again with the unchanged tries count. That
@@ -667,8 +670,8 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + timeDifference.ToString(), LogActionStatus.Start, LogActionType.OperationInformation);
                 FixTimeStamp(timeDifference, _TempFolder);
                 gsFile.offset = (nChunkOffset * chunkSize);
-                oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password,
-                    machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, false);
+                oUploadCompressedStream(new MemoryStream(oSentStream.ToArray()), new Uri(serverName), serverName, userName, password,
+                    machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, false);
                 return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING).ToString(), gsFile);
 
             }
