@@ -163,7 +163,7 @@ namespace Timeline.Online
 
                             _logger.LogToFile_DEBUG("compressed stream position reset: " + currentMsPosition);
 
-                            OntheflyZipStream.oCompressedOutputStream.SetLength(u * chunkSize + msCompressedStreamChunk.Length);
+                            OntheflyZipStream.oCompressedOutputStream.SetLength((long)u * chunkSize + msCompressedStreamChunk.Length);
                             OntheflyZipStream.vCloseCompressedStream();
 
                             //Weird, but work
@@ -199,7 +199,7 @@ namespace Timeline.Online
                                 else
                                 {
                                     msTemp.Close();                                    
-                                    UploadProgressInner(gsFile.sBackupFileSource, (chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);                                    
+                                    UploadProgressInner(gsFile.sBackupFileSource, ((long)chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);                                    
                                 }
 
                                 u++;
@@ -227,7 +227,7 @@ namespace Timeline.Online
                                 else
                                 {
                                     msLastCompressedStreamChunk.Close();                                    
-                                    UploadProgressInner(gsFile.sBackupFileSource, (chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);
+                                    UploadProgressInner(gsFile.sBackupFileSource, ((long)chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);
                                 }
 
                                 u++;
@@ -259,7 +259,7 @@ namespace Timeline.Online
                                 else
                                 {
                                     msCompressedStreamChunk.Close();                                    
-                                    UploadProgressInner(gsFile.sBackupFileSource, (chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);
+                                    UploadProgressInner(gsFile.sBackupFileSource, ((long)chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);
                                 }
 
                                 u++;
@@ -339,7 +339,7 @@ namespace Timeline.Online
                             else
                             {
                                 compressedStreamChunk.Close();                                
-                                UploadProgressInner(gsFile.fileSource, (chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);                                
+                                UploadProgressInner(gsFile.fileSource, ((long)chunkSize * u), oComStreamWrapper.Length, 1, chunkSize, true);                                
                             }
 
                             u++;
@@ -393,6 +393,7 @@ namespace Timeline.Online
                                     }
                                 }
                                 CompressedFileInfo compressedFileInfoComp = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position, totalByteRead, u, gsFile.fileHash);
+                                OntheflyZipStream.vResetZipMemoryStream(0, new MemoryStream(), compressedFileInfoComp, u > compressedFileInfo._nCompressedChunckOffset || compressedFileInfo._nCompressedChunckOffset == 0);
                             }
                         }
                         nRead = 0;
