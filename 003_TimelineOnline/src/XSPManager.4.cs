@@ -94,6 +94,8 @@ namespace Timeline.Online
                 // Source paths of files that could not be opened, filled from slot 0 in the order
                 // they fail.
                 String[] notFoundFiles = new String[gsFiles.Length];
+                // Sizes measured for the accepted files, in the same order as filesnames.
+                long[] acceptedSizes = new long[gsFiles.Length];
 
                 // Modify gsFiles to change the filesource
                 foreach (var file in gsFiles)
@@ -148,6 +150,7 @@ namespace Timeline.Online
                         // Records the original source path, not the converted one, as the name
                         // reported back to the completion callback.
                         filesnames[index] = file.fileSource;
+                        acceptedSizes[index] = fileSizeLocal;
                         index += 1;
                     }
                     catch (Exception e)
@@ -209,30 +212,33 @@ namespace Timeline.Online
                 // which marks where the file contents start in the body.
                 myStream.Write(sendData, 0, sendData.Length);
 
-                // This pass walks the original gsFiles, not the accepted copies, reads each file
-                // whole with ConvFileToByte and appends it. fileCount counts the files whose bytes
-                // were appended.
+                // This pass walks the accepted files in XML order, reads each file whole with
+                // ConvFileToByte and appends it. fileCount counts the files whose bytes were
+                // appended.
                 int fileCount = 0;
-                foreach (var file in gsFiles)
+                int filePosition = 0;
+                foreach (var fileSource in filesnames)
                 {
                     Byte[] tempArray = null;
                     try
                     {
-                        tempArray = ConvFileToByte(LinuxToWindows(file.fileSource));
+                        tempArray = ConvFileToByte(LinuxToWindows(fileSource));
                     }
                     catch (System.IO.IOException)
                     {
-                        // An IOException while reading skips only the byte append for that file
-                        // and moves to the next one. Nothing in the XML or the result arrays
-                        // changes.
+                        // An IOException while reading ends the batch, since the body would no
+                        // longer match the XML.
                         _logger.LogToFile(String.Format(
-                            "Error reading file: {0}. SKIPPING", file.fileSource
+                            "Error reading file: {0}. SKIPPING", fileSource
                             ));
-                        continue;
+                        throw;
                     }
 
-                    // A null result from ConvFileToByte is skipped in the same way and is not
-                    // counted.
+                    // A null result from ConvFileToByte counts as an empty file and is not
+                    // counted. A size other than the one in the XML ends the batch.
+                    long readLength = tempArray == null ? 0 : tempArray.Length;
+                    if (readLength != acceptedSizes[filePosition++])
+                        throw new IOException("File size changed while preparing upload: " + fileSource);
                     if (tempArray != null)
                     {
                         myStream.Write(tempArray, 0, tempArray.Length);
@@ -390,13 +396,18 @@ namespace Timeline.Online
 
                             // check abort signal
                             if (_abortSignal)
-                                return;
+                                break;
                         }
                     }
 
-                    // Reached only after every byte was written. An abort returns from inside the
-                    // using block before this point, leaving no response read and no completion or
-                    // error callback raised.
+                    // An abort aborts the request and returns here, leaving no response read and
+                    // no completion or error callback raised.
+                    if (_abortSignal)
+                    {
+                        sender.Abort();
+                        return;
+                    }
+
                     myStream.Close();
 
                     // From here the request body is finished, and everything below depends on the
@@ -647,9 +658,12 @@ namespace Timeline.Online
                                     // an empty string if it was absent, together with _TempFolder.
                                     FixTimeStamp(timeDifference, _TempFolder);
 
-                                    // The batch is sent again from the start with tries reset to
-                                    // 0, sslChange false and a fresh time stamp from GetTimeStamp.
-                                    SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, 0, sMachineID, sUserID, false);
+                                    // The batch is sent again from the start with tries raised by
+                                    // one, sslChange false and a fresh time stamp from GetTimeStamp.
+                                    if (tries <= _maxNumberToTry)
+                                        SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, tries + 1, sMachineID, sUserID, false);
+                                    else
+                                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSPS_ERROR_INVALID_TIMESTAMP, error_str);
                                     return;
                                 }
                             // This case, and the unknown-user, password, IP, suspension, expiry,
