@@ -24,6 +24,7 @@ namespace Timeline.Online
         {
             _logger.LogToFile("     XspManager DownloadChunks", GenieLog.LogActionStatus.ACTION_BEGIN, GenieLog.LogActionType.GE_LOG_NORMAL);
             _logger.LogToFile("     XspManager DownloadChunks URI: " + serverPageName, GenieLog.LogActionStatus.ACTION_INFO, GenieLog.LogActionType.GE_LOG_NORMAL);
+            ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
             long FileSize = 0;
@@ -159,6 +160,8 @@ namespace Timeline.Online
                                             try
                                             {
                                                 noOfReadedBytes = responseStream.Read(fileChunk, 0, bufferSizeForThisThread);
+                                                if (noOfReadedBytes == 0)
+                                                    throw new IOException("Connection closed before all data was received.");
                                             }
                                             catch (IOException e)
                                             {
@@ -218,7 +221,10 @@ namespace Timeline.Online
                                                     }
                                                     _logger.LogToFile("     XspManager Download Chunks InvalidTimeStamp (Server Side)", GenieLog.LogActionStatus.ACTION_INFO, GenieLog.LogActionType.GE_LOG_DEBUG);
                                                     FixTimeStamp(sTimeDifference, _TempFolder);
-                                                    GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, chunkSize, fileSizeFromManager, ChunkOffSet, bufferSize, fileHash, fileCompressedSize, fileUnCompressedSize, 0, sUserID, sMachineID);
+                                                    if (tries <= _maxNumberToTry)
+                                                        GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, chunkSize, fileSizeFromManager, ChunkOffSet, bufferSize, fileHash, fileCompressedSize, fileUnCompressedSize, tries + 1, sUserID, sMachineID);
+                                                    else
+                                                        ErrorOccurredInner(DalvoniaErrorCodes.SERVER_ERROR_INVALID_TIME_STAMP_OBSOLETE_REQUEST, responseHeaders["errorMessage"]);
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.GENERAL_IO_ERROR:
