@@ -84,7 +84,8 @@ namespace Timeline.Online
                 
                 try
                 {
-                    webRequest.GetRequestStream().Write(byteArray, 0, byteArray.Length);
+                    using (Stream requestStream = webRequest.GetRequestStream())
+                        requestStream.Write(byteArray, 0, byteArray.Length);
 
                     _logger.LogToFile("     XspManager DownloadFullFiles Start waitting Response", LogActionStatus.None, LogActionType.Debug);
                     using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
@@ -217,7 +218,7 @@ namespace Timeline.Online
 
                                         MemoryStream ms = new MemoryStream();
                                         ms.Write(rsp, 0, iStartReadingIndex-2);
-                                        string xmlText = UTF8Encoding.UTF8.GetString(ms.GetBuffer());
+                                        string xmlText = UTF8Encoding.UTF8.GetString(ms.ToArray());
                                         _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.Trace);
                                         _logger.LogToFile("     XspManager Download Full Files XML Server to Client: " + xmlText, LogActionStatus.Trace);
                                         _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.Trace);
@@ -318,7 +319,10 @@ namespace Timeline.Online
                                     #region InvalidTimeStampError
                                     _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.Trace, LogActionType.Error);
                                     FixTimeStamp(sTimeDifference, _TempFolder);
-                                    GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0,sUserID,sMachineID);
+                                    if (tries <= _maxNumberToTry)
+                                        GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1,sUserID,sMachineID);
+                                    else
+                                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.InvalidTimeStampError, sErrorMessage);
                                     break;
                                 #endregion InvalidTimeStampError
                                 case LanreNor.DalvoniaErrorCodes.InternalExceptionError:
@@ -455,7 +459,8 @@ namespace Timeline.Online
                 webRequest.ContentType = @"text/xml";
                 webRequest.UserAgent = _userAgent;
                 webRequest.Headers.Add("Accept-Language", "en-us");
-                webRequest.GetRequestStream().Write(byteArray, 0, byteArray.Length);
+                using (Stream requestStream = webRequest.GetRequestStream())
+                    requestStream.Write(byteArray, 0, byteArray.Length);
                 _logger.LogToFile("     XspManager Delete Start waitting Response", LogActionStatus.None, LogActionType.Debug);
                 using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                 {
@@ -498,12 +503,15 @@ namespace Timeline.Online
                                         case LanreNor.DalvoniaErrorCodes.InvalidTimeStampError:
                                             #region InvalidTimeStampError
                                             _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.Trace);
-                                            _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + mWebHeaderCollection["TimeDifference"].ToString(), LogActionStatus.Trace);
+                                            _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + mWebHeaderCollection["TimeDifference"], LogActionStatus.Trace);
                                             if (mWebHeaderCollection["TimeDifference"] != null)
                                                 sTimeDifference = mWebHeaderCollection["TimeDifference"].ToString();
                                             FixTimeStamp(sTimeDifference, _TempFolder);
-                                            DeleteFiles(userName, password, serverName, machineName, GUID, fileName,
-                                                fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= _maxNumberToTry)
+                                                DeleteFiles(userName, password, serverName, machineName, GUID, fileName,
+                                                    fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            else
+                                                DeleteMultiFilesCompleteInner(LanreNor.DalvoniaErrorCodes.NoError, sErrorMessage, fileName);
                                             break;
                                         #endregion InvalidTimeStampError
                                         case LanreNor.DalvoniaErrorCodes.SetttingException_OnlineSetting:
