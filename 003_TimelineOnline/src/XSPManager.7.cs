@@ -5,8 +5,8 @@
  * with headers carrying a fresh timestamp and a password hash made from that timestamp, then read
  * the errorCode response header and route it. Done goes to the matching completion callback, other
  * codes go to ErrorOccurredInner, and InvalidTimeStamp corrects the clock offset through
- * FixTimeStamp and sends again. Network failures are retried after a five-second pause until tries
- * passes _maxNumberToTry.
+ * FixTimeStamp and sends again. Network failures are retried after a five-second pause; both
+ * retries stop once tries passes _maxNumberToTry.
  */
 using System;
 using System.Collections.Generic;
@@ -103,7 +103,10 @@ namespace Timeline.Online
                 // ContentLength, ContentType and all headers must be set before GetRequestStream,
                 // because HttpWebRequest does not allow them to change once the body stream is
                 // open.
-                UploadRequest.GetRequestStream().Write(documentBytes, 0, documentBytes.Length);
+                using (Stream requestStream = UploadRequest.GetRequestStream())
+                {
+                    requestStream.Write(documentBytes, 0, documentBytes.Length);
+                }
                 _logger.LogToFile("     XspManager Remove Start waitting Response", LogActionStatus.Success, LogActionType.Action);
                 // GetResponse throws WebException on timeouts, connection failures and non-success
                 // HTTP statuses. Those go to the outer WebException catch, not the one inside.
@@ -162,7 +165,7 @@ namespace Timeline.Online
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
                                             {
                                                 _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side)", LogActionStatus.Info, LogActionType.Error);
-                                                _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + UploadResponse.Headers["TimeDifference"].ToString(), LogActionStatus.Info, LogActionType.Error);
+                                                _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + UploadResponse.Headers["TimeDifference"], LogActionStatus.Info, LogActionType.Error);
                                                 if ( UploadResponse.Headers["TimeDifference"] != null )
                                                 {
                                                     timeDifferenceInner = UploadResponse.Headers["TimeDifference"].ToString();
@@ -171,8 +174,11 @@ namespace Timeline.Online
                                                 FixTimeStamp(timeDifferenceInner, _TempFolder);
                                                 // The resend happens inside the open using blocks,
                                                 // so this response stays open until the nested call
-                                                // returns. The resend passes tries as 0.
-                                                RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                                // returns. The resend counts as a try.
+                                                if (tries <= _maxNumberToTry)
+                                                    RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                                else
+                                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimeStamp, errorMessage);
                                                 break;
                                             }
 
@@ -316,7 +322,10 @@ namespace Timeline.Online
                 UploadRequest.ContentType = "text/xml";
                 UploadRequest.UserAgent = _userAgent;
                 UploadRequest.Headers.Add("Accept-Language", "en-us");
-                UploadRequest.GetRequestStream().Write(documentBytes, 0, documentBytes.Length);
+                using (Stream requestStream = UploadRequest.GetRequestStream())
+                {
+                    requestStream.Write(documentBytes, 0, documentBytes.Length);
+                }
                  _logger.LogToFile("     XspManager Rename Start waitting Response", LogActionStatus.Success, LogActionType.Action);
                 using (HttpWebResponse UploadResponse = (HttpWebResponse)UploadRequest.GetResponse())
                 {
@@ -357,16 +366,19 @@ namespace Timeline.Online
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
                                             {
                                                 _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side)", LogActionStatus.Info, LogActionType.Error);
-                                                _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + UploadResponse.Headers["TimeDifference"].ToString(), LogActionStatus.Info, LogActionType.Error);
+                                                _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + UploadResponse.Headers["TimeDifference"], LogActionStatus.Info, LogActionType.Error);
                                                 if ( UploadResponse.Headers["TimeDifference"] != null )
                                                 {
                                                     timeDifferenceInner = UploadResponse.Headers["TimeDifference"].ToString();
                                                 }
 
                                                 FixTimeStamp(timeDifferenceInner, _TempFolder);
-                                                // Sends again with tries reset to 0 once the clock
+                                                // Sends again, as one more try, once the clock
                                                 // offset has been corrected.
-                                                RenameFiles(userName, password, serverName, machineName, GUID, Paths, 0);
+                                                if (tries <= _maxNumberToTry)
+                                                    RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
+                                                else
+                                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimeStamp, errorMessage);
                                                 break;
                                             }
 
