@@ -27,7 +27,7 @@ namespace Timeline.Online
         /// <summary>
         /// Returns nothing: every outcome goes out through FilesDeDuplicationCheckInner or
         /// ErrorOccurredInner, sometimes after recursive calls. The tries argument counts retries
-        /// after a response with no usable error code, and the clock-skew path resets it to 0.
+        /// after a response with no usable error code or a clock skew.
         /// </summary>
         public void DeDuplicationCheck(string userName, string password, string serverName, string machineName,
            string GUID, GSFile[] filesToCheck, int tries)
@@ -159,7 +159,7 @@ namespace Timeline.Online
                 // The body is written before GetResponse is called. A failed connection or a
                 // non-success HTTP status throws WebException, which the outer catch handles
                 // without retrying.
-                request.GetRequestStream().Write(datastream, 0, datastream.Length);
+                using (Stream requestStream = request.GetRequestStream()) requestStream.Write(datastream, 0, datastream.Length);
 
                 /*************************************Get Response********************************/
 
@@ -379,12 +379,14 @@ namespace Timeline.Online
                                     return;
                                 }
                                 // FixTimeStamp applies the offset first, so the recursive call's
-                                // GetTimeStamp builds a corrected timestamp. The call passes tries
-                                // as 0, restarting the retry count.
+                                // GetTimeStamp builds a corrected timestamp. The call counts as a try.
                                 FixTimeStamp(timeDifference, _TempFolder);
                                 // The already-filtered file list is passed on, so files removed
                                 // above are not checked again.
-                                DeDuplicationCheck(userName, password, serverName, machineName, GUID, filesToCheck, 0);
+                                if (tries <= _maxNumberToTry)
+                                    DeDuplicationCheck(userName, password, serverName, machineName, GUID, filesToCheck, tries + 1);
+                                else
+                                    ErrorOccurredInner(DalvoniaErrorCodes.ERROR_INVALID_TIMESTAMP, errorMessage);
                                 break;
 
                             //Settings File Problem
@@ -472,6 +474,7 @@ namespace Timeline.Online
                 // as ERROR_WEB_OPERATION with an empty message, without the delayed retry used
                 // above.
                 _logger.LogToFile("     XspManager DeDuplicationCheck WebException " + ex.Message, LogActionStatus.PASS, LogActionType.ERROR);
+                if (ex.Response != null) ex.Response.Close();
                 ErrorOccurredInner(DalvoniaErrorCodes.ERROR_WEB_OPERATION, string.Empty);
 
             }
