@@ -106,7 +106,10 @@ namespace Timeline.Online
 
                 // All headers and ContentLength must be set before this point, because
                 // HttpWebRequest rejects header changes once the request stream has been obtained.
-                req.GetRequestStream().Write(postArray, 0, postArray.Length);
+                using (Stream reqStream = req.GetRequestStream())
+                {
+                    reqStream.Write(postArray, 0, postArray.Length);
+                }
 
                 this._logger.LogToFile("     XspManager newfolder Start waitting Response", LogActionStatus.Input, LogActionType.Info);
                 // GetResponse throws a WebException for HTTP error statuses such as 500. Those
@@ -325,10 +328,13 @@ namespace Timeline.Online
                                         return;
                                     }
                                     // FixTimeStamp gets the server's difference string and
-                                    // _TempFolder before the resend. The recursive call resets
-                                    // tries to 0 and computes a new timestamp and Password header.
+                                    // _TempFolder before the resend. The recursive call counts
+                                    // as a try and computes a new timestamp and Password header.
                                     this.FixTimeStamp(timeDif, this._TempFolder);
-                                    this.newfolder(userName, password, serverName, machineName, GUID, filesToCheck, 0);
+                                    if (tries <= this._maxNumberToTry)
+                                        this.newfolder(userName, password, serverName, machineName, GUID, filesToCheck, tries + 1);
+                                    else
+                                        this.ErrorOccurredInner(DalvoniaErrorCodes.INVALID_TIME_SINC, ErrorMessage);
                                     break;
                                 }
 
@@ -496,6 +502,7 @@ namespace Timeline.Online
 
                 // The password parameter is reassigned to SH1's result, computed from the user
                 // name, the plain password and this call's timestamp.
+                string plainPassword = password;
                 password = SH1(userName, password, timestamp, false);
                 string timeDif = string.Empty;
 
@@ -614,7 +621,7 @@ namespace Timeline.Online
                                     this.FixTimeStamp(timeDif, this._TempFolder);
                                     // The request is sent again with the same arguments, and the
                                     // new call builds a fresh GetListFiles client and timestamp.
-                                    this.GetUserListOfFiles(userName, password, serverName, machineName, GUID, directory, listSubdirectories);
+                                    this.GetUserListOfFiles(userName, plainPassword, serverName, machineName, GUID, directory, listSubdirectories);
                                     break;
                                 }
 
