@@ -211,7 +211,7 @@ namespace Timeline.Online
                                     request.Headers.Add("Action", "PutChunkedFile");
                                 }
 
-                                request.Headers.Add("Exif", gsFile.exifDataAsXML);
+                                request.Headers["Exif"] = gsFile.exifDataAsXML;
                             }
 
                             request.Headers.Add("TimeStamp", timeStamp);
@@ -407,6 +407,7 @@ namespace Timeline.Online
                                 _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.LogActionStatus_Fail, LogActionType.LogActionType_XSP);
                                 return;
                             }
+                            rs.Close();
                             // Close the request memory stream
                             reqStream.Close();
 
@@ -475,6 +476,7 @@ namespace Timeline.Online
                                     if (strm != null)
                                         strm.Close();
                                     ErrorOccurredInner(DalvoniaErrorCodes.DalvoniaError_InternalException, "Missing ErrorCode From XSP Server.");
+                                    return;
                                 }
                                 sresp.Close();
                             }
@@ -632,7 +634,14 @@ namespace Timeline.Online
                                     if (strm != null)
                                         strm.Close();
                                     gsFile.offset = (long)iPosition * chunkSize;
-                                    SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID);
+                                    if (tries <= _maxNumberToTry)
+                                    {
+                                        SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+                                    }
+                                    else
+                                    {
+                                        ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                    }
                                     return;
                                 case DalvoniaErrorCodes.DalvoniaError_IOError:
                                     streamwrapperObject.Close();
