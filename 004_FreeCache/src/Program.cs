@@ -77,6 +77,7 @@ namespace FreeCache
                 catch (Exception ex)
                 {
                     FreeLogger.LogException("Failed copying file: " + file.FullName, ex);
+                    throw;
                 }
             }
 
@@ -92,6 +93,7 @@ namespace FreeCache
                 catch (Exception ex)
                 {
                     FreeLogger.LogException("Failed copying directory: " + dir.FullName, ex);
+                    throw;
                 }
             }
             FreeLogger.LogString("Finished copying directory. Source: " + source.FullName + " - Destination: " + destination.FullName);
