@@ -582,7 +582,13 @@ namespace Dalvonia.Forms
 					this.Close();
 					break;
 				case BlockMode.NonBlock:
-					RetryEvent.Invoke();
+					if (RetryEvent != null)
+						RetryEvent.Invoke();
+					else
+					{
+						this.DialogResult = DialogResult.Retry;
+						this.Close();
+					}
 					break;
 			}
 		}
@@ -595,7 +601,13 @@ namespace Dalvonia.Forms
 					this.Close();
 					break;
 				case BlockMode.NonBlock:
-					CancelEvent.Invoke();
+					if (CancelEvent != null)
+						CancelEvent.Invoke();
+					else
+					{
+						this.DialogResult = DialogResult.Cancel;
+						this.Close();
+					}
 					break;
 			}
 		}
