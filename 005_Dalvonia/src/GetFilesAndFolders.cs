@@ -49,7 +49,7 @@ namespace Dalvonia
                 _machineStatus = info._machineStatus;
                 _bIsManualLogin = info._bIsManualLogin;
 
-                PlanInfo = new PlanInfo();
+                PlanInfo = info.PlanInfo;
             }
 
             public string UserName
