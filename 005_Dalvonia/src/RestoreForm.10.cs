@@ -200,9 +200,8 @@ namespace Dalvonia
                 // through its clamping and refresh logic, starting the bar from zero.
                 p.type = ProgressInfo.ProgressType.Invalid;
                 ComputeProgressDelegate d = ComputeProgress;
-                // BeginInvoke queues ComputeProgress on the form's thread without waiting; the SQL
-                // path uses Invoke and waits.
-                this.BeginInvoke(d, new object[] { new object[] { p } });
+                // Invoke runs ComputeProgress on the form's thread and waits, as the SQL path does.
+                this.Invoke(d, new object[] { new object[] { p } });
 
 
                 // When an interrupted cold-storage restore is resumed, progress for items finished
@@ -429,7 +428,7 @@ namespace Dalvonia
                 ProgressInfo p = new ProgressInfo();
                 p.type = ProgressInfo.ProgressType.Invalid;
                 ComputeProgressDelegate d = ComputeProgress;
-                // Unlike the file path, Invoke blocks until the reset record has been processed.
+                // As in the file path, Invoke blocks until the reset record has been processed.
                 this.Invoke(d, new object[] { new object[] { p } });
 
 
@@ -544,6 +543,8 @@ namespace Dalvonia
                     ulong trueFileID = _restoreWorker.GetFileIdFromOffset(p.fileId);
                     if (trueFileID == 0)
                         trueFileID = p.fileId;
+                    // Download records are kept under their own ID, the others under the mapped one.
+                    ulong progressKey = p.type == ProgressInfo.ProgressType.Download ? p.fileId : trueFileID;
 
                     // _restoreStatusCount holds the record's Count minus one per file, added only
                     // the first time a Count of at least one is seen; a Count below one removes
@@ -574,7 +575,7 @@ namespace Dalvonia
                     // For a known file, only the growth since its stored value is added. Example:
                     // a copy last reported at 300 bytes and now at 800 adds 500 to
                     // _currentCopyBytes and stores 800.
-                    if (_currentFilesProgress.ContainsKey(trueFileID))   // if the progress exists already
+                    if (_currentFilesProgress.ContainsKey(progressKey))   // if the progress exists already
                     {
                         if (p.fileName != null)
                         {
@@ -641,7 +642,7 @@ namespace Dalvonia
                                         break;
 
                                     _currentCopyBytes += (ulong)copiedSize;
-                                    tempProgress.LastCopyProgress = (ulong)(p.ProgressSizeBytes * 0.1);
+                                    tempProgress.LastCopyProgress = p.ProgressSizeBytes;
                                     if (p.bComplete) // this is for files that are restored directly to hdd from otd files, their progress reaches 100% only here
                                     {
                                         try
@@ -740,7 +741,7 @@ namespace Dalvonia
                         }
 
                         if (!p.bComplete)
-                            _currentFilesProgress[p.fileId] = newProgress;
+                            _currentFilesProgress[progressKey] = newProgress;
                     }
 
                     // compute the total percent processed
