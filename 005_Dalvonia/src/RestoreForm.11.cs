@@ -389,7 +389,14 @@ namespace Dalvonia
 
                 if (_restoreWorker.bIsColdStorageRestore && bIsFromCS) // Added for remove any CS item(s) that has beed restored succesfully in this batch, from RestoreDB
                 {
-                    _restoreWorker.RemoveReadyCSItemFromDB(fileID);
+                    try
+                    {
+                        _restoreWorker.RemoveReadyCSItemFromDB(fileID);
+                    }
+                    catch (Exception lexp)
+                    {
+                        CoreStaticMembers.ologger.LogException("Exception Message: ", lexp);
+                    }
                 }
 
                 if (restoreItem.IsRangedFile && _restoreWorker.IsFilesRestore) //commit as soon as possible for Opening files in restore list :(
