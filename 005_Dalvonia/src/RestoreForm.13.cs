@@ -85,15 +85,15 @@ namespace Dalvonia
                             continue;
                     }
                 }
-                if (error == RestoreWorkers.DownloadVerificationError.Ok)
+                if (error == RestoreWorkers.DownloadVerificationError.Ok && (fileItem.FileSizeFlat == 0 || fileItem.FileSizeCompressed == 0))
+                {
+                    CoreStaticMembers.ologger.LogError("0byte file found its way to download feeder. Skipping: " + fileItem.FilePath);
+                    if (restoreId != lastId)
+                        continue;
+                }
+                else if (error == RestoreWorkers.DownloadVerificationError.Ok)
                 {
                     #region If file is available for download
-
-                    if (fileItem.FileSizeFlat == 0 || fileItem.FileSizeCompressed == 0)
-                    {
-                        CoreStaticMembers.ologger.LogError("0byte file found its way to download feeder. Skipping: " + fileItem.FilePath);
-                        continue;
-                    }
 
                     var d = new RestoreWorkers.DownloadFileInfo
                     {
@@ -353,6 +353,9 @@ namespace Dalvonia
                                         }
 
                                         bRedo = false;
+                                        DownloadList.Clear();
+                                        HybridList.Clear();
+                                        return;
 
                                         #endregion
                                     }
