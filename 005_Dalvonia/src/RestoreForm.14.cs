@@ -100,6 +100,8 @@ namespace Dalvonia
             // progress set, so the finish page can point to it.
             if(Settings.GetInstance().IsSystemBackup())
             {
+                if (_progressSet == null)
+                    _progressSet = new RestoreProgress();
                 _progressSet.LogPath = BuildRestoreLog();
             }
 
@@ -127,6 +129,7 @@ namespace Dalvonia
             // These calls must come after the summary and the progress set are filled, because
             // ClearData zeroes _totalFilesCount, _totalItemsFinished, _totalSizeProcessed and
             // _totalFailedCount.
+            var failedCount = _totalFailedCount;
             ClearData();
             ClearCSData();
 
@@ -146,7 +149,7 @@ namespace Dalvonia
             // This applies only to a restore-and-continue run that was not aborted during
             // population and that has failures. Choosing Retry in the dialog sends the user back
             // to the browse page instead of the finish page.
-            if (!Settings.GetInstance().IsSystemBackup() && _backupContinueOpts != null && _backupContinueOpts.IsRestoreAndContinue && !_bPopulationAborted && _totalFailedCount > 0)
+            if (!Settings.GetInstance().IsSystemBackup() && _backupContinueOpts != null && _backupContinueOpts.IsRestoreAndContinue && !_bPopulationAborted && failedCount > 0)
             {
                 var retryForm = new MigrationRestoreFail();
                 retryForm.eventShowLog += ShowLog;
