@@ -668,8 +668,8 @@ namespace Dalvonia
 			else
 			{
 				this.myListView1.Items.Add((MyListViewItem)o);
+				this.myListView1.Refresh();
 			}
-			this.myListView1.Refresh();
 		}
 		private void SetSorting(Object o)
 		{
@@ -788,29 +788,31 @@ namespace Dalvonia
 				{
 					sortColumn = e.Column;
 					this.SetSorting(SortOrder.Ascending);
-					sorting = this.myListView1.Sorting;
+					sorting = SortOrder.Ascending;
 				}
 				else
 				{
 					if (sorting == SortOrder.Ascending)
 					{
 						this.SetSorting(SortOrder.Descending);
-						sorting = this.myListView1.Sorting;
+						sorting = SortOrder.Descending;
 					}
 					else
 					{
 						this.SetSorting(SortOrder.Ascending);
-						sorting = this.myListView1.Sorting;
+						sorting = SortOrder.Ascending;
 					}
 				}
-				this.myListView1.Sort();
-				ListViewItemComparer listener = new ListViewItemComparer(e.Column, this.myListView1.Sorting);
+				this.myListView1.Invoke(new MethodInvoker(delegate { this.myListView1.Sort(); }));
+				ListViewItemComparer listener = new ListViewItemComparer(e.Column, sorting);
 				this.Compare(listener);
 				this.SetSorting(SortOrder.None);
 				SetBrowserIdleState();
 			}
 			catch (System.Exception ex)
 			{
+				CoreStaticMembers.ologger.LogException(ex.Message, ex);
+				try { SetBrowserIdleState(); } catch { }
 			}
 		}
 		private void btnUP_Click(object sender, EventArgs e)
