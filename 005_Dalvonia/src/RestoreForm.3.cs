@@ -82,7 +82,8 @@ namespace Dalvonia
                         }
                         else
                         {
-                            PasswordCheck pc = new PasswordCheck(_CurrentMachine.EncPass);
+                            using (PasswordCheck pc = new PasswordCheck(_CurrentMachine.EncPass))
+                            {
                             pc.ShowInTaskbar = false;
                             pc.StartPosition = FormStartPosition.CenterParent;
                             pc.ShowDialog();
@@ -96,6 +97,7 @@ namespace Dalvonia
                             {
                                 _UserInfo.IsEncrypted = true;
                                 _UserInfo.EncryptionPassword = pc.GetPassword();
+                            }
                             }
                         }
                     }                   
@@ -150,6 +152,7 @@ namespace Dalvonia
 
                         info.StartPosition = FormStartPosition.CenterParent;
                         bShowAltRestore = (info.ShowDialog() == System.Windows.Forms.DialogResult.Yes);
+                        info.Dispose();
                        
                     }
 
@@ -550,8 +553,8 @@ namespace Dalvonia
         private void formOrganizer()
         {
             // Layout is skipped when the working area equals newArea, which SizeFormToWorkingArea
-            // sets at its end. Past that check, it continues only when both width and height were
-            // shrunk by the last sizing and returns if either one fits.
+            // sets at its end. Past that check, it continues when width or height was shrunk by
+            // the last sizing and returns only if neither was.
             Size currentWorkingArea = Screen.PrimaryScreen.WorkingArea.Size;
             if (newArea == currentWorkingArea)
             {
@@ -559,7 +562,7 @@ namespace Dalvonia
             }
 
             // if no hide/show anything has been performed, do nothing.
-            if (!_FormWidthAdjusted || !_FormHeightAdjusted)
+            if (!_FormWidthAdjusted && !_FormHeightAdjusted)
                 return;
 
             InitializeForm();
