@@ -87,8 +87,7 @@ namespace Dalvonia
         public RestoreForm(bool bContinueCSJob = false, RestorePreset Opts = null, bool startHidden = false)
         {
             // The try block covers only credential setup and event wiring. If any of it throws,
-            // the constructor logs and returns before InitializeComponent, so the form is left
-            // with no controls.
+            // the constructor logs and goes on to InitializeComponent, so the form still gets its controls.
             try
             {
                 _settingsObj = Settings.GetInstance();
@@ -141,7 +140,6 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogToFile("Form Init failed:" + ex.Message, LogActionStatus.FAILURE, LogActionType.SYSTEM);
                 }
-                return;
             }
             // Creates the designer controls; everything below depends on them existing.
             InitializeComponent();
@@ -350,8 +348,11 @@ namespace Dalvonia
             Size = _FormSize;
             // Logs the applied window size and panelBrowse's size, so layout problems on unusual
             // screens can be traced.
-            CoreStaticMembers.ologger.LogToFile(string.Format("Init... Width:{0}, Height:{1}", Size.Width, Size.Height));
-            CoreStaticMembers.ologger.LogToFile(string.Format("Init Panel... Width:{0}, Height:{1}", panelBrowse.Width, panelBrowse.Height));
+            if (CoreStaticMembers.ologger != null)
+            {
+                CoreStaticMembers.ologger.LogToFile(string.Format("Init... Width:{0}, Height:{1}", Size.Width, Size.Height));
+                CoreStaticMembers.ologger.LogToFile(string.Format("Init Panel... Width:{0}, Height:{1}", panelBrowse.Width, panelBrowse.Height));
+            }
             Icon = (Icon)GHelper.GetResourceImage("ICO_RESTORE_MAIN", this);
             Text = GHelper.GetResourceString("IDS_RESTORE_APP_TITLE", true);
         }
