@@ -208,7 +208,7 @@ namespace Dalvonia
                 LoadBrowsePanel();
                 CoreStaticMembers.ologger.LogToFile("Form Load Leave");
             }
-            catch (System.Exception) { }
+            catch (System.Exception ex) { CoreStaticMembers.ologger.LogError("Form Load failed: " + ex.ToString()); }
         }
         private void LoadCoupledExtesnions()
         {
