@@ -247,10 +247,6 @@ namespace Dalvonia
                   {
                      _restoreWorker.bIsColdStorageRestore = true;
                   }
-                  else
-                  {
-                     _restoreWorker.bIsColdStorageRestore = false;
-                  }
 
                   // The flags are wrapped in a MachineInfo only to read the VaultMovedToGlaicer
                   // property. Once set, the Glacier flag is never cleared by later items, and it
@@ -588,8 +584,9 @@ namespace Dalvonia
                      // its XML form; passing false selects PKCS#1 v1.5 padding rather than OAEP.
                      // The plaintext is read as UTF-8, and a bad key, bad Base64 or empty result
                      // all end the job.
-                     RSACryptoServiceProvider rsaCSP =
-                        new RSACryptoServiceProvider();
+                     using (RSACryptoServiceProvider rsaCSP =
+                        new RSACryptoServiceProvider())
+                     {
                      rsaCSP.FromXmlString(sRPK);
                      byte[] cipherbytes, plainbytes;
                      cipherbytes = Convert.FromBase64String(encrypedPassword);
@@ -601,6 +598,7 @@ namespace Dalvonia
                         throw new Exception("Failed reading RPK");
                      }
                      encrypedPassword = sF;
+                     }
 
                   }
                   catch (Exception exx)
