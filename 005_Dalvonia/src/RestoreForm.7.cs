@@ -291,6 +291,7 @@ namespace Dalvonia
 
                 CheckBoxRenderer.DrawCheckBox(graphics, new Point(2, 2), checkBoxStateUnchecked);
                 graphics.Save();
+                graphics.Dispose();
                 image_list.Images.Add(bitmap);
             }
 
@@ -661,6 +662,8 @@ namespace Dalvonia
             }
         }
 
+        private volatile Thread _breadCrumbThread;
+
         /// <summary>
         /// When the bar's left edge is below x = 20, sets a positive speed and moves the bar right
         /// on a new worker thread.
@@ -673,10 +676,11 @@ namespace Dalvonia
             if (xLocation < 20)
             {
                 _breadCrumbSpeed = 5;
-                new Thread(delegate ()
+                _breadCrumbThread = new Thread(delegate ()
                 {
                     MoveBreadCrumb(xLocation, pnlWidth);
-                }).Start();
+                });
+                _breadCrumbThread.Start();
             }
         }
 
@@ -698,10 +702,11 @@ namespace Dalvonia
             if (xLocation > (820 - pnlWidth))
             {
                 _breadCrumbSpeed = -5;
-                new Thread(delegate ()
+                _breadCrumbThread = new Thread(delegate ()
                 {
                     MoveBreadCrumb(xLocation, pnlWidth);
-                }).Start();
+                });
+                _breadCrumbThread.Start();
             }
         }
 
@@ -718,7 +723,7 @@ namespace Dalvonia
         /// </summary>
         private void MoveBreadCrumb(int xLocation, int pnlWidth)
         {
-            while (_breadCrumbSpeed != 0)
+            while (_breadCrumbSpeed != 0 && _breadCrumbThread == Thread.CurrentThread)
             {
                 if (xLocation + _breadCrumbSpeed > this.pnlLeft.Right)
                 {
