@@ -613,6 +613,7 @@ namespace Dalvonia.BackupManager
                     {
                         Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(string.Empty);
 
+                        lock (ODeDupLockObject)
                         if (bShouldStartOMForCheckDeDup)
                         {
                             CoreStaticMembers.ologger.LogToFile("Create CheckDeDup OnlinHandler Object ", LogActionStatus.Open, LogActionType.IMPORTANT);
@@ -628,6 +629,8 @@ namespace Dalvonia.BackupManager
                             oCheckDeDupOnlineHandler.RemoveDeletedItemEvent += OCheckDeDupOnlineHandler_RemoveItemEvent;
 
                             //waiting for login
+                            if (oGlobalDeDupTimer != null)
+                                oGlobalDeDupTimer.Dispose();
                             oGlobalDeDupTimer = new System.Timers.Timer();
                             oGlobalDeDupTimer.Interval = 15000;
                             oGlobalDeDupTimer.Elapsed += oGlobalDeDupTimer_Elapsed;
