@@ -714,13 +714,13 @@ namespace Dalvonia.BackupManager
                         if (oSkippedItemsObject.Item != null && oSkippedItemsObject.Item.fsiFile != null)
                         {
                             // we should not backup skipped files currently under manual watch, instead when they are ready, they will be added to the backup
-                            if (oSkippedItemsObject.Item.fsiFile != null && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(oSkippedItemsObject.Item.fsiFile as ZlpFileInfo))
+                            if (oSkippedItemsObject.Item.fsiFile is ZlpFileInfo && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(oSkippedItemsObject.Item.fsiFile as ZlpFileInfo))
                             {
                                 CoreStaticMembers.ologger.LogToFile(string.Format("File: {0} is under manual watch and is not ready for backup.. skip adding to backup list", oSkippedItemsObject.Item.fsiFile.FullName));
                                 continue;
                             }
 
-                            if (ZlpIOHelper.FileExists(oSkippedItemsObject.Item.fsiFile.FullName))
+                            if (ZlpIOHelper.FileExists(oSkippedItemsObject.Item.fsiFile.FullName) || ZlpIOHelper.DirectoryExists(oSkippedItemsObject.Item.fsiFile.FullName))
                                 m_backupList.AddEntry(oSkippedItemsObject.Item.fsiFile, true, oSkippedItemsObject.Reason);
                             else
                                 m_backupList.RemoveEntry(oSkippedItemsObject.Item.fsiFile);
