@@ -675,6 +675,10 @@ namespace Dalvonia.Tests
             Assert.True(Engine.Until(() => xsp.Stored(added).Count == 2 && Waiting()), string.Join(",", xsp.Stored(added).Keys));
             Assert.Empty(xsp.Stored(data));
             Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(gone));
+            // A Queue.xml.tmp left by a stop while it was read keeps a queue with no items where it lies, to be read once.
+            File.WriteAllText(Home.Job("Queue.xml.tmp"), "<Data />");
+            File.WriteAllText(Home.Job("Queue.xml"), "<Data />");
+            Assert.True(System.Threading.Tasks.Task.Run(() => new DataQueueHandler(engine).AddQueueItem()).Wait(30000));
         }
     }
 

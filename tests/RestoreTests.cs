@@ -429,6 +429,9 @@ namespace Dalvonia.Tests
             VerifyRestoreRequirements verify = new VerifyRestoreRequirements();
             Assert.True(verify.IsLocationAccessible(Path.Combine(folder, "a.txt")));
             Assert.Empty(Directory.GetFiles(folder));
+            File.WriteAllText(Path.Combine(folder, "dummy.txt"), "the user's");
+            Assert.True(verify.IsLocationAccessible(Path.Combine(folder, "b.txt"), false));
+            Assert.Equal("the user's", File.ReadAllText(Path.Combine(folder, "dummy.txt")));
             File.WriteAllText(P("file"), "");
             Assert.False(verify.IsLocationAccessible(Path.Combine(P("file"), "a.txt")));
             Assert.False(verify.IsLocationAccessible("relative/a.txt"));
@@ -491,6 +494,11 @@ namespace Dalvonia.Tests
             Assert.False(new VerifyRestoreRequirements().IsNeedDownloadItem(ref item, To(), ref failed));
             Assert.Equal(0, new FileInfo(Path.Combine(dir, "empty.txt")).Length);
             Assert.Equal(item.ModDate, File.GetLastWriteTime(Path.Combine(dir, "empty.txt")));
+            // A file of that name kept by the replace rule keeps its content.
+            File.WriteAllText(Path.Combine(dir, "kept.txt"), "local");
+            item = Item("data/kept.txt", 0);
+            Assert.False(new VerifyRestoreRequirements().IsNeedDownloadItem(ref item, To(RestoreOptions.ReplaceOptions.DoNotReplace), ref failed));
+            Assert.Equal("local", File.ReadAllText(Path.Combine(dir, "kept.txt")));
         }
 
         [Fact]
