@@ -2107,15 +2107,9 @@ namespace Dalvonia.BackupManager
 
                         CoreStaticMembers.ologger.LogException("Exception while Copying File: " + fsiSourceFile.FullName + ioException.Message, ioException);
 
+                        // The finally block closes the other streams.
                         if (streamDest != null)
                             streamDest.Close();
-                        if (sourceCSW != null)
-                            sourceCSW.Close();
-                        if (streamFileStream != null)
-                            streamFileStream.Close();
-                        streamDest = null;
-                        sourceCSW = null;
-
                         vDeleteFailedFile(sFinalDestinationPath);
                         bAborted = false;
 
