@@ -189,11 +189,6 @@ namespace Dalvonia
 
             return oDoc;
         }
-
-        private static string sEscapeCData(string value)
-        {
-            return value == null ? value : value.Replace("]]>", "]]]]><![CDATA[>");
-        }
         #endregion
 
         public override bool bComparePolicy(XmlNode xNodeData)

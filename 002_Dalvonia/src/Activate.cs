@@ -307,14 +307,6 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// Splits any CDATA end marker so the value stays inside its CDATA section
-        /// </summary>
-        string sEscapeCData(string sValue)
-        {
-            return sValue == null ? string.Empty : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
-        /// <summary>
         /// Gets the Mac Address of the PC
         /// </summary>
         /// <returns></returns>

@@ -112,8 +112,8 @@ namespace Dalvonia
                 sbActionXML.Append("<Root><Settings>");
                 sbActionXML.Append("<Action>SignupAndActivateByToken</Action>");
                 sbActionXML.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
-                sbActionXML.Append("<Email><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></Email>");
-                sbActionXML.Append("<Password><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></Password>");
+                sbActionXML.Append("<Email><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></Email>");
+                sbActionXML.Append("<Password><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></Password>");
                 sbActionXML.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken>");
                 sbActionXML.Append("<PolicyName><![CDATA[" + _policyName + "]]></PolicyName>");
                 sbActionXML.Append("<InstantLimit><![CDATA[" + instantLimit + "]]></InstantLimit>");

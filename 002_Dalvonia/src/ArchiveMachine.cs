@@ -88,14 +88,6 @@ namespace Dalvonia
             return xActionDoc;
         }
 
-        /// <summary>
-        /// Splits any CDATA end marker so the value stays inside its CDATA section
-        /// </summary>
-        string sEscapeCData(string sValue)
-        {
-            return sValue == null ? string.Empty : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
         #endregion
 
         #region Public methods

@@ -112,8 +112,8 @@ namespace Dalvonia
                 StringBuilder sbActionXML = new StringBuilder();
                 sbActionXML.Append("<Root><Settings>");
                 sbActionXML.Append("<Action>InsertAudit</Action>");
-                sbActionXML.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sbActionXML.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sbActionXML.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbActionXML.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbActionXML.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbActionXML.Append("<ActionType><![CDATA[" + (int)ActionType + "]]></ActionType>");
                 sbActionXML.Append("<FileName><![CDATA[" + FileName + "]]></FileName>");

@@ -131,11 +131,6 @@ namespace Dalvonia
             return xDocActionXml;
         }
 
-        private static string sEscapeCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
 
 
         #endregion private methods

@@ -874,8 +874,8 @@ namespace Dalvonia
 
                 sbNewString.Append("<Root><Settings>");
                 sbNewString.Append("<Action>StartRestoreCold</Action>");
-                sbNewString.Append("<AccountEmail><![CDATA["+(oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountEmail>");
-                sbNewString.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sbNewString.Append("<AccountEmail><![CDATA["+sEscapeCData(oMachineInfo.AccountEmail)+"]]></AccountEmail>");
+                sbNewString.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
 
                 sbNewString.Append("<GUID><![CDATA["+oMachineInfo.MachineGUID+"]]></GUID>");
 
@@ -941,8 +941,8 @@ namespace Dalvonia
 
                 sbNewString.Append("<Root><Settings>");
                 sbNewString.Append(_RestoreWorker.bIsColdStorageRestore && !_RestoreWorker.bIsGlacierVault ?"<Action>DownloadMultipleCold</Action>" : "<Action>Download</Action>");
-                sbNewString.Append("<AccountEmail><![CDATA["+(oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountEmail>");
-                sbNewString.Append("<AccountPassWord><![CDATA["+(oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>")+"]]></AccountPassWord>");
+                sbNewString.Append("<AccountEmail><![CDATA["+sEscapeCData(oMachineInfo.AccountEmail)+"]]></AccountEmail>");
+                sbNewString.Append("<AccountPassWord><![CDATA["+sEscapeCData(oMachineInfo.AccountPassWord)+"]]></AccountPassWord>");
                 sbNewString.Append("<Index><![CDATA[" + this._Index + "]]></Index>");
                 sbNewString.Append("<MarkerID><![CDATA[" + this._MarkerID + "]]></MarkerID>");
                 sbNewString.Append("<Limit><![CDATA[" + (_RestoreWorker.bIsColdStorageRestore ? _LimitCS : _Limit).ToString() + "]]></Limit>");

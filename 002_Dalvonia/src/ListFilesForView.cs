@@ -278,8 +278,8 @@ namespace Dalvonia
                 xDocProductAuthenticationInfo.Append("<Root>");
                 xDocProductAuthenticationInfo.Append("<Settings>");
                 xDocProductAuthenticationInfo.Append("<Action>ListFiles</Action>");
-                xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                xDocProductAuthenticationInfo.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                xDocProductAuthenticationInfo.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 xDocProductAuthenticationInfo.Append("<Index><![CDATA[" + _Index + "]]></Index>");
                 xDocProductAuthenticationInfo.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");
                 xDocProductAuthenticationInfo.Append("<Path><![CDATA[" + _PathToBrowse + "]]></Path>");

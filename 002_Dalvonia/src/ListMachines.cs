@@ -167,11 +167,6 @@ namespace Dalvonia
 
 		}
 
-		private static string sEscapeCData(string sValue)
-		{
-			return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-		}
-
 		/// <summary>
 		/// Returns whether the job parameteres are compatible with policy parameters or not
 		/// </summary>

@@ -811,8 +811,8 @@ namespace Dalvonia
                 StringBuilder sbInnerXml = new StringBuilder();
                 sbInnerXml.Append("<Root><Settings>");
                 sbInnerXml.Append("<Action>StartRestoreCold</Action>");
-                sbInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sbInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sbInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (_RestoreWorker.bIsColdStorageRestore)
@@ -873,8 +873,8 @@ namespace Dalvonia
 
                 sbInnerXml.Append("<Root><Settings>");
                 sbInnerXml.Append(_RestoreWorker.bIsColdStorageRestore && !_RestoreWorker.bIsGlacierVault ? "<Action>DownloadMultipleColdRange</Action>" : "<Action>DownloadRange</Action>");
-                sbInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sbInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sbInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbInnerXml.Append("<Index><![CDATA[" + this._Index + "]]></Index>");
                 sbInnerXml.Append("<MarkerID><![CDATA[" + this._MarkerID + "]]></MarkerID>");
                 sbInnerXml.Append("<Limit><![CDATA[" + (_RestoreWorker.bIsColdStorageRestore ? _LimitCS : _Limit) + "]]></Limit>");

@@ -65,8 +65,8 @@ namespace Dalvonia
                 StringBuilder sRootInnerXml = new StringBuilder();
                 sRootInnerXml.Append("<Root><Settings>");
                 sRootInnerXml.Append("<Action>RegisterStorageDevice</Action>");
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sRootInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sRootInnerXml.Append("<isForActivate><![CDATA[" + (this.isForActivate ? "True" : "False") + "]]></isForActivate>");
                 sRootInnerXml.Append("<ArrayOfStorageDevices>");

@@ -70,8 +70,8 @@ namespace Dalvonia
                 Settings thisSettings = Settings.GetInstance();
                 sRootInnerXml.Append("<Root><Settings>");
                 sRootInnerXml.Append("<Action>InsertDeploymentError</Action>");
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sRootInnerXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sRootInnerXml.Append("<ErrorCode><![CDATA[" + 8 + "]]></ErrorCode>");
                 sRootInnerXml.Append("<ErrorMessage><![CDATA[" + Message + "]]></ErrorMessage>");

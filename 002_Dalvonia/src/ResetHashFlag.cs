@@ -71,8 +71,8 @@ namespace Dalvonia
 
                 oClientXml.Append("<Root><Settings>");
                 oClientXml.Append("<Action>ResetHashDeletedFlag</Action>");
-                oClientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                oClientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                oClientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                oClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 oClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 oClientXml.Append("</Settings></Root>");
 

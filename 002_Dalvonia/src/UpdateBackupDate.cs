@@ -88,11 +88,6 @@ namespace Dalvonia
             return oModifyAccDoc;
         }
 
-        private static string sEscapeCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
-        }
-
         #endregion
     }
 }

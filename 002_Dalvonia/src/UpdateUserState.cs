@@ -66,9 +66,9 @@ namespace Dalvonia
                 StringBuilder sRootInnerXml = new StringBuilder();
                 sRootInnerXml.Append("<Root><Settings>");
                 sRootInnerXml.Append("<Action>UpdateUsersStatus</Action>");
-                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
-                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
-                sRootInnerXml.Append("<GUID><![CDATA[" + sCData(oMachineInfo.MachineGUID) + "]]></GUID>");
+                sRootInnerXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sRootInnerXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
+                sRootInnerXml.Append("<GUID><![CDATA[" + sEscapeCData(oMachineInfo.MachineGUID) + "]]></GUID>");
                 sRootInnerXml.Append("<Users>");
 
                 foreach (string email in Emails)
@@ -87,11 +87,6 @@ namespace Dalvonia
             }
 
             return xDocActionXml;
-        }
-
-        private static string sCData(object oValue)
-        {
-            return oValue == null ? null : oValue.ToString().Replace("]]>", "]]]]><![CDATA[>");
         }
 
         #endregion private methods

@@ -61,8 +61,8 @@ namespace Dalvonia
             System.Text.StringBuilder sBuilder = new System.Text.StringBuilder();
             sBuilder.Append("<Root><Settings>");
             sBuilder.Append("<Action>ConfirmMarkedFiles</Action>");
-            sBuilder.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-            sBuilder.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+            sBuilder.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+            sBuilder.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
             sBuilder.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
             sBuilder.Append("</Settings></Root>");
 

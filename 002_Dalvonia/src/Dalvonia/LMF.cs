@@ -111,8 +111,8 @@ namespace Dalvonia
             System.Text.StringBuilder clientXml = new System.Text.StringBuilder();
             clientXml.Append("<Root><Settings>");
             clientXml.Append("<Action>ListMarkedFiles</Action>");
-            clientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-            clientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+            clientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+            clientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
             clientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
             clientXml.Append("<Index><![CDATA[" + _Index + "]]></Index>");
             clientXml.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");

@@ -78,6 +78,12 @@ namespace Dalvonia
             oDalvoniaManager.vAbort(false);
         }
 
+        // A value put in a CDATA section of a request: a "]]>" in it is split over two sections.
+        protected static string sEscapeCData(string sValue)
+        {
+            return sValue == null ? string.Empty : sValue.Replace("]]>", "]]]]><![CDATA[>");
+        }
+
         // Writes the credentials of the machine being activated into the temp credentials file
         // (the MachineInfo document that MachineInfo.bloadMachineInfoFromDisk reads until the
         // activation is complete), encrypted with the machine key.

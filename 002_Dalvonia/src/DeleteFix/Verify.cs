@@ -237,8 +237,8 @@ namespace Dalvonia.DeleteFix
                 clientXml.Append("<Root><Settings>");
 
                 clientXml.Append("<Action>ListAllFiles</Action>");
-                clientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                clientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                clientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                clientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 clientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 clientXml.Append("<IsColdStorage><![CDATA[" + (isColdStorage ? "True" : "False") + "]]></IsColdStorage>");
                 clientXml.Append("<Index><![CDATA[" + _Index + "]]></Index>");

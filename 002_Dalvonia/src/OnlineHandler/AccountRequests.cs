@@ -54,7 +54,7 @@ namespace Dalvonia.OnlineHandler
 
         protected static string sCData(string sValue)
         {
-            return "<![CDATA[" + (sValue ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]>";
+            return "<![CDATA[" + sEscapeCData(sValue) + "]]>";
         }
 
         private XmlDocument xDocCreateActionXML(MachineInfo oMachineInfo)

@@ -125,8 +125,8 @@ namespace Dalvonia.OnlineHandler
 				StringBuilder sbClientXml = new StringBuilder();
 				sbClientXml.Append("<Root><Settings>");
                 sbClientXml.Append("<Action>ChangeEmail</Action>");
-                sbClientXml.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? string.Empty).Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 sbClientXml.Append("<NewEmail><![CDATA[" + _newEmail + "]]></NewEmail>");
                 sbClientXml.Append("</Settings></Root>");

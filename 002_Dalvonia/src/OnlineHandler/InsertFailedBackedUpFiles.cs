@@ -138,8 +138,8 @@ namespace Dalvonia.OnlineHandler
                 {
                     sbClientXml.Append("<Action>InsertFailedBackedUpFiles</Action>");
                 }
-                sbClientXml.Append("<AccountEmail><![CDATA[" + sSplitCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
-                sbClientXml.Append("<AccountPassWord><![CDATA[" + sSplitCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
+                sbClientXml.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sbClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 if (!IsUpdate)
@@ -192,14 +192,6 @@ namespace Dalvonia.OnlineHandler
             }
 
             return xDoc;
-        }
-
-        /// <summary>
-        /// splits any character-data end marker so the text stays inside its CDATA section
-        /// </summary>
-        private static string sSplitCData(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("]]>", "]]]]><![CDATA[>");
         }
 
         /// <summary>

@@ -68,8 +68,8 @@ namespace Dalvonia.OnlineHandler
                 
                 sBuilderClientPath.Append("<Root><Settings>");
                 sBuilderClientPath.Append("<Action>ResetLogsFlags</Action>");
-                sBuilderClientPath.Append("<AccountEmail><![CDATA[" + (oMachineInfo.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-                sBuilderClientPath.Append("<AccountPassWord><![CDATA[" + (oMachineInfo.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+                sBuilderClientPath.Append("<AccountEmail><![CDATA[" + sEscapeCData(oMachineInfo.AccountEmail) + "]]></AccountEmail>");
+                sBuilderClientPath.Append("<AccountPassWord><![CDATA[" + sEscapeCData(oMachineInfo.AccountPassWord) + "]]></AccountPassWord>");
                 sBuilderClientPath.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 sBuilderClientPath.Append("</Settings></Root>");

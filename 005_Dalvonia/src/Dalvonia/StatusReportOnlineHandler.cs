@@ -100,8 +100,8 @@ namespace Dalvonia
             StringBuilder sb = new StringBuilder();
             sb.Append("<Root><Settings>");
             sb.Append("<Action>ReportJobStatus</Action>");
-            sb.Append("<AccountEmail><![CDATA[" + (info.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-            sb.Append("<AccountPassWord><![CDATA[" + (info.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+            sb.Append("<AccountEmail><![CDATA[" + sEscapeCData(info.AccountEmail) + "]]></AccountEmail>");
+            sb.Append("<AccountPassWord><![CDATA[" + sEscapeCData(info.AccountPassWord) + "]]></AccountPassWord>");
             sb.Append("<GUID><![CDATA[" + info.MachineGUID + "]]></GUID>");
             sb.Append("<ReportType>" + (int)_report.Type + "</ReportType>");
             sb.Append("<ReportDate>" + _report.ReportDateUTC.ToFileTimeUtc() + "</ReportDate>");

@@ -111,8 +111,8 @@ namespace QuavaNix.Restore
             StringBuilder sb = new StringBuilder();
             sb.Append("<Root><Settings>");
             sb.Append("<Action>ListFileVersions</Action>");
-            sb.Append("<AccountEmail><![CDATA[" + (info.AccountEmail ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountEmail>");
-            sb.Append("<AccountPassWord><![CDATA[" + (info.AccountPassWord ?? "").Replace("]]>", "]]]]><![CDATA[>") + "]]></AccountPassWord>");
+            sb.Append("<AccountEmail><![CDATA[" + sEscapeCData(info.AccountEmail) + "]]></AccountEmail>");
+            sb.Append("<AccountPassWord><![CDATA[" + sEscapeCData(info.AccountPassWord) + "]]></AccountPassWord>");
             sb.Append("<GUID><![CDATA[" + info.MachineGUID + "]]></GUID>");
             sb.Append("<Path><![CDATA[" + _path + "]]></Path>");
             sb.Append("<IsForColdStorage>" + _isColdStorage + "</IsForColdStorage>");
