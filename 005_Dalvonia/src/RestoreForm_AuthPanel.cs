@@ -609,7 +609,14 @@ namespace Dalvonia
         {
             if (InvokeRequired)
             {
-                this.Invoke(new ForceSortDelegate(ForceSortThread));
+                try
+                {
+                    this.Invoke(new ForceSortDelegate(ForceSortThread));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window closed while its list came in: there is nothing left to sort.
+                }
                 return;
             }
             ForceSort(sortColumn, sorting);
