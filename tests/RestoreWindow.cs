@@ -54,19 +54,9 @@ namespace Dalvonia.Tests
         {
             if (ui.IsAlive)
             {
-                // As a person closes it once the list shows sorted: the sort thread hands the sort to the window's thread,
-                // so it is waited for off that thread, and the window closes on it when no list has started another since.
-                FieldInfo sort = (FieldInfo)Member("_tsortThread");
-                Func<Thread> sorting = () => { Thread t = (Thread)sort.GetValue(Form); return t != null && t.IsAlive ? t : null; };
-                Func<bool> close = () =>
-                {
-                    if (sorting() != null)
-                        return false;
-                    QuavaNix.QuavaNixMain.CloseApp();
-                    return true;
-                };
-                while (!(bool)Form.Invoke(close))
-                    sorting()?.Join(30000);
+                // As a person closes it once the list shows sorted: the sort thread hands the sort to the window's thread.
+                ((Thread)((FieldInfo)Member("_tsortThread")).GetValue(Form))?.Join(30000);
+                Form.BeginInvoke(new MethodInvoker(QuavaNix.QuavaNixMain.CloseApp));
             }
             ui.Join(30000);
             foreach (string timer in new[] { "_retryTimer", "_coldStorageListCheckTimer" })
