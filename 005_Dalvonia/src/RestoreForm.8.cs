@@ -210,7 +210,7 @@ namespace Dalvonia
 
             if (RemotePath.StartsWith("NETWORK"))
             {
-                RemotePath = RemotePath.Replace("NETWORK", "");
+                RemotePath = RemotePath.Remove(0, "NETWORK".Length);
                 if (!string.IsNullOrEmpty(RemotePath))
                     RemotePath = RemotePath.Remove(0, 1); //remove the back slash
             }
@@ -791,6 +791,7 @@ namespace Dalvonia
                 if (!string.IsNullOrEmpty(PathHelper.TrimLongPathSymbol(PathHelper.GetWindowsLongPathName(dlg.FileName))))
                     txtBoxAlteranteLoc.Text = PathHelper.TrimLongPathSymbol(PathHelper.GetWindowsLongPathName(dlg.FileName));
             }
+            dlg.Dispose();
         }
     }
 

@@ -1,6 +1,7 @@
 // Stands in for Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog of the Windows API Code
 // Pack (Shell): asks for a folder (IsFolderPicker) or a file; the folder picker hands on to
-// Windows Forms' FolderBrowserDialog and the file picker to OpenFileDialog.
+// Windows Forms' FolderBrowserDialog and the file picker to OpenFileDialog; those are released
+// as each ShowDialog ends, so Dispose has nothing left to release.
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -12,7 +13,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel = 2
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : System.IDisposable
     {
         public bool IsFolderPicker { get; set; }
         public string Title { get; set; }
@@ -44,6 +45,10 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 FileName = dialog.FileName;
                 return CommonFileDialogResult.Ok;
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
