@@ -589,8 +589,10 @@ namespace Dalvonia
 		}
 		private bool IsForceCancelPreviousJobs()
 		{
-			AbortPreviousJobsNotification abortPreviousJobsNotification = new AbortPreviousJobsNotification();
-			return abortPreviousJobsNotification.ShowDialog() == DialogResult.Yes;
+			using (AbortPreviousJobsNotification abortPreviousJobsNotification = new AbortPreviousJobsNotification())
+			{
+				return abortPreviousJobsNotification.ShowDialog() == DialogResult.Yes;
+			}
 		}
 	}
 }
