@@ -430,7 +430,7 @@ namespace Dalvonia
         private static extern IntPtr DefWindowProc(IntPtr hWnd, UInt32 uMsg, UIntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "ReleaseCapture")]
-        private static extern bool ReleaseCapture(IntPtr hwnd);
+        private static extern bool ReleaseCapture();
 
         /// <summary>
         /// Win32 SendMessage is synchronous: it returns only after the target window's procedure
