@@ -214,6 +214,7 @@ namespace Dalvonia
                     //connection was made, but the list of BackupTypes is not obtained yet.
                     if (DicRestoreCriteria.Count == 0)
                     {
+                        aTimer.Elapsed -= new System.Timers.ElapsedEventHandler( OnTimedEvent );
                         aTimer.Elapsed += new System.Timers.ElapsedEventHandler( OnTimedEvent );
                         aTimer.Interval = 5000;
                         aTimer.Enabled = true;
@@ -282,7 +283,7 @@ namespace Dalvonia
                         }                      
                     }
 
-                    fileNameExt = cmbLocalDrivesRestore.Text;
+                    fileNameExt = this.cmbLocalDrivesRestore.Enabled ? cmbLocalDrivesRestore.Text : txtManualPathRestore.Text;
 
                     // restore location
                     if (!CheckWriteAccess(fileNameExt))
@@ -388,7 +389,21 @@ namespace Dalvonia
             // It is not requested when this assembly is not fully trusted.
             if (writePermissionSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet))
             {
-                return true;   
+                try
+                {
+                    string probeDir = System.IO.Path.Combine(filename, Guid.NewGuid().ToString("N"));
+                    System.IO.Directory.CreateDirectory(probeDir);
+                    System.IO.Directory.Delete(probeDir, false);
+                    return true;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return false;
+                }
+                catch (System.IO.IOException)
+                {
+                    return false;
+                }
             }
             else
             {
@@ -534,6 +549,7 @@ namespace Dalvonia
                 if (!this._restoreWorker._SQLRestore.BuildConnectionString(this.AuthObj))
                 {
                     CoreStaticMembers.ologger.LogError("Failed creating connection string");
+                    ReleaseAuthenticator();
                     return;
                 }
 
