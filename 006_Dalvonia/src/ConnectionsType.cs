@@ -50,7 +50,7 @@ namespace Dalvonia
                             retValue.Add(ConnectionsTypeEnum.WiFi);
                         }
                         else if (card.NetworkInterfaceType == NetworkInterfaceType.Ppp ||
-                                 card.NetworkInterfaceType.ToString() == "243" ||
+                                 (int) card.NetworkInterfaceType == 243 ||
                                  card.Description.ToLower().Contains("hspa") ||
                                  card.Description.ToLower().Contains("3g") ||
                                  card.Description.ToLower().Contains("hsdpa") ||
@@ -158,16 +158,12 @@ namespace Dalvonia
 
         public void vAddConnectionType(ConnectionsTypeEnum connectionsType)
         {
-            nConnectionsTypes = nConnectionsTypes | (int) connectionsType;
+            nConnectionsType = nConnectionsTypes | (int) connectionsType;
         }
 
         public ConnectionsType(int nConnectionsType)
         {
-            nConnectionsTypes = nConnectionsType;
-
-            bLAN = System.Convert.ToBoolean(nConnectionsType & (int) 1); //LAN
-            bWiFi = System.Convert.ToBoolean(nConnectionsType & (int) 2); //WiFi
-            b3G = System.Convert.ToBoolean(nConnectionsType & (int) 4); //3G
+            this.nConnectionsType = nConnectionsType;
         }
 
         public bool IsLAN
@@ -212,7 +208,13 @@ namespace Dalvonia
         public int nConnectionsType
         {
             get { return nConnectionsTypes; }
-            set { nConnectionsTypes = value; }
+            set
+            {
+                nConnectionsTypes = value;
+                bLAN = System.Convert.ToBoolean(nConnectionsTypes & (int) 1); //LAN
+                bWiFi = System.Convert.ToBoolean(nConnectionsTypes & (int) 2); //WiFi
+                b3G = System.Convert.ToBoolean(nConnectionsTypes & (int) 4); //3G
+            }
         }
 
         public bool IsValidConnection()
