@@ -86,7 +86,7 @@ namespace Dalvonia {
                     ret = GetMiscData(sForceMask);
                     break;
                 case DalvoniaData.Data_Books:
-                    ret = GetBooksData(null);
+                    ret = GetBooksData(sForceMask);
                     break;
                 case DalvoniaData.Data_FilesFolders:
                     ret = GetFilesFoldersData(sForceMask);
@@ -230,7 +230,12 @@ namespace Dalvonia {
             string foxProfilesIni = strUserRootPath + @"\Mozilla\Firefox\profiles.ini";
             if (ZlpIOHelper.FileExists(foxProfilesIni)) {
                 IniFile profilesIni = new IniFile(foxProfilesIni);
-                string firefoxPath = strUserRootPath + @"\Mozilla\Firefox\" + profilesIni.IniReadValue("Profile0", "Path") + "\\places.sqlite";
+                string profileSection = "Profile0";
+                for (int i = 0; !string.IsNullOrEmpty(profilesIni.IniReadValue("Profile" + i, "Path")); i++) {
+                    if (profilesIni.IniReadValue("Profile" + i, "Default") == "1") { profileSection = "Profile" + i; break; }
+                }
+                string profilePath = profilesIni.IniReadValue(profileSection, "Path");
+                string firefoxPath = (profilesIni.IniReadValue(profileSection, "IsRelative") == "0" ? profilePath : strUserRootPath + @"\Mozilla\Firefox\" + profilePath) + "\\places.sqlite";
                 if (ZlpIOHelper.FileExists(firefoxPath)) {
                     DalvoniaDataManager.ZDataObj dataObj = new DalvoniaDataManager.ZDataObj();
 
@@ -519,7 +524,7 @@ namespace Dalvonia {
                     return String.Empty;
                 }
             } else {
-                return ZlpPathHelper.GetParentPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).ToString() + Path.DirectorySeparatorChar + "Users" + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
+                return ZlpPathHelper.GetParentPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).ToString() + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
             }
         }
 
