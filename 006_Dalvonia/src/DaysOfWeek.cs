@@ -29,21 +29,12 @@ namespace Dalvonia
 
         public void vAddDay(enumDaysOfTheWeek enumDaysOfWeek)
         {
-            nDaysofWeek = nDaysofWeek | (int) enumDaysOfWeek;
+            DaysofWeek = nDaysofWeek | (int) enumDaysOfWeek;
         }
 
         public DaysOfWeek(int nDaysofWeek)
         {
-            this.nDaysofWeek = nDaysofWeek;
-
-            bSunday = System.Convert.ToBoolean(nDaysofWeek & (int) 1); //Sunday
-            bMonday = System.Convert.ToBoolean(nDaysofWeek & (int) 2); //Monday
-            bTuesday = System.Convert.ToBoolean(nDaysofWeek & (int) 4);
-            bWednesday = System.Convert.ToBoolean(nDaysofWeek & (int) 8);
-            bThursday = System.Convert.ToBoolean(nDaysofWeek & (int) 16);
-            bFriday = System.Convert.ToBoolean(nDaysofWeek & (int) 32);
-            bSaturday = System.Convert.ToBoolean(nDaysofWeek & (int) 64);
-            bAllDays = System.Convert.ToBoolean(nDaysofWeek & (int) 128);
+            DaysofWeek = nDaysofWeek;
         }
 
         public bool IsSunday
@@ -153,7 +144,18 @@ namespace Dalvonia
         public int DaysofWeek
         {
             get { return nDaysofWeek; }
-            set { nDaysofWeek = value; }
+            set
+            {
+                nDaysofWeek = value;
+                bSunday = System.Convert.ToBoolean(nDaysofWeek & (int) 1); //Sunday
+                bMonday = System.Convert.ToBoolean(nDaysofWeek & (int) 2); //Monday
+                bTuesday = System.Convert.ToBoolean(nDaysofWeek & (int) 4);
+                bWednesday = System.Convert.ToBoolean(nDaysofWeek & (int) 8);
+                bThursday = System.Convert.ToBoolean(nDaysofWeek & (int) 16);
+                bFriday = System.Convert.ToBoolean(nDaysofWeek & (int) 32);
+                bSaturday = System.Convert.ToBoolean(nDaysofWeek & (int) 64);
+                bAllDays = System.Convert.ToBoolean(nDaysofWeek & (int) 128);
+            }
         }
     }
 }
