@@ -280,10 +280,11 @@ namespace Dalvonia.InvisibleConfig
                                                     LanreNor.PathHelper.AddBS(item.Key.ToUpperInvariant()),
                                                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 
-                // The loop stops at the first prefix match even if the replacement found nothing,
+                // The loop stops at the first prefix match whose replacement changed the path,
                 // and dictionary order decides which of several shares is tried. Regex.Escape
                 // makes backslashes and dots in the share path match literally.
-                return result;
+                if (result != path)
+                    return result;
             }
 
             return path; // nothing is happened
