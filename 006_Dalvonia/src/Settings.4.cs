@@ -2064,7 +2064,7 @@ namespace Dalvonia
                     #region Brand Upgrade Link
                     try
                     {
-                        _Configurations.BrandUpgradeLink = doc.SelectSingleNode("Config/BrandUpgradeLink").InnerText;
+                        _Configurations.BrandUpgradeLink = doc.SelectSingleNode("Settings/BrandUpgradeLink").InnerText;
                     }
                     catch (Exception)
                     {
