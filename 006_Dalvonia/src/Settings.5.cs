@@ -731,6 +731,10 @@ namespace Dalvonia
 					{
 						_OnlineSettings.IsSearchOnlyUser = true;
 					}
+					else
+					{
+						_OnlineSettings.IsSearchOnlyUser = false;
+					}
 					try
 					{
 						_OnlineSettings.planType = (OnlineSettings.PlanType)Convert.ToInt32(doc.SelectSingleNode("UserInfo/PlanType").InnerText);
@@ -805,6 +809,7 @@ namespace Dalvonia
 						{
 							lock (_OnlineSettings.ForcedCaps)
 							{
+								_OnlineSettings.ForcedCaps.Clear();
 								XmlNode node;
 								int n = 1;
 								do
