@@ -48,10 +48,14 @@ namespace Dalvonia
                     node.AppendChild(nodechild);
 
                     doc.AppendChild(node);
-                    SaveSecureFile(_DalvoniaPaths.CESConfigPath, _MK, doc.InnerXml);
+                    if (!SaveSecureFile(_DalvoniaPaths.CESConfigPath, _MK, doc.InnerXml))
+                    {
+                        throw new Exception("Failed to save CES config file");
+                    }
                 }
                 catch (Exception exp)
                 {
+                    WriteLogException("Failed saving CES settings", exp);
                 }
             }
 
