@@ -244,6 +244,7 @@ namespace Dalvonia
                     return;
 
                 var a = new ZlpFileInfo(_DalvoniaPaths.ForceSSLMarker).OpenCreate();
+                a.Close();
                 TextWriter outfile = new StreamWriter(_DalvoniaPaths.ForceSSLMarker, false);
 
                 outfile.WriteLine("HGU#I!@LMMNLP^v#3");
@@ -598,7 +599,7 @@ namespace Dalvonia
                                 }
 
                                 // bCreate is set once every chunk has been written. Errors from
-                                // CloseZipFile are ignored and do not trigger a retry.
+                                // CloseZipFile clear it and trigger a retry.
                                 bCreate = true;
                                 if (zipWriter != null)
                                 {
@@ -606,7 +607,7 @@ namespace Dalvonia
                                     {
                                         zipWriter.CloseZipFile();
                                     }
-                                    catch { }
+                                    catch { bCreate = false; throw; }
                                 }
                             }
 
@@ -698,12 +699,14 @@ namespace Dalvonia
                             byte[] buffer = new byte[_nCopyBufferSize];
                             int bytesRead;
                             ulong totalBytesRead = 0;
+                            MemoryStream dataStream = new MemoryStream();
                             while ((bytesRead = zipReader.ReadItemData(buffer, 0, buffer.Length)) > 0)
                             {
-                                result += System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                                dataStream.Write(buffer, 0, bytesRead);
                                 totalBytesRead += (ulong)bytesRead;
                                 buffer = new byte[_nCopyBufferSize];
                             }
+                            result = System.Text.Encoding.UTF8.GetString(dataStream.ToArray());
 
                             bRead = true;
                         }
