@@ -54,7 +54,7 @@ namespace Dalvonia
             }
             else
             {
-                return ZlpPathHelper.GetParentPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).ToString() + Path.DirectorySeparatorChar + "Users" + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
+                return ZlpPathHelper.GetParentPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).ToString() + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
             }
         }
 
@@ -73,7 +73,7 @@ namespace Dalvonia
 
             try
             {
-                m_mapLocAliasToActual["FOLDERID_Downloads"] = ZlpPathHelper.Combine(ZlpPathHelper.GetParentPath(Environment.GetEnvironmentVariable("USERPROFILE")).ToString(), "Downloads");
+                m_mapLocAliasToActual["FOLDERID_Downloads"] = ZlpPathHelper.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "Downloads");
             }
             catch(Exception)
             {
@@ -86,6 +86,7 @@ namespace Dalvonia
                 int MAX_PATH = 32000;
                 StringBuilder sb = new StringBuilder(MAX_PATH);
                 Settings.SHGetFolderPath((IntPtr)0, CSIDL_VIDS, (IntPtr)0, 0, sb);
+                strFolderVideosPath = sb.ToString();
             }
             catch (Exception) { }
 
