@@ -14,7 +14,7 @@ namespace Dalvonia
 		{
 			//folders with greater depth come first
 			if (String.Compare(X, _GlobalGUID, true) == 0)
-				return -1;
+				return String.Compare(Y, _GlobalGUID, true) == 0 ? 0 : -1;
 	
 			if (String.Compare(Y, _GlobalGUID, true) == 0)
 				return 1;
