@@ -120,6 +120,7 @@ namespace Dalvonia
 			// produced and Hash stays null.
 			if(cancel)
 			{
+				hashAlgorithm.Initialize();
 				hash = null;
 				return null;
 			}
