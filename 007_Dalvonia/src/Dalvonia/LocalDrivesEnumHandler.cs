@@ -47,11 +47,21 @@ namespace Dalvonia
 
             lock(EnumLock)
             {
-                LocalDrivesList = LocalDrivesDetection.GetLocalDrives();
-                NonLocalDrivesList = LocalDrivesDetection.GetNonLocalDrives();
-                LocalDevicesListWithIDs = LocalDrivesDetection.GetAvailableDisks(DiskDriveQueryType.Internal_Only).ToList();
-                IsEnumerating = false;
-                IsListLoaded = LocalDrivesList.Count > 0;
+                try
+                {
+                    LocalDrivesList = LocalDrivesDetection.GetLocalDrives();
+                    NonLocalDrivesList = LocalDrivesDetection.GetNonLocalDrives();
+                    LocalDevicesListWithIDs = LocalDrivesDetection.GetAvailableDisks(DiskDriveQueryType.Internal_Only).ToList();
+                    IsListLoaded = LocalDrivesList.Count > 0;
+                }
+                catch (Exception ex)
+                {
+                    DrivesLogger.Instance.WriteLogException("Exception enumerating local drives", ex);
+                }
+                finally
+                {
+                    IsEnumerating = false;
+                }
             }
         }
 
