@@ -50,13 +50,13 @@ namespace Dalvonia
 			foreach (string substring in wildcards.ToLower().Split(';'))
 			{
 				string tmp;
-				if (substring == "*.*")
+				if (substring.Trim() == "*.*")
 				{
 					tmp = "*";
 				}
 				else
 				{
-					tmp = substring;
+					tmp = substring.Trim();
 				}
 				string wildcardPattern = Regex.Escape(tmp).Replace("\\*", ".*").Replace("\\?", ".") + "$";
 
