@@ -218,6 +218,8 @@ namespace Dalvonia
                 foreach (ZlpFileInfo fileInfo in files)
                 {
                     nCount++;
+                    try
+                    {
 
                     if (GlobalOptions.IsPathExcluded(fileInfo.FullName, ExcludeRule.Folder))
                         continue;
@@ -442,6 +444,10 @@ namespace Dalvonia
                         _lastUpdate = DateTime.Now;
                     }
                     #endregion
+                    }
+                    catch (System.Exception)
+                    {
+                    }
                 }
                 Dictionary<string, string> dics = new Dictionary<string, string>();
                 if (DataType != DataSelectionType.OCR)
@@ -538,9 +544,7 @@ namespace Dalvonia
 
                 if (Opt.m_aIncludeExtMasks != null && Opt.m_aIncludeExtMasks.Count > 0)
                 {
-                    if (Opt.m_aIncludeExtMasks.Contains(".*"))
-                        return;
-                    if (!Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
+                    if (!Opt.m_aIncludeExtMasks.Contains(".*") && !Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
                         return;
                 }
 
@@ -597,7 +601,7 @@ namespace Dalvonia
             // Found the file in scanned files database
             if (m_dicCachedDBRecords != null && m_dicCachedDBRecords != null && m_dicCachedDBRecords.Count > 0)
             {
-                UInt64 nHash = HashGenerator.sComputeHashForStringInvariant(PathHelper.TrimLongPathSymbol(fileInfo.FullName));
+                UInt64 nHash = (Opt != null && !Opt.m_Invariant) ? HashGenerator.sComputeHashForString(PathHelper.TrimLongPathSymbol(fileInfo.FullName)) : HashGenerator.sComputeHashForStringInvariant(PathHelper.TrimLongPathSymbol(fileInfo.FullName));
                 try
                 {
                     if (m_dicCachedDBRecords.ContainsKey(Convert.ToUInt64(nHash)))
@@ -1144,7 +1148,7 @@ namespace Dalvonia
                                 return;
 
                             RuleInfo.RuleType &= ~Rule; // remove from flag
-                            if (RuleInfo.RuleType == ExcludeRule.Invalid)
+                            if (RuleInfo.RuleType == ExcludeRule.Invalid || RuleInfo.RuleType == 0)
                                 _dExcludedPaths.Remove(stPathKey);
                         }
                     }
@@ -1552,7 +1556,6 @@ namespace Dalvonia
                     if (String.Compare(pair.Key, 0, stPathKey, 0, pair.Key.Length, true) == 0)
                     {
                         nSizeinBytes = Math.Min(nSizeinBytes, pair.Value);
-                        break; // no need to look into the rest
                     }
                 }
                 if (nSizeinBytes == long.MaxValue) nSizeinBytes = 0;
