@@ -220,7 +220,7 @@ namespace Dalvonia.Tests
             Assert.True(deleted.EventType == EventChangeType.DELETED && deleted.WatchPath == "/d" && deleted.FileSystemType == FileSystemType.UNKNOWN);
 
             Assert.Equal(" Uploading: a.txt ... 42.5 % ", new BackupProgressInfo("/d/a.txt", "a.txt", 42.5, BackupProgressState.Uploading, 1).sGenerateProgressString());
-            Assert.Equal(" Uploading: a.txt and other 3 files ... 42.5 % ", new BackupProgressInfo("/d/a.txt", "a.txt", 42.5, BackupProgressState.Uploading, 3).sGenerateProgressString());
+            Assert.Equal(" Uploading: a.txt and other 2 files ... 42.5 % ", new BackupProgressInfo("/d/a.txt", "a.txt", 42.5, BackupProgressState.Uploading, 3).sGenerateProgressString());
             Assert.Equal("Waiting for next schedule to Run ... ", new BackupProgressInfo { enumProgressState = BackupProgressState.WaitingForNextScheduleToRun }.sGenerateProgressString());
             BackupStatus status = new BackupStatus(2, ProtectionLevel.Updated, DateTime.MinValue, DateTime.MaxValue, 5, false, 1.5, 1);
             Assert.True(status.nPendingFilesCount == 2 && status.enumCurrentPLevel == ProtectionLevel.Updated && status.skippedFilesCount == 1);

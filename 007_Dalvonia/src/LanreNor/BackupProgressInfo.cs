@@ -45,7 +45,7 @@ namespace LanreNor
                     if (nFilesCount == 1)
                         str = string.Format(" Uploading: {0} ... {1} % ", sFileName, dFileProgressPercentage.ToString("#.0"));
                     else
-                        str = string.Format(" Uploading: {0} and other {1} files ... {2} % ", sFileName, nFilesCount, dFileProgressPercentage.ToString("#.0"));
+                        str = string.Format(" Uploading: {0} and other {1} files ... {2} % ", sFileName, nFilesCount - 1, dFileProgressPercentage.ToString("#.0"));
                     break;
 
                 case BackupProgressState.WaitingForNextScheduleToRun:
