@@ -127,6 +127,9 @@ namespace Dalvonia.Tests
             Assert.Equal(@"Z:\docs", drives.UNCToMappedDrive("//SRV/share/docs"));
             Assert.Equal(@"Y:\docs", drives.MappedDriveToUNC(@"Y:\docs"));
             Assert.Equal("//srv/other/a", drives.UNCToMappedDrive("//srv/other/a"));
+            File.WriteAllText(s._DalvoniaPaths.MappedDrivesFile, @"<root><drive letter='X:\' path='//srv/sh' /><drive letter='Z:\' path='//srv/share' /></root>");
+            drives.ReloadMappedDrives(false);
+            Assert.Equal(@"Z:\docs", drives.UNCToMappedDrive("//srv/share/docs"));
         }
 
         [Fact]

@@ -69,6 +69,10 @@ namespace Dalvonia.Tests
             Assert.Equal(160, Scan(options, out files));
             Assert.Equal(4, files);
             Assert.Equal(DataSelectionType.Photos, Enum.Parse(typeof(DataSelectionType), last["Type"]));
+            // With the folder's rule removed, its file counts again.
+            Scanner.InitFilesList();
+            options.RemoveExcludedPath(Path.Combine(root, "skip"), Scanner.ExcludeRule.Folder);
+            Assert.Equal(167, Scan(options, out files));
         }
 
         [Fact]
@@ -104,6 +108,7 @@ namespace Dalvonia.Tests
             Assert.Matches(regex, "/x/Song.jpg");
             Assert.DoesNotMatch(regex, "/x/a.jpg.bak");
             Assert.Matches(RegexMaker.ConvertWildCardsToRegEx("*.*"), "README");
+            Assert.Matches(RegexMaker.ConvertWildCardsToRegEx("*.txt; *.png"), "/x/b.png");
             string unused;
             Assert.False(RegexMaker.MakeRegEx("", out unused));
 
@@ -163,6 +168,13 @@ namespace Dalvonia.Tests
             scanner.CheckFileInclusion(DataSelectionType.Photos, Path.Combine(root, "big", "e.jpg"), ref size, ref real, ref files, ref conflicts, options);
             Assert.Equal(100, size);
             Assert.Equal(1, files);
+            // The all-files mask takes every file, and a file unchanged since its backup adds to the real size alone.
+            string kept = Home.MakeFile(Path.Combine(root, "sub", "Kept.jpg"), 20);
+            scanner.m_dicCachedDBRecords = new Dictionary<ulong, VersioningInfo> { { HashGenerator.sComputeHashForString(kept), new VersioningInfo { m_ModDate = File.GetLastWriteTime(kept).ToUniversalTime() } } };
+            scanner.CheckFileInclusion(DataSelectionType.Photos, Path.Combine(root, "a.txt"), ref size, ref real, ref files, ref conflicts, Options("*.*", null));
+            scanner.CheckFileInclusion(DataSelectionType.Photos, kept, ref size, ref real, ref files, ref conflicts, Options("*.*", null));
+            Assert.Equal(105, size);
+            Assert.Equal(125, real);
         }
 
         [Fact]

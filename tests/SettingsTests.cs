@@ -102,6 +102,9 @@ namespace Dalvonia.Tests
             Assert.False(Settings.LoadSecureFile(path, s._SK, ref text));
             Assert.True(Settings.LoadSecureFile(path, s._MK, ref text));
             Assert.Equal("<a>é</a>", text);
+            string longText = "<a>" + new string('é', 1100) + "</a>";
+            Assert.True(Settings.SaveSecureFile(path, s._MK, longText) && Settings.LoadSecureFile(path, s._MK, ref text));
+            Assert.Equal(longText, text);
 
             string machine = s._DalvoniaPaths.MachineInfoPath, temp = s._DalvoniaPaths.TempCredentialsPath;
             File.Delete(machine);
