@@ -73,6 +73,8 @@ namespace Dalvonia.Tests
             Scanner.InitFilesList();
             options.RemoveExcludedPath(Path.Combine(root, "skip"), Scanner.ExcludeRule.Folder);
             Assert.Equal(167, Scan(options, out files));
+            Scanner.InitFilesList();
+            Assert.Equal(175, Scan(Options("*.*", null), out files));
         }
 
         [Fact]
@@ -98,6 +100,9 @@ namespace Dalvonia.Tests
             int files;
             Assert.Equal(5, Scan(Options(null, null, onlyText), out files));
             Assert.Equal(1, files);
+            Scanner.InitFilesList();
+            onlyText.UpdateMask("*.*", false);
+            Assert.Equal(175, Scan(Options(null, null, onlyText), out files));
         }
 
         [Fact]

@@ -241,7 +241,7 @@ namespace Dalvonia
                         || (Opt._sIncludeRegexMask != null && Opt._sIncludeRegexMask.Length > 0 && Opt.regexIncludeMatcher != null)
                         || (Opt._sExcludeRegexMask != null && Opt._sExcludeRegexMask.Length > 0 && Opt.regexExcludeMatcher != null))
                     {
-                        if ( (Opt.m_aIncludeExtMasks == null || Opt.m_aIncludeExtMasks.Count <= 0 || Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
+                        if ( (Opt.m_aIncludeExtMasks == null || Opt.m_aIncludeExtMasks.Count <= 0 || Opt.m_aIncludeExtMasks.Contains(".*") || Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
                             && (Opt.m_aExcludeExtMasks == null || Opt.m_aExcludeExtMasks.Count <= 0 || !Opt.m_aExcludeExtMasks.Contains(fileInfo.Extension.ToLower()))
                             && (Opt._sIncludeRegexMask == null || Opt._sIncludeRegexMask.Length <= 0 || Opt.regexIncludeMatcher == null || (Opt.regexIncludeMatcher.IsMatch(fileInfo.FullName)))
                             && (Opt._sExcludeRegexMask == null || Opt._sExcludeRegexMask.Length <= 0 || Opt.regexExcludeMatcher == null || (!Opt.regexExcludeMatcher.IsMatch(fileInfo.FullName))))
@@ -1389,7 +1389,7 @@ namespace Dalvonia
                                         }
                                         // for mask include, include only the mentioned extension masks.
                                         if (pair.Value.ExtMasks != null && pair.Value.ExtMasks.Count > 0 &&
-                                            !pair.Value.ExtMasks.Contains(strFileExtension))
+                                            !pair.Value.ExtMasks.Contains(strFileExtension) && !pair.Value.ExtMasks.Contains(@".*"))
                                         {
                                             return true;
                                         }
