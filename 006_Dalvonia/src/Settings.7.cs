@@ -49,9 +49,7 @@ namespace Dalvonia
 
                     doc.AppendChild(node);
                     if (!SaveSecureFile(_DalvoniaPaths.CESConfigPath, _MK, doc.InnerXml))
-                    {
-                        throw new Exception("Failed to save CES config file");
-                    }
+                        WriteLog("Failed to save CES config file");
                 }
                 catch (Exception exp)
                 {

@@ -603,11 +603,7 @@ namespace Dalvonia
                                 bCreate = true;
                                 if (zipWriter != null)
                                 {
-                                    try
-                                    {
-                                        zipWriter.CloseZipFile();
-                                    }
-                                    catch { bCreate = false; throw; }
+                                    zipWriter.CloseZipFile();
                                 }
                             }
 
