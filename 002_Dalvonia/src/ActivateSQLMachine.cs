@@ -26,8 +26,8 @@ namespace Dalvonia
 
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred += oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
 
             oDalvoniaManager.vPrepareActions(new[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateActivateSQLMachineActionXML(oMachineInfo) }, true);
         }
@@ -35,14 +35,14 @@ namespace Dalvonia
         void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             OnlineHandlerErrorEvent(errorCode, errorMessage);
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
         }
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             try
             {
                 XmlDocument xDoc = new XmlDocument();

@@ -26,23 +26,23 @@ namespace Dalvonia
 
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred += oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
             oDalvoniaManager.vPrepareActions(new[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateGetUserInfoActionXML(oMachineInfo) }, true);
         }
 
         void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             OnlineHandlerErrorEvent(errorCode, errorMessage);
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
         }
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
             OnlineHandlerActionCompleteEvent(sMetaActionResult);
-            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
         }
 
         #endregion

@@ -328,7 +328,7 @@ namespace Dalvonia
                         FileDestination = copyDestination,                     
                         IsCompressed = item.IsFileCompressed,
                         IsEncrypted = item.IsFileEncrypted,
-                        TotalSize = (ulong)item.FileSizeFlat,
+                        TotalSize = item.FileSizeFlat,
                         CompressedSize = item.FileSizeCompressed,
                         FileId = fileID,
                         StartRange = copyItem.IsRanged?copyItem.RangeStart : 0,

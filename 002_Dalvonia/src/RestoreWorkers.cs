@@ -475,7 +475,7 @@ namespace Dalvonia
                     DateTime dateCurrentTime = DateTime.Now;
                     if (dateCurrentTime >= _LastProgress + timeSpan)
                     {
-                        double dPercentage = ((double)nProcessedFiles / (double)_RestoreList.Keys.Count) * 100.0;
+                        double dPercentage = (nProcessedFiles / (double)_RestoreList.Keys.Count) * 100.0;
                         DBProgressEvent.BeginInvoke(dPercentage, null, null);
                         _LastProgress = dateCurrentTime;
                     }
@@ -2051,7 +2051,7 @@ namespace Dalvonia
                     }
                     else
                     {
-                        if (Options.RO == RestoreOptions.ReplaceOptions.RO_DONT_REPLACE || ((int)Options.RO == 0)) // not replace -- mostly coming from guid restore
+                        if (Options.RO == RestoreOptions.ReplaceOptions.RO_DONT_REPLACE || (Options.RO == 0)) // not replace -- mostly coming from guid restore
                         {
                             // verify download requirements: need to download [resume / restore only if different / restore & replace]
                             bool bFileAlreadyExists = false; // false just for param

@@ -243,9 +243,9 @@ namespace Timeline.Online
             long lFileSize = lTotalFileSize;
             long lChunkOffset = nChunkOffset * chunkSize;
             long lSentBytes = 0;
-            if ((int)toRead < buff.Length)
+            if (toRead < buff.Length)
             {
-                bytes = oMemoryStream.Read(buff, 0, (int)toRead);
+                bytes = oMemoryStream.Read(buff, 0, toRead);
             }
             else
             {
@@ -328,12 +328,12 @@ namespace Timeline.Online
                         // otherwise void all the .close() calls in finnaly block
                         if (_bPause == false)
                         {
-                            return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED).ToString(), gsFile);
+                            return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED, DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED.ToString(), gsFile);
                         }
                         else
                         {
                             _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Error, LogActionType.Transfer);
-                            return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE).ToString(), gsFile);
+                            return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE, DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE.ToString(), gsFile);
                         }
                     }
 
@@ -374,7 +374,7 @@ namespace Timeline.Online
                     // returned, so listeners hear of the failure even if the caller ignores the
                     // return value.
                     ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ex.Message.ToString());
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, DalvoniaErrorCodes.ERROR_CONNECTION_LOST.ToString(), gsFile);
                 }
 
             }
@@ -416,7 +416,7 @@ namespace Timeline.Online
                     if (request != null)
                         request.Abort();
                     ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ex.Message.ToString());
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, DalvoniaErrorCodes.ERROR_CONNECTION_LOST.ToString(), gsFile);
                 }
             }
 
@@ -437,12 +437,12 @@ namespace Timeline.Online
                 // otherwise void all the .close() calls in finnaly block
                 if (_bPause == false)
                 {
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED, DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_CANCELED.ToString(), gsFile);
                 }
                 else
                 {
                     _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Error, LogActionType.Transfer);
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE, DalvoniaErrorCodes.ERROR_UPLOAD_FILE_WAS_PAUSE.ToString(), gsFile);
                 }
             }
             // Kept so the chunk bytes stay reachable after the finally block drops oMemoryStream.
@@ -590,7 +590,7 @@ namespace Timeline.Online
                     if (request != null)
                         request.Abort();
                     ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ex.Message.ToString());
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_CONNECTION_LOST, DalvoniaErrorCodes.ERROR_CONNECTION_LOST.ToString(), gsFile);
                 }
             }
             catch (IOException ex)
@@ -601,7 +601,7 @@ namespace Timeline.Online
                 oMemoryStream.Close();
                 _logger.LogToFile("     XspManager UploadChunks IOException " + ex.Message, LogActionStatus.Start, LogActionType.OperationInformation);
                 UploadCompleteInner.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.ERROR_UPLOAD_HALTED_DRIVE_READ_ERROR);
-                return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_READ_FROM_DISK, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_READ_FROM_DISK).ToString(), gsFile);
+                return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_READ_FROM_DISK, DalvoniaErrorCodes.ERROR_READ_FROM_DISK.ToString(), gsFile);
             }
             catch (Exception ex)
             {
@@ -636,7 +636,7 @@ namespace Timeline.Online
                 else
                 {
                     ErrorOccurredInner.Invoke(DalvoniaErrorCodes.ERROR_UNKNOWN, ex.Message.ToString());
-                    return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UNKNOWN, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_UNKNOWN).ToString(), gsFile);
+                    return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_UNKNOWN, DalvoniaErrorCodes.ERROR_UNKNOWN.ToString(), gsFile);
                 }
             }
             finally
@@ -672,7 +672,7 @@ namespace Timeline.Online
                 gsFile.offset = (nChunkOffset * chunkSize);
                 oUploadCompressedStream(new MemoryStream(oSentStream.ToArray()), new Uri(serverName), serverName, userName, password,
                     machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, false);
-                return new XSPManager.ErrorInfo((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING, ((DalvoniaErrorCodes)LanreNor.DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING).ToString(), gsFile);
+                return new XSPManager.ErrorInfo(DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING, DalvoniaErrorCodes.ERROR_TIMESTAMP_CHANGING.ToString(), gsFile);
 
             }
             // Any other code is returned with the server's errorMessage, which is empty when the

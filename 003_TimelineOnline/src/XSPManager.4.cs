@@ -349,12 +349,12 @@ namespace Timeline.Online
                     // previous read.
                     if (ChunkSizeLocal > fileContentByteArray.Length)
                     {
-                        ReadLocal = (Int32)myStream.Read(fileContentByteArray, 0, fileContentByteArray.Length); // READ ;                       
+                        ReadLocal = myStream.Read(fileContentByteArray, 0, fileContentByteArray.Length); // READ ;                       
                     }
                     else
                     {
                         myStream.Position = 0;
-                        ReadLocal = (Int32)myStream.Read(fileContentByteArray, 0, ChunkSizeLocal); // READ ;
+                        ReadLocal = myStream.Read(fileContentByteArray, 0, ChunkSizeLocal); // READ ;
                     }
 
                     // Counts down from the full body length and is the loop's only normal exit; an
@@ -377,7 +377,7 @@ namespace Timeline.Online
 
                             ReadTotal += ReadLocal;
                             BytesLeftLocal -= ReadLocal;
-                            ReadLocal = (Int32)myStream.Read(fileContentByteArray, 0, ReadLocal); //READ
+                            ReadLocal = myStream.Read(fileContentByteArray, 0, ReadLocal); //READ
 
                             transmittedFileSize = previousTransmittedFileSize + ReadTotal;
 

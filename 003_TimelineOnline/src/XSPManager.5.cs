@@ -28,7 +28,7 @@ namespace Timeline.Online
             ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
             long FileSize = 0;
-            long chunckOffset = ((long)(offset / chunkSize)) * chunkSize;
+            long chunckOffset = offset / chunkSize * chunkSize;
             long tempOffSet = 0;
 
             foreach (KeyValuePair<string, string> file in files)

@@ -88,7 +88,7 @@ namespace Timeline.Online
                 {
 
                     bool fileuploaded = false;
-                    long numOfChunks = (long)Math.Ceiling((double)streamwrapperObject.Length / (double)chunkSize);
+                    long numOfChunks = (long)Math.Ceiling(streamwrapperObject.Length / (double)chunkSize);
                     long chunkOffset = gsFile.offset;
                     long chunkNum = (gsFile.offset / chunkSize);
                     long FileSoFarSent = 0;
@@ -595,7 +595,7 @@ namespace Timeline.Online
                         }
                         if (errorCode == "0")
                         {
-                            chunkStart += (long)(actualChunkLength);
+                            chunkStart += actualChunkLength;
                             if (FileSoFarSent <= chunkSize)
                             {
                                 actualChunkLength = (int)FileSoFarSent;

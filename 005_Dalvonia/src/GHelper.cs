@@ -137,7 +137,7 @@ namespace Dalvonia
                 float _Ratio = maxStringSize.Width / stringSize.Width;
                 int _Size = (int)(reSizedFont.Size * _Ratio );
                 
-                reSizedFont = new Font(labelFont.Name,(float)_Size);
+                reSizedFont = new Font(labelFont.Name, _Size);
                 stringSize = graphic.MeasureString(text, reSizedFont);
             }
 
@@ -295,7 +295,7 @@ namespace Dalvonia
             
             if (TimeInMins > 60)
             {   
-                strTime = ((int)TimeInMins / 60 ).ToString() +" "
+                strTime = (TimeInMins / 60 ).ToString() +" "
                                         + GetResourceString("HOURS");
 
             }

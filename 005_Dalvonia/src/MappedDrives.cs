@@ -27,7 +27,7 @@ namespace Dalvonia
 
             uint result = CSWindowsServiceRecoveryProperty.CommonWin32.RegOpenCurrentUser(0x20019, ref mappedDrivesKeyPtr);
 
-            if (result == (uint)0x00000000)
+            if (result == 0x00000000)
             {
                 if (mappedDrivesKeyPtr != IntPtr.Zero)
                 {

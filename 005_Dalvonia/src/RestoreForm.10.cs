@@ -552,7 +552,7 @@ namespace Dalvonia
                     // transfer when it shows the speed.
                     if (p.Count >= 1 && !_restoreStatusCount.ContainsKey(trueFileID))
                     {
-                        _restoreStatusCount.Add(trueFileID, (int)(p.Count - 1));
+                        _restoreStatusCount.Add(trueFileID, p.Count - 1);
                     }
                     else if (p.Count < 1)
                     {
@@ -803,7 +803,7 @@ namespace Dalvonia
                     #region Progress Refresh
                     // compute interval counter as not to compute all the time and so slow the system down
                     int records = ((2000) / (Environment.ProcessorCount > 4 ? 4 : Environment.ProcessorCount));
-                    double intervalms = (double)records;
+                    double intervalms = records;
                     DateTime now = DateTime.Now;
                     TimeSpan interval = new TimeSpan(0, 0, 0, 0, (int)intervalms);
                     if (now >= _lastProgress + interval || p.bForceRefresh)
@@ -862,14 +862,14 @@ namespace Dalvonia
                     // The size percent is processed times 100 over the total. With a total of 0
                     // the divisor becomes processed times 100, e.g. 500 processed gives
                     // 50000/50000 = 1 percent. Any processed bytes show at least 1 percent.
-                    int iOverallProcessed = (int)(((float)(_progressSizeBytes * 100)) / ((float)(_totalRestoreSize > 0 ? _totalRestoreSize : _progressSizeBytes * 100)));
+                    int iOverallProcessed = (int)(_progressSizeBytes * 100 / ((float)(_totalRestoreSize > 0 ? _totalRestoreSize : _progressSizeBytes * 100)));
                     if (iOverallProcessed < 0)
                         iOverallProcessed = 0;
                     if (iOverallProcessed == 0 && _totalSizeProcessed > 0)
                         iOverallProcessed = 1;
                     // The item percent is worked out the same way from finished and total file
                     // counts, e.g. 4 of 10 gives 40.
-                    int iTotalItemsInOverallPercent = (int)(((float)(_totalItemsFinished * 100)) / ((float)(_totalFilesCount > 0 ? _totalFilesCount : (_totalItemsFinished * 100))));
+                    int iTotalItemsInOverallPercent = (int)(_totalItemsFinished * 100 / ((float)(_totalFilesCount > 0 ? _totalFilesCount : (_totalItemsFinished * 100))));
                     if (iTotalItemsInOverallPercent < 0)
                         iTotalItemsInOverallPercent = 0;
                     if (iTotalItemsInOverallPercent == 0 && _totalSizeProcessed > 0)
@@ -978,7 +978,7 @@ namespace Dalvonia
             }
             if (_downloadHandler != null)
             {
-                ((OnlineHandlerBase)_downloadHandler).vDownloadAbort(false);
+                _downloadHandler.vDownloadAbort(false);
             }
             return true;
         }

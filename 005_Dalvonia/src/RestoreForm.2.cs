@@ -694,7 +694,7 @@ namespace Dalvonia
 			}
 			else
 			{
-				return (int)myListView1.CheckedItems.Count;
+				return myListView1.CheckedItems.Count;
 			}
 		}
 		private delegate bool getIndeterminedItemCallBack(int Itemscount);

@@ -257,7 +257,7 @@ namespace Dalvonia
             btnRestoreViewNext.Font = new Font(fontName, 13f, FontStyle.Regular, GraphicsUnit.Point);
             btnAbortRestore.Font = new Font(fontName, 13f, FontStyle.Regular, GraphicsUnit.Point);
             btnFinish.Font = new Font(fontName, 13f, FontStyle.Regular, GraphicsUnit.Point);
-            ((Control)myListView1).Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            myListView1.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
             MachinesCBox.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
             txtPassword.Font = new Font(fontName, 10f);
             lblUserName.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point);
@@ -300,7 +300,7 @@ namespace Dalvonia
             lblFileNameStatus.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point);
             lblRestoreStatusTitle.Font = new Font(fontName, 14f, FontStyle.Regular, GraphicsUnit.Point, 0);
             lblPanelProgressRestoreTitle.Font = new Font(fontName, 16f);
-            ((Control)lblRestoreProgress).Font = new Font("Arial Narrow", 20f, FontStyle.Bold, GraphicsUnit.Point, 0);
+            lblRestoreProgress.Font = new Font("Arial Narrow", 20f, FontStyle.Bold, GraphicsUnit.Point, 0);
             panelRestoreFinished.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
             panel14.Font = new Font(fontName, 10f);
             lblRestoreFinishedFailed.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point);
@@ -314,7 +314,7 @@ namespace Dalvonia
             lblRestoreFinishedState.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point);
             lblRestoreFinishedStatusTitle.Font = new Font(fontName, 14f, FontStyle.Regular, GraphicsUnit.Point, 0);
             lblRestoreFinishedPanelTitle.Font = new Font(fontName, 16f);
-            ((Control)lblFinishProgressPercent).Font = new Font("Arial Narrow", 20f, FontStyle.Bold, GraphicsUnit.Point, 0);
+            lblFinishProgressPercent.Font = new Font("Arial Narrow", 20f, FontStyle.Bold, GraphicsUnit.Point, 0);
             btnShowLog.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
             ckbShowDeleted.Font = new Font(fontName, 10f);
             lblDateRangeTitle.Font = new Font(fontName, 10f, FontStyle.Regular, GraphicsUnit.Point, 0);

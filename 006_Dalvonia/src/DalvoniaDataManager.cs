@@ -178,7 +178,7 @@ namespace Dalvonia {
                 DalvoniaDataManager.ZDataObj.ZPath ZP = new DalvoniaDataManager.ZDataObj.ZPath();
 
                 ZP.stPath = EPI.FullPath;
-                ZP.type = (DalvoniaDataManager.ZDataObj.ZPath.PathType)(EPI.pathType == EmailPathInfo.PathType.TypeFile ? DalvoniaDataManager.ZDataObj.ZPath.PathType.TypeFile : DalvoniaDataManager.ZDataObj.ZPath.PathType.TypeFolder);
+                ZP.type = EPI.pathType == EmailPathInfo.PathType.TypeFile ? DalvoniaDataManager.ZDataObj.ZPath.PathType.TypeFile : DalvoniaDataManager.ZDataObj.ZPath.PathType.TypeFolder;
                 ZP.bIncludeSub = EPI.pathType == EmailPathInfo.PathType.TypeFolder ? true : false;
 
                 GenericData.DataPaths.Add(ZP);
@@ -186,7 +186,7 @@ namespace Dalvonia {
                 if (!String.IsNullOrEmpty(EPI.Mask)) {
                     DalvoniaDataManager.ZDataObj.ZMask ZM = new DalvoniaDataManager.ZDataObj.ZMask();
                     ZM.stMask = EPI.Mask;
-                    ZM.type = (DalvoniaDataManager.ZDataObj.ZMask.MaskType)(EPI.maskType == EmailPathInfo.MaskType.MaskInclude ? DalvoniaDataManager.ZDataObj.ZMask.MaskType.MaskInclude : DalvoniaDataManager.ZDataObj.ZMask.MaskType.MaskExclude);
+                    ZM.type = EPI.maskType == EmailPathInfo.MaskType.MaskInclude ? DalvoniaDataManager.ZDataObj.ZMask.MaskType.MaskInclude : DalvoniaDataManager.ZDataObj.ZMask.MaskType.MaskExclude;
 
                     GenericData.Mask = ZM;
                 }

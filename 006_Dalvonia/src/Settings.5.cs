@@ -782,7 +782,7 @@ namespace Dalvonia
 					}
 					catch (Exception)
 					{
-                        _OnlineSettings.AccountFlags = (OnlineSettings.AccountFlagsEnum)0;
+                        _OnlineSettings.AccountFlags = 0;
                     }
 
 					try

@@ -95,10 +95,10 @@ namespace Dalvonia.BackupManager
         public bool LoadFromDisk(int limit = -1)
         {
             System.Threading.Thread threadLoad =
-                new Thread((ThreadStart)(() =>
+                new Thread(() =>
                 {
                     LoadListThread(limit);
-                }));
+                });
             threadLoad.Start();
             return true;
         }
@@ -136,7 +136,7 @@ namespace Dalvonia.BackupManager
                         if (!m_dicItemPathToInfo.ContainsKey(strPath))
                         {
                             m_dicIndexToItemPath[index] = fileNode;
-                            m_dicItemPathToInfo[strPath] = new BackupItem(ZlpIOHelper.DirectoryExists(path) ? (IZlpFileSystemInfo)new ZlpDirectoryInfo(path) : new ZlpFileInfo(path), BackupItemStatus.NotProcessed);
+                            m_dicItemPathToInfo[strPath] = new BackupItem(ZlpIOHelper.DirectoryExists(path) ? new ZlpDirectoryInfo(path) : new ZlpFileInfo(path), BackupItemStatus.NotProcessed);
                         }
                     }
 

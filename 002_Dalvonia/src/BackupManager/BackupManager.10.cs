@@ -101,7 +101,7 @@ namespace Dalvonia.BackupManager
                     destinationDB.Write(buffer, 0, read);
                     sourceSize += (ulong)read;
 
-                    double percent = ((double)sourceSize / (double)fiSource.Length) * 100;
+                    double percent = (sourceSize / (double)fiSource.Length) * 100;
                     HybridProgress(originalPath, percent, 100);
                     buffer = new byte[CopyBufferSize];
                 }
@@ -401,7 +401,7 @@ namespace Dalvonia.BackupManager
                             fileDestination.Write(buffer, 0, read);
                         }
 
-                        double percent = ((double)sizeRead / (double)fiSource.Length) * 100;
+                        double percent = (sizeRead / (double)fiSource.Length) * 100;
 
                         //check we are not reindexing
                         if (!_bHybridReIndexStarted)

@@ -335,10 +335,10 @@ namespace Dalvonia.BackupManager
                 oWatcher = new DalvoniaWatcher.DalvoniaWatcher();
                 if (Settings.GetInstance().EnableWatcher())
                 {
-                    ((DalvoniaWatcher.DalvoniaWatcherEvents)oWatcher).eventFileChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
-                    ((DalvoniaWatcher.DalvoniaWatcherEvents)oWatcher).eventFolderChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
-                    ((DalvoniaWatcher.DalvoniaWatcherEvents)oWatcher).eventFileDeleted += new DalvoniaWatcher.DalvoniaWatcherEvents.FileDeletedEventDelegate(oWatcher_eventFileDeleted);
-                    ((DalvoniaWatcher.DalvoniaWatcherEvents)oWatcher).eventDriveConected += new DalvoniaWatcher.DalvoniaWatcherEvents.DriveConnectedEventDelegate(oWatcher_eventDriveConected);
+                    oWatcher.eventFileChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
+                    oWatcher.eventFolderChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
+                    oWatcher.eventFileDeleted += new DalvoniaWatcher.DalvoniaWatcherEvents.FileDeletedEventDelegate(oWatcher_eventFileDeleted);
+                    oWatcher.eventDriveConected += new DalvoniaWatcher.DalvoniaWatcherEvents.DriveConnectedEventDelegate(oWatcher_eventDriveConected);
                 }
                 oWatcher.vStartWatcher(CoreStaticMembers.oSettings.DataXMLFilePath, CoreStaticMembers.oSettings.AutoExcludeXMLFilePath, false);
                 #endregion

@@ -660,7 +660,7 @@ namespace Dalvonia.BackupManager
             if (oUploadOnlineHandler == null)
                 return DateTime.Now;
 
-            return ((Upload)oUploadOnlineHandler).LastProgressUpdate;
+            return oUploadOnlineHandler.LastProgressUpdate;
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ namespace Dalvonia.BackupManager
                         fsDst.Write(abyBuffer, 0, nRead);
                         lDone += nRead;
                         // Progress Monitor
-                        ReportedProgressEvent(fsiFile.FullName, (double)lDone / (double)fsiSourceFile.Length * 100, 100);
+                        ReportedProgressEvent(fsiFile.FullName, lDone / (double)fsiSourceFile.Length * 100, 100);
 
                     }
 

@@ -77,7 +77,7 @@ namespace Dalvonia.CommonTypes
 
             if (GetLastInputInfo(out input))
             {
-                int lastTick = (int)input.dwTime;
+                int lastTick = input.dwTime;
                 idle = Environment.TickCount - lastTick;
             }
             if (idle > 0)

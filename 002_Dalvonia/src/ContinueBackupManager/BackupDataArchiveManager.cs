@@ -70,7 +70,7 @@ namespace Dalvonia.ContinueBackupManager
         public void OnProgressEvent(string fileName, long transferred, long totalSize, int fileCount,
                                     long uploadedBuffer, ulong fileID)
         {
-            if (ProgressEvent != null && totalSize > 0) ProgressEvent((int)(100 * ((double)transferred / (double)totalSize)));
+            if (ProgressEvent != null && totalSize > 0) ProgressEvent((int)(100 * (transferred / (double)totalSize)));
         }
 
         public void OnDownloadComplete(DalvoniaErrorCodes code, ulong fileID, RestoreErrors error, bool bNeedCopy)

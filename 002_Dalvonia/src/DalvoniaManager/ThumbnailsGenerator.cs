@@ -38,7 +38,7 @@ namespace DalvoniaManager
                     }
                     using (EncoderParameters parameters = new EncoderParameters(1))
                     {
-                        parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)nQuality);
+                        parameters.Param[0] = new EncoderParameter(Encoder.Quality, nQuality);
                         thumbnail.Save(sDestinationPath, jpegCodec, parameters);
                     }
                 }

@@ -72,7 +72,7 @@ namespace Dalvonia.OnlineHandler
 
                 XmlElement xNodeActionTag = (XmlElement)xDoc.SelectSingleNode("OnlineApi/Action");
 
-                XmlElement xNodeClientXmlTag = (XmlElement)xDoc.CreateElement("ClientXml");
+                XmlElement xNodeClientXmlTag = xDoc.CreateElement("ClientXml");
 
                 //build the ClientXml in a string
                 System.Text.StringBuilder sbClientXml = new System.Text.StringBuilder();

@@ -450,7 +450,7 @@ namespace Dalvonia.SQLBackupManager
                 oSQLByteElement.InnerText = oFlag.Flags.ToString();
                 GSXMLElement.AppendChild(oSQLByteElement);
 
-                oOnlineFile.FileFlags = (ulong)oFlag.Flags;
+                oOnlineFile.FileFlags = oFlag.Flags;
 
                 CoreStaticMembers.ologger.LogToFile(String.Format("Flags for file: {0} = {1}", sourcePath, oOnlineFile.FileFlags));
 

@@ -690,18 +690,18 @@ namespace Dalvonia
             string result;
             float reference;
             const ulong round = 1024;
-            ulong mb = (UInt64)UInt64.Parse(Math.Pow(round, 2).ToString());
-            ulong gb = (UInt64)UInt64.Parse(Math.Pow(round, 3).ToString());
-            ulong tb = (UInt64)UInt64.Parse(Math.Pow(round, 4).ToString());
+            ulong mb = UInt64.Parse(Math.Pow(round, 2).ToString());
+            ulong gb = UInt64.Parse(Math.Pow(round, 3).ToString());
+            ulong tb = UInt64.Parse(Math.Pow(round, 4).ToString());
             if (nSize >= tb)
             {
                 reference = (float)nSize / tb;
-                result = String.Format("{0:0.##} TB", (float)reference);
+                result = String.Format("{0:0.##} TB", reference);
             }
             else if (nSize >= gb)
             {
                 reference = (float)nSize / gb;
-                result = String.Format("{0:0.##} GB", (float)reference);
+                result = String.Format("{0:0.##} GB", reference);
             }
             else if (nSize >= mb)
             {
@@ -715,7 +715,7 @@ namespace Dalvonia
             }
             else
             {
-                reference = (float)nSize;
+                reference = nSize;
 
 
                 result = String.Format("{0} B", (long)reference);
