@@ -173,9 +173,9 @@ namespace Dalvonia
             {
                 bLAN = value;
                 if (bLAN)
-                    nConnectionsTypes = nConnectionsTypes | 1;
+                    nConnectionsTypes = nConnectionsTypes | (int)ConnectionsTypeEnum.LAN;
                 else
-                    nConnectionsTypes = nConnectionsTypes & -2;
+                    nConnectionsTypes = nConnectionsTypes & ~(int)ConnectionsTypeEnum.LAN;
             }
         }
 
@@ -186,9 +186,9 @@ namespace Dalvonia
             {
                 bWiFi = value;
                 if (bWiFi)
-                    nConnectionsTypes = nConnectionsTypes | 2;
+                    nConnectionsTypes = nConnectionsTypes | (int)ConnectionsTypeEnum.WiFi;
                 else
-                    nConnectionsTypes = nConnectionsTypes & -3;
+                    nConnectionsTypes = nConnectionsTypes & ~(int)ConnectionsTypeEnum.WiFi;
             }
         }
 
@@ -199,9 +199,9 @@ namespace Dalvonia
             {
                 b3G = value;
                 if (b3G)
-                    nConnectionsTypes = nConnectionsTypes | 4;
+                    nConnectionsTypes = nConnectionsTypes | (int)ConnectionsTypeEnum.PPPoE_3G;
                 else
-                    nConnectionsTypes = nConnectionsTypes & -5;
+                    nConnectionsTypes = nConnectionsTypes & ~(int)ConnectionsTypeEnum.PPPoE_3G;
             }
         }
 
@@ -211,9 +211,9 @@ namespace Dalvonia
             set
             {
                 nConnectionsTypes = value;
-                bLAN = System.Convert.ToBoolean(nConnectionsTypes & (int) 1); //LAN
-                bWiFi = System.Convert.ToBoolean(nConnectionsTypes & (int) 2); //WiFi
-                b3G = System.Convert.ToBoolean(nConnectionsTypes & (int) 4); //3G
+                bLAN = System.Convert.ToBoolean(nConnectionsTypes & (int)ConnectionsTypeEnum.LAN);
+                bWiFi = System.Convert.ToBoolean(nConnectionsTypes & (int)ConnectionsTypeEnum.WiFi);
+                b3G = System.Convert.ToBoolean(nConnectionsTypes & (int)ConnectionsTypeEnum.PPPoE_3G);
             }
         }
 

@@ -44,9 +44,9 @@ namespace Dalvonia
             {
                 bSunday = value;
                 if (bSunday)
-                    nDaysofWeek = nDaysofWeek | 1;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Sunday;
                 else
-                    nDaysofWeek = nDaysofWeek & -2;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Sunday;
             }
         }
 
@@ -57,9 +57,9 @@ namespace Dalvonia
             {
                 bMonday = value;
                 if (bMonday)
-                    nDaysofWeek = nDaysofWeek | 2;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Monday;
                 else
-                    nDaysofWeek = nDaysofWeek & -3;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Monday;
             }
         }
 
@@ -70,9 +70,9 @@ namespace Dalvonia
             {
                 bTuesday = value;
                 if (bTuesday)
-                    nDaysofWeek = nDaysofWeek | 4;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Tuesday;
                 else
-                    nDaysofWeek = nDaysofWeek & -5;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Tuesday;
             }
         }
 
@@ -83,9 +83,9 @@ namespace Dalvonia
             {
                 bWednesday = value;
                 if (bWednesday)
-                    nDaysofWeek = nDaysofWeek | 8;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Wednesday;
                 else
-                    nDaysofWeek = nDaysofWeek & -9;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Wednesday;
             }
         }
 
@@ -96,9 +96,9 @@ namespace Dalvonia
             {
                 bThursday = value;
                 if (bThursday)
-                    nDaysofWeek = nDaysofWeek | 16;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Thursday;
                 else
-                    nDaysofWeek = nDaysofWeek & -17;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Thursday;
             }
         }
 
@@ -109,9 +109,9 @@ namespace Dalvonia
             {
                 bFriday = value;
                 if (bFriday)
-                    nDaysofWeek = nDaysofWeek | 32;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Friday;
                 else
-                    nDaysofWeek = nDaysofWeek & -33;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Friday;
             }
         }
 
@@ -122,9 +122,9 @@ namespace Dalvonia
             {
                 bSaturday = value;
                 if (bSaturday)
-                    nDaysofWeek = nDaysofWeek | 64;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.Saturday;
                 else
-                    nDaysofWeek = nDaysofWeek & -65;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.Saturday;
             }
         }
 
@@ -135,9 +135,9 @@ namespace Dalvonia
             {
                 bAllDays = value;
                 if (bAllDays)
-                    nDaysofWeek = nDaysofWeek | 128;
+                    nDaysofWeek = nDaysofWeek | (int)enumDaysOfTheWeek.AllDays;
                 else
-                    nDaysofWeek = nDaysofWeek & -129;
+                    nDaysofWeek = nDaysofWeek & ~(int)enumDaysOfTheWeek.AllDays;
             }
         }
 
@@ -147,14 +147,14 @@ namespace Dalvonia
             set
             {
                 nDaysofWeek = value;
-                bSunday = System.Convert.ToBoolean(nDaysofWeek & (int) 1); //Sunday
-                bMonday = System.Convert.ToBoolean(nDaysofWeek & (int) 2); //Monday
-                bTuesday = System.Convert.ToBoolean(nDaysofWeek & (int) 4);
-                bWednesday = System.Convert.ToBoolean(nDaysofWeek & (int) 8);
-                bThursday = System.Convert.ToBoolean(nDaysofWeek & (int) 16);
-                bFriday = System.Convert.ToBoolean(nDaysofWeek & (int) 32);
-                bSaturday = System.Convert.ToBoolean(nDaysofWeek & (int) 64);
-                bAllDays = System.Convert.ToBoolean(nDaysofWeek & (int) 128);
+                bSunday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Sunday);
+                bMonday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Monday);
+                bTuesday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Tuesday);
+                bWednesday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Wednesday);
+                bThursday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Thursday);
+                bFriday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Friday);
+                bSaturday = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.Saturday);
+                bAllDays = System.Convert.ToBoolean(nDaysofWeek & (int)enumDaysOfTheWeek.AllDays);
             }
         }
     }

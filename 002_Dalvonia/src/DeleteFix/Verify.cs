@@ -85,7 +85,7 @@ namespace Dalvonia.DeleteFix
 
         public void VerifyDone()
         {
-            eventVerifyComplete((LanreNor.DalvoniaErrorCodes) 0, _filesRef);
+            eventVerifyComplete(LanreNor.DalvoniaErrorCodes.Success, _filesRef);
         }
 
         private void oDalvoniaManager_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode,
