@@ -1122,8 +1122,7 @@ namespace Dalvonia
                 if (_settingsObj._Configurations.EnbaleHybridBackup && !string.IsNullOrEmpty(_settingsObj._Configurations.HybridBackupFolder))
                 {
                     Scanner.GlobalRuleObj item = new Scanner.GlobalRuleObj();
-                    string hybridBackupFolder = _settingsObj._Configurations.HybridBackupFolder;
-                    item.Path = hybridBackupFolder;
+                    item.Path = _settingsObj._Configurations.HybridBackupFolder;
                     item.IncludeSubDir = true;
                     item.RuleType = Scanner.ExcludeRule.Folder;
                     _autoExcludeAndFiltersPaths.Add(item);

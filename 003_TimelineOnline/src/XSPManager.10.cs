@@ -715,8 +715,7 @@ namespace Timeline.Online
             HMACSHA1 mySHA = new HMACSHA1(Encoding.UTF8.GetBytes(k));
             string PlainText = userName + "\n" + timeStamp;
             byte[] byteData = System.Text.Encoding.UTF8.GetBytes(PlainText);
-            string encStr = System.Convert.ToBase64String(mySHA.ComputeHash(byteData));
-            return encStr;
+            return System.Convert.ToBase64String(mySHA.ComputeHash(byteData));
         }
 
         private string ManualSerialization(OnlineHandlerBase.GSFile[] files, out List<ulong> ToBeRemoved)

@@ -680,8 +680,7 @@ namespace Dalvonia
 			}
 			else
 			{
-				SortOrder order = (SortOrder)o;
-				this.myListView1.Sorting = order;
+				this.myListView1.Sorting = (SortOrder)o;
 			}
 		}
 		private delegate int getCurrentItemCallBack(Object LV);
@@ -726,8 +725,7 @@ namespace Dalvonia
 			}
 			else
 			{
-				ListViewItemComparer function = (ListViewItemComparer)o;
-				this.myListView1.ListViewItemSorter = function;
+				this.myListView1.ListViewItemSorter = (ListViewItemComparer)o;
 			}
 		}
 

@@ -449,8 +449,7 @@ namespace Dalvonia
                     // Top goes from -300 to -317, so the last rows clear the bar.
                     if (panel.Bottom == this.ClientRectangle.Bottom && myVScroll.Value != 0 && myHScroll != null)
                     {
-                        int dripYSpacing = panel.Top - myHScroll.Height;
-                        panel.Top = dripYSpacing;
+                        panel.Top = panel.Top - myHScroll.Height;
                     }
                 }
                 if (myHScroll != null)

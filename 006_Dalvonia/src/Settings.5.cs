@@ -402,8 +402,7 @@ namespace Dalvonia
 			exts = exts.Replace(" ","").ToLower();
 			string [] arr = exts.Split(new char[]{';'},StringSplitOptions.RemoveEmptyEntries);
 		
-			List<string> listexts = new List<string>(arr);
-			return listexts;
+			return new List<string>(arr);
 
 		}
 
@@ -460,8 +459,7 @@ namespace Dalvonia
 					{
 						string[] sup = raw.Split(new char[]{'|'},StringSplitOptions.RemoveEmptyEntries);
 						ulong key = Convert.ToUInt64(sup[0]);
-						ulong value =Convert.ToUInt64(sup[1]);
-						forcedCaps[key] = value;
+						forcedCaps[key] = Convert.ToUInt64(sup[1]);
 					}
 					catch (Exception )
 					{

@@ -144,8 +144,7 @@ namespace Dalvonia
                     foreach (var pair in _OnlineSettings.ForcedCaps)
                     {
                         XmlElement cap = dom.CreateElement(string.Format("CAP{0}", i));
-                        string val = string.Format("{0}|{1}", pair.Key, pair.Value);
-                        cap.InnerText = val;
+                        cap.InnerText = string.Format("{0}|{1}", pair.Key, pair.Value);
                         forcedCaps.AppendChild(cap);
                         i++;
                     }

@@ -1117,14 +1117,12 @@ namespace Dalvonia.BackupManager
                                 if (!ZlpIOHelper.DirectoryExists(zlpFSI.FullName))
                                 {
                                     // this is a file
-                                    ZlpFileInfo fi = new ZlpFileInfo(zlpFSI.FullName);
-                                    fis = fi;
+                                    fis = new ZlpFileInfo(zlpFSI.FullName);
                                 }
                                 else
                                 {
                                     //this is a directory
-                                    ZlpDirectoryInfo di = new ZlpDirectoryInfo(zlpFSI.FullName);
-                                    fis = di;
+                                    fis = new ZlpDirectoryInfo(zlpFSI.FullName);
                                 }
                                 
                                 var skippedItemPath = new BackupItem(fis, BackupItemStatus.NotProcessed);

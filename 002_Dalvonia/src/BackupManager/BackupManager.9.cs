@@ -806,8 +806,7 @@ namespace Dalvonia.BackupManager
         string sDecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            string returnValue = Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         /// <summary>

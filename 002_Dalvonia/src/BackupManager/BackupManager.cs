@@ -41,8 +41,7 @@ namespace Dalvonia.BackupManager
         {
             var connectionStringBuilder = new SQLiteConnectionStringBuilder();
             connectionStringBuilder.Add("Data Source", _dbPath);
-            SQLiteConnection connection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
-            return connection;
+            return new SQLiteConnection(connectionStringBuilder.ConnectionString);
         }
 
         #region Create & Verify DB Methods

@@ -342,8 +342,7 @@ namespace Dalvonia.BackupManager
                     oDoc.Load(sMetaDataFilePath);
 
                     //Read Destination Path
-                    string sFileDestination = oDoc.SelectSingleNode("OnlineApi/GSXml/DestinationPath").InnerText.Trim().Replace(":", string.Empty);
-                    oFileOnline.FileDestination = sFileDestination;
+                    oFileOnline.FileDestination = oDoc.SelectSingleNode("OnlineApi/GSXml/DestinationPath").InnerText.Trim().Replace(":", string.Empty);
 
                     //Read UploadSize
                     XmlNode oUploadSize = oDoc.SelectSingleNode("OnlineApi/GSXml/UploadSize");

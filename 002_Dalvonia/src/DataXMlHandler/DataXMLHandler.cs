@@ -859,8 +859,7 @@ namespace Dalvonia.DataXMlHandler
             if (oSettings._Configurations.EnbaleHybridBackup && !string.IsNullOrEmpty(oSettings._Configurations.HybridBackupFolder))
             {
                 GlobalRuleObj glRuleObj = new GlobalRuleObj();
-                string path = oSettings._Configurations.HybridBackupFolder;
-                glRuleObj.Path = path;
+                glRuleObj.Path = oSettings._Configurations.HybridBackupFolder;
                 glRuleObj.IncludeSubDir = true;
                 glRuleObj.RuleType = ScanRule.ExludeRuleWithNoSearachDataXML;
                 

@@ -129,8 +129,7 @@ namespace Dalvonia.OnlineHandler
                         FailedFileInfo info = new FailedFileInfo();
 
                         var decodedRemotePath = sDecodeFrom64(node.Attributes.GetNamedItem("Path").Value);
-                        var convertedPath = GetLocalPathFromRemotePath(decodedRemotePath);
-                        info.FilePath = convertedPath;
+                        info.FilePath = GetLocalPathFromRemotePath(decodedRemotePath);
 
                         if (String.IsNullOrEmpty(info.FilePath))
                         {

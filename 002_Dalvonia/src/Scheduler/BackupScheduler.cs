@@ -121,8 +121,7 @@ namespace Dalvonia.Scheduler
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("");
             vStartManualWatcherNow();
             
-            double manualWatchInterval = oSettings._Configurations.FullScanInterval * 60 * 1000;
-            oManualWatchTimer.Interval = manualWatchInterval;
+            oManualWatchTimer.Interval = oSettings._Configurations.FullScanInterval * 60 * 1000;
         }
 
         public void ReloadColdStorageRules()

@@ -92,8 +92,7 @@ namespace Dalvonia.Forms
 					_GeneralData = data;
 					break;
 				case SimpleError.SQLException:
-					string str = GHelper.GetResourceString("SQL_ERROR_TITLE") + "\r\n\r\n" + data;
-					_GeneralData = str;
+					_GeneralData = GHelper.GetResourceString("SQL_ERROR_TITLE") + "\r\n\r\n" + data;
 					break;
 			}
 
@@ -323,8 +322,7 @@ namespace Dalvonia.Forms
 					ImgWarningSubscription.BackgroundImage = (System.Drawing.Image)GHelper.GetResourceImage("WARNING", this);
 					int width = ImgWarningSubscription.Width + 8 + lblSubscribeInfo.Width;			
 					pnlSubscriptionError.Width = width + 30;
-					int ILeft = (pnlSubscriptionError.Width / 2) - (width / 2);
-					ImgWarningSubscription.Left = ILeft;				
+					ImgWarningSubscription.Left = (pnlSubscriptionError.Width / 2) - (width / 2);
 					lblSubscribeInfo.Left = ImgWarningSubscription.Right + 8;			
 					lnkSubscribe.Left = (pnlSubscriptionError.Width / 2) - (lnkSubscribe.Width / 2);
 					_FormWidth = pnlSubscriptionError.Width;
@@ -339,8 +337,7 @@ namespace Dalvonia.Forms
 					ImgWarningSubscription.BackgroundImage = (System.Drawing.Image)GHelper.GetResourceImage("WARNING", this);
 					int width = ImgWarningSubscription.Width + 8 + lblSubscribeInfo.Width;			
 					pnlSubscriptionError.Width = width + 60;
-					int ILeft = (pnlSubscriptionError.Width / 2) - (width / 2);
-					ImgWarningSubscription.Left = ILeft;				
+					ImgWarningSubscription.Left = (pnlSubscriptionError.Width / 2) - (width / 2);
 					lblSubscribeInfo.Left = ImgWarningSubscription.Right + 8;			
 					lnkSubscribe.Left = (pnlSubscriptionError.Width / 2) - (lnkSubscribe.Width / 2);
 					_FormWidth = pnlSubscriptionError.Width;
