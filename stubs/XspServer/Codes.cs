@@ -50,7 +50,7 @@ namespace XspServer
         public const int XSPS_ERROR_MACHINE_DELETED = 227;
         public const int XSPS_ERROR_UNKNOWN_USER = 232;
         public const int xspIOException = 237;
-        // The fail reason of a cold restore refused while earlier ones run (RestoreForm.10.cs); the enum has no name for it.
+        // The fail reason of a cold restore refused while earlier ones run (RestoreForm.PopulationProgress.cs); the enum has no name for it.
         public const int ColdJobsPending = 2042;
     }
 
@@ -65,22 +65,22 @@ namespace XspServer
             Ok = ok; NoUser = noUser; BadPassword = badPassword; NoMachine = noMachine; NotFound = notFound; Internal = intern;
         }
 
-        // XSPManager.10.cs GeneralSOAPFunction and its 002 callers (ActivationManager reads ACTIVATION_ERR_WRONG_USER_OR_PASS)
+        // XSPManager.GeneralSoap.cs GeneralSOAPFunction and its 002 callers (ActivationManager reads ACTIVATION_ERR_WRONG_USER_OR_PASS)
         public static readonly Family General = new Family(Codes.Success, Codes.ACTIVATION_ERR_WRONG_USER_OR_PASS, Codes.ACTIVATION_ERR_WRONG_USER_OR_PASS, Codes.MachineNotFound, Codes.ObjectInexistant, Codes.InternalException);
-        // XspManager.cs SendChunkes; the compressed path (XSPManager.3.cs bParseResult) reads the same
+        // XSPManager.cs SendChunkes; the compressed path (XSPManager.OnTheFlyUpload.cs bParseResult) reads the same
         // values under its own names (AuthenticationError, InvalidPassword, MachineDeleted, xspIOException, InternalException)
         public static readonly Family Chunks = new Family(Codes.Success, Codes.DalvoniaError_InvalidUser, Codes.DalvoniaError_InvalidPassword, Codes.DalvoniaError_MachineDeleted, Codes.DalvoniaError_IOError, Codes.DalvoniaError_InternalException);
-        // XSPManager.4.cs SendFullFilesThread
+        // XSPManager.BatchUpload.cs SendFullFilesThread
         public static readonly Family FullFiles = new Family(Codes.Success, Codes.XSPS_ERROR_UNKNOWN_USER, Codes.XSPS_AUTHENTICATION_FAILED, Codes.XSPS_ERROR_MACHINE_DELETED, Codes.XSPS_CANT_OPEN_FILE, Codes.XSPS_ERROR_INTERNAL_EXEPTION);
-        // XSPManager.5.cs GetNormalFilesThread
+        // XSPManager.ChunkedDownload.cs GetNormalFilesThread
         public static readonly Family Chunk = new Family(Codes.Success, Codes.INVALID_USERNAMERPASSWORD, Codes.INVALID_USERNAMERPASSWORD, Codes.MachineNotFound, Codes.GENERAL_IO_ERROR, Codes.SERVER_ERROR_INTERNAL);
-        // XSPManager.6.cs GetSmallFilesThread and DeleteFiles
+        // XSPManager.BatchDownload.cs GetSmallFilesThread and DeleteFiles
         public static readonly Family SmallFiles = new Family(Codes.Success, Codes.MisMatchAuthenticationError, Codes.MisMatchAuthenticationError, Codes.MachineNotFound, Codes.InputOutputError, Codes.InternalExceptionError);
-        // XSPManager.7.cs RemoveFiles and RenameFiles (success is Done)
+        // XSPManager.RemoveRename.cs RemoveFiles and RenameFiles (success is Done)
         public static readonly Family RemoveRename = new Family(Codes.Done, Codes.AuthenticationError, Codes.AuthenticationError, Codes.MachineNotFound, Codes.IOError, Codes.GeneralError);
-        // XSPManager.8.cs DeDuplicationCheck
+        // XSPManager.DedupCheck.cs DeDuplicationCheck
         public static readonly Family Dedup = new Family(Codes.Success, Codes.ERROR_WRONG_USER_OR_PASSWORD, Codes.ERROR_WRONG_USER_OR_PASSWORD, Codes.ERROR_NOTEXIST_MACHINE, Codes.ERROR_OPERATION_IO, Codes.ERROR_OPERATION_SERVER);
-        // XSPManager.9.cs newfolder and GetUserListOfFiles
+        // XSPManager.NewFolders.cs newfolder and GetUserListOfFiles
         public static readonly Family Folders = new Family(Codes.Success, Codes.INVALID_USERNAMENOTEXIST, Codes.INVALID_USERNAMERPASSWORD, Codes.INVALID_MACHINENAME, Codes.IO_ERROR, Codes.ERROR_SERVER);
     }
 

@@ -55,7 +55,7 @@ namespace XspServer
             return this;
         }
 
-        // The used-space headers the client reads (XSPManager.10.cs ParseMachineInfo).
+        // The used-space headers the client reads (XSPManager.GeneralSoap.cs ParseMachineInfo).
         public Reply Space(Account account, System.Xml.XmlElement machine)
         {
             if (machine != null)
@@ -148,7 +148,7 @@ namespace XspServer
             response.Close();
         }
 
-        // XSPManager.10.cs SH1: Base64(HMACSHA1(key: Base64(SHA256(UTF8(password[..32]))), UTF8(user + "\n" + timeStamp))).
+        // XSPManager.GeneralSoap.cs SH1: Base64(HMACSHA1(key: Base64(SHA256(UTF8(password[..32]))), UTF8(user + "\n" + timeStamp))).
         public static string SH1(string user, string password, string timeStamp)
         {
             string key = password.Length > 32 ? password.Substring(0, 32) : password;

@@ -328,7 +328,7 @@ namespace XspServer
             return new Reply(family.Ok, "Done").Space(account, machine);
         }
 
-        // GetUserListOfFiles (XSPManager.9.cs, OnlineHandlerBase.GetListFiles): the body is
+        // GetUserListOfFiles (XSPManager.NewFolders.cs, OnlineHandlerBase.GetListFiles): the body is
         // <Request><Directory>Base64</Directory><ListSubdirectories>True|False</ListSubdirectories>…; the answer
         // the newest files under Directory (deeper ones too when asked): <Files><File><FileName/><FileSize/></File></Files>.
         static Reply ListUserFiles(Request r, XmlElement machine)
