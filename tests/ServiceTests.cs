@@ -75,7 +75,7 @@ namespace Dalvonia.Tests
 
         // The repository root, where README's service commands run, and the service's log.
         private static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        private static readonly string ServiceLog = Path.Combine(Repo, "008_DalvoniaService/bin/Debug/net48/Logs/ServiceLog.txt");
+        private static readonly string ServiceLog = Path.Combine(Repo, "DalvoniaService/bin/Debug/net48/Logs/ServiceLog.txt");
         private const string SQLInstances = @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL";
 
         private static string Log()
@@ -119,7 +119,7 @@ namespace Dalvonia.Tests
                 File.Copy(file, copy, true);
             }
             File.Delete(ServiceLog);
-            ProcessStartInfo start = new ProcessStartInfo("mono-service", "-d:008_DalvoniaService/bin/Debug/net48 -l:" + lockFile + " DalvoniaService.exe") { UseShellExecute = false, WorkingDirectory = Repo };
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "-d:DalvoniaService/bin/Debug/net48 -l:" + lockFile + " DalvoniaService.exe") { UseShellExecute = false, WorkingDirectory = Repo };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
             start.EnvironmentVariables.Remove("MONO_IOMAP"); // README's command does not set it
             Process.Start(start).WaitForExit();
@@ -146,7 +146,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void MonoServiceBacksUpAMachineOnceThePolicyActivatedItReportsTheBackupDateAndStartsTheSQLJobs()
         {
-            string data = Home.MakeDir("service", Guid.NewGuid().ToString("N")), features = Path.Combine(Repo, "008_DalvoniaService/bin/Debug/net48/Features.xml"), shipped = File.ReadAllText(features);
+            string data = Home.MakeDir("service", Guid.NewGuid().ToString("N")), features = Path.Combine(Repo, "DalvoniaService/bin/Debug/net48/Features.xml"), shipped = File.ReadAllText(features);
             File.WriteAllText(Path.Combine(data, "a.txt"), "backed up by the service");
             Home.Unactivate();
             Assert.Equal(DalvoniaErrorCodes.GET_ACTIVATION_SUCCESS_DATA_SELECTION, Activate());

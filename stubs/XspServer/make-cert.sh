@@ -4,9 +4,9 @@
 # xsp.pem in ~/.config/.mono/httplistener), puts a copy where Mono's HttpListener takes it for the port
 # (<port>.cer and <port>.pvk there), and adds it to Mono's trusted roots of this user (cert-sync: the legacy
 # and the BTLS stores), so the client's own validation accepts it.
-#   sh stubs/XspServer/make-cert.sh [port]     (default: the port of AppConfig:ServerPageName in 006_Dalvonia/Features.xml)
+#   sh stubs/XspServer/make-cert.sh [port]     (default: the port of AppConfig:ServerPageName in Dalvonia/Features.xml)
 set -e
-port=${1:-$(sed -n 's|.*"ServerPageName" value="https://127\.0\.0\.1:\([0-9]*\)/.*|\1|p' "$(dirname "$0")/../../006_Dalvonia/Features.xml")}
+port=${1:-$(sed -n 's|.*"ServerPageName" value="https://127\.0\.0\.1:\([0-9]*\)/.*|\1|p' "$(dirname "$0")/../../Dalvonia/Features.xml")}
 dir=${XDG_CONFIG_HOME:-$HOME/.config}/.mono/httplistener
 mkdir -p "$dir"
 if [ ! -f "$dir/xsp.pem" ] || [ ! -f "$dir/xsp.pvk" ]; then
