@@ -13,7 +13,7 @@ using ZPath = Dalvonia.DalvoniaDataManager.ZDataObj.ZPath;
 
 namespace Dalvonia.Tests
 {
-    // The data categories, profiles, theme, credentials, mapped drives and the small helpers of 006.
+    // The data categories, profiles, theme, credentials, mapped drives and the small helpers beside Settings.
     public class DataTests : IDisposable
     {
         private readonly Settings s = Home.Settings;

@@ -1,5 +1,5 @@
 /*
- * Stands in for the Windows kernel32 and advapi32 calls of 006 (IniFile, WindowsAccountManager), which Mono
+ * Stands in for the Windows kernel32 and advapi32 calls of IniFile and WindowsAccountManager, which Mono
  * cannot serve on Linux: the profile strings of an INI file, and the SID of an account, taken from the Unix
  * user database as the SID Samba gives a Unix user (S-1-22-1-<uid>). Mono loads it through Dalvonia.dll.config.
  */

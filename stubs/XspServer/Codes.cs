@@ -5,7 +5,7 @@ using System.Text;
 
 namespace XspServer
 {
-    // Values copied from LanreNor.DalvoniaErrorCodes (002_Dalvonia/src/LanreNor/DalvoniaErrorCodes.cs),
+    // Values copied from LanreNor.DalvoniaErrorCodes (Dalvonia/src/LanreNor/DalvoniaErrorCodes.cs),
     // named like its members. The client's enum may be renumbered: keep these equal to it.
     // Each XSPManager method reads its own family of names, so each action answers with that family.
     static class Codes
@@ -65,7 +65,7 @@ namespace XspServer
             Ok = ok; NoUser = noUser; BadPassword = badPassword; NoMachine = noMachine; NotFound = notFound; Internal = intern;
         }
 
-        // XSPManager.GeneralSoap.cs GeneralSOAPFunction and its 002 callers (ActivationManager reads ACTIVATION_ERR_WRONG_USER_OR_PASS)
+        // XSPManager.GeneralSoap.cs GeneralSOAPFunction and its callers (ActivationManager reads ACTIVATION_ERR_WRONG_USER_OR_PASS)
         public static readonly Family General = new Family(Codes.Success, Codes.ACTIVATION_ERR_WRONG_USER_OR_PASS, Codes.ACTIVATION_ERR_WRONG_USER_OR_PASS, Codes.MachineNotFound, Codes.ObjectInexistant, Codes.InternalException);
         // XSPManager.cs SendChunkes; the compressed path (XSPManager.OnTheFlyUpload.cs bParseResult) reads the same
         // values under its own names (AuthenticationError, InvalidPassword, MachineDeleted, xspIOException, InternalException)
@@ -95,7 +95,7 @@ namespace XspServer
 
         // The restore lists name paths by the client's hash of Norm(path): 64-bit MurmurHash
         // (MurmurHash64A, seed 0) of the UTF-16 bytes, of the path as it is or lower-cased
-        // (007 HashGenerator / ManagedCPPDLL.MurWrapper).
+        // (HashGenerator / ManagedCPPDLL.MurWrapper).
         public static bool Matches(string normPath, ulong hash)
         {
             return Murmur(normPath) == hash || Murmur(normPath.ToLowerInvariant()) == hash;

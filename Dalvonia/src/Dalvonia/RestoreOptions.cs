@@ -5,8 +5,8 @@ using Dalvonia.SQLBackupManager;
 namespace Dalvonia
 {
     /// <summary>
-    /// Where and how a file restore writes its files. The names used by the restore engine (002)
-    /// and by the restore window (005) for the same choice are aliases of one value.
+    /// Where and how a file restore writes its files. The names used by the restore engine
+    /// and by the restore window for the same choice are aliases of one value.
     /// </summary>
     public class RestoreOptions
     {

@@ -1,8 +1,8 @@
 namespace LanreNor
 {
     /// <summary>
-    /// Result of restoring one file. The names used by the restore engine (002) and by the
-    /// restore window (005) for the same outcome are aliases of one value.
+    /// Result of restoring one file. The names used by the restore engine and by the
+    /// restore window for the same outcome are aliases of one value.
     /// </summary>
     public enum RestoreErrors
     {

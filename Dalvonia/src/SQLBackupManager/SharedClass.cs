@@ -1,7 +1,7 @@
 namespace Dalvonia.SQLBackupManager
 {
     // The kinds and results shared by the SQL Server backup and restore jobs. The names the restore
-    // window (005) uses for the same kind are aliases of one value.
+    // window uses for the same kind are aliases of one value.
     public static class SharedClass
     {
         public enum BackupType
