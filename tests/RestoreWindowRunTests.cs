@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Dalvonia.Tests
 {
-    // The restore window's restores (issue 8), against the stand-in holding a backup.
+    // The restore window's restores, against the stand-in holding a backup.
     public class RestoreWindowRunTests : IClassFixture<Backup>
     {
         private readonly Backup backup;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Dalvonia.Tests
 {
-    // The restore window's pages as a person uses them (issue 7), against the stand-in holding a backup.
+    // The restore window's pages as a person uses them, against the stand-in holding a backup.
     public class RestoreWindowPagesTests : IClassFixture<Backup>
     {
         private readonly Backup backup;
