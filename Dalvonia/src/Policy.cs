@@ -1692,89 +1692,89 @@ namespace Dalvonia
                 {
                     XmlNode root = xdocActivationResult.CreateElement("Settings");
 
-                    var item0 = xdocActivationResult.CreateElement("Compression");
-                    item0.InnerText = _settingsObj.GetValue("AppConfig:Compression", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item0);
+                    var compressionElement = xdocActivationResult.CreateElement("Compression");
+                    compressionElement.InnerText = _settingsObj.GetValue("AppConfig:Compression", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(compressionElement);
 
-                    var item1 = xdocActivationResult.CreateElement("GameMode");
-                    item1.InnerText = _settingsObj.GetValue("AppConfig:GameMode", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item1);
+                    var gameModeElement = xdocActivationResult.CreateElement("GameMode");
+                    gameModeElement.InnerText = _settingsObj.GetValue("AppConfig:GameMode", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(gameModeElement);
 
-                    var item2 = xdocActivationResult.CreateElement("CDPMode");
-                    item2.InnerText = _settingsObj.GetValue("AppConfig:CDPMode", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item2);
+                    var cdpModeElement = xdocActivationResult.CreateElement("CDPMode");
+                    cdpModeElement.InnerText = _settingsObj.GetValue("AppConfig:CDPMode", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(cdpModeElement);
 
-                    var item4 = xdocActivationResult.CreateElement("AllowPause");
-                    item4.InnerText = _settingsObj.GetValue("AppConfig:AllowPause", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item4);
+                    var allowPauseElement = xdocActivationResult.CreateElement("AllowPause");
+                    allowPauseElement.InnerText = _settingsObj.GetValue("AppConfig:AllowPause", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(allowPauseElement);
 
-                    var item5 = xdocActivationResult.CreateElement("AllowHiddenFiles");
-                    item5.InnerText = _settingsObj.GetValue("AppConfig:AllowHiddenFiles", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item5);
+                    var allowHiddenFilesElement = xdocActivationResult.CreateElement("AllowHiddenFiles");
+                    allowHiddenFilesElement.InnerText = _settingsObj.GetValue("AppConfig:AllowHiddenFiles", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(allowHiddenFilesElement);
 
-                    var item6 = xdocActivationResult.CreateElement("AllowBackupMarkers");
-                    item6.InnerText = _settingsObj.GetValue("AppConfig:AllowBackupMarkers", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item6);
+                    var allowBackupMarkersElement = xdocActivationResult.CreateElement("AllowBackupMarkers");
+                    allowBackupMarkersElement.InnerText = _settingsObj.GetValue("AppConfig:AllowBackupMarkers", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(allowBackupMarkersElement);
 
-                    var item7b = xdocActivationResult.CreateElement("AllowBatteryMode");
-                    item7b.InnerText = _settingsObj.GetValue("AppConfig:AllowBatteryMode", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7b);
+                    var allowBatteryModeElement = xdocActivationResult.CreateElement("AllowBatteryMode");
+                    allowBatteryModeElement.InnerText = _settingsObj.GetValue("AppConfig:AllowBatteryMode", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(allowBatteryModeElement);
 
-                    var item7 = xdocActivationResult.CreateElement("EnableContextMenu");
-                    item7.InnerText = _settingsObj.GetValue("AppConfig:EnableContextMenu", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7);
+                    var enableContextMenuElement = xdocActivationResult.CreateElement("EnableContextMenu");
+                    enableContextMenuElement.InnerText = _settingsObj.GetValue("AppConfig:EnableContextMenu", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(enableContextMenuElement);
 
-                    var item7a = xdocActivationResult.CreateElement("EnableCMInclude");
-                    item7a.InnerText = _settingsObj.GetValue("AppConfig:EnableCMInclude", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7a);
+                    var enableCMIncludeElement = xdocActivationResult.CreateElement("EnableCMInclude");
+                    enableCMIncludeElement.InnerText = _settingsObj.GetValue("AppConfig:EnableCMInclude", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(enableCMIncludeElement);
 
-                    var item7a1 = xdocActivationResult.CreateElement("EnableCMExclude");
-                    item7a1.InnerText = _settingsObj.GetValue("AppConfig:EnableCMExclude", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7a1);
+                    var enableCMExcludeElement = xdocActivationResult.CreateElement("EnableCMExclude");
+                    enableCMExcludeElement.InnerText = _settingsObj.GetValue("AppConfig:EnableCMExclude", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(enableCMExcludeElement);
 
-                    var item7a2 = xdocActivationResult.CreateElement("RunBackupNow");
-                    item7a2.InnerText = _settingsObj.GetValue("AppConfig:RunBackupNow", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7a2);
+                    var runBackupNowElement = xdocActivationResult.CreateElement("RunBackupNow");
+                    runBackupNowElement.InnerText = _settingsObj.GetValue("AppConfig:RunBackupNow", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(runBackupNowElement);
 
-                    var item7c = xdocActivationResult.CreateElement("BlockLevelExt");
-                    item7c.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelExt", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7c);
+                    var blockLevelExtElement = xdocActivationResult.CreateElement("BlockLevelExt");
+                    blockLevelExtElement.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelExt", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(blockLevelExtElement);
 
-                    var item7d = xdocActivationResult.CreateElement("ForcedVssExt");
-                    item7d.InnerText = _settingsObj.GetValue("AppConfig:ForcedVssExt", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item7d);
+                    var forcedVssExtElement = xdocActivationResult.CreateElement("ForcedVssExt");
+                    forcedVssExtElement.InnerText = _settingsObj.GetValue("AppConfig:ForcedVssExt", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(forcedVssExtElement);
 
-                    var item8 = xdocActivationResult.CreateElement("ThrottleEnabled");
-                    item8.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEnabled", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item8);
+                    var throttleEnabledElement = xdocActivationResult.CreateElement("ThrottleEnabled");
+                    throttleEnabledElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEnabled", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(throttleEnabledElement);
 
-                    var item009 = xdocActivationResult.CreateElement("ThrottleSpeedBytes");
-                    item009.InnerText = _settingsObj.GetValue("AppConfig:ThrottleSpeedBytes", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item009);
+                    var throttleSpeedBytesElement = xdocActivationResult.CreateElement("ThrottleSpeedBytes");
+                    throttleSpeedBytesElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleSpeedBytes", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(throttleSpeedBytesElement);
 
-                    var itemn1 = xdocActivationResult.CreateElement("EnableTimedThrottling");
-                    itemn1.InnerText = _settingsObj.GetValue("AppConfig:EnableTimedThrottling", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(itemn1);
+                    var enableTimedThrottlingElement = xdocActivationResult.CreateElement("EnableTimedThrottling");
+                    enableTimedThrottlingElement.InnerText = _settingsObj.GetValue("AppConfig:EnableTimedThrottling", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(enableTimedThrottlingElement);
 
-                    var itemn2 = xdocActivationResult.CreateElement("ThrottleStartTime");
-                    itemn2.InnerText = _settingsObj.GetValue("AppConfig:ThrottleStartTime", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(itemn2);
+                    var throttleStartTimeElement = xdocActivationResult.CreateElement("ThrottleStartTime");
+                    throttleStartTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleStartTime", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(throttleStartTimeElement);
 
-                    var itemn3 = xdocActivationResult.CreateElement("ThrottleEndTime");
-                    itemn3.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEndTime", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(itemn3);
+                    var throttleEndTimeElement = xdocActivationResult.CreateElement("ThrottleEndTime");
+                    throttleEndTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEndTime", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(throttleEndTimeElement);
 
-                    var item9 = xdocActivationResult.CreateElement("EnableBackupInterval");
-                    item9.InnerText = _settingsObj.GetValue("AppConfig:EnableBackupInterval", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item9);
+                    var enableBackupIntervalElement = xdocActivationResult.CreateElement("EnableBackupInterval");
+                    enableBackupIntervalElement.InnerText = _settingsObj.GetValue("AppConfig:EnableBackupInterval", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(enableBackupIntervalElement);
 
-                    var item10 = xdocActivationResult.CreateElement("BackupInterval");
-                    item10.InnerText = _settingsObj.GetValue("AppConfig:BackupInterval", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item10);
+                    var backupIntervalElement = xdocActivationResult.CreateElement("BackupInterval");
+                    backupIntervalElement.InnerText = _settingsObj.GetValue("AppConfig:BackupInterval", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(backupIntervalElement);
 
-                    var item11 = xdocActivationResult.CreateElement("ScheduleStartTime");
-                    item11.InnerText = _settingsObj.GetValue("AppConfig:ScheduleStartTime", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item11);
+                    var scheduleStartTimeElement = xdocActivationResult.CreateElement("ScheduleStartTime");
+                    scheduleStartTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ScheduleStartTime", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(scheduleStartTimeElement);
 
                     XmlNode n = xdocActivationResult.CreateElement("BlockLevelInterval");
                     n.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelInterval", Settings.SettingsType.AppSettings).ToString();
@@ -1784,9 +1784,9 @@ namespace Dalvonia
                     _node2.InnerText = _settingsObj.GetValue("AppConfig:ScheduleEndTime", Settings.SettingsType.AppSettings).ToString();
                     root.AppendChild(_node2);
 
-                    var item12 = xdocActivationResult.CreateElement("ScheduleDays");
-                    item12.InnerText = _settingsObj.GetValue("AppConfig:ScheduleDays", Settings.SettingsType.AppSettings).ToString();
-                    root.AppendChild(item12);
+                    var scheduleDaysElement = xdocActivationResult.CreateElement("ScheduleDays");
+                    scheduleDaysElement.InnerText = _settingsObj.GetValue("AppConfig:ScheduleDays", Settings.SettingsType.AppSettings).ToString();
+                    root.AppendChild(scheduleDaysElement);
 
                     xdocActivationResult.GetElementsByTagName("Policy")[0].AppendChild(root);
 
@@ -3580,101 +3580,101 @@ namespace Dalvonia
             xdoc.Load(_settingsObj._DalvoniaPaths.PolicyXMLPath);
             XmlNode root = xdoc.CreateElement("Settings");
 
-            var item0 = xdoc.CreateElement("Compression");
-            item0.InnerText = _settingsObj.GetValue("AppConfig:Compression", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item0);
+            var compressionElement = xdoc.CreateElement("Compression");
+            compressionElement.InnerText = _settingsObj.GetValue("AppConfig:Compression", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(compressionElement);
 
-            var item1 = xdoc.CreateElement("GameMode");
-            item1.InnerText = _settingsObj.GetValue("AppConfig:GameMode", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item1);
+            var gameModeElement = xdoc.CreateElement("GameMode");
+            gameModeElement.InnerText = _settingsObj.GetValue("AppConfig:GameMode", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(gameModeElement);
 
-            var item2 = xdoc.CreateElement("CDPMode");
-            item2.InnerText = _settingsObj.GetValue("AppConfig:CDPMode", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item2);
+            var cdpModeElement = xdoc.CreateElement("CDPMode");
+            cdpModeElement.InnerText = _settingsObj.GetValue("AppConfig:CDPMode", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(cdpModeElement);
 
-            var item3 = xdoc.CreateElement("EnableAutoExclude");
-            item3.InnerText = _settingsObj.GetValue("AppConfig:EnableAutoExclude", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item3);
+            var enableAutoExcludeElement = xdoc.CreateElement("EnableAutoExclude");
+            enableAutoExcludeElement.InnerText = _settingsObj.GetValue("AppConfig:EnableAutoExclude", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableAutoExcludeElement);
 
-            var item4 = xdoc.CreateElement("AllowPause");
-            item4.InnerText = _settingsObj.GetValue("AppConfig:AllowPause", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item4);
+            var allowPauseElement = xdoc.CreateElement("AllowPause");
+            allowPauseElement.InnerText = _settingsObj.GetValue("AppConfig:AllowPause", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(allowPauseElement);
 
-            var item5 = xdoc.CreateElement("AllowHiddenFiles");
-            item5.InnerText = _settingsObj.GetValue("AppConfig:AllowHiddenFiles", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item5);
+            var allowHiddenFilesElement = xdoc.CreateElement("AllowHiddenFiles");
+            allowHiddenFilesElement.InnerText = _settingsObj.GetValue("AppConfig:AllowHiddenFiles", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(allowHiddenFilesElement);
 
-            var item6 = xdoc.CreateElement("AllowBackupMarkers");
-            item6.InnerText = _settingsObj.GetValue("AppConfig:AllowBackupMarkers", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item6);            
+            var allowBackupMarkersElement = xdoc.CreateElement("AllowBackupMarkers");
+            allowBackupMarkersElement.InnerText = _settingsObj.GetValue("AppConfig:AllowBackupMarkers", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(allowBackupMarkersElement);            
 
-            var item7b = xdoc.CreateElement("AllowBatteryMode");
-            item7b.InnerText = _settingsObj.GetValue("AppConfig:AllowBatteryMode", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7b);
+            var allowBatteryModeElement = xdoc.CreateElement("AllowBatteryMode");
+            allowBatteryModeElement.InnerText = _settingsObj.GetValue("AppConfig:AllowBatteryMode", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(allowBatteryModeElement);
 
-            var item7 = xdoc.CreateElement("EnableContextMenu");
-            item7.InnerText = _settingsObj.GetValue("AppConfig:EnableContextMenu", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7);
+            var enableContextMenuElement = xdoc.CreateElement("EnableContextMenu");
+            enableContextMenuElement.InnerText = _settingsObj.GetValue("AppConfig:EnableContextMenu", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableContextMenuElement);
 
-            var item7a = xdoc.CreateElement("EnableCMInclude");
-            item7a.InnerText = _settingsObj.GetValue("AppConfig:EnableCMInclude", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7a);
+            var enableCMIncludeElement = xdoc.CreateElement("EnableCMInclude");
+            enableCMIncludeElement.InnerText = _settingsObj.GetValue("AppConfig:EnableCMInclude", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableCMIncludeElement);
 
-            var item7a1 = xdoc.CreateElement("EnableCMExclude");
-            item7a1.InnerText = _settingsObj.GetValue("AppConfig:EnableCMExclude", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7a1);
+            var enableCMExcludeElement = xdoc.CreateElement("EnableCMExclude");
+            enableCMExcludeElement.InnerText = _settingsObj.GetValue("AppConfig:EnableCMExclude", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableCMExcludeElement);
 
-            var item7a2 = xdoc.CreateElement("RunBackupNow");
-            item7a2.InnerText = _settingsObj.GetValue("AppConfig:RunBackupNow", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7a2);
+            var runBackupNowElement = xdoc.CreateElement("RunBackupNow");
+            runBackupNowElement.InnerText = _settingsObj.GetValue("AppConfig:RunBackupNow", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(runBackupNowElement);
 
-            var item7c = xdoc.CreateElement("BlockLevelExt");
-            item7c.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelExt", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7c);
+            var blockLevelExtElement = xdoc.CreateElement("BlockLevelExt");
+            blockLevelExtElement.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelExt", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(blockLevelExtElement);
 
-            var item7d = xdoc.CreateElement("ForcedVssExt");
-            item7d.InnerText = _settingsObj.GetValue("AppConfig:ForcedVssExt", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item7d);
+            var forcedVssExtElement = xdoc.CreateElement("ForcedVssExt");
+            forcedVssExtElement.InnerText = _settingsObj.GetValue("AppConfig:ForcedVssExt", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(forcedVssExtElement);
 
-            var item8 = xdoc.CreateElement("ThrottleEnabled");
-            item8.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEnabled", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item8);
+            var throttleEnabledElement = xdoc.CreateElement("ThrottleEnabled");
+            throttleEnabledElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEnabled", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(throttleEnabledElement);
 
-            var item009 = xdoc.CreateElement("ThrottleSpeedBytes");
-            item009.InnerText = _settingsObj.GetValue("AppConfig:ThrottleSpeedBytes", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item009);
+            var throttleSpeedBytesElement = xdoc.CreateElement("ThrottleSpeedBytes");
+            throttleSpeedBytesElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleSpeedBytes", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(throttleSpeedBytesElement);
 
-            var itemn1 = xdoc.CreateElement("EnableTimedThrottling");
-            itemn1.InnerText = _settingsObj.GetValue("AppConfig:EnableTimedThrottling", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(itemn1);
+            var enableTimedThrottlingElement = xdoc.CreateElement("EnableTimedThrottling");
+            enableTimedThrottlingElement.InnerText = _settingsObj.GetValue("AppConfig:EnableTimedThrottling", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableTimedThrottlingElement);
 
-            var itemn2 = xdoc.CreateElement("ThrottleStartTime");
-            itemn2.InnerText = _settingsObj.GetValue("AppConfig:ThrottleStartTime", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(itemn2);
+            var throttleStartTimeElement = xdoc.CreateElement("ThrottleStartTime");
+            throttleStartTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleStartTime", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(throttleStartTimeElement);
 
-            var itemn3 = xdoc.CreateElement("ThrottleEndTime");
-            itemn3.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEndTime", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(itemn3);
+            var throttleEndTimeElement = xdoc.CreateElement("ThrottleEndTime");
+            throttleEndTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ThrottleEndTime", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(throttleEndTimeElement);
 
-            var item9 = xdoc.CreateElement("EnableBackupInterval");
-            item9.InnerText = _settingsObj.GetValue("AppConfig:EnableBackupInterval", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item9);
+            var enableBackupIntervalElement = xdoc.CreateElement("EnableBackupInterval");
+            enableBackupIntervalElement.InnerText = _settingsObj.GetValue("AppConfig:EnableBackupInterval", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(enableBackupIntervalElement);
 
-            var item10 = xdoc.CreateElement("BackupInterval");
-            item10.InnerText = _settingsObj.GetValue("AppConfig:BackupInterval", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item10);
+            var backupIntervalElement = xdoc.CreateElement("BackupInterval");
+            backupIntervalElement.InnerText = _settingsObj.GetValue("AppConfig:BackupInterval", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(backupIntervalElement);
 
-            var item11 = xdoc.CreateElement("ScheduleStartTime");
-            item11.InnerText = _settingsObj.GetValue("AppConfig:ScheduleStartTime", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item11);
+            var scheduleStartTimeElement = xdoc.CreateElement("ScheduleStartTime");
+            scheduleStartTimeElement.InnerText = _settingsObj.GetValue("AppConfig:ScheduleStartTime", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(scheduleStartTimeElement);
 
             var _node2 = xdoc.CreateElement("ScheduleEndTime");
             _node2.InnerText = _settingsObj.GetValue("AppConfig:ScheduleEndTime", Settings.SettingsType.AppSettings).ToString();
             root.AppendChild(_node2);
 
-            var item12 = xdoc.CreateElement("ScheduleDays");
-            item12.InnerText = _settingsObj.GetValue("AppConfig:ScheduleDays", Settings.SettingsType.AppSettings).ToString();
-            root.AppendChild(item12);
+            var scheduleDaysElement = xdoc.CreateElement("ScheduleDays");
+            scheduleDaysElement.InnerText = _settingsObj.GetValue("AppConfig:ScheduleDays", Settings.SettingsType.AppSettings).ToString();
+            root.AppendChild(scheduleDaysElement);
 
             XmlNode n = xdoc.CreateElement("BlockLevelInterval");
             n.InnerText = _settingsObj.GetValue("AppConfig:BlockLevelInterval", Settings.SettingsType.AppSettings).ToString();
