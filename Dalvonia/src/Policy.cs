@@ -934,9 +934,9 @@ namespace Dalvonia
         }
         public static bool IsRunDalvoniaOnStartup()
         {
-            string fileName2 = Settings.GetInstance().TRAY_NAME;
-            string local = ReadRegistery(Registry.LocalMachine, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", fileName2);
-            string current = ReadRegistery(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", fileName2);
+            string trayName = Settings.GetInstance().TRAY_NAME;
+            string local = ReadRegistery(Registry.LocalMachine, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", trayName);
+            string current = ReadRegistery(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", trayName);
             if (string.IsNullOrEmpty(local) && string.IsNullOrEmpty(current))
                 return false;
             return true;

@@ -555,12 +555,12 @@ namespace Dalvonia
         {
             if (bSuccess)
             {
-                RestoreFileInfoItem item1 = GetItemInRestoreListByID(sourceKey);
-                RestoreFileInfoItem item2 = GetItemInRestoreListByID(deltaKey);
+                RestoreFileInfoItem sourceItem = GetItemInRestoreListByID(sourceKey);
+                RestoreFileInfoItem deltaItem = GetItemInRestoreListByID(deltaKey);
                 DeltaItem dItem = new DeltaItem
                 {
-                    BlockSourceItem = item1,
-                    BLockItem = item2,
+                    BlockSourceItem = sourceItem,
+                    BLockItem = deltaItem,
                     HasBlockItem = bHasBlock,
                     bIsLinkedItemRestoredSuccessfully = isLinkedRestored,
                     IsAnyItemFinished = isAnyItemFinished

@@ -533,11 +533,11 @@ namespace Dalvonia
             int num = 0;
             while (max-- > 0)
             {
-                int num1 = source.IndexOf(org, start);
-                if (num1 < 0)
+                int index = source.IndexOf(org, start);
+                if (index < 0)
                     break;
-                sb.Append(source, start, num1 - start).Append(replace);
-                start = num1 + org.Length;
+                sb.Append(source, start, index - start).Append(replace);
+                start = index + org.Length;
                 num++;
             }
             sb.Append(source, start, source.Length - start);

@@ -481,34 +481,34 @@ namespace Dalvonia
 						{
 							this._abortEvent
 						};
-						int num = 258;
+						int waitResult = WaitHandle.WaitTimeout;
 						do
 						{
-							bool flag = false;
-							num = WaitHandle.WaitAny(waitHandles, 500);
-							if (num == 0)
+							bool aborted = false;
+							waitResult = WaitHandle.WaitAny(waitHandles, 500);
+							if (waitResult == 0)
 							{
 								this.StopColdStorageListTimer();
 								this._restoreWorker.ForceCommitAllPendingTransactions(false);
 								CoreStaticMembers.ologger.LogToFile("Restore Aborted/Done");
-								flag = true;
+								aborted = true;
 							}
-							if (!flag && this._restoreWorker.GetFinishedItemsCount() == this._restoreWorker.GetRestoreListSize())
+							if (!aborted && this._restoreWorker.GetFinishedItemsCount() == this._restoreWorker.GetRestoreListSize())
 							{
 								break;
 							}
 						}
-						while (num == 258);
+						while (waitResult == WaitHandle.WaitTimeout);
 					}
 				}
 				else
 				{
-					int num2 = WaitHandle.WaitAny(new WaitHandle[]
+					int signaled = WaitHandle.WaitAny(new WaitHandle[]
 					{
 						this._restoreFinishEvent.GetHandle(),
 						this._abortEvent
 					});
-					switch (num2)
+					switch (signaled)
 					{
 					case 0:
 						CoreStaticMembers.ologger.LogToFile("Restore Finished");

@@ -292,13 +292,13 @@ namespace Dalvonia.BackupManager
                         RemoveItemFromDB(sOldFilePath);
                         AddItemToDB(sNewFilePath, reason);
                     }
-                    ulong path1 = Platform.ComputeHashEx(sOldFilePath);
-                    if (m_quickReferenceSet.Contains(path1))
+                    ulong oldPathHash = Platform.ComputeHashEx(sOldFilePath);
+                    if (m_quickReferenceSet.Contains(oldPathHash))
                     {
-                        m_quickReferenceSet.Remove(path1);
-                        ulong path2 = Platform.ComputeHashEx(sNewFilePath);
-                        if (!m_quickReferenceSet.Contains(path2))
-                            m_quickReferenceSet.Add(path2);
+                        m_quickReferenceSet.Remove(oldPathHash);
+                        ulong newPathHash = Platform.ComputeHashEx(sNewFilePath);
+                        if (!m_quickReferenceSet.Contains(newPathHash))
+                            m_quickReferenceSet.Add(newPathHash);
                     }
                     if (m_dicItemPathToInfo.ContainsKey(sOldFilePath.ToLower()))
                     {

@@ -300,15 +300,15 @@ namespace Dalvonia.BackupManager
                             FileFlags fileFlags = new FileFlags(info.nFileFlags);
                             if (!(fileFlags.IsSmallThumb || fileFlags.IsLargeThumb))
                             {
-                                string path2 = sDecodeFrom64(info.sFileName);
-                                path = GetHybridPath(path2, info.nFileFlags);
+                                string originalPath = sDecodeFrom64(info.sFileName);
+                                path = GetHybridPath(originalPath, info.nFileFlags);
                                 ulong fileSize = 0;
-                                if (!_hybridFiltersManager.IsFileIncludedInHybrid(path2))
+                                if (!_hybridFiltersManager.IsFileIncludedInHybrid(originalPath))
                                 {
-                                    CoreStaticMembers.ologger.LogToFile(string.Format("File: \"{0}\" is excluded from hybrid backup due to user rules", path2));
+                                    CoreStaticMembers.ologger.LogToFile(string.Format("File: \"{0}\" is excluded from hybrid backup due to user rules", originalPath));
                                     return "";
                                 }
-                                fileSize = (ulong)(isCached ? new ZlpFileInfo(info.sCachePath).Length : new ZlpFileInfo(path2).Length);
+                                fileSize = (ulong)(isCached ? new ZlpFileInfo(info.sCachePath).Length : new ZlpFileInfo(originalPath).Length);
 
                                 // Check if it already exists in hybrid -- if so, subtract file size
                                 var alreadyExists = false;
@@ -336,7 +336,7 @@ namespace Dalvonia.BackupManager
                                             var isDeltaInProgress = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FlagsNumbers.DeltaInProgress);
                                             CoreStaticMembers.ologger.LogToFile("\nHybrid File Info");
                                             CoreStaticMembers.ologger.LogToFile("######################################");
-                                            CoreStaticMembers.ologger.LogToFile("Source: " + path2);
+                                            CoreStaticMembers.ologger.LogToFile("Source: " + originalPath);
                                             CoreStaticMembers.ologger.LogToFile("Destination: " + path);
                                             CoreStaticMembers.ologger.LogToFile("Flags: " + info.nFileFlags);
                                             CoreStaticMembers.ologger.LogToFile("Is Compressed: " + compressed);
@@ -351,7 +351,7 @@ namespace Dalvonia.BackupManager
                                                 password = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
                                             }
 
-                                            string sourceFile = path2;
+                                            string sourceFile = originalPath;
                                             bool isValidCopy = true;
 
                                             if (isCopyBLBase)
@@ -379,7 +379,7 @@ namespace Dalvonia.BackupManager
                                             if (isDelta && isDeltaInProgress && !isBlock)
                                             {
                                                 RSyncManager rSyncManager = new RSyncManager();
-                                                string delPath = rSyncManager.GetDeltaFilePath(path2);
+                                                string delPath = rSyncManager.GetDeltaFilePath(originalPath);
                                                 if (string.IsNullOrEmpty(delPath) || !ZlpIOHelper.FileExists(delPath))
                                                 {
                                                     isValidCopy = false;
@@ -391,9 +391,9 @@ namespace Dalvonia.BackupManager
                                                 }
                                             }
 
-                                            if (isValidCopy && CopyHybridFileEx(sourceFile, path, path2, lastModifiedTime, compressed, encrypted, password))
+                                            if (isValidCopy && CopyHybridFileEx(sourceFile, path, originalPath, lastModifiedTime, compressed, encrypted, password))
                                             {
-                                                InsertHybridRecord(UInt64.Parse(dbPathHash), path2, (int)info.nFileFlags, fileSize);
+                                                InsertHybridRecord(UInt64.Parse(dbPathHash), originalPath, (int)info.nFileFlags, fileSize);
                                             }
                                         }
                                     }

@@ -92,48 +92,48 @@ namespace Dalvonia.BackupManager
         }
         public void CleanCacheFolders()
         {
-            ZetaLongPaths.ZlpDirectoryInfo info = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.BackupCacheDirectory);
-            ZetaLongPaths.ZlpDirectoryInfo info2 = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.DeDupTempFolderPath);
-            ZetaLongPaths.ZlpDirectoryInfo info3 = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.ThumbsCacheFolderPath);
-            ZetaLongPaths.ZlpDirectoryInfo info4 = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.FoldersTempFolderPath);
+            ZetaLongPaths.ZlpDirectoryInfo backupCache = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.BackupCacheDirectory);
+            ZetaLongPaths.ZlpDirectoryInfo deDupTemp = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.DeDupTempFolderPath);
+            ZetaLongPaths.ZlpDirectoryInfo thumbsCache = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.ThumbsCacheFolderPath);
+            ZetaLongPaths.ZlpDirectoryInfo foldersTemp = new ZetaLongPaths.ZlpDirectoryInfo(oSettings._DalvoniaPaths.FoldersTempFolderPath);
             List<string> list = new List<string>();
 
-            if (info.Exists)
+            if (backupCache.Exists)
             {
-                foreach (ZetaLongPaths.ZlpFileInfo info5 in info.GetFiles("*.*"))
+                foreach (ZetaLongPaths.ZlpFileInfo cacheFile in backupCache.GetFiles("*.*"))
                 {
-                    if ((string.Compare(info5.Extension, ".gsxml", true) != 0) && (string.Compare(info5.Extension, "._gsxml", true) != 0))
+                    if ((string.Compare(cacheFile.Extension, ".gsxml", true) != 0) && (string.Compare(cacheFile.Extension, "._gsxml", true) != 0))
                     {
-                        list.Add(info5.FullName);
+                        list.Add(cacheFile.FullName);
                     }
                 }
             }
 
-            if (info2.Exists)
+            if (deDupTemp.Exists)
             {
-                foreach (ZetaLongPaths.ZlpFileInfo info6 in info2.GetFiles("*.*"))
+                foreach (ZetaLongPaths.ZlpFileInfo deDupFile in deDupTemp.GetFiles("*.*"))
                 {
-                    if ((string.Compare(info6.Extension, ".gsxml", true) != 0) && (string.Compare(info6.Extension, "._gsxml", true) != 0))
+                    if ((string.Compare(deDupFile.Extension, ".gsxml", true) != 0) && (string.Compare(deDupFile.Extension, "._gsxml", true) != 0))
                     {
-                        list.Add(info6.FullName);
+                        list.Add(deDupFile.FullName);
                     }
                 }
             }
 
-            if (info3.Exists)
+            if (thumbsCache.Exists)
             {
-                foreach (ZetaLongPaths.ZlpFileInfo info7 in info3.GetFiles("*.*"))
+                foreach (ZetaLongPaths.ZlpFileInfo thumbsFile in thumbsCache.GetFiles("*.*"))
                 {
-                    if ((string.Compare(info7.Extension, ".gsxml", true) != 0) && (string.Compare(info7.Extension, "._gsxml", true) != 0))
+                    if ((string.Compare(thumbsFile.Extension, ".gsxml", true) != 0) && (string.Compare(thumbsFile.Extension, "._gsxml", true) != 0))
                     {
-                        list.Add(info7.FullName);
+                        list.Add(thumbsFile.FullName);
                     }
                 }
             }
 
-            if (info4.Exists)
+            if (foldersTemp.Exists)
             {
-                foreach (ZetaLongPaths.ZlpFileInfo df in info4.GetFiles("*.*"))
+                foreach (ZetaLongPaths.ZlpFileInfo df in foldersTemp.GetFiles("*.*"))
                 {
                     ZetaLongPaths.ZlpIOHelper.DeleteFile(df.FullName);
                 }
@@ -150,14 +150,14 @@ namespace Dalvonia.BackupManager
                         continue;
                     }
 
-                    string path = ZetaLongPaths.ZlpPathHelper.Combine(info.FullName, fileNameFromFilePath) + ".gsxml";
-                    string fileName2 = ZetaLongPaths.ZlpPathHelper.Combine(info.FullName, fileNameFromFilePath) + "._gsxml";
-                    string str5 = ZetaLongPaths.ZlpPathHelper.Combine(info2.FullName, fileNameFromFilePath) + ".gsxml";
-                    string str6 = ZetaLongPaths.ZlpPathHelper.Combine(info2.FullName, fileNameFromFilePath) + "._gsxml";
-                    string str7 = ZetaLongPaths.ZlpPathHelper.Combine(info3.FullName, fileNameFromFilePath) + ".gsxml";
-                    string path2 = ZetaLongPaths.ZlpPathHelper.Combine(info3.FullName, fileNameFromFilePath) + "._gsxml";
+                    string cacheXml = ZetaLongPaths.ZlpPathHelper.Combine(backupCache.FullName, fileNameFromFilePath) + ".gsxml";
+                    string cacheXmlTemp = ZetaLongPaths.ZlpPathHelper.Combine(backupCache.FullName, fileNameFromFilePath) + "._gsxml";
+                    string deDupXml = ZetaLongPaths.ZlpPathHelper.Combine(deDupTemp.FullName, fileNameFromFilePath) + ".gsxml";
+                    string deDupXmlTemp = ZetaLongPaths.ZlpPathHelper.Combine(deDupTemp.FullName, fileNameFromFilePath) + "._gsxml";
+                    string thumbsXml = ZetaLongPaths.ZlpPathHelper.Combine(thumbsCache.FullName, fileNameFromFilePath) + ".gsxml";
+                    string thumbsXmlTemp = ZetaLongPaths.ZlpPathHelper.Combine(thumbsCache.FullName, fileNameFromFilePath) + "._gsxml";
 
-                    if (ZetaLongPaths.ZlpIOHelper.FileExists(path) || ZetaLongPaths.ZlpIOHelper.FileExists(fileName2) || ZetaLongPaths.ZlpIOHelper.FileExists(str5) || ZetaLongPaths.ZlpIOHelper.FileExists(str6) || ZetaLongPaths.ZlpIOHelper.FileExists(str7) || ZetaLongPaths.ZlpIOHelper.FileExists(path2))
+                    if (ZetaLongPaths.ZlpIOHelper.FileExists(cacheXml) || ZetaLongPaths.ZlpIOHelper.FileExists(cacheXmlTemp) || ZetaLongPaths.ZlpIOHelper.FileExists(deDupXml) || ZetaLongPaths.ZlpIOHelper.FileExists(deDupXmlTemp) || ZetaLongPaths.ZlpIOHelper.FileExists(thumbsXml) || ZetaLongPaths.ZlpIOHelper.FileExists(thumbsXmlTemp))
                     {
                         continue;
                     }

@@ -522,14 +522,14 @@ namespace Dalvonia.ContinueBackupManager
                         if (filesList.Length > 0)
                         {
 
-                            string path1 = ZlpPathHelper.Combine(destinationDirectory, "SQL");
-                            ZlpIOHelper.CreateDirectory(path1);
+                            string sqlDirectory = ZlpPathHelper.Combine(destinationDirectory, "SQL");
+                            ZlpIOHelper.CreateDirectory(sqlDirectory);
 
                             for (int i = 0; i < filesList.Length; i++)
                             {
                                 string tempDecryptFile = new ZlpFileInfo(filesList[i]).Name;
 
-                                string tempSQLPath = ZlpPathHelper.Combine(path1, tempDecryptFile);
+                                string tempSQLPath = ZlpPathHelper.Combine(sqlDirectory, tempDecryptFile);
 
                                 ZlpIOHelper.CopyFile(filesList[i].FullName, tempSQLPath, true);
                             }

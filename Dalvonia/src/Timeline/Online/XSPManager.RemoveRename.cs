@@ -54,7 +54,7 @@ namespace Timeline.Online
 
                 for (int i = 0; i < fileName.Length; i++)
                 {
-                    XmlNode node1 = doc.CreateElement("File");
+                    XmlNode fileNode = doc.CreateElement("File");
                     // The mapped drive lookup below receives the path after LinuxToWindows has
                     // converted it, so the two steps must stay in this order.
                     string path = LinuxToWindows(fileName[i]);
@@ -63,8 +63,8 @@ namespace Timeline.Online
                     {
                         path = Dalvonia.InvisibleConfig.InvisibleMappedDrives.GetInstance().UNCToMappedDrive(path);
                     }
-                    node1.InnerText = path;
-                    node.AppendChild(node1);
+                    fileNode.InnerText = path;
+                    node.AppendChild(fileNode);
                 }
                 _logger.LogToFile("     XspManager Remove Convert Pahts from Linux to Windows Format End ", LogActionStatus.Info, LogActionType.Action);
                 // serverName is the full request URI, not a host name. The action is chosen by the
@@ -270,7 +270,7 @@ namespace Timeline.Online
                 // sides converted and mapped in the same way as in RemoveFiles.
                 foreach (KeyValuePair<string, string> kva in Paths)
                 {
-                    XmlNode node1 = doc.CreateElement("File");
+                    XmlNode fileNode = doc.CreateElement("File");
                     XmlAttribute att = doc.CreateAttribute("Path");
                     string path = LinuxToWindows(kva.Key);
                     if (Dalvonia.Settings.GetInstance().IsSystemBackup())
@@ -278,18 +278,18 @@ namespace Timeline.Online
                         path = Dalvonia.InvisibleConfig.InvisibleMappedDrives.GetInstance().UNCToMappedDrive(path);
                     }
                     att.Value = path;
-                    node1.Attributes.Append(att);
+                    fileNode.Attributes.Append(att);
 
                     XmlAttribute att2 = doc.CreateAttribute("NewPath");
-                    string path1 = LinuxToWindows(kva.Value);
+                    string newPath = LinuxToWindows(kva.Value);
                     if (Dalvonia.Settings.GetInstance().IsSystemBackup())
                     {
-                        path1 = Dalvonia.InvisibleConfig.InvisibleMappedDrives.GetInstance().UNCToMappedDrive(path1);
+                        newPath = Dalvonia.InvisibleConfig.InvisibleMappedDrives.GetInstance().UNCToMappedDrive(newPath);
                     }
-                    att2.Value = path1;
-                    node1.Attributes.Append(att2);
+                    att2.Value = newPath;
+                    fileNode.Attributes.Append(att2);
 
-                    node.AppendChild(node1);
+                    node.AppendChild(fileNode);
 
                     // Stores the unconverted key, so the callback receives the caller's own paths.
                     real_paths[realIndex] = kva.Key;
