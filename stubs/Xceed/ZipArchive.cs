@@ -116,7 +116,7 @@ namespace Xceed.Zip
                         path += names[i];
                         bool isFolder = i < names.Length - 1 || entry.IsDirectory;
                         if (listedPaths.Add(path))
-                            items.Add(isFolder ? (FileSystemItem)new ZippedFolder(archivePath, path) : new ZippedFile(archivePath, path));
+                            items.Add(isFolder ? new ZippedFolder(archivePath, path) : new ZippedFile(archivePath, path));
                         path += "/";
                     }
                 }
