@@ -152,7 +152,7 @@ namespace Dalvonia
             if (speed >= MB)
             {
 
-                strSpeed = String.Format("{0:0.##}", (speed / 1048576.0d)) + " "
+                strSpeed = String.Format("{0:0.##}", (speed / (double)MB)) + " "
                                         + GetResourceString("MEGABIT_PER_SECOND");
             }
            
