@@ -69,8 +69,8 @@ namespace Dalvonia.Tests
         }
     }
 
-    // A file restore as the restore window runs it (RestoreForm.8 btnRestoreOptionsNext_Click, PopulateFiles,
-    // RestoreForm.13 DownloadFeeder, RestoreForm.11 DownloadComplete/CopyComplete/XDeltaComplete).
+    // A file restore as the restore window runs it (btnRestoreOptionsNext_Click, PopulateFiles,
+    // DownloadFeeder, DownloadComplete/CopyComplete/XDeltaComplete).
     public class Run
     {
         public readonly RestoreWorkers W = new RestoreWorkers();
