@@ -23,7 +23,6 @@ using Dalvonia.CommonTypes;
 using Dalvonia.SQLBackupManager;
 using QuavaNix;
 using Timer = System.Timers.Timer;
-using QuavaNix;
 using Newtonsoft.Json;
 using System.Web;
 

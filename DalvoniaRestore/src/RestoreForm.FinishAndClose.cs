@@ -19,7 +19,6 @@ using ZLP = ZetaLongPaths;
 using QuavaNix;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using QuavaNix;
 using Dalvonia.SQLBackupManager;
 using Dalvonia.HybridBackup;
 using static Dalvonia.RestoreWorkers;

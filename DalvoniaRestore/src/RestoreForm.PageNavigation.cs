@@ -26,7 +26,6 @@ using ZetaLongPaths;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using QuavaNix;
-using QuavaNix;
 
 namespace Dalvonia
 {

@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using ZetaLongPaths;
 using QuavaNix;
-using QuavaNix;
 namespace Dalvonia
 {
 	public partial class RestoreForm : Form

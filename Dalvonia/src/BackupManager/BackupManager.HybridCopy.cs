@@ -27,7 +27,6 @@ using Xceed.FileSystem;
 using VSSManager;
 
 using Dalvonia.HybridBackup;
-using LanreNor;
 namespace Dalvonia.BackupManager
 {
     partial class BackupManager
