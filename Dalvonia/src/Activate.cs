@@ -31,8 +31,8 @@ namespace Dalvonia
 
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
-            oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
+            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
+            ((SharedEvents)oDalvoniaManager).ErrorOccurred += oDalvoniaManager_ErrorOccurred;
 
             oDalvoniaManager.vPrepareActions(new[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateActivateActionXML(oMachineInfo) }, true);
         }

@@ -26,8 +26,8 @@ namespace Dalvonia
 
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            oDalvoniaManager.MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
-            oDalvoniaManager.ErrorOccurred += oDalvoniaManager_ErrorOccurred;
+            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent += oDalvoniaManager_MetaFunctionCompleteEvent;
+            ((SharedEvents)oDalvoniaManager).ErrorOccurred += oDalvoniaManager_ErrorOccurred;
 
             oDalvoniaManager.vPrepareActions(new[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateActivateSQLMachineActionXML(oMachineInfo) }, true);
         }
@@ -35,14 +35,14 @@ namespace Dalvonia
         void oDalvoniaManager_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             OnlineHandlerErrorEvent(errorCode, errorMessage);
-            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
         }
 
         void oDalvoniaManager_MetaFunctionCompleteEvent(string sMetaActionResult)
         {
-            oDalvoniaManager.MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
-            oDalvoniaManager.ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
+            ((SharedEvents)oDalvoniaManager).MetaFunctionCompleteEvent -= oDalvoniaManager_MetaFunctionCompleteEvent;
+            ((SharedEvents)oDalvoniaManager).ErrorOccurred -= oDalvoniaManager_ErrorOccurred;
             try
             {
                 XmlDocument xDoc = new XmlDocument();

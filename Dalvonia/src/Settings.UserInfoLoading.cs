@@ -780,7 +780,7 @@ namespace Dalvonia
 					}
 					catch (Exception)
 					{
-                        _OnlineSettings.AccountFlags = 0;
+                        _OnlineSettings.AccountFlags = (OnlineSettings.AccountFlagsEnum)0;
                     }
 
 					try
