@@ -642,9 +642,10 @@ namespace Dalvonia.Tests
             Start();
             Assert.True(Engine.Until(() => xsp.Stored(data).Count == 1 && Waiting()));
             engine.vPauseBackup();
-            Write("My Reports/B.txt", "two");
+            string b = Write("My Reports/B.txt", "two");
             Write("My Reports/C.txt", "three");
             Assert.True(Engine.Until(() => engine.lstGetPendingFilesList().Count == 2));
+            Assert.True(new Dalvonia.BackupManager.PendingDBManager(Path.Combine(Home.Settings._DalvoniaPaths.DataFolderPath, "pending.db")).IsFilePending(b));
             engine.vAbortbackup();
             Start();
             Assert.True(Engine.Until(() => xsp.Stored(data).Count == 3 && Waiting()), string.Join(",", xsp.Stored(data).Keys));

@@ -512,7 +512,7 @@ namespace Dalvonia.BackupManager
                 {
                     connection.Open();
                     command = new SQLiteCommand(
-                        String.Format("SELECT * FROM Files WHERE fileID = {0}", (long)Platform.ComputeHash(path)), connection);
+                        String.Format("SELECT * FROM Files WHERE fileID = {0}", (long)Platform.ComputeHash(path.ToLowerInvariant())), connection);
 
                     dbReader = null;
                     dbReader = command.ExecuteReader();
