@@ -762,6 +762,7 @@ namespace Dalvonia.BackupManager
                             dbReader.Dispose();
                         if (command != null)
                             command.Dispose();
+                        conn.Close();
                     }
                     catch (Exception) { }
                 }
