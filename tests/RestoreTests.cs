@@ -563,6 +563,32 @@ namespace Dalvonia.Tests
             Assert.Equal(new[] { "first", "second" }, Directory.GetFiles(Path.GetDirectoryName(target)).Select(File.ReadAllText).OrderBy(t => t));
         }
 
+        // The chunks of a ranged file are written into one temporary file at their ranges, which becomes the file.
+        [Fact]
+        public void TheChunksOfARangedFileMakeItWhole()
+        {
+            RestoreWorkers w = new RestoreWorkers { Options = To() };
+            CountdownEvent copied = new CountdownEvent(1);
+            w.eventWorkerCopyComplete += delegate { copied.Signal(); };
+            w.eventWorkerCopyProgress += delegate { };
+            w.eventWorkerCopyChunkComplete += delegate { };
+            RestoreFileInfoItem item = Item("data/ranged.txt", 10);
+            item.IsRangedFile = true;
+            item.RestoreLocation = Path.Combine(dir, "ranged.txt");
+            w.AddOrUpdateItemInRestoreList(Platform.ComputeHash(item.FilePath), item);
+            foreach (string chunk in new[] { "hello", "world" })
+            {
+                string at = Path.Combine(dir, "chunks", chunk);
+                Directory.CreateDirectory(Path.GetDirectoryName(at));
+                File.WriteAllText(at, chunk);
+                ulong start = chunk == "hello" ? 0UL : 5UL;
+                w.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = item, IsRanged = true, ChunkLocation = at, RangeStart = start, RangeEnd = start + 4, RangeOffsetId = start + 1 });
+            }
+            Assert.True(copied.Wait(20000));
+            w.AbortWorker();
+            Assert.Equal("helloworld", File.ReadAllText(item.RestoreLocation));
+        }
+
         [Fact]
         public void ADateRangeCoversWholeDaysUnlessTheDatesAreExplicit()
         {

@@ -844,7 +844,7 @@ namespace Dalvonia
                     ZlpFileInfo fromFile = new ZlpFileInfo(fileInfo.FileSource);
                     ZlpFileInfo toFile = new ZlpFileInfo(tempDestin);
                     fsOriginal = fromFile.OpenRead();
-                    fsDestination = toFile.OpenCreate();
+                    fsDestination = toFile.OpenWrite();
                     fsDestination.Seek((long)fileInfo.StartRange, SeekOrigin.Begin); // set the write position to the start 
 
                     byte[] buffer = new byte[_nCopyBufferSize];
