@@ -306,6 +306,8 @@ namespace Dalvonia
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + tempDestination, GenieLog.LogActionStatus.error, GenieLog.LogActionType.dbQuery);
                                 eventCopyComplete(fileID, false, RestoreErrors.GenericCopyError);
+                                copyDestination = String.Empty;
+                                throw new PathTooLongException(tempDestination);
                             }
                             else
                             {
@@ -630,6 +632,8 @@ namespace Dalvonia
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + tempDestination, GenieLog.LogActionStatus.error, GenieLog.LogActionType.dbQuery);
                                 eventXDeltaComplete(SourcefileId, false, RestoreErrors.GenericCopyError);
+                                OriginalDestination = String.Empty;
+                                throw new PathTooLongException(tempDestination);
                             }
                             else
                             {
