@@ -338,6 +338,9 @@ namespace Dalvonia.Tests
             DBBackup db = new DBBackup();
             Assert.Equal("Server=" + server + ";Initial Catalog=master;User ID =sa; Password =new", db.GetConnectionString(server));
             Assert.Equal("Server=" + Environment.MachineName + "; Initial Catalog=master;Integrated Security = SSPI;", db.GetConnectionString(main));
+            // The restore window's chosen server serves every name in its process.
+            DBBackup.FillServersList(new ServerAuth { AuthType = AuthenticationType.WindowsAuthentication }, "SQLHOST\\INST");
+            Assert.Equal("Server=SQLHOST\\INST; Initial Catalog=master;Integrated Security = SSPI;", new DBBackup().GetConnectionString("SQLHOST/INST"));
             ConnectingData noPassword = db.sConnectToServer(new ServerAuth { ServerName = server, AuthType = AuthenticationType.SQLServerAuthentication, Username = "sa", Password = "" });
             Assert.Equal("Failed creating connection string", noPassword.ResultMessage);
             Assert.False(noPassword.IsSucceeded);

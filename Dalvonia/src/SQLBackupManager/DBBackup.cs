@@ -199,7 +199,7 @@ namespace Dalvonia.SQLBackupManager
             if (RestoreServer != null)
             {
                 this.BuildConnectionString(RestoreServer);
-                return connectionStringDictionary[serverName];
+                return connectionStringDictionary[RestoreServer.ServerName];
             }
             else
             { 
