@@ -214,6 +214,22 @@ namespace Dalvonia.Tests
             Assert.Contains(progress, p => p.enumProgressState == BackupProgressState.Stopped);
         }
 
+        // Paused while a job's databases are being backed up, the job is queued again once.
+        [Fact]
+        public void AJobPausedHalfwayIsQueuedAgainOnce()
+        {
+            Job(FullNow.Replace("True", "False") + "<Diff><IsDBDiff>True</IsDBDiff></Diff>", server + "=sales,hr");
+            Uploaded("sales", BackupType.Complete, DateTime.Now.AddDays(-1));
+            Uploaded("hr", BackupType.Complete, DateTime.Now.AddDays(-1));
+            Manager m = Scheduled();
+            m.SQLBackupManagerProgressEvent += p => { if (p.enumProgressState == BackupProgressState.SQLBackupProgress) m.Pause(); };
+            m.StartSQLBkp();
+            m.vAddJob(job, BackupType.Diff);
+            Wait(() => { lock (progress) return progress.Count(p => p.enumProgressState == BackupProgressState.SQLBackupProgress) >= 2; });
+            Thread.Sleep(1000);
+            Assert.Single(Manager.JobQueue, q => q.JobID == job);
+        }
+
         [Fact]
         public void RestoreGoesUpToTheServerAndReportsItsError()
         {

@@ -502,7 +502,8 @@ namespace Dalvonia.SQLBackupManager
                         }
 
                     }
-                    JobQueue.Enqueue(job);
+                    if (!JobQueue.Contains(job))
+                        JobQueue.Enqueue(job);
 
                     
                 }
