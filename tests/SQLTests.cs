@@ -214,9 +214,10 @@ namespace Dalvonia.Tests
             Assert.Contains(progress, p => p.enumProgressState == BackupProgressState.Stopped);
         }
 
-        // Paused while a job's databases are being backed up, the job is queued again once.
+        // Paused while a job's databases are being backed up, the job is queued again once; after a stop, a pause
+        // and a resume release the job thread's pause.
         [Fact]
-        public void AJobPausedHalfwayIsQueuedAgainOnce()
+        public void AJobPausedHalfwayIsQueuedAgainOnceAndResumesAfterAStop()
         {
             Job(FullNow.Replace("True", "False") + "<Diff><IsDBDiff>True</IsDBDiff></Diff>", server + "=sales,hr");
             Uploaded("sales", BackupType.Complete, DateTime.Now.AddDays(-1));
@@ -228,6 +229,10 @@ namespace Dalvonia.Tests
             Wait(() => { lock (progress) return progress.Count(p => p.enumProgressState == BackupProgressState.SQLBackupProgress) >= 2; });
             Thread.Sleep(1000);
             Assert.Single(Manager.JobQueue, q => q.JobID == job);
+            m.Stop(false, false);
+            m.Pause();
+            m.Resume(true);
+            Assert.True(m.mrePauseEvent.WaitOne(0));
         }
 
         [Fact]

@@ -1438,6 +1438,8 @@ namespace Dalvonia.SQLBackupManager
         private void InitializeProgressTimer()
         {
             int seconds = 1;
+            if (Progresstimer == null)
+                Progresstimer = new System.Timers.Timer();
             Progresstimer.Interval = 1000 * seconds;
             Progresstimer.Elapsed += new ElapsedEventHandler(OnProgressTimer);
             Progresstimer.Start();// Start timer
@@ -1883,7 +1885,10 @@ namespace Dalvonia.SQLBackupManager
                 bBackupManagerAbortedStatus = false;
                 bSQLBackupManagerPaused = false;               
 
-                Progresstimer.Start();
+                if (Progresstimer == null)
+                    InitializeProgressTimer();
+                else
+                    Progresstimer.Start();
 
 
                 if (SQLUploadOnlineHandler != null)
