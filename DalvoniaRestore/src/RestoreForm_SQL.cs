@@ -190,8 +190,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    var authObj = new ServerAuth();
-                    authObj.ServerName = dbInfo[0] + "/" + dbInfo[1];
+                    this.AuthObj.ServerName = dbInfo[0] + "\\" + dbInfo[1];
 
                     this._restoreWorker.InitializeProgressTimer(this.AuthObj.ServerName);
 
