@@ -108,6 +108,10 @@ namespace Dalvonia.Tests
             }
             Assert.False(string.IsNullOrEmpty(thumbs.sLargeThumbHash));
             Assert.Empty(Directory.GetFiles(s._DalvoniaPaths.RAWImagesCach, "shot.*"));
+            // Its preview has no EXIF date: the time taken is now, as a file time.
+            XmlDocument small = new XmlDocument();
+            small.Load(thumb + ".Sgsthumb.gsxml");
+            Assert.InRange(DateTime.FromFileTime(long.Parse(small.SelectSingleNode("//ExifData/DateTaken").InnerText)), DateTime.Now.AddMinutes(-5), DateTime.Now);
         }
 
         [Fact]

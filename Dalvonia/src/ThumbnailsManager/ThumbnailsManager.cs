@@ -431,14 +431,13 @@ namespace Dalvonia.ThumbnailsManager
                             catch (Exception ex)
                             {
                                 // On a parse failure, as on a missing date below, the element
-                                // holds the current UTC time as culture-formatted text instead of
-                                // a file-time number.
-                                dateTakenElement.InnerText = DateTime.UtcNow.ToString();
+                                // holds the current time as a file-time number.
+                                dateTakenElement.InnerText = DateTime.UtcNow.ToFileTime().ToString();
                             }
                         }
                         else
                         {
-                            dateTakenElement.InnerText = DateTime.UtcNow.ToString();
+                            dateTakenElement.InnerText = DateTime.UtcNow.ToFileTime().ToString();
                         }
                         exifDataElement.AppendChild(dateTakenElement);
 
