@@ -229,6 +229,7 @@ namespace Dalvonia.Tests
                 new ResetLogFlags(), new ResetHashFlag(), new UpdateBackupDate(), device, new ReportADError { Message = "failed" }, audit, new ListActiveUsers() })
                 Send(handler);
             Assert.True(flags.Success && device.Success);
+            Assert.NotNull(Send(flags));
             XmlElement m = Stored();
             Assert.Equal(4, long.Parse(m.GetAttribute("Flags")) & 4);
             Assert.NotEmpty(m.GetAttribute("BackupDate"));

@@ -61,6 +61,8 @@ namespace Dalvonia.OnlineHandler
                 }
                 Success = true;
             }
+            if (OnlineHandlerActionCompleteEvent != null)
+                OnlineHandlerActionCompleteEvent(sMetaActionResult);
         }
 
         private XmlDocument xDocUpdateMachineFlagsActionXML(MachineInfo oMachineInfo)
