@@ -1060,11 +1060,15 @@ namespace Timeline.Online
                 catch (IOException genericException)
                 {
                     // An IOException anywhere in the transfer or response handling aborts the
-                    // request and returns without raising an error or completion callback.
+                    // request and is reported as a lost connection.
                     if (sender != null)
                         sender.Abort();
 
                     _logger.LogException("     XspManager Upload Full Files:" + genericException.Message, genericException);
+
+                    ErrorOccurredInner(
+                         LanreNor.DalvoniaErrorCodes.ERROR_CONNECTION_LOST,
+                         genericException.Message.ToString());
 
                     return;
                 }
