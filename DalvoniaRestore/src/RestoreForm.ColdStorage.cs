@@ -417,7 +417,7 @@ namespace Dalvonia
                     failedKeys.AddRange(iFailedKeys);
                     nUnknownFailsCount += iFailedCount;
 
-                    _lastNonConfirmedIDs.Clear();
+                    _lastNonConfirmedIDs.Remove(jobID);
 
                     _lastNonConfirmedIDs[jobID] = new List<int>();
 
