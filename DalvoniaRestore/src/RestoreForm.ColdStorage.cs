@@ -432,6 +432,10 @@ namespace Dalvonia
                     _lastNonConfirmedIDs[jobID].AddRange(lastCSIDs[jobID]);
                     CoreStaticMembers.ologger.LogToFile(string.Format("Count for _lastNonConfirmedIDs of Job {0} = {1}", jobID, _lastNonConfirmedIDs[jobID].Count));
                 }
+                else
+                {
+                    break;
+                }
             }
 
             if (IsAbort()) return;
