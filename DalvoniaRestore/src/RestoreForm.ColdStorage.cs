@@ -616,7 +616,7 @@ namespace Dalvonia
                     {
                         CopyComplete(realID, true, RestoreErrors.ERROR_RESTORE_NONE);
                     }
-                    else
+                    if (!infoItem.FakeComplete || key == LastKey)
                     {
                         string dUrl = infoItem.DownloadURL;
                         if (infoItem.IsRangedFile)
@@ -723,7 +723,8 @@ namespace Dalvonia
                         }
 
                         _restoreWorker.AddOrUpdateItemInRestoreList(realID, infoItem, true);
-                        DownloadList.Add(dinfo);
+                        if (!_restoreWorker.IsItemRestoreFinished(realID))
+                            DownloadList.Add(dinfo);
 
                         if (DownloadList.Count == RestoreWorkers.MAX_FILES_PER_DOWNLOAD || key == LastKey)
                         {
