@@ -417,8 +417,6 @@ namespace Dalvonia
                     failedKeys.AddRange(iFailedKeys);
                     nUnknownFailsCount += iFailedCount;
 
-                    _lastNonConfirmedIDs.Remove(jobID);
-
                     _lastNonConfirmedIDs[jobID] = new List<int>();
 
                     if (!(lastCSIDs.ContainsKey(jobID)))
