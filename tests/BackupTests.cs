@@ -591,6 +591,9 @@ namespace Dalvonia.Tests
             Func<string> pending = () => string.Join(",", engine.lstGetPendingFilesList().Select(p => Path.GetFileName(p.Path)).OrderBy(n => n));
             Assert.True(Engine.Until(() => pending() == "b.txt,c.log,d.txt"), pending());
             Assert.Equal(new[] { log }, engine.lstGetPendingFilesList("*.log").Select(p => p.Path));
+            // A search that matches nothing has no highest hash, which is no failure.
+            long maxHash;
+            Assert.True(new Dalvonia.BackupManager.PendingDBManager(Path.Combine(Home.Settings._DalvoniaPaths.DataFolderPath, "pending.db")).GetMaxHash("*.zip", out maxHash));
             engine.vSkipFileFromPending(new List<string> { skipped });
             engine.vRemoveFileFromPending(new List<string> { removed });
             Assert.Equal("c.log", pending());

@@ -349,7 +349,7 @@ namespace Dalvonia.BackupManager
                     dbReader = sqlCmd.ExecuteReader();
                     while (dbReader.Read())
                     {
-                        MaxHash = dbReader.GetInt64(dbReader.GetOrdinal("LastHash"));
+                        MaxHash = dbReader.IsDBNull(dbReader.GetOrdinal("LastHash")) ? 0 : dbReader.GetInt64(dbReader.GetOrdinal("LastHash"));
                     }
                 }
                 catch (Exception ex)
