@@ -122,6 +122,12 @@ namespace Dalvonia.Tests
             noJpg.UpdateMask(regex, true);
             int files;
             Assert.Equal(45, Scan(Options(null, null, noJpg), out files));
+            // A second rule on a folder whose mask does not compile leaves the first rule's mask in force.
+            Scanner.InitFilesList();
+            Rule noJpgHere = Folder(root), broken = Folder(root);
+            noJpgHere.UpdateMask(regex, true);
+            broken.UpdateMask("(", true);
+            Assert.Equal(5, Scan(Options(null, null, noJpgHere, broken), out files));
         }
 
         [Fact]

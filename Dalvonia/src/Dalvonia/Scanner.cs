@@ -810,6 +810,7 @@ namespace Dalvonia
             {
                 if (!String.IsNullOrEmpty(stMaskParam))
                 {
+                    new Regex(stMaskParam); // a mask that does not compile throws here, before this rule's own mask changes
                     if (RegexMask.Length > 0)
                     {
                         RegexMask += "|" + stMaskParam;
