@@ -568,10 +568,19 @@ namespace Dalvonia.Tests
         public void TheChunksOfARangedFileMakeItWhole()
         {
             RestoreWorkers w = new RestoreWorkers { Options = To() };
-            CountdownEvent copied = new CountdownEvent(1);
-            w.eventWorkerCopyComplete += delegate { copied.Signal(); };
+            List<bool> results = new List<bool>();
+            CountdownEvent copied = new CountdownEvent(2);
+            w.eventWorkerCopyComplete += (id, ok, err) => { lock (results) results.Add(ok); copied.Signal(); };
             w.eventWorkerCopyProgress += delegate { };
             w.eventWorkerCopyChunkComplete += delegate { };
+            // A ranged file that cannot take its place, where a folder of its name stands, fails, once.
+            RestoreFileInfoItem blocked = Item("data/blocked.txt");
+            blocked.IsRangedFile = true;
+            blocked.RestoreLocation = Path.Combine(dir, "blocked.txt");
+            Directory.CreateDirectory(Path.Combine(blocked.RestoreLocation, "in"));
+            w.AddOrUpdateItemInRestoreList(Platform.ComputeHash(blocked.FilePath), blocked);
+            File.WriteAllText(Path.Combine(dir, "blocked"), "hello");
+            w.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = blocked, IsRanged = true, ChunkLocation = Path.Combine(dir, "blocked"), RangeEnd = 4, RangeOffsetId = 100 });
             RestoreFileInfoItem item = Item("data/ranged.txt", 10);
             item.IsRangedFile = true;
             item.RestoreLocation = Path.Combine(dir, "ranged.txt");
@@ -584,8 +593,9 @@ namespace Dalvonia.Tests
                 ulong start = chunk == "hello" ? 0UL : 5UL;
                 w.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = item, IsRanged = true, ChunkLocation = at, RangeStart = start, RangeEnd = start + 4, RangeOffsetId = start + 1 });
             }
-            Assert.True(copied.Wait(20000));
+            Assert.True(copied.Wait(60000));
             w.AbortWorker();
+            Assert.Equal(new[] { false, true }, results);
             Assert.Equal("helloworld", File.ReadAllText(item.RestoreLocation));
         }
 

@@ -394,6 +394,7 @@ namespace Dalvonia
                             }
 
                             eventCopyComplete(fileID, false, RestoreErrors.ServerRereadError);
+                            continue;
                         }
                         catch (Exception ex)
                         {
@@ -1118,6 +1119,8 @@ namespace Dalvonia
                         if (!ZlpIOHelper.FileExists(fileInfo.FileDestination))
                         {
                             CommonTypes.CoreStaticMembers.ologger.LogError("Failed renaming file from: "+ copyFrom + "to: " + fileInfo.FileDestination);
+                            error = RestoreErrors.FileCopyError;
+                            return false;
                         }
                     }                    
                 }
