@@ -394,6 +394,15 @@ namespace Dalvonia.Tests
             Assert.Empty(aborted.Done);
             Assert.False(File.Exists(Path.Combine(to, "big.bin")));
 
+            // An abort while the file is extracted (AbortWorker's first step, before it stops the copy thread) leaves it
+            // failed, and no part of it stays.
+            Run abortedCopy = new Run(b, RestoreOptions.RestoreLocation.Alternate, RestoreOptions.ReplaceOptions.ReplaceExisting, to, data);
+            abortedCopy.List(Run.Item(P("small.txt")));
+            abortedCopy.W.eventWorkerCopyProgress += delegate { abortedCopy.W.GetAbortHandle().Set(); };
+            Assert.True(abortedCopy.Restore());
+            Assert.Equal(RestoreErrors.FileCopyError, abortedCopy.Done[S("small.txt")]);
+            Assert.False(File.Exists(Path.Combine(to, "small.txt")));
+
             Run retry = new Run(b, RestoreOptions.RestoreLocation.Alternate, RestoreOptions.ReplaceOptions.ReplaceExisting, to, data);
             retry.List(Run.Item(data, true));
             Assert.True(retry.Restore());

@@ -1043,7 +1043,7 @@ namespace Dalvonia
                         }
                     } while (!_restoreWorker.IsWorkerAborted() && !bUnzipped && tryCounter < 5);
 
-                    if (!bUnzipped && !_restoreWorker.IsWorkerAborted())
+                    if (!bUnzipped)
                     {
                         CommonTypes.CoreStaticMembers.ologger.LogToFile(exMessage, GenieLog.LogActionStatus.error, GenieLog.LogActionType.generic);
                         throw new Exception("Failed to restore file: " + fileInfo.FileDestination + " Last exception message: " + exMessage);
