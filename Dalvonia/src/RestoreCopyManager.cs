@@ -993,10 +993,11 @@ namespace Dalvonia
                     String exMessage = String.Empty;
                     do
                     {
+                        Stream source = null;
                         try
                         {
                             ZlpFileInfo zlpStream = new ZlpFileInfo(fileInfo.FileSource);
-                            Stream source = zlpStream.OpenRead();
+                            source = zlpStream.OpenRead();
                             String fileEncrpPassword = fileInfo.EncryptionPassword;
                             using (ZipReader zlpZip = new ZipReader(source, fileInfo.IsEncrypted ? fileEncrpPassword : ""))
                             {
@@ -1034,6 +1035,10 @@ namespace Dalvonia
                         {
                             CommonTypes.CoreStaticMembers.ologger.LogException("Exception while unzipping file");
                             CommonTypes.CoreStaticMembers.ologger.LogException("Exception Message: ", ex);
+                            if (source != null)
+                                source.Close();
+                            if (fsDestination != null)
+                                fsDestination.Close();
                             bUnzipped = false;
 
                             tryCounter++;
